@@ -1,0 +1,8 @@
+namespace Assets.Scripts.Conf
+{
+    public enum TargetNumberDisplay
+    {
+        EmptyCell = 0,
+        InCell = 1
+    }
+}

@@ -1,0 +1,11 @@
+namespace Assets.Scripts.Scenes.ArCon {
+    public enum CredentialAutofillKind {
+        None,
+        Username,
+        NewUsername,
+        Email,
+        CurrentPassword,
+        NewPassword,
+        OneTimeCode,
+    }
+}

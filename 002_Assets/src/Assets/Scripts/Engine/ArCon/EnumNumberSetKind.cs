@@ -1,0 +1,8 @@
+namespace Assets.Scripts.Scenes.ArCon {
+    public enum NumberSetKind {
+        Integers,
+        Cyclic,
+        Permutation,
+        DirectSum,
+    }
+}

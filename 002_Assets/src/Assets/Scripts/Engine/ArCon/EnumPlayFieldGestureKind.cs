@@ -1,0 +1,7 @@
+namespace Assets.Scripts.Scenes.ArCon {
+    public enum PlayFieldGestureKind {
+        None,
+        Pinch,
+        Pan,
+    }
+}

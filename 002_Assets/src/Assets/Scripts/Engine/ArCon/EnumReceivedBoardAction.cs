@@ -1,0 +1,8 @@
+namespace Assets.Scripts.Scenes.ArCon {
+    public enum ReceivedBoardAction {
+        None,
+        ApplyState,
+        ApplySolutionEditable,
+        ShowSolutionReadOnly,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Assets.Scripts.Conf {
+    public enum TargetingMode {
+        ValueAndPosition,
+        PositionOnly,
+        ValueOnly,
+    }
+}

@@ -1,0 +1,4 @@
+public interface Destroyable
+{
+    void Destroy();
+}
