@@ -1,0 +1,173 @@
+// Stand-in for Unity: the base Object (names, destruction with Unity's "fake null", Instantiate) and the
+// serialization attributes the game puts on its types.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0,
+        HideInHierarchy = 1,
+        HideInInspector = 2,
+        DontSaveInEditor = 4,
+        NotEditable = 8,
+        DontSaveInBuild = 16,
+        DontUnloadUnusedAsset = 32,
+        DontSave = 52,
+        HideAndDontSave = 61
+    }
+
+    public class Object
+    {
+        private static int nextInstanceId = 1;
+        private readonly int instanceId = nextInstanceId++;
+        private string objectName;
+
+        public virtual string name { get => objectName ?? ""; set => objectName = value; }
+        public HideFlags hideFlags { get; set; }
+
+        /// <summary>True once destroyed: the object then compares equal to null, as in Unity.</summary>
+        internal bool IsDestroyed { get; set; }
+
+        public int GetInstanceID() => instanceId;
+
+        private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.IsDestroyed;
+
+        public static implicit operator bool(Object o) => !IsNull(o);
+
+        public static bool operator ==(Object a, Object b)
+        {
+            bool aNull = IsNull(a), bNull = IsNull(b);
+            if (aNull || bNull)
+            {
+                return aNull && bNull;
+            }
+            return ReferenceEquals(a, b);
+        }
+
+        public static bool operator !=(Object a, Object b) => !(a == b);
+
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
+        public override int GetHashCode() => instanceId;
+        public override string ToString() => name + " (" + GetType().FullName + ")";
+
+        /// <summary>Destroys the object at the end of the current frame (or after t seconds of game time).</summary>
+        public static void Destroy(Object obj, float t = 0f)
+        {
+            if (!IsNull(obj))
+            {
+                PlayerLoop.ScheduleDestroy(obj, t);
+            }
+        }
+
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
+        {
+            if (IsNull(obj))
+            {
+                return;
+            }
+            if (obj is GameObject go)
+            {
+                go.DestroyNow();
+            }
+            else if (obj is Component c)
+            {
+                c.DestroyNow();
+            }
+            else
+            {
+                obj.IsDestroyed = true;
+            }
+        }
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            // One scene only: nothing is unloaded.
+        }
+
+        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
+            (T)CloneObject(original, parent, worldPositionStays);
+        public static Object Instantiate(Object original) => CloneObject(original, null, false);
+        public static Object Instantiate(Object original, Transform parent) => CloneObject(original, parent, false);
+
+        private static Object CloneObject(Object original, Transform parent, bool worldPositionStays)
+        {
+            if (IsNull(original))
+            {
+                throw new ArgumentException("The Object you want to instantiate is null.");
+            }
+            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
+            if (source == null)
+            {
+                // Assets (sprites, textures, clips): a shallow copy is a faithful clone.
+                var copy = (Object)original.MemberwiseClone();
+                copy.name = original.name + "(Clone)";
+                return copy;
+            }
+            GameObject clone = GameObject.CloneTree(source, parent, worldPositionStays);
+            clone.name = source.name + "(Clone)";
+            if (original is Component comp)
+            {
+                int index = source.ComponentList.IndexOf(comp);
+                return clone.ComponentList[index];
+            }
+            return clone;
+        }
+    }
+
+    /// <summary>The objects with no parent, in creation order (the scene's root list).</summary>
+    internal static class SceneRoots
+    {
+        internal static readonly List<GameObject> Roots = new List<GameObject>();
+
+        internal static GameObject[] Snapshot() => Roots.ToArray();
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public sealed class DisallowMultipleComponent : Attribute
+    {
+    }
+
+    public interface ISerializationCallbackReceiver
+    {
+        void OnBeforeSerialize();
+        void OnAfterDeserialize();
+    }
+
+    /// <summary>
+    /// What the player's "dump" prints for a component (the renderer's stand-in): components that show something
+    /// (texts, inputs, toggles, buttons...) implement it.
+    /// </summary>
+    public interface IDescribable
+    {
+        string Describe();
+    }
+}
+
+namespace UnityEngine.Scripting
+{
+    [AttributeUsage(AttributeTargets.All, Inherited = false)]
+    public sealed class PreserveAttribute : Attribute
+    {
+    }
+}
+
+namespace UnityEngine.Serialization
+{
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true, Inherited = false)]
+    public sealed class FormerlySerializedAsAttribute : Attribute
+    {
+        public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
+
+        public string oldName { get; }
+    }
+}

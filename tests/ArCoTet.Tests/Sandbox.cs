@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Loader;
+using Xunit;
+
+// Engine and game state is static: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ArCoTet.Tests
+{
+    /// <summary>
+    /// Runs a test body with fresh statics: in a new collectible load context holding its own copies of the game,
+    /// the Unity stand-in, the player and this test assembly. The body must capture nothing (write static lambdas).
+    /// Each run gets a fresh temporary ARCOTET_DATA_DIR unless one is given; two runs on one folder are a restart.
+    /// </summary>
+    public static class Sandbox
+    {
+        private static readonly string[] OwnCopies = { "ArCoTet", "UnityEngine", "ArCoTet.Player", "ArCoTet.Tests" };
+
+        public static void Run(Action body, string dataDir = null)
+        {
+            string dir = dataDir ?? Directory.CreateTempSubdirectory("arcotet-").FullName;
+            string previous = Environment.GetEnvironmentVariable("ARCOTET_DATA_DIR");
+            Environment.SetEnvironmentVariable("ARCOTET_DATA_DIR", dir);
+            var context = new Context();
+            try
+            {
+                Assembly tests = context.LoadFromAssemblyName(typeof(Sandbox).Assembly.GetName());
+                MethodBase method = tests.ManifestModule.ResolveMethod(body.Method.MetadataToken);
+                object target = method.IsStatic ? null : Activator.CreateInstance(method.DeclaringType, true);
+                method.Invoke(target, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+            }
+            finally
+            {
+                context.Unload();
+                Environment.SetEnvironmentVariable("ARCOTET_DATA_DIR", previous);
+                if (dataDir == null)
+                {
+                    Directory.Delete(dir, true);
+                }
+            }
+        }
+
+        private sealed class Context : AssemblyLoadContext
+        {
+            public Context() : base(isCollectible: true) { }
+
+            protected override Assembly Load(AssemblyName name) =>
+                OwnCopies.Contains(name.Name) ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+        }
+    }
+}
