@@ -223,6 +223,7 @@ namespace UnityEngine
         {
             var map = new Dictionary<Object, Object>();
             GameObject clone = CloneNode(source, map);
+            clone.name = source.name + "(Clone)";
             foreach (Object copy in map.Values)
             {
                 if (copy is Component c && !(copy is Transform))

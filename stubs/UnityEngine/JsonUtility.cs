@@ -120,8 +120,12 @@ namespace UnityEngine
             {
                 return false;
             }
-            // Unity's own structs and [Serializable] types of the game.
-            return type.Namespace == "UnityEngine" && type.IsValueType || type.IsDefined(typeof(SerializableAttribute), false);
+            // Unity's own structs and the game's [Serializable] types (not .NET's: no dictionaries).
+            if (type.Namespace == "UnityEngine")
+            {
+                return type.IsValueType;
+            }
+            return type.IsDefined(typeof(SerializableAttribute), false) && !(type.Namespace ?? "").StartsWith("System");
         }
 
         private static JToken WriteObject(object obj, int depth)
@@ -166,7 +170,7 @@ namespace UnityEngine
             }
             if (type.IsPrimitive)
             {
-                return new JValue(Convert.ToDecimal(value, CultureInfo.InvariantCulture));
+                return value is ulong big ? new JValue(big) : new JValue(Convert.ToInt64(value, CultureInfo.InvariantCulture));
             }
             if (type.IsArray || type.IsGenericType)
             {

@@ -90,7 +90,10 @@ namespace UnityEngine.Networking
             }
             operation = new UnityWebRequestAsyncOperation(this);
             cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
-            task = SendAsync(BuildMessage(), cancel.Token);
+            HttpRequestMessage message = BuildMessage();
+            CancellationToken token = cancel.Token;
+            // A thread of its own: the answer must not wait for a busy thread pool.
+            task = Task.Factory.StartNew(() => Send(message, token), TaskCreationOptions.LongRunning);
             Active.Add(this);
             return operation;
         }
@@ -118,12 +121,14 @@ namespace UnityEngine.Networking
             return message;
         }
 
-        private static async Task<(long, byte[], Dictionary<string, string>, string)> SendAsync(HttpRequestMessage message, CancellationToken token)
+        private static (long, byte[], Dictionary<string, string>, string) Send(HttpRequestMessage message, CancellationToken token)
         {
             try
             {
-                using HttpResponseMessage response = await Client.SendAsync(message, token).ConfigureAwait(false);
-                byte[] body = await response.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false);
+                using HttpResponseMessage response = Client.Send(message, token);
+                var buffer = new System.IO.MemoryStream();
+                response.Content.ReadAsStream(token).CopyTo(buffer);
+                byte[] body = buffer.ToArray();
                 var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var h in response.Headers)
                 {

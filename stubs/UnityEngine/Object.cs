@@ -109,7 +109,6 @@ namespace UnityEngine
                 return copy;
             }
             GameObject clone = GameObject.CloneTree(source, parent, worldPositionStays);
-            clone.name = source.name + "(Clone)";
             if (original is Component comp)
             {
                 int index = source.ComponentList.IndexOf(comp);

@@ -108,7 +108,7 @@ namespace UnityEngine
         {
             Detach();
             parentTransform = newParent;
-            Siblings()?.Add(this);
+            Siblings()?.Add(SiblingKey);
         }
 
         internal void Detach()
@@ -249,7 +249,7 @@ namespace UnityEngine
             get
             {
                 Rect w = worldRect;
-                return new Vector3(w.x + w.width * pivot.x, w.y + w.height * pivot.y, localPosition.z);
+                return new Vector3(w.x + w.width * pivot.x, w.y + w.height * pivot.y, base.localPosition.z);
             }
             set
             {
