@@ -345,7 +345,7 @@ namespace Assets.Scripts.Auth
                 sb.Append(",\"r\":").Append(MyJsonUtil.ToJson(game.RepresentationCode));
             if (game != null && !game.IsDefaultAllowedNumbers)
                 sb.Append(",\"n\":").Append(MyJsonUtil.ToJson(game.AllowedNumbersCode));
-            if (game != null && game.TargetingModeResolved != TargetingFilter.Mode.Minimal)
+            if (game != null && game.TargetingModeResolved != Conf.TargetingMode.ValueAndPosition)
                 sb.Append(",\"tm\":").Append((int)game.TargetingModeResolved);
             sb.Append('}');
         }

@@ -61,7 +61,7 @@ namespace Assets.Scripts.Scenes.ArCon
         public string LogicCode { get { return GameLogicKindInfo.CodeOf(LogicKind); } }
         /// <summary>Nastaví herní logiku úlohy.</summary>
         public void SetLogic(GameLogicKind kind) { gl = GameLogicKindInfo.CodeOf(kind); }
-        public void StampCurrentLogic() { }
+        public void StampCurrentLogic() { SetLogic(GameApp.Current); }
         public void ApplySchemaFallback(string schema)
         {
             GameLogicKind fromSchema;

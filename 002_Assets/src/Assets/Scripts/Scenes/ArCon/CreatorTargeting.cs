@@ -51,7 +51,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public static TargetingMode Resolve(Game game)
         {
-            if (game != null && game.tm != TargetingMode.Default)
+            if (game != null && game.tm != TargetingMode.ValueAndPosition)
                 return game.tm;
             return InferFromTargets(game != null ? game.t : null);
         }
