@@ -19,12 +19,20 @@ namespace ArCoTet.Tests
     public static class Sandbox
     {
         private static readonly string[] OwnCopies = { "ArCoTet", "UnityEngine", "ArCoTet.Player", "ArCoTet.Tests" };
+        private static readonly string DataRoot = Directory.CreateTempSubdirectory("arcotet-tests-").FullName;
+
+        static Sandbox()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(DataRoot, true);
+        }
+
+        /// <summary>A fresh data folder (removed when the test run ends), for runs that share one.</summary>
+        public static string NewDataDir() => Directory.CreateDirectory(Path.Combine(DataRoot, Guid.NewGuid().ToString("N"))).FullName;
 
         public static void Run(Action body, string dataDir = null)
         {
-            string dir = dataDir ?? Directory.CreateTempSubdirectory("arcotet-").FullName;
             string previous = Environment.GetEnvironmentVariable("ARCOTET_DATA_DIR");
-            Environment.SetEnvironmentVariable("ARCOTET_DATA_DIR", dir);
+            Environment.SetEnvironmentVariable("ARCOTET_DATA_DIR", dataDir ?? NewDataDir());
             var context = new Context();
             try
             {
@@ -41,10 +49,6 @@ namespace ArCoTet.Tests
             {
                 context.Unload();
                 Environment.SetEnvironmentVariable("ARCOTET_DATA_DIR", previous);
-                if (dataDir == null)
-                {
-                    Directory.Delete(dir, true);
-                }
             }
         }
 
