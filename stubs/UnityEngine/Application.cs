@@ -28,7 +28,6 @@ namespace UnityEngine
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
 
         /// <summary>The page URL on WebGL; set by the host.</summary>
         public static string absoluteURL { get; set; } = "";

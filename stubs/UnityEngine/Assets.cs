@@ -133,7 +133,6 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        public float length { get; internal set; }
     }
 
     public sealed class TextAsset : Object

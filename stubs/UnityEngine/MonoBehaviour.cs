@@ -16,8 +16,6 @@ namespace UnityEngine
         internal bool EnabledNotified;
         internal List<Coroutine> Coroutines = new List<Coroutine>();
 
-        public static void print(object message) => Debug.Log(message);
-
         /// <summary>Delivers Awake, OnEnable and OnDisable as the object's activation and the enabled flag require.</summary>
         internal void Refresh()
         {

@@ -108,12 +108,17 @@ namespace UnityEngine
             return go;
         }
 
-        /// <summary>A component type by full or short name, looked up in the assemblies beside this stand-in.</summary>
+        /// <summary>A component type by full or short name, from this stand-in and the assemblies built on it
+        /// (in this stand-in's load context).</summary>
         private static Type FindType(string name)
         {
             var context = AssemblyLoadContext.GetLoadContext(typeof(Resources).Assembly) ?? AssemblyLoadContext.Default;
             foreach (var assembly in context.Assemblies)
             {
+                if (assembly != typeof(Resources).Assembly && assembly.GetReferencedAssemblies().All(a => a.Name != "UnityEngine"))
+                {
+                    continue;
+                }
                 Type found = assembly.GetType(name)
                     ?? assembly.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
                 if (found != null)
