@@ -111,8 +111,10 @@ namespace ArCoTet.Player
                 Input.QueueTap(new Vector2(x, y));
                 return;
             }
-            GameObject target = Find(arg, output);
-            if (target != null && !(PlayerLoop.ClickHandler?.Invoke(target) ?? false))
+            int hash = arg.LastIndexOf('#');
+            string part = hash > 0 ? arg.Substring(hash + 1) : null;
+            GameObject target = Find(hash > 0 ? arg.Substring(0, hash) : arg, output);
+            if (target != null && !(PlayerLoop.ClickHandler?.Invoke(target, part) ?? false))
             {
                 output.WriteLine("click: nothing on " + arg + " takes a click");
             }
@@ -163,7 +165,7 @@ namespace ArCoTet.Player
 
         private static System.Collections.Generic.IEnumerable<Transform> Walk(Transform t)
         {
-            if (!t.gameObject.activeInHierarchy)
+            if (!t.gameObject.activeInHierarchy || t.GetComponent<Canvas>() is Canvas canvas && !canvas.enabled)
             {
                 yield break;
             }

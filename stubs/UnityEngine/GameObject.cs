@@ -74,6 +74,13 @@ namespace UnityEngine
                 }
                 return transform;
             }
+            foreach (RequireComponent required in type.GetCustomAttributes<RequireComponent>(true))
+            {
+                if (GetComponent(required.m_Type0) == null)
+                {
+                    AddComponent(required.m_Type0);
+                }
+            }
             if (type.GetCustomAttribute<DisallowMultipleComponent>() != null && GetComponent(type) != null)
             {
                 Debug.LogWarning("Can't add component '" + type.Name + "' to " + name + " because it already has one.");

@@ -136,6 +136,15 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>AddComponent adds the named component first when the object lacks it (e.g. UI parts need a RectTransform).</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+
+        public Type m_Type0;
+    }
+
     public interface ISerializationCallbackReceiver
     {
         void OnBeforeSerialize();

@@ -20,8 +20,9 @@ namespace UnityEngine
         /// <summary>Per-frame work of the engine's own parts (e.g. UI input), run after Input is set, before Update.</summary>
         public static event Action EarlyUpdate;
 
-        /// <summary>Sends a pointer click to an object (set by the UI stand-in's event system); true if a handler took it.</summary>
-        public static Func<GameObject, bool> ClickHandler;
+        /// <summary>Sends a pointer click to an object (set by the UI stand-in's event system); true if a handler took it.
+        /// The second argument is the part after '#' in the player's "click path#part" (a link or an option), or null.</summary>
+        public static Func<GameObject, string, bool> ClickHandler;
 
         /// <summary>Types text into an object's input field (set by the UI stand-in); true if the object took it.</summary>
         public static Func<GameObject, string, bool> TypeHandler;

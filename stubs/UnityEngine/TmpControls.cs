@@ -1,0 +1,402 @@
+// Stand-in for Unity's TextMesh Pro controls: TMP_InputField and TMP_Dropdown. They keep their text, value and
+// options and raise their events as TMP does; the input field shows its text (masked for passwords) in its
+// textComponent and enables its placeholder while empty; the dropdown shows the chosen option in its captionText.
+// The dropdown's list is not built: Show/Hide only open and close it (see UiPlayerHooks for choosing an option).
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public class TMP_InputField : Selectable, ISubmitHandler, IDescribable
+    {
+        public enum ContentType
+        {
+            Standard = 0,
+            Autocorrected = 1,
+            IntegerNumber = 2,
+            DecimalNumber = 3,
+            Alphanumeric = 4,
+            Name = 5,
+            EmailAddress = 6,
+            Password = 7,
+            Pin = 8,
+            Custom = 9
+        }
+
+        public enum LineType
+        {
+            SingleLine = 0,
+            MultiLineSubmit = 1,
+            MultiLineNewline = 2
+        }
+
+        private enum CharacterValidation
+        {
+            None = 0,
+            Digit = 1,
+            Integer = 2,
+            Decimal = 3,
+            Alphanumeric = 4,
+            Name = 5,
+            EmailAddress = 6
+        }
+
+        public class OnChangeEvent : UnityEvent<string>
+        {
+        }
+
+        public class SubmitEvent : UnityEvent<string>
+        {
+        }
+
+        public class SelectionEvent : UnityEvent<string>
+        {
+        }
+
+        private string textValue = "";
+        private ContentType contentTypeValue;
+        private CharacterValidation validation;
+        private TMP_Text textComponentValue;
+        private Graphic placeholderValue;
+        private int activationFrame = -1;
+
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
+
+        public LineType lineType { get; set; }
+        public int characterLimit { get; set; }
+        public bool readOnly { get; set; }
+        public bool isFocused { get; private set; }
+
+        public string text
+        {
+            get => textValue;
+            set => SetText(value, true);
+        }
+
+        public void SetTextWithoutNotify(string input) => SetText(input, false);
+
+        /// <summary>Sets the validation and line type that go with the content type, as TMP does.</summary>
+        public ContentType contentType
+        {
+            get => contentTypeValue;
+            set
+            {
+                contentTypeValue = value;
+                switch (value)
+                {
+                    case ContentType.IntegerNumber: validation = CharacterValidation.Integer; break;
+                    case ContentType.DecimalNumber: validation = CharacterValidation.Decimal; break;
+                    case ContentType.Alphanumeric: validation = CharacterValidation.Alphanumeric; break;
+                    case ContentType.Name: validation = CharacterValidation.Name; break;
+                    case ContentType.EmailAddress: validation = CharacterValidation.EmailAddress; break;
+                    case ContentType.Pin: validation = CharacterValidation.Digit; break;
+                    case ContentType.Custom: break;
+                    default: validation = CharacterValidation.None; break;
+                }
+                if (value != ContentType.Standard && value != ContentType.Autocorrected && value != ContentType.Custom)
+                {
+                    lineType = LineType.SingleLine;
+                }
+                UpdateLabel();
+            }
+        }
+
+        public TMP_Text textComponent
+        {
+            get => textComponentValue;
+            set
+            {
+                textComponentValue = value;
+                UpdateLabel();
+            }
+        }
+
+        public Graphic placeholder
+        {
+            get => placeholderValue;
+            set
+            {
+                placeholderValue = value;
+                UpdateLabel();
+            }
+        }
+
+        private bool IsMasked => contentTypeValue == ContentType.Password || contentTypeValue == ContentType.Pin;
+
+        /// <summary>Keeps the characters the validation allows, up to the character limit; raises onValueChanged
+        /// on a change when asked.</summary>
+        private void SetText(string input, bool sendCallback)
+        {
+            string value = input ?? "";
+            if (validation != CharacterValidation.None)
+            {
+                string valid = "";
+                foreach (char c in value)
+                {
+                    if (IsValid(valid, c))
+                    {
+                        valid += c;
+                    }
+                }
+                value = valid;
+            }
+            if (characterLimit > 0 && value.Length > characterLimit)
+            {
+                value = value.Substring(0, characterLimit);
+            }
+            if (value == textValue)
+            {
+                return;
+            }
+            textValue = value;
+            UpdateLabel();
+            if (sendCallback)
+            {
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        private bool IsValid(string before, char c)
+        {
+            switch (validation)
+            {
+                case CharacterValidation.Digit:
+                    return char.IsDigit(c);
+                case CharacterValidation.Integer:
+                    return char.IsDigit(c) || (c == '-' && before.Length == 0);
+                case CharacterValidation.Decimal:
+                    return char.IsDigit(c) || (c == '-' && before.Length == 0) || (c == '.' && !before.Contains("."));
+                case CharacterValidation.Alphanumeric:
+                    return char.IsLetterOrDigit(c);
+                case CharacterValidation.Name:
+                    return char.IsLetter(c) || c == ' ' || c == '-' || c == '\'';
+                case CharacterValidation.EmailAddress:
+                    return (char.IsLetterOrDigit(c) || "!#$%&'*+-/=?^_`{|}~".IndexOf(c) >= 0)
+                        || (c == '@' && !before.Contains("@"))
+                        || (c == '.' && before.Length > 0 && !before.EndsWith("."));
+                default:
+                    return true;
+            }
+        }
+
+        public void ForceLabelUpdate() => UpdateLabel();
+
+        private void UpdateLabel()
+        {
+            if (textComponentValue != null)
+            {
+                textComponentValue.text = IsMasked ? new string('*', textValue.Length) : textValue;
+            }
+            if (placeholderValue != null)
+            {
+                placeholderValue.enabled = textValue.Length == 0;
+            }
+        }
+
+        /// <summary>Starts editing (and selects the field).</summary>
+        public void ActivateInputField()
+        {
+            if (isFocused || !IsActive() || !IsInteractable())
+            {
+                return;
+            }
+            isFocused = true;
+            activationFrame = Time.frameCount;
+            EventSystem eventSystem = EventSystem.current;
+            if (eventSystem != null && eventSystem.currentSelectedGameObject != gameObject && !eventSystem.alreadySelecting)
+            {
+                eventSystem.SetSelectedGameObject(gameObject);
+            }
+        }
+
+        /// <summary>Ends editing: onEndEdit. The field stays selected.</summary>
+        public void DeactivateInputField(bool clearSelection = false)
+        {
+            if (!isFocused)
+            {
+                return;
+            }
+            isFocused = false;
+            onEndEdit.Invoke(textValue);
+        }
+
+        public override void OnSelect(BaseEventData eventData)
+        {
+            base.OnSelect(eventData);
+            onSelect.Invoke(textValue);
+            ActivateInputField();
+        }
+
+        public override void OnDeselect(BaseEventData eventData)
+        {
+            DeactivateInputField();
+            base.OnDeselect(eventData);
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData)
+        {
+            if (!isFocused)
+            {
+                ActivateInputField();
+            }
+        }
+
+        /// <summary>Enter in a focused single-line field submits it: onSubmit, then onEndEdit (not on the frame the
+        /// field was activated, whose keys TMP does not read).</summary>
+        private void LateUpdate()
+        {
+            if (isFocused && activationFrame != Time.frameCount && lineType != LineType.MultiLineNewline
+                && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)))
+            {
+                onSubmit.Invoke(textValue);
+                DeactivateInputField();
+            }
+        }
+
+        private void OnDisable() => DeactivateInputField();
+
+        /// <summary>What a user does with the player's "type": selects the field, replaces its text (onValueChanged),
+        /// then presses Enter (onSubmit for a single-line field, then onEndEdit). False if the field takes no input.</summary>
+        internal bool TypeByUser(string typed)
+        {
+            if (!IsActive() || !IsInteractable() || readOnly)
+            {
+                return false;
+            }
+            Select();
+            ActivateInputField();
+            text = typed;
+            if (lineType != LineType.MultiLineNewline)
+            {
+                onSubmit.Invoke(textValue);
+            }
+            DeactivateInputField();
+            return true;
+        }
+
+        public string Describe()
+        {
+            string shown = IsMasked ? new string('*', textValue.Length) : textValue.Replace("\n", "\\n");
+            return "input \"" + shown + "\"" + (isFocused ? " (editing)" : "") + (readOnly ? " (read-only)" : "") + DisabledNote;
+        }
+    }
+
+    public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler, IDescribable
+    {
+        public class OptionData
+        {
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+            public OptionData(Sprite image) { this.image = image; }
+            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
+
+            public string text { get; set; }
+            public Sprite image { get; set; }
+        }
+
+        public class DropdownEvent : UnityEvent<int>
+        {
+        }
+
+        private int valueField;
+
+        public RectTransform template { get; set; }
+        public TMP_Text captionText { get; set; }
+        public TMP_Text itemText { get; set; }
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        public bool IsExpanded { get; private set; }
+
+        public int value
+        {
+            get => valueField;
+            set => Set(value, true);
+        }
+
+        public void SetValueWithoutNotify(int input) => Set(input, false);
+
+        /// <summary>Nothing changes while there are no options; the value is clamped to them.</summary>
+        private void Set(int input, bool sendCallback)
+        {
+            if (input == valueField || options.Count == 0)
+            {
+                return;
+            }
+            valueField = Mathf.Clamp(input, 0, options.Count - 1);
+            RefreshShownValue();
+            if (sendCallback)
+            {
+                onValueChanged.Invoke(valueField);
+            }
+        }
+
+        public void RefreshShownValue()
+        {
+            OptionData data = valueField >= 0 && valueField < options.Count ? options[valueField] : null;
+            if (captionText != null)
+            {
+                captionText.text = data?.text ?? "";
+            }
+        }
+
+        public void AddOptions(List<OptionData> newOptions)
+        {
+            options.AddRange(newOptions);
+            RefreshShownValue();
+        }
+
+        public void AddOptions(List<string> newOptions) => AddOptions(newOptions.ConvertAll(t => new OptionData(t)));
+
+        public void AddOptions(List<Sprite> newOptions) => AddOptions(newOptions.ConvertAll(s => new OptionData(s)));
+
+        public void ClearOptions()
+        {
+            options.Clear();
+            valueField = 0;
+            RefreshShownValue();
+        }
+
+        public void Show()
+        {
+            if (IsActive() && IsInteractable())
+            {
+                IsExpanded = true;
+            }
+        }
+
+        public void Hide() => IsExpanded = false;
+
+        public virtual void OnPointerClick(PointerEventData eventData) => Show();
+        public virtual void OnSubmit(BaseEventData eventData) => Show();
+        public virtual void OnCancel(BaseEventData eventData) => Hide();
+
+        /// <summary>Picks an option of the open list, by index or by its text, as a tap on its item would: the value
+        /// changes (onValueChanged) and the list closes. False if the list is closed or there is no such option.</summary>
+        internal bool Choose(string option)
+        {
+            int index = options.FindIndex(o => o.text == option);
+            if (index < 0 && !int.TryParse(option, NumberStyles.Integer, CultureInfo.InvariantCulture, out index))
+            {
+                return false;
+            }
+            if (!IsExpanded || index < 0 || index >= options.Count)
+            {
+                return false;
+            }
+            value = index;
+            Hide();
+            return true;
+        }
+
+        public string Describe() =>
+            "dropdown " + valueField + " \"" + (valueField < options.Count ? options[valueField].text : "") + "\" ["
+            + string.Join("|", options.ConvertAll(o => o.text)) + "]" + (IsExpanded ? " (open)" : "") + DisabledNote;
+    }
+}
