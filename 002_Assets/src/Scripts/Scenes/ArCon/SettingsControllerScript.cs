@@ -293,7 +293,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 && disp.MenuControllerSCR != null)
             {
                 commitOnClose = true;
-                disp.MenuControllerSCR.NewGame(adjustSelection: false);
+                disp.MenuControllerSCR.NewGame(keepEditor: false);
                 return;
             }
 
@@ -345,7 +345,7 @@ namespace Assets.Scripts.Scenes.ArCon
             }
 
             baselinePrefs.ApplyTo(disp.MyUserConf.MyGameSettings);
-            disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persist: false);
+            disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistSettings: false);
             disp.GameAudioSCR?.ApplyVolumes(
                 disp.MyUserConf.MyGameSettings.BackgroundMusicVolumePercent,
                 disp.MyUserConf.MyGameSettings.SoundEffectsVolumePercent);
@@ -389,7 +389,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             if (disp?.MyUserConf?.MyGameSettings == null) return;
 
-            disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persist: false);
+            disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistSettings: false);
             ArConUiStyleProvider.ApplyFromGameSettings(disp.MyUserConf.MyGameSettings);
             ArConUiStyleProvider.ApplyAndRefresh();
             disp.GameAudioSCR?.ApplyVolumes(
@@ -919,7 +919,7 @@ namespace Assets.Scripts.Scenes.ArCon
             if (index < 0 || index >= GameSettings.SupportedLanguageCodes.Length) return;
 
             string code = GameSettings.SupportedLanguageCodes[index];
-            disp.ApplyLanguage(code, persist: false);
+            disp.ApplyLanguage(code, persistSettings: false);
             ApplyLocalizedLabels();
             MarkSettingsEdited();
         }
@@ -1122,7 +1122,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             if (disp?.MyUserConf?.MyGameSettings == null) return;
             disp.MyUserConf.MyGameSettings.ApplyPersistedSettingsDefaults();
-            disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persist: false);
+            disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistSettings: false);
             ArConUiStyleProvider.ApplyFromGameSettings(disp.MyUserConf.MyGameSettings);
             ArConUiStyleProvider.ApplyAndRefresh();
             SyncUiFromGameSettings();

@@ -196,7 +196,7 @@ namespace Assets.Scripts.Scenes.ArCon
             if (tournament == null)
                 return;
 
-            AddText(tournament.name, true, fontSizeMul: 1.0f);
+            AddText(tournament.name, true, fontScale: 1.0f);
 
             var nameField = AddTextField(
                 HexLocalization.Get("tournament.manual.name"), title, 128);
@@ -230,9 +230,9 @@ namespace Assets.Scripts.Scenes.ArCon
                 var prefix = picked ? (order + 1) + ".  " : "";
 
                 AddListRow(
-                    prefix + game.RowText(),
+                    prefix + game.RowText(), null,
                     onClick: () => ToggleGame(captured),
-                    color: picked ? new Color(0.7f, 0.9f, 0.62f) : new Color(0.82f, 0.84f, 0.82f));
+                    background: picked ? new Color(0.7f, 0.9f, 0.62f) : new Color(0.82f, 0.84f, 0.82f));
             }
         }
 

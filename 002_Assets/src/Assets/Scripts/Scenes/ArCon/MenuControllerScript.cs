@@ -95,8 +95,8 @@ namespace Assets.Scripts.Scenes.ArCon
             inputScope.SetCancelAction(BackToGame);
 
             dialogMetrics = Ui.DialogLayoutMetrics.Compute(gamset.MinimalYXRatioPercent);
-            Ui.ArConUgUiDialogScaffold.ScrollArea scroll = Ui.ArConUgUiDialogScaffold.CreateScrollArea(
-                contentRoot, dialogMetrics, "MenuScroll", requireScroll: true, scopeOverride: inputScope);
+            Ui.ArConUgUiDialogScaffold.ScrollAreaResult scroll = Ui.ArConUgUiDialogScaffold.CreateScrollArea(
+                contentRoot, dialogMetrics, "MenuScroll", setupInputModule: true, inputScope: inputScope);
             scrollContent = scroll.Content;
 
             menuTitleLabel = Ui.ArConUgUiDialogScaffold.CreateTitle(scrollContent, "MenuTitle",
@@ -552,7 +552,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         private void StopTutorialIfRunning()
         {
-            Disp?.AbortTutorialSession(navigateToMenu: false);
+            Disp?.AbortTutorialSession(markCompleted: false);
         }
 
         public void ToCreatorPlayer()
@@ -761,20 +761,20 @@ namespace Assets.Scripts.Scenes.ArCon
             SaveGameOptions opts = BuildSaveGameOptions(gl);
 
             userGamesPanel.Open(
-                onGameLoaded: OnGameLoadedFromPanel,
-                onSaveGame: (kind, msg, currentGameOnly) =>
+                onLoaded: OnGameLoadedFromPanel,
+                jsonProvider: (kind, msg, currentGameOnly) =>
                 {
                     if (!CanSaveCurrentGame()) return null;
                     GameLogic panelGl = Disp.GameControllerSCR?.MyGameLogic;
                     return SerializeGameForSave(kind, panelGl, msg, currentGameOnly);
                 },
-                saveOptions: opts,
-                defaultSaveGameName: defaultName,
-                initialSaveMsg: listMsg,
-                onSaveSucceeded: savedPath => { /* keep user gamelist open after save */ },
-                onBackNavigate: null,
-                canSave: CanSaveCurrentGame,
-                onGameListLoaded: OnGameListLoadedFromPanel);
+                options: opts,
+                defaultName: defaultName,
+                initialMsg: listMsg,
+                onSaved: savedPath => { /* keep user gamelist open after save */ },
+                onClosed: null,
+                canSaveCurrentField: CanSaveCurrentGame,
+                onListLoaded: OnGameListLoadedFromPanel);
         }
 
         public void ConfirmRemoveWorkingListGame(string message, Action onConfirmed)
@@ -808,16 +808,16 @@ namespace Assets.Scripts.Scenes.ArCon
             else listMsg = target.msg;
 
             userGamesPanel.Open(
-                onGameLoaded: OnGameLoadedFromPanel,
-                onSaveGame: (kind, msg, currentGameOnly) => SerializeGameForSave(
+                onLoaded: OnGameLoadedFromPanel,
+                jsonProvider: (kind, msg, currentGameOnly) => SerializeGameForSave(
                     GameSaveKind.WithSolution, gl, msg, currentGameOnly),
-                saveOptions: SaveGameOptions.ForcedKind(GameSaveKind.WithSolution),
-                defaultSaveGameName: defaultName,
-                initialSaveMsg: listMsg,
-                onSaveSucceeded: savedPath => { /* keep list open; post-win flow continues */ },
-                onBackNavigate: GoToMainMenuFromEndOfGame,
-                canSave: () => true,
-                onGameListLoaded: null);
+                options: SaveGameOptions.ForcedKind(GameSaveKind.WithSolution),
+                defaultName: defaultName,
+                initialMsg: listMsg,
+                onSaved: savedPath => { /* keep list open; post-win flow continues */ },
+                onClosed: GoToMainMenuFromEndOfGame,
+                canSaveCurrentField: () => true,
+                onListLoaded: null);
         }
 
         private void GoToMainMenuFromEndOfGame()

@@ -568,7 +568,7 @@ namespace Assets.Scripts.Scenes.ArCon {
             UserGamesTransferSourceKind source = activeSource;
             string filePath = activeFilePath;
             UserGamesTransferOp op = UserGamesTransferPlanner.Plan(source, target);
-            if (op == UserGamesTransferOp.Invalid) {
+            if (op == UserGamesTransferOp.None) {
                 if (messageLabel != null) {
                     messageLabel.text = HexLocalization.Get("msg.drop_invalid");
                 }

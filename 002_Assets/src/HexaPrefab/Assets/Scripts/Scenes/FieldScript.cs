@@ -25,7 +25,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
     public bool IsChooseField => MyFieldType == FieldType.ChooseField;
 
-    public void setRectangles(Util.HexagonUtil.Rectangle rectOuter, Util.HexagonUtil.Rectangle rectInner)
+    public void setRectangles(HexagonUtil.Rectangle rectOuter, HexagonUtil.Rectangle rectInner)
     {
       this.rectOuter = rectOuter;
       this.rectInner = rectInner;
@@ -99,8 +99,8 @@ namespace Assets.Scripts.Scenes.ArCon
     public void InitHpArrContent()
     {
       var cellScaleMult = ctrScript.gamset.GetCellScaleMults(GameApp.IsSquare);
-      var squareScaleMult = cellScaleMult.cellScaleMultX;
-      var hexaScaleMult = cellScaleMult.cellScaleMultY;
+      var squareScaleMult = cellScaleMult.xMult;
+      var hexaScaleMult = cellScaleMult.yMult;
 
       var prefabName = GameApp.IsSquare ? "Prefabs/Square" : "Prefabs/Hexa";
       var cellPrefab = Resources.Load<GameObject>(prefabName);

@@ -405,7 +405,7 @@ namespace Assets.Scripts.Scenes.ArCon
             if (string.IsNullOrEmpty(actionLabel) || onAction == null) { return; }
             Button button = ArConUgUiDialogScaffold.CreateActionButton(parent, "RowAction", actionLabel, onAction, metrics, scope);
             LayoutElement le = button.GetComponent<LayoutElement>();
-            float buttonWidth = Mathf.Max(metrics.ButtonHeight * 2.4f, metrics.VirtualScreenWidth * 0.22f);
+            float buttonWidth = Mathf.Max(metrics.ButtonHeight * 2.4f, metrics.VirtualScreenLayoutWidth * 0.22f);
             le.minWidth = buttonWidth;
             le.preferredWidth = buttonWidth;
             le.flexibleWidth = 0f;

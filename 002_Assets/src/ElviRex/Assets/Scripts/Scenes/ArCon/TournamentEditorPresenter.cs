@@ -181,7 +181,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 },
                 true).GetComponent<LayoutElement>();
             // Кнопка не ужимается ниже рабочей ширины: иначе она уезжает за край экрана.
-            float pickMin = Mathf.Max(metrics.ButtonHeight * 2.4f, metrics.VirtualScreenWidth * 0.28f);
+            float pickMin = Mathf.Max(metrics.ButtonHeight * 2.4f, metrics.VirtualScreenLayoutWidth * 0.28f);
             pickLayout.minWidth = pickMin;
             pickLayout.preferredWidth = pickMin;
             pickLayout.flexibleWidth = 0f;

@@ -43,7 +43,7 @@ namespace Assets.Scripts.Scenes.ArCon
         public InputState GetInputState() { return inputState; }
         public MainStateType MainState => _mainState;
         public GameModeType GameMode => _gameMode;
-        public bool IsPlayLikeMode => _gameMode == GameModeType.Play || _gameMode == GameModeType.Tutorial;
+        public bool IsPlayLikeMode => _gameMode == GameModeType.Hexplayer || _gameMode == GameModeType.Tutorial;
 
         static bool CheckStateChangeEvent()
         {
