@@ -1,3 +1,4 @@
+using Assets.Scripts.Scenes.ArCon;
 using UnityEngine;
 
 namespace ArCoTet.Player
@@ -7,7 +8,7 @@ namespace ArCoTet.Player
     {
         public const string Main = "main";
 
-        public static readonly string[] Available = { "end", "test" };
+        public static readonly string[] Available = { Main, "end", "test" };
 
         /// <summary>Builds the named scene; false if there is no such scene.</summary>
         public static bool Build(string sceneName)
@@ -20,10 +21,38 @@ namespace ArCoTet.Player
                 case "test":
                     BuildTest();
                     return true;
-                // case Main: the main scene (DispatcherScript and its named children) comes with the main-scene issue.
+                case Main:
+                    BuildMain();
+                    return true;
                 default:
                     return false;
             }
+        }
+
+        /// <summary>
+        /// The main scene: the root "Dispatcher" with DispatcherScript and the named children that its Awake looks for,
+        /// each with its controller. As in a loaded scene, every object exists before the first Awake runs; the account
+        /// screen starts inactive, since its OnEnable needs the Init that DispatcherScript.Awake gives it.
+        /// </summary>
+        private static void BuildMain()
+        {
+            var root = new GameObject("Dispatcher");
+            root.SetActive(false);
+            AddChild<UpperMenuControllerScript>(root, "UpperMenuController");
+            AddChild<GameControllerScript>(root, "GameController");
+            AddChild<MenuControllerScript>(root, "MenuController");
+            AddChild<SettingsControllerScript>(root, "SettingsController");
+            AddChild<LoginProfileControllerScript>(root, "LoginProfileController").SetActive(false);
+            root.AddComponent<DispatcherScript>();
+            root.SetActive(true);
+        }
+
+        private static GameObject AddChild<T>(GameObject parent, string name) where T : Component
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            child.AddComponent<T>();
+            return child;
         }
 
         /// <summary>The legacy test scene: a main camera, and TestScript with the four corner markers.</summary>

@@ -1,10 +1,11 @@
+// SKELETON (issue 5): compiles the callers; real behaviour pending.
 using System;
 using System.Collections;
 
 namespace Assets.Scripts.Auth
 {
     /// <summary>
-    /// Placeholder until the server client (issue 5) lands and replaces this file: it asks no server and ends as a
+    /// The licence state from the server. Until the server client (issue 5) lands it asks no server and ends as a
     /// network failure (status 0), so LicenseService keeps its cached or compiled state.
     /// </summary>
     public static class LicenseApi
