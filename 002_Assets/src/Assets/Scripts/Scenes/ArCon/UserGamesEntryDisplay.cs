@@ -17,7 +17,8 @@ namespace Assets.Scripts.Scenes.ArCon
                 return UserGamesEntryKind.Folder;
             }
 
-            var trimmed = rawContent?.TrimStart();
+            // A list saved in the link format is stored as a URL: decode it before looking.
+            var trimmed = (GameShareCodec.TryDecodeToJson(rawContent, out var json, out _) ? json : rawContent)?.TrimStart();
             if (!string.IsNullOrWhiteSpace(trimmed) && GameList.LooksLikeListJson(trimmed))
             {
                 return UserGamesEntryKind.GameList;
@@ -33,7 +34,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 return 0;
             }
 
-            if (!GameList.TryParse(rawContent, out var gameList, out _))
+            if (!GameShareCodec.TryDecodeToJson(rawContent, out var json, out _) || !GameList.TryParse(json, out var gameList, out _))
             {
                 return 0;
             }
