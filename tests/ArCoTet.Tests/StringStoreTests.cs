@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Assets.Scripts.Conf;
+using Assets.Scripts.Scenes.ArCon;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -208,6 +209,22 @@ namespace ArCoTet.Tests
             var newSettings = JObject.Parse("{\"LanguageCode\":\"de\",\"CurrentGameLevel\":2,\"ShareFormat\":1}");
             Assert.Equal(new[] { "LanguageCode=de", "ShareFormat=1" },
                 UserGamesChangeRecorder.DiffSettings(oldSettings, newSettings, 5).Select(o => o.Key + "=" + o.Value));
+        }
+
+        [Theory]
+        [InlineData(GameShareFormat.Classic)]
+        [InlineData(GameShareFormat.Base64Url)]
+        public void StoredListShowsAsAListWithItsCountInEitherFormat(GameShareFormat format)
+        {
+            var list = new GameList();
+            list.games.Add(new Game { t = new[] { new[] { 4 } }, s = new[] { new[] { 0, 0, 2 } } });
+            list.games.Add(new Game { t = new[] { new[] { 5 } }, s = new[] { new[] { 1, 0, 3 } } });
+            StringStore store = NewStore();
+            store.Save("TetCreator/week", GameRecordIo.SerializeList(list, format));
+
+            string raw = store.Load("TetCreator/week");
+            UserGamesEntryKind kind = UserGamesEntryDisplay.Classify(false, raw);
+            Assert.Equal("[2] week", UserGamesEntryDisplay.FormatRowLabel("week", kind, UserGamesEntryDisplay.TryCountGamesInList(raw)));
         }
     }
 }

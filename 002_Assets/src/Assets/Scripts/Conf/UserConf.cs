@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using Assets.Scripts.Auth;
+using Assets.Scripts.Scenes.ArCon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -136,18 +137,14 @@ namespace Assets.Scripts.Conf
 
         private static void ApplySettings(GameSettings target, JObject values)
         {
-            if (values == null || values.Count == 0)
+            if (values == null)
             {
                 return;
             }
 
-            JObject merged = GameSettingsPlayerPrefs.FromGameSettings(target).ToJObject();
-            foreach (JProperty prop in values.Properties())
-            {
-                merged[prop.Name] = prop.Value.DeepClone();
-            }
-
-            GameSettingsPlayerPrefs.FromJObject(merged).ApplyTo(target);
+            GameSettingsPlayerPrefs prefs = GameSettingsPlayerPrefs.FromGameSettings(target);
+            prefs.Populate(values);
+            prefs.ApplyTo(target);
         }
 
         private static JObject ParseObject(string json)

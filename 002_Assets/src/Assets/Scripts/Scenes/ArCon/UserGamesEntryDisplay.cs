@@ -17,8 +17,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 return UserGamesEntryKind.Folder;
             }
 
-            // A list saved in the link format is stored as a URL: decode it before looking.
-            var trimmed = (GameShareCodec.TryDecodeToJson(rawContent, out var json, out _) ? json : rawContent)?.TrimStart();
+            var trimmed = rawContent?.TrimStart();
             if (!string.IsNullOrWhiteSpace(trimmed) && GameList.LooksLikeListJson(trimmed))
             {
                 return UserGamesEntryKind.GameList;
@@ -34,7 +33,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 return 0;
             }
 
-            if (!GameShareCodec.TryDecodeToJson(rawContent, out var json, out _) || !GameList.TryParse(json, out var gameList, out _))
+            if (!GameList.TryParse(rawContent, out var gameList, out _))
             {
                 return 0;
             }
