@@ -20,7 +20,7 @@ namespace Assets.Scripts.Auth
                 short_name = shortName
             };
             ApiResult result = null;
-            yield return GServerAPIClient.PostJson("/anonymous/register?" + AppQuery(), JsonUtility.ToJson(request), delegate (ApiResult r) { result = r; }, automaticRefresh: false);
+            yield return GServerAPIClient.PostJson("/anonymous/register?" + AppQuery(), JsonUtility.ToJson(request), delegate (ApiResult r) { result = r; }, false);
             ApiAnonymousUserResponse profile = null;
             if (result != null && result.Success && !string.IsNullOrEmpty(result.Body))
             {
@@ -34,7 +34,7 @@ namespace Assets.Scripts.Auth
             string path = "/anonymous/me?installation_id=" + System.Uri.EscapeDataString(installationId ?? "")
                 + "&" + AppQuery();
             ApiResult result = null;
-            yield return GServerAPIClient.Get(path, delegate (ApiResult r) { result = r; }, automaticRefresh: false);
+            yield return GServerAPIClient.Get(path, delegate (ApiResult r) { result = r; }, false);
             ApiAnonymousUserResponse profile = null;
             if (result != null && result.Success && !string.IsNullOrEmpty(result.Body))
             {
@@ -51,7 +51,7 @@ namespace Assets.Scripts.Auth
                 total_score = totalScore < 0 ? 0 : totalScore
             };
             ApiResult result = null;
-            yield return GServerAPIClient.PutJson("/anonymous/me/score?" + AppQuery(), JsonUtility.ToJson(request), delegate (ApiResult r) { result = r; }, automaticRefresh: false);
+            yield return GServerAPIClient.PutJson("/anonymous/me/score?" + AppQuery(), JsonUtility.ToJson(request), delegate (ApiResult r) { result = r; }, false);
             ApiAnonymousUserResponse profile = null;
             if (result != null && result.Success && !string.IsNullOrEmpty(result.Body))
             {
@@ -67,7 +67,7 @@ namespace Assets.Scripts.Auth
                 installation_id = installationId
             };
             ApiResult result = null;
-            yield return GServerAPIClient.PostJson("/anonymous/merge?" + AppQuery(), JsonUtility.ToJson(request), delegate (ApiResult r) { result = r; }, automaticRefresh: true);
+            yield return GServerAPIClient.PostJson("/anonymous/merge?" + AppQuery(), JsonUtility.ToJson(request), delegate (ApiResult r) { result = r; }, true);
             ApiUserPrefsResponse prefs = null;
             if (result != null && result.Success && !string.IsNullOrEmpty(result.Body))
             {

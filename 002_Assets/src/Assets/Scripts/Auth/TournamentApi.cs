@@ -347,6 +347,8 @@ namespace Assets.Scripts.Auth
                 sb.Append(",\"n\":").Append(MyJsonUtil.ToJson(game.AllowedNumbersCode));
             if (game != null && game.TargetingModeResolved != TargetingFilter.Mode.Minimal)
                 sb.Append(",\"tm\":").Append((int)game.TargetingModeResolved);
+            if (game != null && !game.IsDefaultGameLogic)
+                sb.Append(",\"gl\":").Append(MyJsonUtil.ToJson(game.LogicCode));
             sb.Append('}');
         }
 

@@ -58,6 +58,12 @@ namespace Assets.Scripts.Scenes.ArCon
             {
                 AuthRuntime.CoroutineHost.StartCoroutine(DownloadRoutine(url, key));
             }
+            else if (shouldStartDownload)
+            {
+                // Nothing to download: forget the key, so that a later request with a URL fetches it.
+                cache.Remove(key);
+                pending.Remove(key);
+            }
             else if (onReady != null && !shouldStartDownload && !pending.ContainsKey(key))
             {
                 onReady(placeholder);

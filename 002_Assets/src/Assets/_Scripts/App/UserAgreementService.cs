@@ -82,7 +82,7 @@ namespace Assets.Scripts.App
                 "/users/me/accept-terms",
                 JsonUtility.ToJson(body),
                 r => { result = r; },
-                withAuth: true);
+                true);
 
             if (result != null && result.Success)
             {
