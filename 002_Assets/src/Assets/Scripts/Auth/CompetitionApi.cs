@@ -177,7 +177,7 @@ namespace Assets.Scripts.Auth
             };
         }
 
-        // ---- JSON readers (MyJsonUtil dictionaries: numbers are long or double) ----
+        // ---- JSON readers (MyJsonUtil dictionaries: numbers are long or double, dates strings) ----
 
         /// <summary>The objects of an {"items":[…]} answer.</summary>
         internal static IEnumerable<Dictionary<string, object>> ReadItems(string json)
@@ -199,9 +199,7 @@ namespace Assets.Scripts.Auth
             switch (raw)
             {
                 case long l: return (int)l;
-                case int i: return i;
                 case double f: return (int)f;
-                case bool b: return b ? 1 : 0;
                 default: return int.TryParse(raw.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : defaultValue;
             }
         }
@@ -210,7 +208,7 @@ namespace Assets.Scripts.Auth
         {
             if (d == null || !d.TryGetValue(key, out var raw) || raw == null)
                 return null;
-            return raw as string ?? Convert.ToString(raw, CultureInfo.InvariantCulture);
+            return Convert.ToString(raw, CultureInfo.InvariantCulture);
         }
 
         public static bool ReadBool(Dictionary<string, object> d, string key)
@@ -228,8 +226,6 @@ namespace Assets.Scripts.Auth
         {
             if (d == null || !d.TryGetValue(key, out var raw) || raw == null)
                 return null;
-            if (raw is DateTime time)
-                return time.ToUniversalTime();
             return DateTime.TryParse(raw.ToString(), CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsed)
                 ? parsed

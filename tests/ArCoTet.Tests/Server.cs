@@ -1,0 +1,76 @@
+using System;
+using System.Collections;
+using System.Linq;
+using ArCoTet.GameServer;
+using Assets.Scripts.Auth;
+using UnityEngine;
+using Xunit;
+
+namespace ArCoTet.Tests
+{
+    /// <summary>
+    /// The game server stand-in for a test (in-process, on a free port, ARCOTET_API_URL pointing at it; kept in the
+    /// process's data so that sandboxed runs find it) and the player loop that drives the game's calls to it.
+    /// </summary>
+    public static class Server
+    {
+        private const string Slot = "ArCoTet.Tests.Server";
+
+        public static ServerHost Start()
+        {
+            ServerHost host = ServerHost.Start(0);
+            Environment.SetEnvironmentVariable("ARCOTET_API_URL", host.BaseUrl);
+            AppDomain.CurrentDomain.SetData(Slot, host);
+            return host;
+        }
+
+        public static ServerHost Current => (ServerHost)AppDomain.CurrentDomain.GetData(Slot);
+
+        /// <summary>Runs a coroutine to its end through the player loop, on the game's coroutine host.</summary>
+        public static void Run(IEnumerator routine)
+        {
+            if (AuthRuntime.CoroutineHost == null)
+            {
+                AuthRuntime.CoroutineHost = new GameObject("CoroutineHost").AddComponent<MonoBehaviour>();
+            }
+            bool done = false;
+            AuthRuntime.CoroutineHost.StartCoroutine(Then(routine, () => done = true));
+            Assert.True(PlayerLoop.RunUntil(() => done, 120f), "the coroutine did not finish");
+        }
+
+        private static IEnumerator Then(IEnumerator routine, Action done)
+        {
+            yield return routine;
+            done();
+        }
+
+        /// <summary>One call through the game's client.</summary>
+        public static ApiResult Call(Func<Action<ApiResult>, IEnumerator> call)
+        {
+            ApiResult result = null;
+            Run(call(r => result = r));
+            return result;
+        }
+
+        public static string Password(string name) => name + "-secret";
+
+        /// <summary>Registers an account and confirms its e-mail with the token the stand-in mailed.</summary>
+        public static void Register(string name)
+        {
+            var request = new ApiRegisterRequest { username = name, email = name + "@example.org", password = Password(name) };
+            Assert.True(Call(cb => GServerAPIClient.PostJson("/auth/register", JsonUtility.ToJson(request), cb, false)).Success);
+            var verify = new ApiVerifyEmailRequest { token = Current.Outbox.Last(m => m.To == request.email).Token };
+            Assert.True(Call(cb => GServerAPIClient.PostJson("/auth/verify-email", JsonUtility.ToJson(verify), cb, false)).Success);
+        }
+
+        /// <summary>A registered account logged in as the account screen does it (stay logged in).</summary>
+        public static void LogIn(string name)
+        {
+            Register(name);
+            var request = new ApiLoginRequest { login = name, password = Password(name) };
+            var tokens = JsonUtility.FromJson<ApiTokenResponse>(Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(request), cb, false)).Body);
+            AuthSession.Instance.SetTokens(tokens.access_token, tokens.refresh_token, true);
+            AuthSession.Instance.SetCurrentUser(JsonUtility.FromJson<ApiUserProfileResponse>(Call(cb => GServerAPIClient.Get("/users/me", cb)).Body));
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using System.Linq;
+using Assets.Scripts.App;
+using Assets.Scripts.Auth;
+using Assets.Scripts.Scenes.ArCon;
+using Xunit;
+using static Assets.Scripts.Auth.TournamentApi;
+
+namespace ArCoTet.Tests
+{
+    public class TournamentTests
+    {
+        [Fact]
+        public void AnOwnerRunsAPrivateTournamentThatAPlayerJoinsByInviteCode() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Tournament created = Create("Friday", out PrizeImage image, "[[0,0,10]]");
+            List<PrizeImage> images = null;
+            Server.Run(ListPrizeImages((r, l) => images = l));
+            Assert.Contains(images, i => i.id == image.id && i.owned);
+            Tournament renewed = null;
+            Server.Run(RegenerateInvite(created.id, (r, t) => renewed = t));
+            Assert.NotEqual(created.invite_code, renewed.invite_code);
+            Assert.Equal(new[] { created.id }, Ids(FilterMine));
+
+            PlayAnonymously("player");
+            Assert.Empty(Ids(FilterAll));
+            ApiResult oldCode = null;
+            Server.Run(Join(created.invite_code, (r, t) => oldCode = r));
+            Assert.Equal(404, oldCode.StatusCode);
+            Tournament joined = null;
+            Server.Run(Join(renewed.invite_code, (r, t) => joined = t));
+            Assert.True(joined.subscribed);
+            Assert.Equal(new[] { created.id }, Ids(FilterSubscribed));
+            Server.Run(Unsubscribe(created.id, r => Assert.True(r.Success)));
+            Assert.Equal(new[] { created.id }, Ids(FilterUnsubscribed));
+            Assert.Empty(Ids(FilterSubscribed));
+        });
+
+        /// <summary>A logged-in owner's private manual tournament with a prize image and one round of these tasks.</summary>
+        internal static Tournament Create(string name, out PrizeImage image, params string[] targets)
+        {
+            Server.LogIn(name.ToLowerInvariant() + "_owner");
+            PrizeImage uploaded = null;
+            Server.Run(UploadPrizeImage("Cup", new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, (r, p) => uploaded = p));
+            image = uploaded;
+            var draft = new Draft { name = name, visibility = VisibilityPrivate, generation_mode = ModeManual, prize_collectible_id = image.id, prize_name = "Golden cup" };
+            Tournament created = null;
+            Server.Run(TournamentApi.Create(draft, (r, t) => created = t));
+            var tasks = targets.Select(t => Game.FromJson("{\"t\":" + t + ",\"s\":[[1,0,4],[0,1,6]],\"gl\":\"tet\"}")).ToList();
+            Server.Run(CreateManualCompetition(created.id, "Round 1", 24, tasks, r => Assert.True(r.Success)));
+            return created;
+        }
+
+        /// <summary>Leaves the account and plays as a registered anonymous player of this device.</summary>
+        internal static void PlayAnonymously(string nickname)
+        {
+            AuthSession.Instance.Clear();
+            ApiAnonymousUserResponse me = null;
+            Server.Run(AnonymousUserApi.Register(AnonymousUserService.EnsureInstallationId(), nickname, (r, p) => me = p));
+            AnonymousUserService.ApplyRegistration(me.short_name, me.long_name);
+        }
+
+        private static int[] Ids(string filter)
+        {
+            List<Tournament> list = null;
+            Server.Run(List(filter, (r, l) => list = l));
+            return list.Select(t => t.id).ToArray();
+        }
+    }
+}
