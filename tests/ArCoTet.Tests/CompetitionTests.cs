@@ -39,6 +39,13 @@ namespace ArCoTet.Tests
             CollectibleEntry award = Assert.Single(held);
             Assert.Equal(prize.code, award.code);
             Assert.Equal("Friday", Assert.Single(award.sources).tournament_name);
+
+            // Its image: an earlier ask without a URL must not keep the download from starting.
+            CollectibleImageCache.GetSprite(null, award.code);
+            Sprite shown = null;
+            CollectibleImageCache.GetSprite(award.image_url, award.code, s => shown = s);
+            Assert.True(PlayerLoop.RunUntil(() => shown != null, 10f));
+            Assert.Equal(3, shown.texture.width);
         });
 
         [Fact]

@@ -37,12 +37,15 @@ namespace ArCoTet.Tests
             Assert.Empty(Ids(FilterSubscribed));
         });
 
+        /// <summary>The header of a 3 x 2 PNG: all that the stand-ins read of an image.</summary>
+        internal static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 3, 0, 0, 0, 2 };
+
         /// <summary>A logged-in owner's private manual tournament with a prize image and one round of these tasks.</summary>
         internal static Tournament Create(string name, out PrizeImage image, params string[] targets)
         {
             Server.LogIn(name.ToLowerInvariant() + "_owner");
             PrizeImage uploaded = null;
-            Server.Run(UploadPrizeImage("Cup", new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, (r, p) => uploaded = p));
+            Server.Run(UploadPrizeImage("Cup", Png, (r, p) => uploaded = p));
             image = uploaded;
             var draft = new Draft { name = name, visibility = VisibilityPrivate, generation_mode = ModeManual, prize_collectible_id = image.id, prize_name = "Golden cup" };
             Tournament created = null;
