@@ -105,7 +105,7 @@ namespace Assets.Scripts.Scenes.ArCon
         public static float PrizeIconSize(DialogLayoutMetrics metrics)
         {
             var byRow = InnerRowHeight(metrics) * PrizeIconInnerFraction;
-            var byWidth = metrics.VirtualScreenLayoutWidth * PrizeIconMaxWidthPercent / 100f;
+            var byWidth = metrics.VirtualScreenWidth * PrizeIconMaxWidthPercent / 100f;
 
             return Mathf.Min(byRow, byWidth);
         }
@@ -113,7 +113,7 @@ namespace Assets.Scripts.Scenes.ArCon
         public static float RowControlSize(DialogLayoutMetrics metrics)
         {
             var byDesign = metrics.ButtonHeight * RowControlSizeButtonMultiplier;
-            var byWidth = metrics.VirtualScreenLayoutWidth * RowControlMaxWidthPercent / 100f;
+            var byWidth = metrics.VirtualScreenWidth * RowControlMaxWidthPercent / 100f;
 
             // Clamp to the inner row height so cells never crop against the row.
             var byRow = InnerRowHeight(metrics);
@@ -134,7 +134,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             var byMeasure = RowTitleFontSize(metrics)
                 * AverageGlyphWidthEm * LongestTitleChars;
-            var byWidth = metrics.VirtualScreenLayoutWidth
+            var byWidth = metrics.VirtualScreenWidth
                 * LongestTitleMaxWidthPercent / 100f;
 
             return Mathf.Min(byMeasure, byWidth);

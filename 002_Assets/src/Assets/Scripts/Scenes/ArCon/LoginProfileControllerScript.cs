@@ -1265,7 +1265,7 @@ namespace Assets.Scripts.Scenes.ArCon
             dialogMetrics = DialogLayoutMetrics.Compute(disp.MyUserConf.MyGameSettings.MinimalYXRatioPercent);
 
             var scrollArea = ArConUgUiDialogScaffold.CreateScrollArea(contentRoot, dialogMetrics,
-                "LoginScroll", reserveButton: true, inputScope: inputScope);
+                "LoginScroll", setupInputModule: true, inputScope: inputScope);
             loginScrollRoot = scrollArea.ScrollRoot;
             scrollContent = scrollArea.Content;
 

@@ -95,8 +95,8 @@ namespace Assets.Scripts.Scenes.ArCon
             inputScope.SetCancelAction(BackToGame);
 
             dialogMetrics = Ui.DialogLayoutMetrics.Compute(gamset.MinimalYXRatioPercent);
-            Ui.ArConUgUiDialogScaffold.ScrollArea scroll = Ui.ArConUgUiDialogScaffold.CreateScrollArea(
-                contentRoot, dialogMetrics, "MenuScroll", requireScroll: true, scopeOverride: inputScope);
+            Ui.ArConUgUiDialogScaffold.ScrollAreaResult scroll = Ui.ArConUgUiDialogScaffold.CreateScrollArea(
+                contentRoot, dialogMetrics, "MenuScroll", setupInputModule: true, inputScope: inputScope);
             scrollContent = scroll.Content;
 
             menuTitleLabel = Ui.ArConUgUiDialogScaffold.CreateTitle(scrollContent, "MenuTitle",

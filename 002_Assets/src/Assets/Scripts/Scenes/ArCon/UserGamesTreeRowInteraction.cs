@@ -23,13 +23,13 @@ namespace Assets.Scripts.Scenes.ArCon
                 return;
 
             UserGamesTransferSourceKind kind = Node.IsFolder
-                ? UserGamesTransferSourceKind.Folder
-                : UserGamesTransferSourceKind.Game;
+                ? UserGamesTransferSourceKind.StorageFolder
+                : UserGamesTransferSourceKind.StorageFile;
 
             bool canDrag = UserGamesTapDragClassifier.CanArmDrag(
                 kind,
                 Node.IsFolder,
-                nodeIsImportable: true,
+                canArmZone: true,
                 StringStoreOps.IsProtectedRoot(Node.FullPath));
 
             Host.OnHoldPressBegan(kind, Node.FullPath, Node, eventData.position, canDrag, GetComponent<Image>());

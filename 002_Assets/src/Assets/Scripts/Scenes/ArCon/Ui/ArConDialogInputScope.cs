@@ -370,8 +370,8 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
             if (viewport == null)
                 return;
 
-            Bounds itemBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(content, item);
-            Bounds viewBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(content, viewport);
+            Bounds itemBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(viewport, item);
+            Rect viewBounds = viewport.rect;
             float contentHeight = content.rect.height;
             float viewHeight = viewport.rect.height;
             if (contentHeight <= viewHeight)
@@ -379,20 +379,20 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
 
             float itemTop = -itemBounds.max.y;
             float itemBottom = -itemBounds.min.y;
-            float viewTop = -viewBounds.max.y;
-            float viewBottom = -viewBounds.min.y;
+            float viewTop = -viewBounds.yMax;
+            float viewBottom = -viewBounds.yMin;
             float scrollRange = contentHeight - viewHeight;
             float targetNormalized = scrollRect.verticalNormalizedPosition;
 
             if (itemTop < viewTop)
             {
                 float overflow = viewTop - itemTop;
-                targetNormalized = Mathf.Clamp01(targetNormalized - (overflow / scrollRange));
+                targetNormalized = Mathf.Clamp01(targetNormalized + (overflow / scrollRange));
             }
             else if (itemBottom > viewBottom)
             {
                 float overflow = itemBottom - viewBottom;
-                targetNormalized = Mathf.Clamp01(targetNormalized + (overflow / scrollRange));
+                targetNormalized = Mathf.Clamp01(targetNormalized - (overflow / scrollRange));
             }
 
             scrollRect.verticalNormalizedPosition = targetNormalized;
