@@ -31,8 +31,9 @@ namespace ArCoTet.Player
 
         /// <summary>
         /// The main scene: the root "Dispatcher" with DispatcherScript and the named children that its Awake looks for,
-        /// each with its controller. As in a loaded scene, every object exists before the first Awake runs; the account
-        /// screen starts inactive, since its OnEnable needs the Init that DispatcherScript.Awake gives it.
+        /// each with its controller. As in a loaded scene, every object exists before the first Awake runs; the menu,
+        /// settings and account screens start inactive, since their OnEnable needs the Init that DispatcherScript.Awake
+        /// gives them (they show when something activates them).
         /// </summary>
         private static void BuildMain()
         {
@@ -40,8 +41,8 @@ namespace ArCoTet.Player
             root.SetActive(false);
             AddChild<UpperMenuControllerScript>(root, "UpperMenuController");
             AddChild<GameControllerScript>(root, "GameController");
-            AddChild<MenuControllerScript>(root, "MenuController");
-            AddChild<SettingsControllerScript>(root, "SettingsController");
+            AddChild<MenuControllerScript>(root, "MenuController").SetActive(false);
+            AddChild<SettingsControllerScript>(root, "SettingsController").SetActive(false);
             AddChild<LoginProfileControllerScript>(root, "LoginProfileController").SetActive(false);
             root.AddComponent<DispatcherScript>();
             root.SetActive(true);
