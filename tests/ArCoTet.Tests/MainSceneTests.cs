@@ -1,5 +1,8 @@
 using System.IO;
+using ArCoTet.GameServer;
 using ArCoTet.Player;
+using Assets.Scripts.App;
+using Assets.Scripts.Auth;
 using Assets.Scripts.Conf;
 using Assets.Scripts.Scenes.ArCon;
 using UnityEngine;
@@ -84,6 +87,113 @@ namespace ArCoTet.Tests
             disp.MenuControllerSCR.userGamesPanel.ClosePanel();
             Do("click MailboxButton");
             Assert.True(PlayerLoop.RunUntil(() => disp.IsCompetitionMailboxVisible, 5f));
+        });
+
+        [Fact]
+        public void TheAgreementsLoginOpensTheAccountScreenWhoseBackShowsTheAgreementAgainAndCancelQuits() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            FirstRunLanguageService.MarkSelected();
+            DispatcherScript disp = Start();
+            WaitFor("device_agreement_agree");
+            Do("click auth_login");
+            Assert.True(disp.LoginProfileControllerGO.activeSelf);
+            Do("click auth_back");
+            WaitFor("device_agreement_agree");
+            Assert.False(disp.LoginProfileControllerGO.activeSelf);
+            Do("click agreement_cancel");
+            Assert.True(PlayerLoop.RunUntil(() => PlayerLoop.QuitRequested, 5f));
+        });
+
+        [Fact]
+        public void OnTheFreeTierTheOnlineWallStandsWhileTheServerIsAwayAndLiftsWhenItIsBack() => Sandbox.Run(static () =>
+        {
+            ServerHost server = Server.Start();
+            FirstStart();
+            LicenseService.SetTestTier(LicenseTier.Free);
+            server.Stop();
+            WaitFor("OnlineRequiredPanel");
+            using ServerHost back = ServerHost.Start(server.Port);
+            Assert.True(PlayerLoop.RunUntil(() => Commands.Find("OnlineRequiredPanel") == null, 15f));
+            Assert.Matches("Bar/OnlineStatus/Label .* text \"Online\"", Dump());
+        });
+
+        [Fact]
+        public void TheMainMenuPlaysLocksPaidModesOnTheFreeTierShowsTheVersionAndQuitsBehindTheCurtain() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            DispatcherScript disp = FirstStart();
+            LicenseService.SetTestTier(LicenseTier.Free);
+            Do("click MenuButton");
+            Do("click B_BackToGame");
+            Assert.True(disp.GameControllerGO.activeSelf && !disp.MenuControllerGO.activeSelf);
+            Do("click MenuButton");
+            Do("click B_NewGame");
+            Assert.Equal((MainStateType.InGame, GameModeType.Hexplayer), (disp.MainState, disp.GameMode));
+            Assert.True(disp.GameControllerGO.activeSelf);
+
+            Do("click MenuButton");
+            Do("click B_CreatorPlayer");
+            Assert.NotNull(Commands.Find("FeatureLockedPanel"));
+            Assert.Equal(GameModeType.Hexplayer, disp.GameMode);
+            Do("click FeatureLockedAbout");
+            Assert.Contains("text \"Version " + BuildInfo.VersionLabel + " (" + BuildInfo.BuildLabel + ")\"", Dump());
+            Do("key Escape");
+            Assert.Null(Commands.Find("AboutPanel"));
+
+            Do("click B_Tutorial");
+            Assert.Equal(GameModeType.Tutorial, disp.GameMode);
+            Do("click MenuButton");
+            Do("click B_Quit");
+            Assert.NotNull(Commands.Find("Curtain"));
+            Assert.True(PlayerLoop.RunUntil(() => PlayerLoop.QuitRequested, 5f));
+        });
+
+        [Fact]
+        public void AGameLinkAtLaunchOpensThatGameAndLinksWhileRunningResolveAShortLinkAndOpenAnInvite() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Application.absoluteURL = GameShareCodec.BuildShareUrl("{\"t\":[[0,0,10]],\"s\":[[1,0,4],[0,1,6]]}");
+            DispatcherScript disp = FirstStart();
+            Assert.Equal(10, disp.PendingPresetGame.t[0][2]);
+
+            UrlShortsApi.CreateResult created = null;
+            Server.Run(UrlShortsApi.Create("?" + GameShareCodec.ExtractQueryTarget(
+                GameShareCodec.BuildShareUrl("{\"t\":[[0,0,12]],\"s\":[[1,0,4],[0,1,8]]}")), (r, c) => created = c));
+            Do("link " + GameShareCodec.BuildShortShareUrl(created.short_id));
+            Assert.True(PlayerLoop.RunUntil(() => disp.PendingPresetGame.t[0][2] == 12, 5f));
+
+            Do("link https://games.example/arcotet/play/current?t=FRIDAY42");
+            Assert.True(disp.Tournaments.Join.IsOpen);
+        });
+
+        private const string LoginForm = "Dispatcher/LoginProfileController/VirtualScreenLoginContent/LoginScroll/Viewport/Content/LoginForm/";
+
+        [Fact]
+        public void LosingFocusSyncsTheAccountAndALoginElsewhereSignsThisGameOutToTheAccountScreen() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            DispatcherScript disp = FirstStart();
+            Server.Register("bob");
+            Do("click LoginButton");
+            Do("type " + LoginForm + "auth_field_login/Inner bob");
+            Do("type " + LoginForm + "auth_field_password/Inner " + Server.Password("bob"));
+            Do("click " + LoginForm + "auth_login");
+            Assert.True(PlayerLoop.RunUntil(() => AuthSession.Instance.CurrentUser?.username == "bob" && !UserSyncService.IsSyncing, 10f));
+            Do("key Escape");
+
+            disp.MyUserConf.MyGameSettings.CurrentGameLevel = 4;
+            disp.MyUserConf.SaveGameSettings();
+            Assert.True(UserSyncService.PendingCount > 0);
+            Do("focus off");
+            Assert.True(PlayerLoop.RunUntil(() => UserSyncService.PendingCount == 0, 1f));
+
+            var elsewhere = new ApiLoginRequest { login = "bob", password = Server.Password("bob"), device_id = "elsewhere" };
+            Assert.True(Server.Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(elsewhere), cb, false)).Success);
+            Do("focus on");
+            Do("focus off");
+            Assert.True(PlayerLoop.RunUntil(() => !AuthSession.Instance.IsLoggedIn && disp.LoginProfileControllerGO.activeSelf, 10f));
+            Assert.Contains(HexLocalization.Get("auth.status_session_taken_over"), Dump());
         });
     }
 }
