@@ -30,13 +30,15 @@ namespace ArCoTet.Player
         }
 
         /// <summary>
-        /// The main scene: the root "Dispatcher" with DispatcherScript and the named children that its Awake looks for,
-        /// each with its controller. As in a loaded scene, every object exists before the first Awake runs; the menu,
-        /// settings and account screens start inactive, since their OnEnable needs the Init that DispatcherScript.Awake
-        /// gives them (they show when something activates them).
+        /// The main scene: the main camera (the play fields are world objects), the root "Dispatcher" with
+        /// DispatcherScript and the named children that its Awake looks for, each with its controller. As in a loaded
+        /// scene, every object exists before the first Awake runs; the menu, settings and account screens start
+        /// inactive, since their OnEnable needs the Init that DispatcherScript.Awake gives them (they show when
+        /// something activates them).
         /// </summary>
         private static void BuildMain()
         {
+            AddMainCamera();
             var root = new GameObject("Dispatcher");
             root.SetActive(false);
             AddChild<UpperMenuControllerScript>(root, "UpperMenuController");
@@ -56,13 +58,17 @@ namespace ArCoTet.Player
             return child;
         }
 
-        /// <summary>The legacy test scene: a main camera, and TestScript with the four corner markers.</summary>
-        private static void BuildTest()
+        private static void AddMainCamera()
         {
             var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
             cameraObject.transform.position = new Vector3(0, 0, -10);
             cameraObject.AddComponent<Camera>().orthographic = true;
+        }
 
+        /// <summary>The legacy test scene: a main camera, and TestScript with the four corner markers.</summary>
+        private static void BuildTest()
+        {
+            AddMainCamera();
             var root = new GameObject("Test");
             foreach (string marker in new[] { "LeftBottom", "LeftTop", "RightBottom", "RightTop" })
             {

@@ -1,5 +1,5 @@
 // Stand-in for Unity: assets and what shows them (textures, sprites, audio clips, text assets, sprite renderers,
-// the camera). Nothing is drawn or played: they keep their data and sizes.
+// 3D text, audio sources, the camera). Nothing is drawn or played: they keep their data and sizes.
 using System;
 
 namespace UnityEngine
@@ -133,6 +133,48 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
+        /// <summary>Seconds; a placeholder clip is silent and empty.</summary>
+        public float length => 0f;
+    }
+
+    /// <summary>Plays nothing: keeps its clip, volume and whether it would be playing.</summary>
+    public sealed class AudioSource : Behaviour, IDescribable
+    {
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool isPlaying { get; private set; }
+
+        public void Play() => isPlaying = clip != null;
+        public void Stop() => isPlaying = false;
+
+        public string Describe() => "audio " + (clip != null ? clip.name : "none") + " volume " + volume.ToString("0.00",
+            System.Globalization.CultureInfo.InvariantCulture) + (isPlaying ? " playing" : "");
+    }
+
+    public enum FontStyle
+    {
+        Normal = 0,
+        Bold = 1,
+        Italic = 2,
+        BoldAndItalic = 3
+    }
+
+    /// <summary>Draws a mesh, such as a TextMesh's text.</summary>
+    public sealed class MeshRenderer : Renderer
+    {
+    }
+
+    /// <summary>Text in the world (not on a canvas).</summary>
+    public sealed class TextMesh : Component, IDescribable
+    {
+        public string text { get; set; } = "";
+        public Color color { get; set; } = Color.white;
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor anchor { get; set; }
+        public float characterSize { get; set; } = 1f;
+
+        public string Describe() => string.IsNullOrEmpty(text) ? null : "text \"" + text + "\"";
     }
 
     public sealed class TextAsset : Object

@@ -10,26 +10,27 @@ namespace ArCoTet.Tests
     /// <summary>The main scene as the player builds it, driven by the player's commands against the server stand-in.</summary>
     public class MainSceneTests
     {
-        private static void Do(string command) => Commands.Execute(command, TextWriter.Null);
+        internal static void Do(string command) => Commands.Execute(command, TextWriter.Null);
 
-        private static string Dump()
+        internal static string Dump()
         {
             var output = new StringWriter();
             Commands.Dump(output);
             return output.ToString();
         }
 
-        private static void WaitFor(string name, float seconds = 15f) =>
+        internal static void WaitFor(string name, float seconds = 15f) =>
             Assert.True(PlayerLoop.RunUntil(() => Commands.Find(name) != null, seconds), name + " did not show");
 
-        private static DispatcherScript Start()
+        internal static DispatcherScript Start()
         {
             Assert.True(Scenes.Build(Scenes.Main));
             return Commands.Find("Dispatcher").GetComponent<DispatcherScript>();
         }
 
-        /// <summary>A first start through its dialogs (language, device agreement, player name) until the game runs.</summary>
-        private static DispatcherScript FirstStart(string language = "en")
+        /// <summary>A first start through its dialogs (language, device agreement, player name) and the tutorial's steps
+        /// until the game runs.</summary>
+        internal static DispatcherScript FirstStart(string language = "en")
         {
             DispatcherScript disp = Start();
             WaitFor("Language_" + language);
@@ -39,6 +40,11 @@ namespace ArCoTet.Tests
             WaitFor("ShortName");
             Do("type ShortName ann");
             Do("click Confirm");
+            WaitFor("tutorial_next");
+            for (int step = 0; step < 4; step++)
+            {
+                Do("click tutorial_next");
+            }
             Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete, 15f));
             return disp;
         }

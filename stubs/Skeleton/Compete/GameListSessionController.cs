@@ -1,4 +1,5 @@
 // SKELETON (issue 11): compiles the callers; real behaviour pending.
+using System.Collections;
 using Assets.Scripts.GameObjects;
 using UnityEngine;
 
@@ -49,6 +50,12 @@ namespace Assets.Scripts.Scenes.ArCon
         public GameList CaptureListForSave(GameLogic gl, GameSaveKind kind, string msg)
         {
             return null;
+        }
+
+        /// <summary>After a solve in list play (GameLogic calls it, as CompetitionSessionController's): the next game.</summary>
+        public IEnumerator HandleSolveRoutine(Game game)
+        {
+            yield break;
         }
     }
 }
