@@ -27,15 +27,23 @@ namespace ArCoTet.Tests
         private static void Ok() => Tap(5, 0, "ChoiceField");
         private static void Del() => Tap(2, 3, "ChoiceField");
 
-        /// <summary>Taps the cell, types the value on the keyboard and confirms it with OK on the keypad.</summary>
-        private static void Play(int x, int y, int value)
+        /// <summary>Taps the cell, types the value on the keyboard and confirms it with OK on the keypad (or waits for
+        /// the idle confirmation).</summary>
+        private static void Play(int x, int y, int value, bool ok = true)
         {
             Tap(x, y);
             foreach (char c in value.ToString(CultureInfo.InvariantCulture))
             {
                 Do("key " + (c == '-' ? "Minus" : "Alpha" + c));
             }
-            Ok();
+            if (ok)
+            {
+                Ok();
+            }
+            else
+            {
+                Do("wait 4");
+            }
         }
 
         private static string Sound(DispatcherScript disp) => disp.GetComponents<AudioSource>()[1].clip.name;
@@ -69,9 +77,9 @@ namespace ArCoTet.Tests
             Play(far.x, far.y, 6);
             Assert.Contains("cell " + far.x + "," + far.y + " = 6 Error", Dump());
 
-            // The chain's first cell is grounded; undo and redo; a wrong value in the target's cell is an error, Del clears it.
+            // The chain's first cell (confirmed by waiting) is grounded; undo and redo; a wrong value in the target's cell is an error, Del clears it.
             int[] first = game.sol[0];
-            Play(first[0], first[1], first[2]);
+            Play(first[0], first[1], first[2], ok: false);
             Assert.Contains("cell " + first[0] + "," + first[1] + " = " + first[2] + " SetAndGrounded", Dump());
             Assert.Equal("GoodMove", Sound(disp));
             Do("key Home");

@@ -48,9 +48,10 @@ namespace Assets.Scripts.Scenes.ArCon
             }
             EnsureEndOfGameOverlay();
 
-            Game game = disp.PendingPresetGame;
+            // The tutorial runs over a generated game of the first level.
+            Game game = disp.GameMode == GameModeType.Tutorial ? null : disp.PendingPresetGame;
             ReceivedBoardAction action = ReceivedBoardAction.None;
-            int level = gamset.CurrentGameLevel;
+            int level = disp.GameMode == GameModeType.Tutorial ? GameSettings.MinGameLevel : gamset.CurrentGameLevel;
             if (game != null)
             {
                 CurrentFieldSessionMode = disp.GameMode == GameModeType.Hexcreator ? FieldSessionMode.Edit
