@@ -43,12 +43,13 @@ namespace ArCoTet.Tests
             WaitFor("ShortName");
             Do("type ShortName ann");
             Do("click Confirm");
-            WaitFor("tutorial_next");
-            for (int step = 0; step < 4; step++)
+            // The first-run tutorial's steps, unless a launch link owns the first screen.
+            while (PlayerLoop.RunUntil(() => disp.IsStartupComplete || Commands.Find("tutorial_next") != null, 15f)
+                && !disp.IsStartupComplete)
             {
                 Do("click tutorial_next");
             }
-            Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete, 15f));
+            Assert.True(disp.IsStartupComplete);
             return disp;
         }
 
@@ -60,7 +61,7 @@ namespace ArCoTet.Tests
             Sandbox.Run(static () =>
             {
                 DispatcherScript disp = FirstStart("de");
-                Assert.True(disp.GameControllerGO.activeSelf);
+                Assert.True(disp.GameControllerGO.activeSelf && disp.GameControllerSCR.MyGameLogic.CurrentGame != null);
                 string dump = Dump();
                 Assert.Matches("Bar/Text/User .* text \"ann#\\d{4}\"", dump);
                 Assert.Matches("Bar/Text/Level .* text \"Stufe 1\"", dump);
@@ -133,12 +134,18 @@ namespace ArCoTet.Tests
             Do("click MenuButton");
             Do("click B_BackToGame");
             Assert.True(disp.GameControllerGO.activeSelf && !disp.MenuControllerGO.activeSelf);
+            Game before = disp.GameControllerSCR.MyGameLogic.CurrentGame;
             Do("click MenuButton");
             Do("click B_NewGame");
             Assert.Equal((MainStateType.InGame, GameModeType.Hexplayer), (disp.MainState, disp.GameMode));
+            Assert.NotSame(before, disp.GameControllerSCR.MyGameLogic.CurrentGame);
             Assert.True(disp.GameControllerGO.activeSelf);
 
             Do("click MenuButton");
+            Do("click B_ShowSolution");
+            Assert.NotNull(Commands.Find("FeatureLockedPanel"));
+            Do("click FeatureLockedClose");
+            Assert.False(disp.GameControllerSCR.MyGameLogic.IsShowSolutionMode);
             Do("click B_CreatorPlayer");
             Assert.NotNull(Commands.Find("FeatureLockedPanel"));
             Assert.Equal(GameModeType.Hexplayer, disp.GameMode);
@@ -161,17 +168,19 @@ namespace ArCoTet.Tests
             using var server = Server.Start();
             Application.absoluteURL = GameShareCodec.BuildShareUrl("{\"t\":[[0,0,10]],\"s\":[[1,0,4],[0,1,6]]}");
             DispatcherScript disp = FirstStart();
-            Assert.Equal(10, disp.PendingPresetGame.t[0][2]);
+            Assert.Equal(10, Target(disp));
 
             UrlShortsApi.CreateResult created = null;
             Server.Run(UrlShortsApi.Create("?" + GameShareCodec.ExtractQueryTarget(
                 GameShareCodec.BuildShareUrl("{\"t\":[[0,0,12]],\"s\":[[1,0,4],[0,1,8]]}")), (r, c) => created = c));
             Do("link " + GameShareCodec.BuildShortShareUrl(created.short_id));
-            Assert.True(PlayerLoop.RunUntil(() => disp.PendingPresetGame.t[0][2] == 12, 5f));
+            Assert.True(PlayerLoop.RunUntil(() => Target(disp) == 12, 5f));
 
             Do("link https://games.example/arcotet/play/current?t=FRIDAY42");
             Assert.True(disp.Tournaments.Join.IsOpen);
         });
+
+        private static int Target(DispatcherScript disp) => disp.GameControllerSCR.MyGameLogic.CurrentGame.t[0][2];
 
         private const string LoginForm = "Dispatcher/LoginProfileController/VirtualScreenLoginContent/LoginScroll/Viewport/Content/LoginForm/";
 
