@@ -194,21 +194,24 @@ namespace ArCoTet.Tests
             Do("type " + LoginForm + "auth_field_login/Inner bob");
             Do("type " + LoginForm + "auth_field_password/Inner " + Server.Password("bob"));
             Do("click " + LoginForm + "auth_login");
-            Assert.True(PlayerLoop.RunUntil(() => AuthSession.Instance.CurrentUser?.username == "bob" && !UserSyncService.IsSyncing, 10f));
+            // The login's last step, after its sync (leaving the screen earlier would stop that sync).
+            Assert.True(PlayerLoop.RunUntil(() => Dump().Contains(HexLocalization.Get("auth.status_logged_in")), 10f));
+            Assert.Matches("Bar/Text/User .* text \"bob\"", Dump());
             Do("key Escape");
 
             disp.MyUserConf.MyGameSettings.CurrentGameLevel = 4;
             disp.MyUserConf.SaveGameSettings();
             Assert.True(UserSyncService.PendingCount > 0);
             Do("focus off");
-            Assert.True(PlayerLoop.RunUntil(() => UserSyncService.PendingCount == 0, 1f));
+            // Sooner than the 2 s that an edit waits before it syncs by itself.
+            Assert.True(PlayerLoop.RunUntil(() => UserSyncService.PendingCount == 0, 1.5f));
 
             var elsewhere = new ApiLoginRequest { login = "bob", password = Server.Password("bob"), device_id = "elsewhere" };
             Assert.True(Server.Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(elsewhere), cb, false)).Success);
             Do("focus on");
             Do("focus off");
-            Assert.True(PlayerLoop.RunUntil(() => !AuthSession.Instance.IsLoggedIn && disp.LoginProfileControllerGO.activeSelf, 10f));
-            Assert.Contains(HexLocalization.Get("auth.status_session_taken_over"), Dump());
+            Assert.True(PlayerLoop.RunUntil(() => Dump().Contains(HexLocalization.Get("auth.status_session_taken_over")), 10f));
+            Assert.True(!AuthSession.Instance.IsLoggedIn && disp.LoginProfileControllerGO.activeSelf);
         });
     }
 }
