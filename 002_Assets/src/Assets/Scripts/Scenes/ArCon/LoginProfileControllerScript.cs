@@ -906,7 +906,7 @@ namespace Assets.Scripts.Scenes.ArCon
                     && result.ErrorDetail == "EMAIL_NOT_VERIFIED")
                 {
                     ShowStatus("auth.error_email_not_verified");
-                    resendEmailField.text = registerEmailField.text;
+                    resendEmailField.text = loginField.text;
                     ShowVerifyForm();
                 }
                 else
@@ -944,7 +944,7 @@ namespace Assets.Scripts.Scenes.ArCon
             ApplyLocalizedLabels();
             RefreshView();
             disp?.UpperMenuControllerSCR?.RefreshLevelInfo();
-            ShowStatus("auth.status_logged_in");
+            if (syncOk) ShowStatus("auth.status_logged_in");
             busy = false;
 
             if (isStartupMode)
@@ -973,6 +973,7 @@ namespace Assets.Scripts.Scenes.ArCon
             if (mergeResult != null && mergeResult.Success && prefs != null)
             {
                 disp.MyUserConf.ClearLocalTotalScoreKey();
+                AnonymousUserService.ClearRegistrationAfterMerge();
                 yield break;
             }
 

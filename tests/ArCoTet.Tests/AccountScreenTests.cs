@@ -1,0 +1,238 @@
+using System.Linq;
+using ArCoTet.GameServer;
+using ArCoTet.Player;
+using Assets.Scripts.App;
+using Assets.Scripts.Auth;
+using Assets.Scripts.Conf;
+using Assets.Scripts.Scenes.ArCon;
+using UnityEngine;
+using Xunit;
+using static ArCoTet.Tests.DialogTests;
+
+namespace ArCoTet.Tests
+{
+    /// <summary>The account screen against the server stand-in, opened as the upper bar opens it.</summary>
+    public class AccountScreenTests
+    {
+        [Fact]
+        public void RegisterKeepsThePasswordRulesAndTheAgeToggleRefusesATakenNameAndVerifiesWithTheMailedCode() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Server.Register("bob");
+            Open();
+            Do("click auth_show_register");
+            Type("auth_field_username", "ab");
+            Type("auth_field_email", "ann@example.org");
+            Type("auth_field_password", "secret-1");
+            Type("auth_field_confirm_password", "secret-2");
+            Assert.EndsWith("button (disabled)", Line("auth_register"));
+            Do("click " + Below("AgeConfirmToggle", "Checkbox"));
+            Do("click auth_register");
+            Status("The passwords do not match.");
+            Type("auth_field_password", "secret");
+            Type("auth_field_confirm_password", "secret");
+            Do("click auth_register");
+            Status("The password must be at least 8 characters long.");
+            Type("auth_field_password", "secret-1");
+            Type("auth_field_confirm_password", "secret-1");
+            Do("click auth_register");
+            Status("The username must be at least 3 characters long.");
+            Type("auth_field_username", "bob");
+            Do("click auth_register");
+            Status("This username is already taken.");
+            Type("auth_field_username", "ann");
+            Do("click auth_register");
+            Status("Account created. Check your e-mail for the verification code.");
+
+            Do("click auth_resend");
+            Status("A new verification code has been sent.");
+            Assert.Equal(2, server.Outbox.Count(m => m.To == "ann@example.org"));
+            Type("auth_field_verify_token", server.Outbox.Last(m => m.To == "ann@example.org").Token);
+            Do("click auth_verify");
+            Status("E-mail verified. You can log in now.");
+
+            // Forgot password: the form takes the address from the login field.
+            Type("auth_field_login", "ann@example.org");
+            Do("click auth_forgot_password");
+            Do("click auth_forgot_password_send");
+            Status("If the address is known, a reset e-mail is on its way.");
+            Assert.Equal("reset", server.Outbox.Last().Kind);
+        });
+
+        [Fact]
+        public void LogInRefusesAWrongPasswordMergesTheAnonymousPlayerAndStayLoggedInLogsInAtTheNextStart()
+        {
+            string dir = Sandbox.NewDataDir();
+            using (var server = Server.Start())
+            {
+                Sandbox.Run(static () =>
+                {
+                    Server.Register("ann");
+                    var cat = new ApiRegisterRequest { username = "cat", email = "cat@example.org", password = Server.Password("cat") };
+                    Assert.True(Server.Call(cb => GServerAPIClient.PostJson("/auth/register", JsonUtility.ToJson(cat), cb, false)).Success);
+                    Open();
+                    Type("auth_field_login", "cat@example.org");
+                    Type("auth_field_password", Server.Password("cat"));
+                    Do("click auth_login");
+                    Status("Your e-mail address is not verified yet. Enter the code we sent you.");
+                    Assert.EndsWith("input \"cat@example.org\"", Line("auth_field_email/Inner"));
+                    Do("click auth_back_to_login");
+                    Type("auth_field_login", "ann");
+                    Type("auth_field_password", "wrong-password");
+                    Do("click auth_login");
+                    Status("Login failed. Incorrect login or password");
+                    Type("auth_field_password", Server.Password("ann"));
+                    Do("click " + Below("StayLoggedInToggle", "Checkbox"));
+                    Do("click auth_login");
+                    Status("You are logged in.");
+                    Assert.EndsWith("text \"Username: ann\"", Line("ProfileUsername"));
+                    Assert.False(AnonymousUserService.IsRegistered);
+                    ApiResult anonymous = null;
+                    Server.Run(AnonymousUserApi.GetMe(AnonymousUserService.InstallationId, (r, p) => anonymous = r));
+                    Assert.Equal(404, anonymous.StatusCode);
+                }, dir);
+                Sandbox.Run(static () =>
+                {
+                    Assert.True(Scenes.Build("main"));
+                    PlayerLoop.RunFor(6f);
+                    Assert.Equal("ann", AuthSession.Instance.CurrentUser?.username);
+                    Assert.True(AuthSession.Instance.IsLoggedIn);
+                }, dir);
+            }
+        }
+
+        [Fact]
+        public void TheProfileChangesNameEmailAndPasswordAndTheAnonymousPlayerIsRenamed() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Server.Register("ann");
+            Open();
+            Do("click auth_change_player_name");
+            Type("auth_field_short_name", "tet_fan");
+            Do("click auth_change_name_save");
+            Status("Your player name is now " + AnonymousUserService.LongName + ".");
+            Assert.StartsWith("tet_fan#", AnonymousUserService.LongName);
+
+            Do("click auth_change_name_back");
+            LogIn("ann");
+            Do("click auth_change_player_name");
+            Type("auth_field_username", "anna");
+            Type("auth_field_email", "anna@example.org");
+            Type("auth_field_current_password", "wrong-password");
+            Type("auth_field_new_password", "new-secret");
+            Type("auth_field_confirm_password", "new-secret");
+            Do("click auth_change_name_save");
+            Status("The current password is wrong.");
+            Type("auth_field_current_password", Server.Password("ann"));
+            Type("auth_field_new_password", "new-secret");
+            Type("auth_field_confirm_password", "new-secret");
+            Do("click auth_change_name_save");
+            Status("We sent a verification code to anna@example.org.");
+            Type("auth_field_verify_token", server.Outbox.Last().Token);
+            Do("click auth_verify");
+            Status("Your e-mail address has been updated.");
+            Assert.EndsWith("text \"Username: anna\"", Line("ProfileUsername"));
+            Assert.EndsWith("text \"E-mail: anna@example.org\"", Line("ProfileEmail"));
+            var request = new ApiLoginRequest { login = "anna", password = "new-secret" };
+            Assert.True(Server.Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(request), cb, false)).Success);
+        });
+
+        [Fact]
+        public void DeleteAccountAndLogOutWithUnsentEditsAskFirst() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Server.Register("ann");
+            Server.Register("bob");
+            Open();
+            LogIn("ann");
+            Do("click auth_delete_account");
+            Assert.EndsWith("text \"Delete your account and all its data for good? This cannot be undone.\"", Line("ConfirmText"));
+            Do("click Yes");
+            Status("Your account has been deleted.");
+            var request = new ApiLoginRequest { login = "ann", password = Server.Password("ann") };
+            Assert.Equal(401, Server.Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(request), cb, false)).StatusCode);
+
+            LogIn("bob");
+            UserConf.Instance.MyGameSettings.CurrentGameLevel = 5;
+            UserConf.Instance.SaveGameSettings();
+            server.Stop();
+            Do("click auth_logout");
+            Assert.True(PlayerLoop.RunUntil(() => Line("ConfirmText").EndsWith("text \"Changes not synced yet: 1. They will be lost. Log out anyway?\""), 5f));
+            using var again = ServerHost.Start(server.Port);
+            Assert.True(PlayerLoop.RunUntil(() => GServerConnectivityService.IsOnline, 10f));
+            Do("click Yes");
+            Status("You are logged out.");
+            Assert.False(AuthSession.Instance.IsLoggedIn);
+        });
+
+        [Fact]
+        public void ALoginWhoseSyncFailsSaysSoAndOfflineTheNetworkButtonsAreDisabled() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Server.Register("ann");
+            Open();
+            Type("auth_field_login", "ann");
+            Type("auth_field_password", Server.Password("ann"));
+            // The server goes away once the profile came: the sync after it fails.
+            Assert.True(PlayerLoop.ClickHandler(Commands.Find("auth_login"), null));
+            Assert.True(PlayerLoop.RunUntil(() => AuthSession.Instance.CurrentUser != null, 5f));
+            server.Stop();
+            Assert.True(PlayerLoop.RunUntil(() => Dump().Contains("/ProfileUsername ("), 5f));
+            Assert.EndsWith("text \"Logged in, but your data could not be synced.\"", Line("Status"));
+
+            Assert.True(PlayerLoop.RunUntil(() => !GServerConnectivityService.IsOnline, 10f));
+            foreach (string button in new[] { "auth_change_player_name", "auth_logout", "auth_delete_account" })
+            {
+                Assert.EndsWith("| button (disabled)", Line(button));
+            }
+        });
+
+        private static void LogIn(string name)
+        {
+            Type("auth_field_login", name);
+            Type("auth_field_password", Server.Password(name));
+            Do("click auth_login");
+            Status("You are logged in.");
+        }
+
+        /// <summary>The main scene of a returning anonymous player (terms accepted, nickname registered), with the
+        /// account screen opened.</summary>
+        private static void Open()
+        {
+            DeviceAgreementService.AcceptLocally("2.0");
+            FirstRunLanguageService.MarkSelected();
+            TutorialService.MarkCompleted();
+            ApiAnonymousUserResponse player = null;
+            Server.Run(AnonymousUserApi.Register(AnonymousUserService.EnsureInstallationId(), "guest", (r, p) => player = p));
+            AnonymousUserService.ApplyRegistration(player.short_name, player.long_name);
+            Assert.True(Scenes.Build("main"));
+            var disp = Commands.Find("Dispatcher").GetComponent<DispatcherScript>();
+            Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete, 10f));
+            disp.LoginProfileControllerGO.SetActive(true);
+            PlayerLoop.RunFrames(3);
+        }
+
+        private static void Type(string row, string text) => Do("type " + Below(row, "Inner") + " " + text);
+
+        /// <summary>Waits for the server's answers, then reads the status line.</summary>
+        private static void Status(string text)
+        {
+            PlayerLoop.RunUntil(() => Line("Status").EndsWith("text \"" + text + "\""), 5f);
+            Assert.EndsWith("text \"" + text + "\"", Line("Status"));
+        }
+
+        /// <summary>The dump's line of the active object with that name.</summary>
+        private static string Line(string name) => Dump().Split('\n').First(l => l.Contains("/" + name + " ("));
+
+        /// <summary>The path of a child of the active object with that name (the player's commands take whole paths).</summary>
+        private static string Below(string name, string child)
+        {
+            string path = child;
+            for (Transform t = Commands.Find(name).transform; t != null; t = t.parent)
+            {
+                path = t.name + "/" + path;
+            }
+            return path;
+        }
+    }
+}
