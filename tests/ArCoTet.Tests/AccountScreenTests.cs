@@ -93,8 +93,8 @@ namespace ArCoTet.Tests
                 }, dir);
                 Sandbox.Run(static () =>
                 {
-                    Assert.True(Scenes.Build("main"));
-                    PlayerLoop.RunFor(6f);
+                    DispatcherScript disp = MainSceneTests.Start();
+                    Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete, 15f));
                     Assert.Equal("ann", AuthSession.Instance.CurrentUser?.username);
                     Assert.True(AuthSession.Instance.IsLoggedIn);
                 }, dir);
@@ -110,8 +110,8 @@ namespace ArCoTet.Tests
             Do("click auth_change_player_name");
             Type("auth_field_short_name", "tet_fan");
             Do("click auth_change_name_save");
+            Assert.True(PlayerLoop.RunUntil(() => AnonymousUserService.LongName.StartsWith("tet_fan#"), 5f));
             Status("Your player name is now " + AnonymousUserService.LongName + ".");
-            Assert.StartsWith("tet_fan#", AnonymousUserService.LongName);
 
             Do("click auth_change_name_back");
             LogIn("ann");
@@ -195,21 +195,11 @@ namespace ArCoTet.Tests
             Status("You are logged in.");
         }
 
-        /// <summary>The main scene of a returning anonymous player (terms accepted, nickname registered), with the
-        /// account screen opened.</summary>
+        /// <summary>A first start until the game runs, then the account screen from the upper bar.</summary>
         private static void Open()
         {
-            DeviceAgreementService.AcceptLocally("2.0");
-            FirstRunLanguageService.MarkSelected();
-            TutorialService.MarkCompleted();
-            ApiAnonymousUserResponse player = null;
-            Server.Run(AnonymousUserApi.Register(AnonymousUserService.EnsureInstallationId(), "guest", (r, p) => player = p));
-            AnonymousUserService.ApplyRegistration(player.short_name, player.long_name);
-            Assert.True(Scenes.Build("main"));
-            var disp = Commands.Find("Dispatcher").GetComponent<DispatcherScript>();
-            Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete, 10f));
-            disp.LoginProfileControllerGO.SetActive(true);
-            PlayerLoop.RunFrames(3);
+            MainSceneTests.FirstStart();
+            Do("click LoginButton");
         }
 
         private static void Type(string row, string text) => Do("type " + Below(row, "Inner") + " " + text);
@@ -221,8 +211,8 @@ namespace ArCoTet.Tests
             Assert.EndsWith("text \"" + text + "\"", Line("Status"));
         }
 
-        /// <summary>The dump's line of the active object with that name.</summary>
-        private static string Line(string name) => Dump().Split('\n').First(l => l.Contains("/" + name + " ("));
+        /// <summary>The dump's line of the active object with that name (or end of path).</summary>
+        internal static string Line(string name) => Dump().Split('\n').First(l => l.Contains("/" + name + " ("));
 
         /// <summary>The path of a child of the active object with that name (the player's commands take whole paths).</summary>
         private static string Below(string name, string child)

@@ -43,8 +43,9 @@ namespace ArCoTet.Tests
             WaitFor("ShortName");
             Do("type ShortName ann");
             Do("click Confirm");
-            WaitFor("tutorial_next");
-            for (int step = 0; step < 4; step++)
+            // The tutorial comes unless a launch link opens a game.
+            Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete || Commands.Find("tutorial_next") != null, 15f));
+            for (int step = 0; step < 4 && !disp.IsStartupComplete; step++)
             {
                 Do("click tutorial_next");
             }
