@@ -205,11 +205,8 @@ namespace ArCoTet.Tests
         private static void Type(string row, string text) => Do("type " + Below(row, "Inner") + " " + text);
 
         /// <summary>Waits for the server's answers, then reads the status line.</summary>
-        private static void Status(string text)
-        {
-            PlayerLoop.RunUntil(() => Line("Status").EndsWith("text \"" + text + "\""), 5f);
-            Assert.EndsWith("text \"" + text + "\"", Line("Status"));
-        }
+        private static void Status(string text) =>
+            Assert.True(PlayerLoop.RunUntil(() => Line("Status").EndsWith("text \"" + text + "\""), 5f), Line("Status"));
 
         /// <summary>The dump's line of the active object with that name (or end of path).</summary>
         internal static string Line(string name) => Dump().Split('\n').First(l => l.Contains("/" + name + " ("));
