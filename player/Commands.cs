@@ -9,11 +9,14 @@ using UnityEngine.SceneManagement;
 
 namespace ArCoTet.Player
 {
-    /// <summary>The host's commands, one a line: click, type, key, wait, link, paste, focus, dump, quit.</summary>
+    /// <summary>The host's commands, one a line: click, drag, type, key, wait, link, paste, focus, dump, quit.</summary>
     public static class Commands
     {
         /// <summary>Frames run after each command, so that its effects settle.</summary>
         public const int FramesPerCommand = 3;
+
+        /// <summary>How long a drag holds still before it moves: past a long press (the saved-games panel's 0.45 s).</summary>
+        public const float DragHoldSeconds = 1f;
 
         /// <summary>Runs the loop on the given input: a command when one comes; meanwhile frames paced in real time
         /// (after the input ends, unpaced) until the application quits.</summary>
@@ -58,6 +61,9 @@ namespace ArCoTet.Player
             {
                 case "click":
                     Click(arg, output);
+                    break;
+                case "drag":
+                    Drag(arg, output);
                     break;
                 case "type":
                     string[] typed = arg.Split(' ', 2);
@@ -119,6 +125,42 @@ namespace ArCoTet.Player
                 output.WriteLine("click: nothing on " + arg + " takes a click");
             }
         }
+
+        /// <summary>A long-press drag through the input module: button 0 goes down at the first place, stays there for
+        /// DragHoldSeconds of game time, moves to the second place and comes up there. A place is an object (the centre
+        /// of its rect) or "x y".</summary>
+        private static void Drag(string arg, TextWriter output)
+        {
+            string[] words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            int split = words.Length == 4 || words.Length == 3 && IsNumber(words[0]) ? 2 : 1;
+            Vector2? from = Place(words.Take(split).ToArray(), output);
+            Vector2? to = Place(words.Skip(split).ToArray(), output);
+            if (from == null || to == null)
+            {
+                return;
+            }
+            Input.QueuePress(from.Value);
+            PlayerLoop.RunFor(DragHoldSeconds);
+            Input.mousePosition = to.Value;
+            PlayerLoop.RunFrames(FramesPerCommand);
+            Input.QueueRelease(to.Value);
+        }
+
+        private static Vector2? Place(string[] words, TextWriter output)
+        {
+            if (words.Length == 2 && IsNumber(words[0]) && IsNumber(words[1]))
+            {
+                return new Vector2(float.Parse(words[0], CultureInfo.InvariantCulture), float.Parse(words[1], CultureInfo.InvariantCulture));
+            }
+            GameObject target = words.Length == 1 ? Find(words[0], output) : null;
+            if (words.Length != 1)
+            {
+                output.WriteLine("drag: <from path or x y> <to path or x y>");
+            }
+            return target == null ? null : target.transform is RectTransform rect ? rect.worldRect.center : (Vector2)target.transform.position;
+        }
+
+        private static bool IsNumber(string word) => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
 
         /// <summary>An active object by path from a root ("Root/Child") or, failing that, by name anywhere.</summary>
         public static GameObject Find(string nameOrPath, TextWriter output = null)

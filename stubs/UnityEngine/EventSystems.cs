@@ -344,7 +344,7 @@ namespace UnityEngine.EventSystems
     {
         private PointerEventData pressed;
 
-        /// <summary>A tap: button 0 down presses the topmost object under the pointer, button 0 up releases it.</summary>
+        /// <summary>Button 0 down presses the topmost object under the pointer, button 0 up releases it where the pointer is.</summary>
         public override void Process()
         {
             EventSystem eventSystem = GetComponent<EventSystem>();
@@ -355,6 +355,7 @@ namespace UnityEngine.EventSystems
             }
             if (Input.GetMouseButtonUp(0) && pressed != null)
             {
+                pressed.position = position;
                 PointerInput.Release(pressed, eventSystem.RaycastTop(position));
                 pressed = null;
             }

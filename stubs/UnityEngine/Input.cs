@@ -1,5 +1,6 @@
 // Stand-in for Unity: Input holds what the host pressed. A key or a tap queued by the host goes down at the start
-// of the next frame and up at the start of the frame after. There are no touches: the pointer is the mouse.
+// of the next frame and up at the start of the frame after; a press queued by the host stays held until its release.
+// There are no touches: the pointer is the mouse.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -55,6 +56,7 @@ namespace UnityEngine
         private static HashSet<KeyCode> down = new HashSet<KeyCode>();
         private static HashSet<KeyCode> up = new HashSet<KeyCode>();
         private static HashSet<KeyCode> queued = new HashSet<KeyCode>();
+        private static bool pointerHeld;
 
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
@@ -81,10 +83,28 @@ namespace UnityEngine
             queued.Add(KeyCode.Mouse0);
         }
 
+        /// <summary>The host presses button 0 at a position (down next frame) and holds it until QueueRelease.</summary>
+        public static void QueuePress(Vector2 screenPosition)
+        {
+            QueueTap(screenPosition);
+            pointerHeld = true;
+        }
+
+        /// <summary>The host lets a held press go at a position: button 0 comes up next frame.</summary>
+        public static void QueueRelease(Vector2 screenPosition)
+        {
+            mousePosition = screenPosition;
+            pointerHeld = false;
+        }
+
         internal static void BeginFrame()
         {
-            // Whatever went down last frame comes up now; what the host queued goes down.
-            up = new HashSet<KeyCode>(down);
+            // Whatever was held comes up now, but for a held press; what the host queued goes down.
+            up = new HashSet<KeyCode>(Held);
+            if (pointerHeld)
+            {
+                up.Remove(KeyCode.Mouse0);
+            }
             Held.ExceptWith(up);
             down = queued;
             queued = new HashSet<KeyCode>();

@@ -57,7 +57,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         private static string BuildFilter()
         {
-            return HexLocalization.Get("dialog.filter_arcohex") + "\0*.arcohex.json\0"
+            return HexLocalization.Get("dialog.filter_arcohex") + "\0*.arcotet.json\0"
                 + HexLocalization.Get("dialog.filter_json") + "\0*.json\0"
                 + HexLocalization.Get("dialog.filter_all") + "\0*.*\0\0";
         }

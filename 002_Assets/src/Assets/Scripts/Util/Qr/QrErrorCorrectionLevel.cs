@@ -1,4 +1,3 @@
-// SKELETON (issue 10): compiles the callers; real behaviour pending.
 namespace Assets.Scripts.Util.Qr
 {
     /// <summary>How much of a QR code can be restored: about 7, 15, 25 or 30 percent.</summary>
