@@ -32,7 +32,7 @@ namespace ArCoTet.Tests
         }
 
         /// <summary>A first start through its dialogs (language, device agreement, player name) until the game runs.</summary>
-        private static DispatcherScript FirstStart(string language = "en")
+        internal static DispatcherScript FirstStart(string language = "en")
         {
             DispatcherScript disp = Start();
             WaitFor("Language_" + language);
@@ -167,7 +167,7 @@ namespace ArCoTet.Tests
             Assert.True(disp.Tournaments.Join.IsOpen);
         });
 
-        private const string LoginForm = "Dispatcher/LoginProfileController/VirtualScreenLoginContent/LoginScroll/Viewport/Content/LoginForm/";
+        internal const string LoginForm = "Dispatcher/LoginProfileController/VirtualScreenLoginContent/LoginScroll/Viewport/Content/LoginForm/";
 
         [Fact]
         public void LosingFocusSyncsTheAccountAndALoginElsewhereSignsThisGameOutToTheAccountScreen() => Sandbox.Run(static () =>

@@ -18,18 +18,26 @@ namespace ArCoTet.Tests
         private const string G1 = "{\"t\":[[1,2,3]],\"s\":[[0,0,1]]}";
         private const string Solo = "{\"t\":[[2,2,5]],\"s\":[[0,1,2]]}";
 
-        /// <summary>The main scene at the given tier, a few saved games, and the panel opened.</summary>
+        /// <summary>The main scene's first start at the given tier (a server stand-in must run), a few saved games, and the
+        /// panel opened from the upper bar.</summary>
         private static DispatcherScript OpenPanel(LicenseTier tier)
         {
             LicenseService.SetTestTier(tier);
-            Assert.True(Scenes.Build(Scenes.Main));
-            DispatcherScript disp = Commands.Find("Dispatcher").GetComponent<DispatcherScript>();
-            PlayerLoop.RunFor(5f);
+            DispatcherScript disp = MainSceneTests.FirstStart();
             Store.Save("TetCreator/week/g1", G1);
             Store.Save("TetCreator/solo", Solo);
-            disp.MenuControllerSCR.ManageGames();
-            PlayerLoop.RunFrames(3);
+            Do("click GameManagerButton");
             return disp;
+        }
+
+        /// <summary>Logs in through the account screen, as MainSceneTests does, and back to the game.</summary>
+        private static void LogIn(string name)
+        {
+            Do("click LoginButton", "type " + MainSceneTests.LoginForm + "auth_field_login/Inner " + name,
+                "type " + MainSceneTests.LoginForm + "auth_field_password/Inner " + Server.Password(name),
+                "click " + MainSceneTests.LoginForm + "auth_login");
+            Assert.True(PlayerLoop.RunUntil(() => UserSyncSession.Current != null && !UserSyncService.IsSyncing, 10f));
+            Do("key Escape");
         }
 
         private static StringStore Store => UserConf.Instance.MyUserGames;
@@ -61,6 +69,7 @@ namespace ArCoTet.Tests
         [Fact]
         public void ThePanelShowsTheCreatorsFoldersGamesAndListsAndCloses() => Sandbox.Run(static () =>
         {
+            using var server = Server.Start();
             OpenPanel(LicenseTier.Free);
             Store.Save("TetCreator/week/pair", GameShareCodec.BuildShareUrl("{\"games\":[" + G1 + "," + Solo + "]}"));
             Do("click Expand:TetCreator/week");
@@ -77,6 +86,7 @@ namespace ArCoTet.Tests
         [Fact]
         public void TheRowMenuEditsTheTreeBehindTheLicenceAndLeavesTheRootAlone() => Sandbox.Run(static () =>
         {
+            using var server = Server.Start();
             OpenPanel(LicenseTier.Free);
             Do("click TetCreator");
             string menu = Dump();
@@ -106,6 +116,7 @@ namespace ArCoTet.Tests
         [Fact]
         public void StoredGamesMoveUniteShareAndBecomeQrCodesByDragAndDrop() => Sandbox.Run(static () =>
         {
+            using var server = Server.Start();
             OpenPanel(LicenseTier.Free);
             Do("click Expand:TetCreator/week", "drag TetCreator/solo TetCreator/week");
             AssertLocked();
@@ -146,6 +157,7 @@ namespace ArCoTet.Tests
             Do("click UserGamesQrOverlay");
             Assert.DoesNotContain("QrImage", Dump());
         });
+
         [Fact]
         public void AGameSavedOnOneDeviceReachesTheAccountsOtherDevice()
         {
@@ -153,17 +165,19 @@ namespace ArCoTet.Tests
             {
                 Sandbox.Run(static () =>
                 {
-                    Server.Register("sam");
-                    StayLoggedInStorage.Save("sam", Server.Password("sam"));
                     OpenPanel(LicenseTier.Premium);
-                    Assert.NotNull(UserSyncSession.Current);
-                    Do("paste " + Solo, "drag SharingZone TetCreator", "type NameField shared", "click ContextOk");
+                    Do("click Cancel");
+                    Server.Register("sam");
+                    LogIn("sam");
+                    Do("click GameManagerButton", "paste " + Solo, "drag SharingZone TetCreator", "type NameField shared", "click ContextOk");
                     Assert.True(PlayerLoop.RunUntil(() => UserSyncService.PendingCount == 0, 30f));
                 });
                 Sandbox.Run(static () =>
                 {
-                    StayLoggedInStorage.Save("sam", Server.Password("sam"));
                     OpenPanel(LicenseTier.Free);
+                    Do("click Cancel");
+                    LogIn("sam");
+                    Do("click GameManagerButton");
                     Assert.Equal(Solo, Store.Load("TetCreator/shared"));
                     Assert.Contains("| text \"shared\"", Dump());
                 });
