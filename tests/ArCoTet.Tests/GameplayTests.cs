@@ -28,7 +28,7 @@ namespace ArCoTet.Tests
         private static void Del() => Tap(2, 3, "ChoiceField");
 
         /// <summary>Taps the cell, types the value on the keyboard and confirms it with OK on the keypad.</summary>
-        private static void Play(int x, int y, int value)
+        internal static void Play(int x, int y, int value)
         {
             Tap(x, y);
             foreach (char c in value.ToString(CultureInfo.InvariantCulture))

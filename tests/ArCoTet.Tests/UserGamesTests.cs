@@ -17,6 +17,7 @@ namespace ArCoTet.Tests
     {
         private const string G1 = "{\"t\":[[1,2,3]],\"s\":[[0,0,1]]}";
         private const string Solo = "{\"t\":[[2,2,5]],\"s\":[[0,1,2]]}";
+        private const string Linked = "https://games.example/arcotet/play/current?g=eyJ0IjpbWzAsMCwxMF1dLCJzIjpbWzEsMCw0XSxbMCwxLDZdXX0";
 
         /// <summary>The main scene's first start at the given tier (a server stand-in must run), a few saved games, and the
         /// panel opened from the upper bar.</summary>
@@ -156,6 +157,63 @@ namespace ArCoTet.Tests
             }
             Do("click UserGamesQrOverlay");
             Assert.DoesNotContain("QrImage", Dump());
+        });
+
+        [Fact]
+        public void TheFieldsGameIsSavedInEachKindAndStoredGamesLoadOntoTheFieldOfThePlayerAndTheCreator() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            DispatcherScript disp = OpenPanel(LicenseTier.Teacher);
+            Game game = disp.GameControllerSCR.MyGameLogic.CurrentGame;
+            Do("drag FieldZone TetCreator");
+            Assert.Contains("KindWithSolution (64.00, 863.00, 0.00) | toggle off (disabled)", Dump());
+            Do("type NameField task", "click ContextOk");
+            Assert.True(GameRecordIo.TryDeserialize(Store.Load("TetCreator/task"), out Game task, out _));
+            Assert.Equal((game.s.Length, false, false), (task.s.Length, GameSaveKindSupport.HasSolution(task), GameSaveKindSupport.HasState(task)));
+            int[] first = game.sol[0];
+            Do("click Cancel");
+            GameplayTests.Play(first[0], first[1], first[2]);
+            Do("click GameManagerButton", "drag FieldZone TetCreator", "click KindWithState", "type NameField progress", "click ContextOk");
+            Assert.True(GameRecordIo.TryDeserialize(Store.Load("TetCreator/progress"), out Game progress, out _));
+            Assert.Equal(first, progress.st[0]);
+            Do("click Cancel");
+            foreach (int[] cell in game.sol)
+            {
+                GameplayTests.Play(cell[0], cell[1], cell[2]);
+            }
+            Do("click GameManagerButton", "drag FieldZone TetCreator", "type NameField solved", "click ContextOk");
+            Assert.True(GameRecordIo.TryDeserialize(Store.Load("TetCreator/solved"), out Game solved, out _));
+            Assert.Equal(game.sol.Length, solved.sol.Length);
+
+            Do("drag TetCreator/progress FieldZone", "click ContextOk");
+            Assert.Contains("cell " + first[0] + "," + first[1] + " = " + first[2] + " SetAndGrounded", Dump());
+
+            Do("click MenuButton", "click B_CreatorPlayer", "click GameManagerButton", "drag TetCreator/task FieldZone", "click ContextOk");
+            Assert.Equal(GameModeType.Hexcreator, disp.GameMode);
+            Assert.Contains("cell " + game.t[0][0] + "," + game.t[0][1] + " = " + game.t[0][2] + " TargetMutable", Dump());
+            Assert.Equal(game.s, disp.GameListWorking.GetSelected().s);
+        });
+
+        [Fact]
+        public void TheFieldsGameGoesToTheClipboardAndAQrCodeAndTheClipboardsGameIntoAFolderAndOntoTheField() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            DispatcherScript disp = OpenPanel(LicenseTier.Premium);
+            Game game = disp.GameControllerSCR.MyGameLogic.CurrentGame;
+            Do("drag FieldZone SharingZone", "type MsgField mine", "click ContextOk");
+            Assert.True(GameRecordIo.TryDeserialize(GUIUtility.systemCopyBuffer, out Game copied, out _));
+            Assert.Equal(game.t, copied.t);
+            Assert.Equal("mine", copied.msg);
+            Do("drag FieldZone QrZone", "click ContextOk");
+            Assert.True(GameRecordIo.TryDeserialize(Commands.Find("UrlLabel").GetComponent<TMP_Text>().text, out Game linked, out _));
+            Assert.Equal(game.s, linked.s);
+            Do("click UserGamesQrOverlay");
+
+            Do("paste " + Linked, "drag SharingZone TetCreator", "type NameField pasted", "click ContextOk");
+            Assert.Equal(Linked, Store.Load("TetCreator/pasted"));
+            Do("drag SharingZone FieldZone");
+            Assert.DoesNotContain("UserGamesTreePanel", Dump());
+            Assert.Contains("cell 1,0 = 4 Source", Dump());
         });
 
         [Fact]
