@@ -18,7 +18,6 @@ namespace Assets.Scripts.Scenes.ArCon
         public const string ExpandButtonPrefix = "Expand:";
 
         private readonly RectTransform content;
-        private readonly ScrollRect scrollRect;
         private readonly HashSet<string> expandedFolders = new HashSet<string>();
         private readonly List<TreeFlatRow> rows = new List<TreeFlatRow>();
         private readonly Dictionary<string, Image> rowImages = new Dictionary<string, Image>();
@@ -34,7 +33,6 @@ namespace Assets.Scripts.Scenes.ArCon
         public UserGamesTreeListView(RectTransform content, ScrollRect scrollRect)
         {
             this.content = content;
-            this.scrollRect = scrollRect;
         }
 
         public void SetLayoutMetrics(DialogLayoutMetrics metrics)
