@@ -29,7 +29,7 @@ namespace ArCoTet.Tests
 
         /// <summary>Taps the cell, types the value on the keyboard and confirms it with OK on the keypad (or waits for
         /// the idle confirmation).</summary>
-        private static void Play(int x, int y, int value, bool ok = true)
+        internal static void Play(int x, int y, int value, bool ok = true)
         {
             Tap(x, y);
             foreach (char c in value.ToString(CultureInfo.InvariantCulture))

@@ -182,7 +182,7 @@ namespace ArCoTet.Tests
 
         private static int Target(DispatcherScript disp) => disp.GameControllerSCR.MyGameLogic.CurrentGame.t[0][2];
 
-        private const string LoginForm = "Dispatcher/LoginProfileController/VirtualScreenLoginContent/LoginScroll/Viewport/Content/LoginForm/";
+        internal const string LoginForm = "Dispatcher/LoginProfileController/VirtualScreenLoginContent/LoginScroll/Viewport/Content/LoginForm/";
 
         [Fact]
         public void LosingFocusSyncsTheAccountAndALoginElsewhereSignsThisGameOutToTheAccountScreen() => Sandbox.Run(static () =>
