@@ -90,12 +90,17 @@ namespace ArCoTet.Tests
                     ApiResult anonymous = null;
                     Server.Run(AnonymousUserApi.GetMe(AnonymousUserService.InstallationId, (r, p) => anonymous = r));
                     Assert.Equal(404, anonymous.StatusCode);
+                    // A new username alone is kept for the next start's silent login too.
+                    Do("click auth_change_player_name");
+                    Type("auth_field_username", "anne");
+                    Do("click auth_change_name_save");
+                    Status("Your profile has been updated.");
                 }, dir);
                 Sandbox.Run(static () =>
                 {
                     DispatcherScript disp = MainSceneTests.Start();
                     Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete, 15f));
-                    Assert.Equal("ann", AuthSession.Instance.CurrentUser?.username);
+                    Assert.Equal("anne", AuthSession.Instance.CurrentUser?.username);
                     Assert.True(AuthSession.Instance.IsLoggedIn);
                 }, dir);
             }
@@ -185,6 +190,20 @@ namespace ArCoTet.Tests
             {
                 Assert.EndsWith("| button (disabled)", Line(button));
             }
+        });
+
+        [Fact]
+        public void ClosingTheScreenWhileTheLoginSyncsLeavesLaterSyncsWorking() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Server.Register("ann");
+            Open();
+            Type("auth_field_login", "ann");
+            Type("auth_field_password", Server.Password("ann"));
+            Do("click auth_login");
+            Assert.True(PlayerLoop.RunUntil(() => UserSyncService.IsSyncing, 5f));
+            Do("key Escape");
+            Assert.True(PlayerLoop.RunUntil(() => !UserSyncService.IsSyncing, 10f));
         });
 
         private static void LogIn(string name)

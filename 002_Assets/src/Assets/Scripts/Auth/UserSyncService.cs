@@ -145,6 +145,19 @@ namespace Assets.Scripts.Auth
         /// </summary>
         public static IEnumerator SyncNowRoutine(UserConf conf, Action<bool> onDone = null)
         {
+            // The run itself goes on the coroutine host: a caller stopped halfway (a closed
+            // screen, a timeout) must not leave the in-flight slot taken for good.
+            var host = AuthRuntime.CoroutineHost;
+            return host == null ? SyncRoutine(conf, onDone) : WaitFor(host.StartCoroutine(SyncRoutine(conf, onDone)));
+        }
+
+        private static IEnumerator WaitFor(Coroutine run)
+        {
+            yield return run;
+        }
+
+        private static IEnumerator SyncRoutine(UserConf conf, Action<bool> onDone)
+        {
             while (inFlight)
                 yield return null;
 

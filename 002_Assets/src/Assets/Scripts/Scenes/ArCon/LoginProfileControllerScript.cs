@@ -794,8 +794,7 @@ namespace Assets.Scripts.Scenes.ArCon
             ApiUserProfileResponse profile = JsonUtility.FromJson<ApiUserProfileResponse>(result.Body);
             AuthSession.Instance.SetCurrentUser(profile);
             disp?.UpperMenuControllerSCR?.RefreshLevelInfo();
-            if (passwordChange)
-                RememberChangedUsername(previousUsername, profile.username, newPassword);
+            RememberChangedUsername(previousUsername, profile.username, newPassword);
 
             if (!string.IsNullOrEmpty(profile.pending_email))
             {
@@ -841,11 +840,11 @@ namespace Assets.Scripts.Scenes.ArCon
                 return;
             if (string.Equals(previousUsername, newUsername, StringComparison.Ordinal))
                 return;
-            if (!StayLoggedInStorage.TryLoad(out string remembered, out _))
+            if (!StayLoggedInStorage.TryLoad(out string remembered, out string rememberedPassword))
                 return;
             if (!string.Equals(remembered, previousUsername, StringComparison.Ordinal))
                 return;
-            StayLoggedInStorage.Save(newUsername, newPassword);
+            StayLoggedInStorage.Save(newUsername, string.IsNullOrEmpty(newPassword) ? rememberedPassword : newPassword);
         }
 
         private void OnForgotPasswordClicked()
