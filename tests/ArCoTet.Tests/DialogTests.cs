@@ -201,7 +201,7 @@ namespace ArCoTet.Tests
             return null;
         }
 
-        private static string Dump()
+        internal static string Dump()
         {
             var output = new StringWriter();
             Commands.Execute("dump", output);
@@ -209,7 +209,7 @@ namespace ArCoTet.Tests
         }
 
         /// <summary>Runs a player command that must find its target.</summary>
-        private static void Do(string command)
+        internal static void Do(string command)
         {
             var output = new StringWriter();
             Commands.Execute(command, output);

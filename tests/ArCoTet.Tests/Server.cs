@@ -63,10 +63,13 @@ namespace ArCoTet.Tests
             Assert.True(Call(cb => GServerAPIClient.PostJson("/auth/verify-email", JsonUtility.ToJson(verify), cb, false)).Success);
         }
 
-        /// <summary>A registered account logged in as the account screen does it (stay logged in).</summary>
-        public static void LogIn(string name)
+        /// <summary>An account (registered first, unless it exists) logged in as the account screen does it (stay logged in).</summary>
+        public static void LogIn(string name, bool register = true)
         {
-            Register(name);
+            if (register)
+            {
+                Register(name);
+            }
             var request = new ApiLoginRequest { login = name, password = Password(name) };
             var tokens = JsonUtility.FromJson<ApiTokenResponse>(Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(request), cb, false)).Body);
             AuthSession.Instance.SetTokens(tokens.access_token, tokens.refresh_token, true);

@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using Assets.Scripts.App;
+using Assets.Scripts.Auth;
 using Assets.Scripts.Auth.CollectibleApi;
 using Assets.Scripts.Conf;
 using Assets.Scripts.Util;
@@ -736,6 +739,298 @@ namespace Assets.Scripts.Scenes.ArCon
             }
 
             return (now - startedAt.Value).TotalMilliseconds >= timeoutMs;
+        }
+    }
+
+    /// <summary>
+    /// The awards bar under the upper menu (<see cref="GameSettings.AwardsBarFromYPercent"/> to
+    /// <see cref="GameSettings.AwardsBarToYPercent"/> of the screen): the coin balance and the earned collectibles,
+    /// newest first, with the game list's message chip over its left part. A tap opens the gallery. The collectibles
+    /// come from the server and stay cached between refreshes.
+    /// </summary>
+    public class AwardsBarController : MonoBehaviour
+    {
+        public const int BarSortingOrder = 30;
+        public const string CoinSpritePath = "Collectibles/coins";
+
+        static List<CollectibleEntry> cachedEntries = new List<CollectibleEntry>();
+        static Sprite coinSprite;
+
+        DispatcherScript disp;
+        RectTransform barRt;
+        Image barImage;
+        RectTransform awardsContent;
+        RectTransform listMessageRt;
+        TextMeshProUGUI listMessageLabel;
+        AwardsGalleryOverlayPresenter gallery;
+
+        public static IReadOnlyList<CollectibleEntry> CachedEntries => cachedEntries;
+
+        /// <summary>The bar of this dispatcher, built under the upper menu on first use.</summary>
+        public static AwardsBarController EnsureOn(DispatcherScript disp)
+        {
+            if (disp == null)
+            {
+                return null;
+            }
+
+            AwardsBarController bar = disp.GetComponentInChildren<AwardsBarController>(true);
+            if (bar != null)
+            {
+                return bar;
+            }
+
+            var go = new GameObject("AwardsBar", typeof(RectTransform));
+            go.layer = 5;
+            go.transform.SetParent(disp.UpperMenuControllerGO != null ? disp.UpperMenuControllerGO.transform : disp.transform, false);
+            bar = go.AddComponent<AwardsBarController>();
+            bar.Build(disp);
+            return bar;
+        }
+
+        /// <summary>Shows or hides the bar; it stays hidden while a competition is played.</summary>
+        public static void SetBarVisible(DispatcherScript disp, bool visible)
+        {
+            AwardsBarController bar = EnsureOn(disp);
+            if (bar != null)
+            {
+                bar.gameObject.SetActive(visible && !(disp.CompetitionSessionSCR != null && disp.CompetitionSessionSCR.IsActive));
+            }
+        }
+
+        /// <summary>Loads the player's collectibles (online, with a player identity) and redraws the bar.</summary>
+        public static IEnumerator RefreshRoutine(DispatcherScript disp)
+        {
+            if (GServerConnectivityService.IsOnline)
+            {
+                if (!AuthSession.Instance.IsLoggedIn && !AnonymousUserService.IsAnonymousActive())
+                {
+                    cachedEntries = new List<CollectibleEntry>();
+                }
+                else
+                {
+                    List<CollectibleEntry> loaded = null;
+                    yield return CollectibleClient.GetMine((r, list) => loaded = list);
+                    if (loaded != null)
+                    {
+                        cachedEntries = loaded;
+                    }
+                }
+            }
+
+            EnsureOn(disp)?.RefreshDisplay();
+        }
+
+        /// <summary>Counts a prize the server just granted, before the next refresh brings it.</summary>
+        public static void ApplyGrantedAward(string collectibleCode, int quantity)
+        {
+            if (string.IsNullOrEmpty(collectibleCode) || quantity <= 0)
+            {
+                return;
+            }
+
+            CollectibleEntry entry = cachedEntries.Find(e => string.Equals(e.code, collectibleCode, StringComparison.OrdinalIgnoreCase));
+            if (entry == null)
+            {
+                entry = new CollectibleEntry { code = collectibleCode, name = collectibleCode };
+                cachedEntries.Add(entry);
+            }
+
+            entry.quantity += quantity;
+            entry.last_granted_at = DateTime.UtcNow;
+        }
+
+        public static Sprite LoadCoinSprite(DispatcherScript disp)
+        {
+            if (coinSprite == null)
+            {
+                coinSprite = Resources.Load<Sprite>(CoinSpritePath);
+            }
+            return coinSprite;
+        }
+
+        public static void HideGallery(DispatcherScript disp)
+        {
+            EnsureOn(disp)?.gallery?.Hide();
+        }
+
+        /// <summary>Shows the message of the list being played, or in the creator of the list being edited.</summary>
+        public static void SyncListMessage(DispatcherScript disp)
+        {
+            AwardsBarController bar = EnsureOn(disp);
+            if (bar == null)
+            {
+                return;
+            }
+
+            GameListSessionController session = disp.GameListSessionSCR;
+            string message = session != null && session.IsActive
+                ? session.ListMessageForDisplay()
+                : (disp.GameMode == GameModeType.Hexcreator ? disp.GameListWorking?.List?.msg : null);
+            bar.ShowListMessage(message);
+        }
+
+        /// <summary>Another player took over this device: forget the old awards and load the new ones.</summary>
+        public static void BeginPlayerChangeRefresh(DispatcherScript disp)
+        {
+            cachedEntries = new List<CollectibleEntry>();
+            AwardsBarController bar = EnsureOn(disp);
+            if (bar == null)
+            {
+                return;
+            }
+
+            bar.RefreshDisplay();
+            disp.StartCoroutine(RefreshRoutine(disp));
+        }
+
+        public void RefreshDisplay()
+        {
+            ApplyLayout();
+            for (int i = awardsContent.childCount - 1; i >= 0; i--)
+            {
+                Destroy(awardsContent.GetChild(i).gameObject);
+            }
+
+            float barHeight = AwardsBarLayout.BarHeightFromVirtualScreen(Screen.height);
+            float fontSize = AwardsBarLayout.CountFontSize(barHeight);
+            long totalScore = disp.MyUserConf != null ? disp.MyUserConf.GetTotalScoreValue() : 0L;
+            foreach (CollectibleEntry entry in AwardsDisplayList.Build(cachedEntries, totalScore, CoinAwardRecency.Observe(totalScore)))
+            {
+                RectTransform row = NewRect("Award_" + entry.code, awardsContent);
+                AwardsBarLayout.ApplyAwardRow(row.gameObject.AddComponent<HorizontalLayoutGroup>());
+
+                Image icon = NewRect("Icon", row).gameObject.AddComponent<Image>();
+                SetSize(icon.rectTransform, AwardsBarLayout.IconSize(barHeight));
+                icon.preserveAspect = true;
+                icon.raycastTarget = false;
+                icon.sprite = AwardsDisplayList.IsCoin(entry)
+                    ? LoadCoinSprite(disp)
+                    : CollectibleImageCache.GetSprite(entry.image_url, entry.code, s =>
+                    {
+                        if (icon != null)
+                        {
+                            icon.sprite = s;
+                        }
+                    });
+
+                TextMeshProUGUI count = NewRect("Count", row).gameObject.AddComponent<TextMeshProUGUI>();
+                SetSize(count.rectTransform, AwardsBarLayout.CountWidth(fontSize, entry.quantity), barHeight);
+                count.text = entry.quantity.ToString();
+                count.fontSize = fontSize;
+                count.color = AwardsBarLayout.CountTextColor(barImage.color);
+                count.alignment = TextAlignmentOptions.MidlineLeft;
+                count.raycastTarget = false;
+            }
+        }
+
+        /// <summary>Re-applies the bar's geometry and colours after the settings changed, with its list chip.</summary>
+        public void RefreshTargetChip()
+        {
+            RefreshDisplay();
+            SyncListMessage(disp);
+        }
+
+        void Update()
+        {
+            gallery?.TickLayout();
+        }
+
+        void Build(DispatcherScript dispatcher)
+        {
+            disp = dispatcher;
+            ArConUgUiDialogScaffold.EnsureOverlayCanvas(this, BarSortingOrder);
+
+            barRt = NewRect("Bar", transform);
+            barRt.anchorMin = new Vector2(0f, GameSettings.AwardsBarFromYPercent / 100f);
+            barRt.anchorMax = new Vector2(1f, GameSettings.AwardsBarToYPercent / 100f);
+            barImage = barRt.gameObject.AddComponent<Image>();
+            Button open = barRt.gameObject.AddComponent<Button>();
+            open.targetGraphic = barImage;
+            open.onClick.AddListener(ShowGallery);
+
+            RectTransform viewport = NewRect("Awards", barRt);
+            AwardsBarLayout.ApplyAwardsContentAnchors(viewport);
+            viewport.gameObject.AddComponent<RectMask2D>();
+            awardsContent = NewRect("Content", viewport);
+            awardsContent.anchorMin = Vector2.zero;
+            awardsContent.anchorMax = new Vector2(0f, 1f);
+            awardsContent.pivot = new Vector2(0f, 0.5f);
+            AwardsBarLayout.ApplyAwardRow(awardsContent.gameObject.AddComponent<HorizontalLayoutGroup>());
+            awardsContent.gameObject.AddComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+            ScrollRect scroll = viewport.gameObject.AddComponent<ScrollRect>();
+            scroll.horizontal = true;
+            scroll.vertical = false;
+            scroll.viewport = viewport;
+            scroll.content = awardsContent;
+
+            listMessageRt = NewRect("ListMessage", barRt);
+            AwardsBarLayout.ApplyListMessageAnchors(listMessageRt);
+            listMessageRt.gameObject.AddComponent<Image>().color = AwardsBarLayout.ListMessageBackground;
+            listMessageLabel = NewRect("Text", listMessageRt).gameObject.AddComponent<TextMeshProUGUI>();
+            RectTransform labelRt = listMessageLabel.rectTransform;
+            labelRt.anchorMin = Vector2.zero;
+            labelRt.anchorMax = Vector2.one;
+            labelRt.offsetMin = new Vector2(AwardsBarLayout.ListMessageHorizontalPadding, 0f);
+            labelRt.offsetMax = new Vector2(-AwardsBarLayout.ListMessageHorizontalPadding, 0f);
+            listMessageLabel.color = AwardsBarLayout.ListMessageColor;
+            listMessageLabel.alignment = TextAlignmentOptions.MidlineLeft;
+            listMessageLabel.textWrappingMode = TextWrappingModes.NoWrap;
+            listMessageLabel.overflowMode = TextOverflowModes.Ellipsis;
+            listMessageLabel.raycastTarget = false;
+            listMessageRt.gameObject.SetActive(false);
+
+            RefreshDisplay();
+        }
+
+        void ApplyLayout()
+        {
+            float ratio = disp.MyUserConf?.MyGameSettings?.MinimalYXRatioPercent ?? GameSettings.Standard().MinimalYXRatioPercent;
+            VirtualScreenUiLayout.ApplyHorizontalBounds(barRt, 0f, 1f, ratio);
+            ArConUgUiStyles.ApplySolidFill(barImage, ArConUiTheme.PanelBackground);
+        }
+
+        void ShowListMessage(string message)
+        {
+            listMessageRt.gameObject.SetActive(!string.IsNullOrEmpty(message));
+            if (string.IsNullOrEmpty(message))
+            {
+                return;
+            }
+
+            float barHeight = AwardsBarLayout.BarHeightFromVirtualScreen(Screen.height);
+            listMessageLabel.fontSize = AwardsBarLayout.CountFontSize(barHeight);
+            listMessageLabel.text = message;
+            float barWidth = barRt.rect.width;
+            AwardsBarLayout.ApplyListMessageWidth(
+                listMessageRt,
+                AwardsBarLayout.ListMessageChipWidth(listMessageLabel.preferredWidth, barWidth),
+                barWidth);
+        }
+
+        void ShowGallery()
+        {
+            if (gallery == null)
+            {
+                gallery = new AwardsGalleryOverlayPresenter(disp.transform, disp);
+            }
+            gallery.Show();
+        }
+
+        static RectTransform NewRect(string name, Transform parent)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.layer = 5;
+            go.transform.SetParent(parent, false);
+            return go.GetComponent<RectTransform>();
+        }
+
+        static void SetSize(RectTransform rt, float width, float height = -1f)
+        {
+            LayoutElement layout = rt.gameObject.AddComponent<LayoutElement>();
+            layout.minWidth = width;
+            layout.preferredWidth = width;
+            layout.preferredHeight = height < 0f ? width : height;
         }
     }
 }

@@ -77,6 +77,7 @@ namespace Assets.Scripts.Scenes.ArCon
 		{
 			AddFooterButton(HexLocalization.Get("tournament.list.join"), () => ui.Join.Open(null));
 			newButton = AddFooterButton(HexLocalization.Get("tournament.list.new"), OnNewTournament);
+			AddFooterButton(HexLocalization.Get("tournament.image.title"), () => ui.Library.Open());
 			AddFooterButton(HexLocalization.Get("dialog.close"), Close);
 		}
 

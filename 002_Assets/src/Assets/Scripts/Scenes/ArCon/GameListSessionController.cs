@@ -1,0 +1,137 @@
+using System.Collections;
+using Assets.Scripts.GameObjects;
+using UnityEngine;
+
+namespace Assets.Scripts.Scenes.ArCon
+{
+    /// <summary>
+    /// Plays a game list game by game; a sibling of <see cref="CompetitionSessionController"/>. The session plays a
+    /// copy of the list and keeps in it each solution found, so that saving offers the list with the progress made.
+    /// After the last game the end-of-game screen offers a new game as usual.
+    /// </summary>
+    public class GameListSessionController : MonoBehaviour
+    {
+        private DispatcherScript disp;
+        private int currentIndex;
+        private bool advancePending;
+
+        public GameList List { get; private set; }
+        public bool IsActive { get { return List != null; } }
+        public int GamesTotal { get { return List != null ? List.Count : 0; } }
+        public int CurrentIndex { get { return currentIndex; } }
+
+        public void Init(DispatcherScript dispatcher)
+        {
+            disp = dispatcher;
+        }
+
+        public void Begin(GameList list, string path = null)
+        {
+            if (list == null || list.Count == 0)
+                return;
+            var copy = new GameList { msg = list.msg };
+            foreach (Game game in list.games)
+                copy.games.Add(new Game(game));
+            List = copy;
+            currentIndex = 0;
+            advancePending = false;
+            StartCurrentGame();
+        }
+
+        public void Clear()
+        {
+            List = null;
+            currentIndex = 0;
+            advancePending = false;
+            AwardsBarController.SyncListMessage(disp);
+        }
+
+        public string ListMessageForDisplay()
+        {
+            return List != null ? List.msg : null;
+        }
+
+        /// <summary>Keeps the solution of the game just solved and, after the victory fanfare, starts the next one.</summary>
+        public IEnumerator HandleSolveRoutine(Game game)
+        {
+            if (!IsActive || advancePending || disp == null)
+                yield break;
+            if (GameSaveKindSupport.HasSolution(game))
+            {
+                Game played = List.games[currentIndex];
+                played.sol = new Game(game).sol;
+                played.StripState();
+            }
+            if (currentIndex + 1 >= List.Count)
+                yield break;
+
+            GameList playing = List;
+            advancePending = true;
+            yield return new WaitForSeconds(disp.GameAudioSCR != null ? disp.GameAudioSCR.VictoryFanfareDurationSeconds : 7f);
+            advancePending = false;
+            if (List != playing)
+                yield break;
+            disp.DismissEndOfGameUi();
+            currentIndex++;
+            StartCurrentGame();
+        }
+
+        public Game CaptureCurrentGameForSave(GameLogic gl, GameSaveKind kind, string msg)
+        {
+            if (gl == null || gl.CurrentGame == null)
+                return null;
+            if (kind == GameSaveKind.WithSolution && !gl.CheckSolutionAndWriteToGame())
+                return null;
+            var game = new Game(gl.CurrentGame);
+            if (kind == GameSaveKind.WithState)
+            {
+                if (gl.HasCompleteSolutionOnField())
+                    return null;
+                game.st = gl.CollectStateCellsFromPlayField();
+                if (!GameSaveKindSupport.HasState(game))
+                    return null;
+            }
+            game.ApplyLoadSaveKind(kind);
+            return game;
+        }
+
+        /// <summary>The list with the progress made: the solutions found, and the current game as it stands.</summary>
+        public GameList CaptureListForSave(GameLogic gl, GameSaveKind kind, string msg)
+        {
+            if (!IsActive)
+                return null;
+            var list = new GameList { msg = string.IsNullOrEmpty(msg) ? List.msg : GameMessage.Clamp(msg) };
+            foreach (Game game in List.games)
+                list.games.Add(new Game(game));
+            if (gl != null && gl.CurrentGame != null)
+            {
+                Game current = list.games[currentIndex];
+                if (gl.HasCompleteSolutionOnField() && gl.CheckSolutionAndWriteToGame())
+                {
+                    current.sol = new Game(gl.CurrentGame).sol;
+                    current.StripState();
+                }
+                else if (!GameSaveKindSupport.HasSolution(current))
+                {
+                    current.st = gl.CollectStateCellsFromPlayField();
+                }
+            }
+            if (kind == GameSaveKind.WithSolution && !list.IsSolved)
+                return null;
+            if (kind == GameSaveKind.WithState && (list.IsSolved || !GameSaveKindSupport.HasProgress(list)))
+                return null;
+            list.ApplyLoadSaveKind(kind);
+            return list;
+        }
+
+        private void StartCurrentGame()
+        {
+            var game = new Game(List.GetGameAt(currentIndex));
+            game.PrepareForListPlayRestore();
+            disp.PendingPresetGame = game;
+            disp.PendingEnterShowSolutionMode = false;
+            disp.SetMainStateGameMode(MainStateType.NewGame, GameModeType.Hexplayer);
+            AwardsBarController.SyncListMessage(disp);
+        }
+    }
+}

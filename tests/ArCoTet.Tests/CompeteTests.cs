@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using ArCoTet.Player;
+using Assets.Scripts.Auth;
+using Assets.Scripts.Conf;
+using Assets.Scripts.Scenes.ArCon;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using static Assets.Scripts.Auth.TournamentApi;
+
+namespace ArCoTet.Tests
+{
+    /// <summary>Competitions, tournaments, prize images, awards and game lists, played in the main scene.</summary>
+    public class CompeteTests
+    {
+        [Fact]
+        public void AnOwnerUploadsPrizeImagesAndCreatesAndEditsATournamentWithOne() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Server.LogIn("owner");
+            DispatcherScript disp = StartMain();
+            disp.OpenTournamentList();
+            Settle();
+            Tap("Prize images");
+            PickFile("big.png", new byte[PlatformImagePicker.MaxImageBytes + 1]);
+            Tap("Upload image");
+            Sees(Status, "The image file is too large.");
+            PickFile("cup.png", TournamentTests.Png);
+            Type("Image name", "Cup");
+            Tap("Upload image");
+            Sees(Status, "Image uploaded.");
+            Tap("Rename", row: "Cup");
+            Type("Image name", "Trophy");
+            Tap("Save");
+            Sees(Status, "Image renamed.");
+            Tap("Delete", row: "Trophy");
+            Assert.DoesNotContain("Trophy", Shown());
+            Tap("Close");
+
+            Tap("New tournament");
+            Tap("Save");
+            Sees(Status, "Please enter a name.");
+            Type("Name", "Friday");
+            Type("Prize name", "Golden cup");
+            Tap("Choose");
+            Type("Image name", "Cup");
+            Tap("Upload image");
+            Shows("Cup");
+            Tap("Private");
+            Choose("Level", "5");
+            Choose("Games per competition", "2");
+            Type("Largest target value", "40");
+            Tap("Save");
+            Sees(() => Shown()[0], "Friday");
+            Shows("Set Z · notation 10 · level 5 · 2 games");
+            Tap("Edit");
+            Type("Name", "Friday night");
+            Tap("Save");
+            Sees(() => Shown()[0], "Friday night");
+
+            Tournament saved = Assert.Single(Listed(FilterMine));
+            Assert.Equal((VisibilityPrivate, 5, 2, 40, "Golden cup"), (saved.visibility, saved.gen_level, saved.gen_task_count, saved.gen_max_target, saved.prize_name));
+        });
+
+        [Fact]
+        public void AManualRoundIsMadeFromSavedCreatorGames() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Tournament created = TournamentTests.Create("Friday", out _, "[[0,0,10]]");
+            DispatcherScript disp = StartMain();
+            Assert.True(PlayerLoop.RunUntil(() => UserSyncSession.Current != null, 10f));
+            UserConf saved = disp.MyUserConf;
+            saved.MyUserGames.Save("TetCreator/week/one", "{\"t\":[[2,2,9]],\"s\":[[1,1,4]],\"gl\":\"tet\"}");
+            saved.MyUserGames.Save("TetCreator/pair", new GameList { games = { Game.FromJson("{\"t\":[[0,0,7]],\"s\":[[1,1,3]]}"), Game.FromJson("{\"t\":[[3,3,8]],\"s\":[[1,1,3]]}") } }.ToJson());
+            saved.SaveUserGames();
+            disp.OpenTournamentDetail(created.id);
+            Settle();
+            Tap("Add competition");
+            Assert.Equal(new[] { "week/one", "pair (2)" }, Shown().TakeLast(2));
+            Type("Title", "Round 2");
+            Choose("Duration", "2 d");
+            Tap("Create");
+            Sees(Status, "Please choose at least one game.");
+            Tap("pair (2)");
+            Tap("week/one");
+            Tap("Create");
+            Shows("Round 2: open, 0/3 solved");
+
+            Server.Run(TournamentApi.Get(created.id, (r, d) =>
+            {
+                HistoryItem round = d.history.Single(h => h.title == "Round 2");
+                Assert.Equal(48, (round.ends_at - round.starts_at).Value.TotalHours);
+            }));
+        });
+
+        /// <summary>The main scene as the player builds it, online against the server stand-in.</summary>
+        internal static DispatcherScript StartMain()
+        {
+            Assert.True(Scenes.Build(Scenes.Main));
+            GServerConnectivityService.ProbeNow();
+            Assert.True(PlayerLoop.RunUntil(() => GServerConnectivityService.IsOnline, 10f));
+            return Commands.Find("Dispatcher").GetComponent<DispatcherScript>();
+        }
+
+        /// <summary>Taps, as the player's click command does, the active button or toggle with this label (in the list
+        /// row with this title, if given): of several, the topmost dialog's. Then the server's answers arrive.</summary>
+        internal static void Tap(string label, string row = null)
+        {
+            Selectable target = Active<Selectable>().Last(s => Label(s) == label
+                && (row == null || Label(s.transform.parent.GetComponent<Selectable>()) == row));
+            Assert.True(PlayerLoop.ClickHandler(target.gameObject, null));
+            Settle();
+        }
+
+        /// <summary>Types, as the player's type command does, into the field under this caption.</summary>
+        internal static void Type(string caption, string text)
+        {
+            Assert.True(PlayerLoop.TypeHandler(Under<TMP_InputField>(caption).gameObject, text));
+            Settle();
+        }
+
+        /// <summary>Picks an option of the dropdown under this caption, as click dropdown#option does.</summary>
+        internal static void Choose(string caption, string option)
+        {
+            Assert.True(PlayerLoop.ClickHandler(Under<TMP_Dropdown>(caption).gameObject, option));
+            Settle();
+        }
+
+        /// <summary>The file that the prize-image picker's open dialog (the Win32 stand-in) answers with.</summary>
+        internal static void PickFile(string name, byte[] bytes)
+        {
+            string path = Path.Combine(Environment.GetEnvironmentVariable("ARCOTET_DATA_DIR"), name);
+            File.WriteAllBytes(path, bytes);
+            Assert.Equal(0, setenv("ARCOTET_PICK_FILE", path, 1));
+        }
+
+        /// <summary>The texts of the topmost dialog's body, in order.</summary>
+        internal static List<string> Shown() => Body().GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToList();
+
+        internal static string Status() => Body().parent.parent.parent.parent.Find("Status").GetComponent<TMP_Text>().text;
+
+        private static Transform Body() => Active<ScrollRect>().Last().content;
+
+        private static T Under<T>(string caption) where T : Component =>
+            Active<T>().Last(c => c.transform.GetSiblingIndex() > 0
+                && c.transform.parent.GetChild(c.transform.GetSiblingIndex() - 1).GetComponent<TMP_Text>()?.text == caption);
+
+        private static IEnumerable<T> Active<T>() where T : Component =>
+            SceneManager.GetActiveScene().GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<T>());
+
+        private static string Label(Selectable s) =>
+            s == null ? null : (s.GetComponentInChildren<TMP_Text>() ?? s.transform.parent.GetComponentInChildren<TMP_Text>())?.text;
+
+        private static void Settle() => PlayerLoop.RunFor(0.5f);
+
+        internal static void Shows(string text) => Sees(() => Shown().Contains(text) ? text : string.Join(" | ", Shown()), text);
+
+        /// <summary>Waits (game time, while the server answers) until what is shown is as expected.</summary>
+        internal static void Sees(Func<string> shown, string expected)
+        {
+            PlayerLoop.RunUntil(() => shown() == expected, 20f);
+            Assert.Equal(expected, shown());
+        }
+
+        private static List<Tournament> Listed(string filter)
+        {
+            List<Tournament> list = null;
+            Server.Run(List(filter, (r, l) => list = l));
+            return list;
+        }
+
+        [DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
+    }
+}
