@@ -99,6 +99,50 @@ namespace ArCoTet.Tests
             }));
         });
 
+        [Fact]
+        public void APlayerJoinsByCodeAndByLinkAndFollowsTournamentsThatTheOwnerManages() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            Tournament monday = TournamentTests.Create("Monday", out _, "[[0,0,10]]");
+            Tournament friday = TournamentTests.Create("Friday", out _, "[[0,0,10]]");
+            AuthSession.Instance.Clear();
+            MainSceneTests.FirstStart();
+            DialogTests.Do("click MailboxButton");
+            Tap("Tournaments");
+            Shows("No tournaments found.");
+            Tap("Join with code");
+            Type("Invite code", friday.invite_code);
+            Tap("Join");
+            Sees(() => Shown()[0], "Friday");
+            Shows("Round 1: open, 0/1 solved");
+            Tap("Close");
+            Tap("Unsubscribe", row: "Friday");
+            Choose(null, "Not subscribed");
+            Shows("Friday");
+            Choose(null, "Subscribed");
+            Shows("No tournaments found.");
+            DialogTests.Do("link https://games.example/arcotet/play/current?t=" + monday.invite_code);
+            Shows("You are invited to this tournament:");
+            Shows("Monday");
+            Tap("Join");
+            Sees(() => Shown()[0], "Monday");
+
+            Server.LogIn("friday_owner", register: false);
+            Tap("Close");
+            Tap("Close");
+            Tap("Tournaments");
+            Choose(null, "My tournaments");
+            Tap("Friday");
+            Tap("Remove");
+            Shows("Members (1)");
+            Tap("New code");
+            Shows("Invite code: " + Assert.Single(Listed(FilterMine)).invite_code);
+            Assert.NotEqual(friday.invite_code, Listed(FilterMine)[0].invite_code);
+            Tap("Deactivate");
+            Tap("Activate");
+            Assert.True(Listed(FilterMine)[0].active);
+        });
+
         /// <summary>The main scene as the player builds it, online against the server stand-in.</summary>
         internal static DispatcherScript StartMain()
         {
@@ -118,14 +162,15 @@ namespace ArCoTet.Tests
             Settle();
         }
 
-        /// <summary>Types, as the player's type command does, into the field under this caption.</summary>
+        /// <summary>Types, as the player's type command does, into the field under this caption in the topmost dialog.</summary>
         internal static void Type(string caption, string text)
         {
             Assert.True(PlayerLoop.TypeHandler(Under<TMP_InputField>(caption).gameObject, text));
             Settle();
         }
 
-        /// <summary>Picks an option of the dropdown under this caption, as click dropdown#option does.</summary>
+        /// <summary>Picks an option of the dropdown under this caption (or the only one) in the topmost dialog, as click
+        /// dropdown#option does.</summary>
         internal static void Choose(string caption, string option)
         {
             Assert.True(PlayerLoop.ClickHandler(Under<TMP_Dropdown>(caption).gameObject, option));
@@ -148,7 +193,7 @@ namespace ArCoTet.Tests
         private static Transform Body() => Active<ScrollRect>().Last().content;
 
         private static T Under<T>(string caption) where T : Component =>
-            Active<T>().Last(c => c.transform.GetSiblingIndex() > 0
+            Body().GetComponentsInChildren<T>().Last(c => caption == null || c.transform.GetSiblingIndex() > 0
                 && c.transform.parent.GetChild(c.transform.GetSiblingIndex() - 1).GetComponent<TMP_Text>()?.text == caption);
 
         private static IEnumerable<T> Active<T>() where T : Component =>

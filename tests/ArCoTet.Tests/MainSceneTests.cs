@@ -32,7 +32,7 @@ namespace ArCoTet.Tests
         }
 
         /// <summary>A first start through its dialogs (language, device agreement, player name) until the game runs.</summary>
-        private static DispatcherScript FirstStart(string language = "en")
+        internal static DispatcherScript FirstStart(string language = "en")
         {
             DispatcherScript disp = Start();
             WaitFor("Language_" + language);
