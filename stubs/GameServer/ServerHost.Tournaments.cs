@@ -3,6 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Assets.Scripts.Conf;
+using Assets.Scripts.GameObjects;
+using Assets.Scripts.Scenes.ArCon;
 using Newtonsoft.Json.Linq;
 
 namespace ArCoTet.GameServer
@@ -375,26 +378,21 @@ namespace ArCoTet.GameServer
             }
         }
 
-        /// <summary>The plain default round: gen_task_count tasks with sources and a target drawn from the gen ranges on a
-        /// 5x5 field. It knows none of the game's rules, so a host that needs solvable tasks sets RoundGenerator.</summary>
+        /// <summary>The default round: gen_task_count games from the game's own generator (GameLogic.Generate, as the game
+        /// generates its own play), so that the rule solves each; unset value ranges take the game's defaults. A task keeps
+        /// its sol here; players get it without.</summary>
         IList<JObject> DefaultRound(JObject f)
         {
-            int level = Int(f, "gen_level") ?? 3, mode = Int(f, "gen_targeting_mode") ?? 0;
-            int minSource = Int(f, "gen_min_source") ?? 1, maxSource = Math.Max(minSource, Int(f, "gen_max_source") ?? 9);
-            int minTarget = Int(f, "gen_min_target") ?? 10, maxTarget = Math.Max(minTarget, Int(f, "gen_max_target") ?? 10 * (level + 1));
+            GameSettings defaults = new GameSettings();
             var tasks = new List<JObject>();
             for (int i = 0; i < (Int(f, "gen_task_count") ?? 3); i++)
             {
-                var cells = Enumerable.Range(0, 25).OrderBy(_ => random.Next()).Take(3 + Math.Min(level / 2, 5)).ToList();
-                var sources = new JArray(cells.Skip(1).Select(c => new JArray(c % 5, c / 5, random.Next(minSource, maxSource + 1))));
-                int value = random.Next(minTarget, maxTarget + 1);
-                var target = mode == 1 ? new JArray(cells[0] % 5, cells[0] / 5) : mode == 2 ? new JArray(value) : new JArray(cells[0] % 5, cells[0] / 5, value);
-                var task = new JObject { ["t"] = new JArray((object)target), ["s"] = sources };
-                if (Str(f, "gen_representation") != "10") task["r"] = Str(f, "gen_representation");
-                if (Str(f, "gen_number_set") != "Z") task["n"] = Str(f, "gen_number_set");
-                if (mode != 0) task["tm"] = mode;
-                if (!string.IsNullOrEmpty(Str(f, "gen_logic")) && Str(f, "gen_logic") != "hex") task["gl"] = Str(f, "gen_logic");
-                tasks.Add(task);
+                Game game = GameLogic.Generate(Int(f, "gen_level") ?? 3,
+                    Int(f, "gen_min_source") ?? defaults.MinSourceValue, Int(f, "gen_max_source") ?? defaults.MaxSourceValue,
+                    Int(f, "gen_min_target") ?? defaults.MinTargetValue, Int(f, "gen_max_target") ?? defaults.MaxTargetValue,
+                    Str(f, "gen_number_set") ?? "Z", Str(f, "gen_representation") ?? "10",
+                    (TargetingMode)(Int(f, "gen_targeting_mode") ?? 0), random);
+                tasks.Add(JObject.Parse(game.ToJson()));
             }
             return tasks;
         }

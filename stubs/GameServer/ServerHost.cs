@@ -119,6 +119,8 @@
 // only), prize_collectible_code, prize_collectible_name, prize_image_url, current_competition_id (0 = none),
 // current_competition_ends_at}. An auto tournament gets one round per period (its key: 2026-05-14, 2026-W20,
 // 2026-05, 2026-Q2, 2026) with gen_task_count tasks from RoundGenerator; a manual round starts when it is added.
+// RoundGenerator's default is the game's own generator, GameLogic.Generate (this stand-in references the game's
+// assembly for it), called with the tournament's gen_* settings: every task it makes is solvable by the game's rule.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -168,7 +170,7 @@ namespace ArCoTet.GameServer
 
         /// <summary>Makes the tasks of an auto tournament's round from the tournament's fields (gen_number_set,
         /// gen_representation, gen_logic, gen_targeting_mode, gen_min/max_source, gen_min/max_target, gen_level,
-        /// gen_task_count); each task is a game JSON object ({t, s, r?, n?, tm?, gl?}). Null = the plain default.</summary>
+        /// gen_task_count); each task is a game JSON object ({t, s, r?, n?, tm?, gl?}). Null = the game's generator.</summary>
         public Func<JObject, IList<JObject>> RoundGenerator { get; set; }
 
         /// <summary>The e-mails sent so far (verify and reset tokens).</summary>

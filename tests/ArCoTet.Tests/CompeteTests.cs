@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using ArCoTet.Player;
 using Assets.Scripts.Auth;
 using Assets.Scripts.Conf;
+using Assets.Scripts.GameObjects;
 using Assets.Scripts.Scenes.ArCon;
 using TMPro;
 using UnityEngine;
@@ -143,6 +144,50 @@ namespace ArCoTet.Tests
             Assert.True(Listed(FilterMine)[0].active);
         });
 
+        [Fact]
+        public void TheMailboxStartsARoundWhoseTasksSolvedInOrderGrantThePrizeShownOnTheAwardsBar() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            var random = new System.Random(7);
+            Game[] tasks = { Generated(random), Generated(random) };
+            Tournament friday = TournamentTests.Create("Friday", out PrizeImage prize);
+            Server.Run(CreateManualCompetition(friday.id, "Round 1", 24, tasks, r => Assert.True(r.Success)));
+            AuthSession.Instance.Clear();
+            DispatcherScript disp = MainSceneTests.FirstStart();
+            Server.Run(Join(friday.invite_code, (r, t) => Assert.True(r.Success)));
+
+            DialogTests.Do("click MailboxButton");
+            Shows("Round 1");
+            Shows("Friday · Not started · 23 h 59 min left");
+            DialogTests.Do("key Escape");
+            Assert.False(disp.IsCompetitionMailboxVisible);
+            DialogTests.Do("click MailboxButton");
+            Tap("Round 1");
+            foreach (Game task in tasks)
+            {
+                Assert.True(PlayerLoop.RunUntil(() => disp.GameControllerSCR.MyGameLogic.CurrentGame.t[0].SequenceEqual(task.t[0]), 20f));
+                Assert.Matches("GameMessageBar/.* text \"Friday · [-0-9]+ · game " + (Array.IndexOf(tasks, task) + 1) + " of 2\"", DialogTests.Dump());
+                foreach (int[] cell in task.sol)
+                {
+                    GameplayTests.Play(cell[0], cell[1], cell[2]);
+                }
+            }
+            Assert.True(PlayerLoop.RunUntil(() => !disp.CompetitionSessionSCR.IsActive, 20f));
+            Assert.True(PlayerLoop.RunUntil(() => DialogTests.Dump().Contains("AwardsBar/Bar/Awards/Content/Award_" + prize.code + "/Count"), 20f));
+            DialogTests.Do("click Dispatcher/UpperMenuController/AwardsBar/Bar");
+            Shows("Golden cup  x1");
+            DialogTests.Do("click CloseAwardsGallery");
+            DialogTests.Do("click MailboxButton");
+            Assert.True(PlayerLoop.RunUntil(() => disp.IsCompetitionMailboxVisible, 10f));
+            Assert.Matches("CompetitionMailboxPanel/Empty .* text \"No competitions right now.\"", DialogTests.Dump());
+            Tap("Close");
+            Assert.False(disp.IsCompetitionMailboxVisible);
+        });
+
+        /// <summary>A game of the game's own generator, level 1, with its solution.</summary>
+        internal static Game Generated(System.Random random) =>
+            GameLogic.Generate(1, 0, 7, 0, 100, "Z", "10", TargetingMode.ValueAndPosition, random);
+
         /// <summary>The main scene as the player builds it, online against the server stand-in.</summary>
         internal static DispatcherScript StartMain()
         {
@@ -200,7 +245,7 @@ namespace ArCoTet.Tests
             SceneManager.GetActiveScene().GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<T>());
 
         private static string Label(Selectable s) =>
-            s == null ? null : (s.GetComponentInChildren<TMP_Text>() ?? s.transform.parent.GetComponentInChildren<TMP_Text>())?.text;
+            s == null ? null : (s.GetComponentInChildren<TMP_Text>() ?? (s is Toggle ? s.transform.parent.GetComponentInChildren<TMP_Text>() : null))?.text;
 
         private static void Settle() => PlayerLoop.RunFor(0.5f);
 

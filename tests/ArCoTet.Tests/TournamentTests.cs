@@ -40,7 +40,7 @@ namespace ArCoTet.Tests
         /// <summary>The header of a 3 x 2 PNG: all that the stand-ins read of an image.</summary>
         internal static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 3, 0, 0, 0, 2 };
 
-        /// <summary>A logged-in owner's private manual tournament with a prize image and one round of these tasks.</summary>
+        /// <summary>A logged-in owner's private manual tournament with a prize image and one round of these tasks (if any).</summary>
         internal static Tournament Create(string name, out PrizeImage image, params string[] targets)
         {
             Server.LogIn(name.ToLowerInvariant() + "_owner");
@@ -51,7 +51,10 @@ namespace ArCoTet.Tests
             Tournament created = null;
             Server.Run(TournamentApi.Create(draft, (r, t) => created = t));
             var tasks = targets.Select(t => Game.FromJson("{\"t\":" + t + ",\"s\":[[1,0,4],[0,1,6]],\"gl\":\"tet\"}")).ToList();
-            Server.Run(CreateManualCompetition(created.id, "Round 1", 24, tasks, r => Assert.True(r.Success)));
+            if (tasks.Count > 0)
+            {
+                Server.Run(CreateManualCompetition(created.id, "Round 1", 24, tasks, r => Assert.True(r.Success)));
+            }
             return created;
         }
 

@@ -7,7 +7,7 @@ namespace Assets.Scripts.Scenes.ArCon
     /// <summary>
     /// Plays a game list game by game; a sibling of <see cref="CompetitionSessionController"/>. The session plays a
     /// copy of the list and keeps in it each solution found, so that saving offers the list with the progress made.
-    /// After the last game the end-of-game screen offers a new game as usual.
+    /// After the last game the end-of-game screen offers a new game.
     /// </summary>
     public class GameListSessionController : MonoBehaviour
     {
@@ -63,7 +63,10 @@ namespace Assets.Scripts.Scenes.ArCon
                 played.StripState();
             }
             if (currentIndex + 1 >= List.Count)
+            {
+                disp.GameControllerSCR?.ShowEndOfGameOverlay();
                 yield break;
+            }
 
             GameList playing = List;
             advancePending = true;
