@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using ArCoTet.Player;
 using Assets.Scripts.Auth;
+using Assets.Scripts.Auth.CollectibleApi;
 using Assets.Scripts.Conf;
 using Assets.Scripts.GameObjects;
 using Assets.Scripts.Scenes.ArCon;
@@ -165,15 +166,14 @@ namespace ArCoTet.Tests
             Tap("Round 1");
             foreach (Game task in tasks)
             {
-                Assert.True(PlayerLoop.RunUntil(() => disp.GameControllerSCR.MyGameLogic.CurrentGame.t[0].SequenceEqual(task.t[0]), 20f));
+                OnField(disp, task);
                 Assert.Matches("GameMessageBar/.* text \"Friday · [-0-9]+ · game " + (Array.IndexOf(tasks, task) + 1) + " of 2\"", DialogTests.Dump());
-                foreach (int[] cell in task.sol)
-                {
-                    GameplayTests.Play(cell[0], cell[1], cell[2]);
-                }
+                Assert.DoesNotContain("AwardsBar", DialogTests.Dump());
+                Solve(disp, task);
             }
             Assert.True(PlayerLoop.RunUntil(() => !disp.CompetitionSessionSCR.IsActive, 20f));
-            Assert.True(PlayerLoop.RunUntil(() => DialogTests.Dump().Contains("AwardsBar/Bar/Awards/Content/Award_" + prize.code + "/Count"), 20f));
+            string award = "AwardsBar/Bar/Awards/Content/Award_" + prize.code + "/Count .* text \"1\"";
+            Assert.True(PlayerLoop.RunUntil(() => System.Text.RegularExpressions.Regex.IsMatch(DialogTests.Dump(), award), 20f));
             DialogTests.Do("click Dispatcher/UpperMenuController/AwardsBar/Bar");
             Shows("Golden cup  x1");
             DialogTests.Do("click CloseAwardsGallery");
@@ -183,6 +183,99 @@ namespace ArCoTet.Tests
             Tap("Close");
             Assert.False(disp.IsCompetitionMailboxVisible);
         });
+
+        [Fact]
+        public void AGameListFromALinkIsPlayedGameByGameWithItsMessageOnTheAwardsBar() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            var random = new System.Random(3);
+            Game[] games = { Generated(random), Generated(random) };
+            var list = new GameList { msg = "Warm-up" };
+            list.games.AddRange(games.Select(g => new Game(g) { sol = null }));
+            string id = server.PublishGameList(list.ToJson());
+            DispatcherScript disp = MainSceneTests.FirstStart();
+            DialogTests.Do("link https://games.example/arcotet/play/current?gl=" + id);
+            foreach (Game game in games)
+            {
+                OnField(disp, game);
+                Assert.Matches("AwardsBar/Bar/ListMessage/Text .* text \"Warm-up\"", DialogTests.Dump());
+                Solve(disp, game);
+            }
+            Assert.True(PlayerLoop.RunUntil(() => disp.transform.Find("EndOfGameOverlay").GetComponent<EndOfGameOverlayController>().IsVisible, 20f));
+            Assert.True(disp.GameListSessionSCR.List.IsSolved);
+        });
+
+        [Fact]
+        public void ListProgressIsSavedAsStateUntilEveryGameIsSolvedAndThenWithTheSolutions() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            var random = new System.Random(5);
+            Game[] games = { Generated(random), Generated(random) };
+            DispatcherScript disp = MainSceneTests.FirstStart();
+            var list = new GameList { msg = "Two" };
+            list.games.AddRange(games.Select(g => new Game(g) { sol = null }));
+            disp.MenuControllerSCR.StartGameListPlay(list);
+            GameListSessionController session = disp.GameListSessionSCR;
+            Solve(disp, games[0]);
+            OnField(disp, games[1]);
+            GameLogic gl = disp.GameControllerSCR.MyGameLogic;
+            Assert.Null(session.CaptureListForSave(gl, GameSaveKind.WithSolution, null));
+            Assert.Null(session.CaptureCurrentGameForSave(gl, GameSaveKind.WithState, null));
+            int[] first = games[1].sol[0];
+            GameplayTests.Play(first[0], first[1], first[2]);
+
+            GameList saved = session.CaptureListForSave(gl, GameSaveKind.WithState, "Mine");
+            Assert.Equal(("Mine", null), (saved.msg, saved.games[0].sol));
+            Assert.Equal(games[0].sol, saved.games[0].st);
+            Assert.Equal(new[] { first }, saved.games[1].st);
+            Assert.Equal(new[] { first }, session.CaptureCurrentGameForSave(gl, GameSaveKind.WithState, null).st);
+            Assert.Null(session.CaptureCurrentGameForSave(gl, GameSaveKind.WithSolution, null));
+            GameplayTests.Play(games[1].sol[1][0], games[1].sol[1][1], games[1].sol[1][2]);
+            Assert.True(session.CaptureListForSave(gl, GameSaveKind.WithSolution, null).IsSolved);
+        });
+
+        [Fact]
+        public void AwardsAreCountedPerTournamentNewestFirstAndARoundShowsItsProgressAndTimeLeft() => Sandbox.Run(static () =>
+        {
+            HexLocalization.Initialize("en");
+            var old = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            AwardsBarController.ApplyGrantedAward("cup", 2);
+            AwardsBarController.ApplyGrantedAward("CUP", 1);
+            CollectibleEntry cup = Assert.Single(AwardsBarController.CachedEntries);
+            Assert.Equal(3, cup.quantity);
+            cup.sources.Add(new CollectibleSource { tournament_id = 4, tournament_name = "Friday", prize_name = "Golden cup", quantity = 2, last_granted_at = old });
+            var medal = new CollectibleEntry { code = "medal", name = "Medal", quantity = 1, last_granted_at = old.AddDays(1) };
+            Assert.Equal(new[] { ("cup", "cup", 1, 0), ("medal", "Medal", 1, 0), ("cup", "Golden cup", 2, 4), ("coins", "coins", 5, 0) },
+                AwardsDisplayList.SplitByTournament(AwardsDisplayList.Build(new[] { cup, medal }, 5))
+                    .Select(r => (r.code, r.name, r.quantity, AwardsDisplayList.TournamentId(r))));
+
+            var round = new CompetitionApi.ActiveCompetition { games_total = 3, next_seq = 1, ends_at = DateTime.UtcNow.AddHours(50.5) };
+            Assert.Equal("Not started", CompetitionMailboxOverlayPresenter.FormatProgressStatus(round));
+            round.started_at = DateTime.UtcNow;
+            Assert.Equal("Started", CompetitionMailboxOverlayPresenter.FormatProgressStatus(round));
+            round.next_seq = 3;
+            Assert.Equal("2 of 3 solved", CompetitionMailboxOverlayPresenter.FormatProgressStatus(round));
+            Assert.Equal("2 d 2 h", CompetitionMailboxOverlayPresenter.FormatCountdown(round.ends_at));
+            Assert.Equal("1 h 29 min", CompetitionMailboxOverlayPresenter.FormatCountdown(DateTime.UtcNow.AddMinutes(90)));
+            Assert.Equal("1 min", CompetitionMailboxOverlayPresenter.FormatCountdown(DateTime.UtcNow.AddMinutes(-5)));
+        });
+
+        /// <summary>Waits until the game is on the field and a moment more, as a user looks at it before playing.</summary>
+        private static void OnField(DispatcherScript disp, Game game)
+        {
+            Assert.True(PlayerLoop.RunUntil(() => disp.GameControllerSCR.MyGameLogic.CurrentGame.t[0].SequenceEqual(game.t[0]), 20f));
+            PlayerLoop.RunFor(1f);
+        }
+
+        /// <summary>Sets the cells of the game's solution on the field, as a user would.</summary>
+        private static void Solve(DispatcherScript disp, Game game)
+        {
+            OnField(disp, game);
+            foreach (int[] cell in game.sol)
+            {
+                GameplayTests.Play(cell[0], cell[1], cell[2]);
+            }
+        }
 
         /// <summary>A game of the game's own generator, level 1, with its solution.</summary>
         internal static Game Generated(System.Random random) =>

@@ -123,6 +123,12 @@ namespace Assets.Scripts.Scenes.ArCon
                 return null;
             if (kind == GameSaveKind.WithState && (list.IsSolved || !GameSaveKindSupport.HasProgress(list)))
                 return null;
+            if (kind == GameSaveKind.WithState)
+            {
+                // A solved game's progress is its solution, kept as state cells as when it is played again.
+                foreach (Game game in list.games)
+                    game.PrepareForListPlayRestore();
+            }
             list.ApplyLoadSaveKind(kind);
             return list;
         }
