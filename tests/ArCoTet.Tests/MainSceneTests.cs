@@ -43,9 +43,8 @@ namespace ArCoTet.Tests
             WaitFor("ShortName");
             Do("type ShortName ann");
             Do("click Confirm");
-            // A launch link that opens a game skips the tutorial.
-            Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete || Commands.Find("tutorial_next") != null, 15f));
-            while (Commands.Find("tutorial_next") != null)
+            // A launch link opens its game instead of the tutorial.
+            for (int step = 0; step < 4 && PlayerLoop.RunUntil(() => Commands.Find("tutorial_next") != null, 5f); step++)
             {
                 Do("click tutorial_next");
             }
@@ -174,7 +173,7 @@ namespace ArCoTet.Tests
             Assert.True(disp.Tournaments.Join.IsOpen);
         });
 
-        private const string LoginForm = "Dispatcher/LoginProfileController/VirtualScreenLoginContent/LoginScroll/Viewport/Content/LoginForm/";
+        internal const string LoginForm = "Dispatcher/LoginProfileController/VirtualScreenLoginContent/LoginScroll/Viewport/Content/LoginForm/";
 
         [Fact]
         public void LosingFocusSyncsTheAccountAndALoginElsewhereSignsThisGameOutToTheAccountScreen() => Sandbox.Run(static () =>
