@@ -43,12 +43,13 @@ namespace ArCoTet.Tests
             WaitFor("ShortName");
             Do("type ShortName ann");
             Do("click Confirm");
-            // A launch link opens its game instead of the tutorial.
-            for (int step = 0; step < 4 && PlayerLoop.RunUntil(() => Commands.Find("tutorial_next") != null, 5f); step++)
+            // The first-run tutorial's steps, unless a launch link owns the first screen.
+            while (PlayerLoop.RunUntil(() => disp.IsStartupComplete || Commands.Find("tutorial_next") != null, 15f)
+                && !disp.IsStartupComplete)
             {
                 Do("click tutorial_next");
             }
-            Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete, 15f));
+            Assert.True(disp.IsStartupComplete);
             return disp;
         }
 
@@ -60,7 +61,7 @@ namespace ArCoTet.Tests
             Sandbox.Run(static () =>
             {
                 DispatcherScript disp = FirstStart("de");
-                Assert.True(disp.GameControllerGO.activeSelf);
+                Assert.True(disp.GameControllerGO.activeSelf && disp.GameControllerSCR.MyGameLogic.CurrentGame != null);
                 string dump = Dump();
                 Assert.Matches("Bar/Text/User .* text \"ann#\\d{4}\"", dump);
                 Assert.Matches("Bar/Text/Level .* text \"Stufe 1\"", dump);
@@ -133,12 +134,18 @@ namespace ArCoTet.Tests
             Do("click MenuButton");
             Do("click B_BackToGame");
             Assert.True(disp.GameControllerGO.activeSelf && !disp.MenuControllerGO.activeSelf);
+            Game before = disp.GameControllerSCR.MyGameLogic.CurrentGame;
             Do("click MenuButton");
             Do("click B_NewGame");
             Assert.Equal((MainStateType.InGame, GameModeType.Hexplayer), (disp.MainState, disp.GameMode));
+            Assert.NotSame(before, disp.GameControllerSCR.MyGameLogic.CurrentGame);
             Assert.True(disp.GameControllerGO.activeSelf);
 
             Do("click MenuButton");
+            Do("click B_ShowSolution");
+            Assert.NotNull(Commands.Find("FeatureLockedPanel"));
+            Do("click FeatureLockedClose");
+            Assert.False(disp.GameControllerSCR.MyGameLogic.IsShowSolutionMode);
             Do("click B_CreatorPlayer");
             Assert.NotNull(Commands.Find("FeatureLockedPanel"));
             Assert.Equal(GameModeType.Hexplayer, disp.GameMode);
@@ -161,17 +168,19 @@ namespace ArCoTet.Tests
             using var server = Server.Start();
             Application.absoluteURL = GameShareCodec.BuildShareUrl("{\"t\":[[0,0,10]],\"s\":[[1,0,4],[0,1,6]]}");
             DispatcherScript disp = FirstStart();
-            Assert.Equal(10, disp.PendingPresetGame.t[0][2]);
+            Assert.Equal(10, Target(disp));
 
             UrlShortsApi.CreateResult created = null;
             Server.Run(UrlShortsApi.Create("?" + GameShareCodec.ExtractQueryTarget(
                 GameShareCodec.BuildShareUrl("{\"t\":[[0,0,12]],\"s\":[[1,0,4],[0,1,8]]}")), (r, c) => created = c));
             Do("link " + GameShareCodec.BuildShortShareUrl(created.short_id));
-            Assert.True(PlayerLoop.RunUntil(() => disp.PendingPresetGame.t[0][2] == 12, 5f));
+            Assert.True(PlayerLoop.RunUntil(() => Target(disp) == 12, 5f));
 
             Do("link https://games.example/arcotet/play/current?t=FRIDAY42");
             Assert.True(disp.Tournaments.Join.IsOpen);
         });
+
+        private static int Target(DispatcherScript disp) => disp.GameControllerSCR.MyGameLogic.CurrentGame.t[0][2];
 
         internal const string LoginForm = "Dispatcher/LoginProfileController/VirtualScreenLoginContent/LoginScroll/Viewport/Content/LoginForm/";
 
@@ -185,21 +194,24 @@ namespace ArCoTet.Tests
             Do("type " + LoginForm + "auth_field_login/Inner bob");
             Do("type " + LoginForm + "auth_field_password/Inner " + Server.Password("bob"));
             Do("click " + LoginForm + "auth_login");
-            Assert.True(PlayerLoop.RunUntil(() => AuthSession.Instance.CurrentUser?.username == "bob" && !UserSyncService.IsSyncing, 10f));
+            // The login's last step, after its sync (leaving the screen earlier would stop that sync).
+            Assert.True(PlayerLoop.RunUntil(() => Dump().Contains(HexLocalization.Get("auth.status_logged_in")), 10f));
+            Assert.Matches("Bar/Text/User .* text \"bob\"", Dump());
             Do("key Escape");
 
             disp.MyUserConf.MyGameSettings.CurrentGameLevel = 4;
             disp.MyUserConf.SaveGameSettings();
             Assert.True(UserSyncService.PendingCount > 0);
             Do("focus off");
-            Assert.True(PlayerLoop.RunUntil(() => UserSyncService.PendingCount == 0, 1f));
+            // Sooner than the 2 s that an edit waits before it syncs by itself.
+            Assert.True(PlayerLoop.RunUntil(() => UserSyncService.PendingCount == 0, 1.5f));
 
             var elsewhere = new ApiLoginRequest { login = "bob", password = Server.Password("bob"), device_id = "elsewhere" };
             Assert.True(Server.Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(elsewhere), cb, false)).Success);
             Do("focus on");
             Do("focus off");
-            Assert.True(PlayerLoop.RunUntil(() => !AuthSession.Instance.IsLoggedIn && disp.LoginProfileControllerGO.activeSelf, 10f));
-            Assert.Contains(HexLocalization.Get("auth.status_session_taken_over"), Dump());
+            Assert.True(PlayerLoop.RunUntil(() => Dump().Contains(HexLocalization.Get("auth.status_session_taken_over")), 10f));
+            Assert.True(!AuthSession.Instance.IsLoggedIn && disp.LoginProfileControllerGO.activeSelf);
         });
     }
 }
