@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using ArCoTet.Player;
+using Assets.Scripts.App;
 using Assets.Scripts.Auth;
 using Assets.Scripts.Auth.CollectibleApi;
 using Assets.Scripts.Conf;
@@ -138,8 +139,16 @@ namespace ArCoTet.Tests
             Tap("Remove");
             Shows("Members (1)");
             Tap("New code");
-            Shows("Invite code: " + Assert.Single(Listed(FilterMine)).invite_code);
-            Assert.NotEqual(friday.invite_code, Listed(FilterMine)[0].invite_code);
+            string code = Assert.Single(Listed(FilterMine)).invite_code;
+            Shows("Invite code: " + code);
+            Assert.NotEqual(friday.invite_code, code);
+            Tap("Copy link");
+            Sees(Status, "Invite link copied.");
+            Assert.EndsWith("?t=" + code, GUIUtility.systemCopyBuffer);
+            Tap("QR code");
+            Assert.Matches("UserGamesQrOverlay/.*QrImage .*texture [0-9]+x[0-9]+", DialogTests.Dump());
+            Assert.Contains("text \"" + code + "  ·  " + GUIUtility.systemCopyBuffer + "\"", DialogTests.Dump());
+            DialogTests.Do("click UserGamesQrOverlay");
             Tap("Deactivate");
             Tap("Activate");
             Assert.True(Listed(FilterMine)[0].active);
@@ -160,15 +169,17 @@ namespace ArCoTet.Tests
             DialogTests.Do("click MailboxButton");
             Shows("Round 1");
             Shows("Friday · Not started · 23 h 59 min left");
+            Tap("Round 1");
+            OnField(disp, tasks[0]);
+            DialogTests.Do("click MailboxButton");
+            Shows("Friday · Started · 23 h 59 min left");
             DialogTests.Do("key Escape");
             Assert.False(disp.IsCompetitionMailboxVisible);
-            DialogTests.Do("click MailboxButton");
-            Tap("Round 1");
             foreach (Game task in tasks)
             {
                 OnField(disp, task);
                 Assert.Matches("GameMessageBar/.* text \"Friday · [-0-9]+ · game " + (Array.IndexOf(tasks, task) + 1) + " of 2\"", DialogTests.Dump());
-                Assert.DoesNotContain("AwardsBar", DialogTests.Dump());
+                Assert.DoesNotContain("AwardsBar/", DialogTests.Dump());
                 Solve(disp, task);
             }
             Assert.True(PlayerLoop.RunUntil(() => !disp.CompetitionSessionSCR.IsActive, 20f));
@@ -206,15 +217,19 @@ namespace ArCoTet.Tests
         });
 
         [Fact]
-        public void ListProgressIsSavedAsStateUntilEveryGameIsSolvedAndThenWithTheSolutions() => Sandbox.Run(static () =>
+        public void AListFromTheSavedGamesIsPlayedAndItsProgressSavedAsStateUntilEveryGameIsSolved() => Sandbox.Run(static () =>
         {
             using var server = Server.Start();
             var random = new System.Random(5);
             Game[] games = { Generated(random), Generated(random) };
+            LicenseService.SetTestTier(LicenseTier.Premium);
             DispatcherScript disp = MainSceneTests.FirstStart();
             var list = new GameList { msg = "Two" };
             list.games.AddRange(games.Select(g => new Game(g) { sol = null }));
-            disp.MenuControllerSCR.StartGameListPlay(list);
+            disp.MyUserConf.MyUserGames.Save("TetCreator/two", list.ToJson());
+            DialogTests.Do("click GameManagerButton");
+            DialogTests.Do("drag TetCreator/two FieldZone");
+            DialogTests.Do("click ContextOk");
             GameListSessionController session = disp.GameListSessionSCR;
             Solve(disp, games[0]);
             OnField(disp, games[1]);
