@@ -26,10 +26,10 @@ namespace ArCoTet.Tests
         public void AnOwnerUploadsPrizeImagesAndCreatesAndEditsATournamentWithOne() => Sandbox.Run(static () =>
         {
             using var server = Server.Start();
+            MainSceneTests.FirstStart();
             Server.LogIn("owner");
-            DispatcherScript disp = StartMain();
-            disp.OpenTournamentList();
-            Settle();
+            DialogTests.Do("click MailboxButton");
+            Tap("Tournaments");
             Tap("Prize images");
             PickFile("big.png", new byte[PlatformImagePicker.MaxImageBytes + 1]);
             Tap("Upload image");
@@ -75,15 +75,14 @@ namespace ArCoTet.Tests
         public void AManualRoundIsMadeFromSavedCreatorGames() => Sandbox.Run(static () =>
         {
             using var server = Server.Start();
+            DispatcherScript disp = MainSceneTests.FirstStart();
             Tournament created = TournamentTests.Create("Friday", out _, "[[0,0,10]]");
-            DispatcherScript disp = StartMain();
-            Assert.True(PlayerLoop.RunUntil(() => UserSyncSession.Current != null, 10f));
-            UserConf saved = disp.MyUserConf;
-            saved.MyUserGames.Save("TetCreator/week/one", "{\"t\":[[2,2,9]],\"s\":[[1,1,4]],\"gl\":\"tet\"}");
-            saved.MyUserGames.Save("TetCreator/pair", new GameList { games = { Game.FromJson("{\"t\":[[0,0,7]],\"s\":[[1,1,3]]}"), Game.FromJson("{\"t\":[[3,3,8]],\"s\":[[1,1,3]]}") } }.ToJson());
-            saved.SaveUserGames();
-            disp.OpenTournamentDetail(created.id);
-            Settle();
+            disp.MyUserConf.MyUserGames.Save("TetCreator/week/one", "{\"t\":[[2,2,9]],\"s\":[[1,1,4]],\"gl\":\"tet\"}");
+            disp.MyUserConf.MyUserGames.Save("TetCreator/pair", new GameList { games = { Game.FromJson("{\"t\":[[0,0,7]],\"s\":[[1,1,3]]}"), Game.FromJson("{\"t\":[[3,3,8]],\"s\":[[1,1,3]]}") } }.ToJson());
+            DialogTests.Do("click MailboxButton");
+            Tap("Tournaments");
+            Choose(null, "My tournaments");
+            Tap("Friday");
             Tap("Add competition");
             Assert.Equal(new[] { "week/one", "pair (2)" }, Shown().TakeLast(2));
             Type("Title", "Round 2");
@@ -293,30 +292,23 @@ namespace ArCoTet.Tests
         }
 
         /// <summary>A game of the game's own generator, level 1, with its solution.</summary>
-        internal static Game Generated(System.Random random) =>
+        private static Game Generated(System.Random random) =>
             GameLogic.Generate(1, 0, 7, 0, 100, "Z", "10", TargetingMode.ValueAndPosition, random);
 
-        /// <summary>The main scene as the player builds it, online against the server stand-in.</summary>
-        internal static DispatcherScript StartMain()
-        {
-            Assert.True(Scenes.Build(Scenes.Main));
-            GServerConnectivityService.ProbeNow();
-            Assert.True(PlayerLoop.RunUntil(() => GServerConnectivityService.IsOnline, 10f));
-            return Commands.Find("Dispatcher").GetComponent<DispatcherScript>();
-        }
-
         /// <summary>Taps, as the player's click command does, the active button or toggle with this label (in the list
-        /// row with this title, if given): of several, the topmost dialog's. Then the server's answers arrive.</summary>
-        internal static void Tap(string label, string row = null)
+        /// row with this title, if given; waiting while it loads): of several, the topmost dialog's. Then the server's
+        /// answers arrive.</summary>
+        private static void Tap(string label, string row = null)
         {
-            Selectable target = Active<Selectable>().Last(s => Label(s) == label
-                && (row == null || Label(s.transform.parent.GetComponent<Selectable>()) == row));
+            Selectable target = null;
+            Assert.True(PlayerLoop.RunUntil(() => (target = Active<Selectable>().LastOrDefault(s => Label(s) == label
+                && (row == null || Label(s.transform.parent.GetComponent<Selectable>()) == row))) != null, 20f), label + " did not show");
             Assert.True(PlayerLoop.ClickHandler(target.gameObject, null));
             Settle();
         }
 
         /// <summary>Types, as the player's type command does, into the field under this caption in the topmost dialog.</summary>
-        internal static void Type(string caption, string text)
+        private static void Type(string caption, string text)
         {
             Assert.True(PlayerLoop.TypeHandler(Under<TMP_InputField>(caption).gameObject, text));
             Settle();
@@ -324,14 +316,14 @@ namespace ArCoTet.Tests
 
         /// <summary>Picks an option of the dropdown under this caption (or the only one) in the topmost dialog, as click
         /// dropdown#option does.</summary>
-        internal static void Choose(string caption, string option)
+        private static void Choose(string caption, string option)
         {
             Assert.True(PlayerLoop.ClickHandler(Under<TMP_Dropdown>(caption).gameObject, option));
             Settle();
         }
 
         /// <summary>The file that the prize-image picker's open dialog (the Win32 stand-in) answers with.</summary>
-        internal static void PickFile(string name, byte[] bytes)
+        private static void PickFile(string name, byte[] bytes)
         {
             string path = Path.Combine(Environment.GetEnvironmentVariable("ARCOTET_DATA_DIR"), name);
             File.WriteAllBytes(path, bytes);
@@ -339,9 +331,9 @@ namespace ArCoTet.Tests
         }
 
         /// <summary>The texts of the topmost dialog's body, in order.</summary>
-        internal static List<string> Shown() => Body().GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToList();
+        private static List<string> Shown() => Body().GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToList();
 
-        internal static string Status() => Body().parent.parent.parent.parent.Find("Status").GetComponent<TMP_Text>().text;
+        private static string Status() => Body().parent.parent.parent.parent.Find("Status").GetComponent<TMP_Text>().text;
 
         private static Transform Body() => Active<ScrollRect>().Last().content;
 
@@ -357,10 +349,10 @@ namespace ArCoTet.Tests
 
         private static void Settle() => PlayerLoop.RunFor(0.5f);
 
-        internal static void Shows(string text) => Sees(() => Shown().Contains(text) ? text : string.Join(" | ", Shown()), text);
+        private static void Shows(string text) => Sees(() => Shown().Contains(text) ? text : string.Join(" | ", Shown()), text);
 
         /// <summary>Waits (game time, while the server answers) until what is shown is as expected.</summary>
-        internal static void Sees(Func<string> shown, string expected)
+        private static void Sees(Func<string> shown, string expected)
         {
             PlayerLoop.RunUntil(() => shown() == expected, 20f);
             Assert.Equal(expected, shown());
