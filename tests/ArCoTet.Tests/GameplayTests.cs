@@ -16,7 +16,7 @@ namespace ArCoTet.Tests
     public class GameplayTests
     {
         /// <summary>A tap on a cell of the play field (or of the keypad, the choice field) at its place on the screen.</summary>
-        private static void Tap(int x, int y, string field = "PlayField")
+        internal static void Tap(int x, int y, string field = "PlayField")
         {
             Transform cell = Commands.Find("Dispatcher/GameController/" + field + "/Cell " + x + "," + y).transform;
             Vector3 at = Camera.main.WorldToScreenPoint(cell.position);
@@ -24,7 +24,7 @@ namespace ArCoTet.Tests
         }
 
         // The keys of the player's keypad (GameSettings' TETPLAYER).
-        private static void Ok() => Tap(5, 0, "ChoiceField");
+        internal static void Ok() => Tap(5, 0, "ChoiceField");
         private static void Del() => Tap(2, 3, "ChoiceField");
 
         /// <summary>Taps the cell, types the value on the keyboard and confirms it with OK on the keypad (or waits for
