@@ -1,5 +1,5 @@
 // The game server stand-in: starts ServerHost on loopback (127.0.0.1) and runs until Ctrl+C.
-// dotnet run --project stubs/GameServer -- --port 8000 [--access-token-seconds 900]
+// dotnet run --project stubs/GameServer -- --port 8000
 using System;
 using System.Threading;
 
@@ -9,19 +9,10 @@ namespace ArCoTet.GameServer
     {
         public static void Main(string[] args)
         {
-            int port = 8000;
-            int tokenSeconds = 900;
-            for (int i = 0; i + 1 < args.Length; i++)
-            {
-                if (args[i] == "--port") port = int.Parse(args[i + 1]);
-                else if (args[i] == "--access-token-seconds") tokenSeconds = int.Parse(args[i + 1]);
-            }
-            using var host = ServerHost.Start(port, tokenSeconds);
-            host.LogRequests = true;
+            int i = Array.IndexOf(args, "--port");
+            var host = ServerHost.Start(i >= 0 && i + 1 < args.Length ? int.Parse(args[i + 1]) : 8000);
             Console.WriteLine("ArCoTet game server stand-in listening on " + host.BaseUrl + " (Ctrl+C stops)");
-            var stop = new ManualResetEventSlim();
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
-            stop.Wait();
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 }

@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Assets.Scripts.App;
+using Assets.Scripts.Conf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -9,6 +11,8 @@ namespace ArCoTet.GameServer
 {
     public sealed partial class ServerHost
     {
+        static readonly TimeSpan AccessTokenLifetime = TimeSpan.FromMinutes(15);
+
         sealed class User
         {
             public int Id;
@@ -21,12 +25,12 @@ namespace ArCoTet.GameServer
             public DateTime? TermsAcceptedAt;
             public bool Newsletter;
             public Player Player;
+            public readonly SyncStore Store = new SyncStore();
         }
 
         sealed class Session
         {
             public User User;
-            public string DeviceId;
             public string RefreshToken;
             public bool TakenOver;
             public bool Closed;
@@ -38,12 +42,11 @@ namespace ArCoTet.GameServer
             public DateTime Expires;
         }
 
+        /// <summary>A verification token: confirms this address of the user.</summary>
         sealed class MailToken
         {
             public User User;
-            public string Kind;
             public string Email;
-            public DateTime Expires;
         }
 
         /// <summary>Who plays: an account's player or a registered anonymous installation.</summary>
@@ -60,13 +63,14 @@ namespace ArCoTet.GameServer
             public string Name => User != null ? User.Username : LongName;
         }
 
+        /// <summary>An account's synced games (nodes) and settings, in the game's own sync records.</summary>
         sealed class SyncStore
         {
             public long Version;
             public long Score;
             public DateTime UpdatedAt = DateTime.UtcNow;
-            public readonly Dictionary<string, JObject> Nodes = new Dictionary<string, JObject>();
-            public readonly Dictionary<string, JObject> Settings = new Dictionary<string, JObject>();
+            public readonly Dictionary<string, SyncNodeRecord> Nodes = new Dictionary<string, SyncNodeRecord>();
+            public readonly Dictionary<string, SyncSettingRecord> Settings = new Dictionary<string, SyncSettingRecord>();
             public readonly HashSet<string> OpIds = new HashSet<string>();
         }
 
@@ -74,9 +78,7 @@ namespace ArCoTet.GameServer
         readonly List<Session> sessions = new List<Session>();
         readonly Dictionary<string, AccessToken> accessTokens = new Dictionary<string, AccessToken>();
         readonly Dictionary<string, MailToken> mailTokens = new Dictionary<string, MailToken>();
-        readonly Dictionary<int, Player> players = new Dictionary<int, Player>();
         readonly Dictionary<string, Player> anonymous = new Dictionary<string, Player>();
-        readonly Dictionary<string, SyncStore> stores = new Dictionary<string, SyncStore>();
 
         /// <summary>Lets every access token issued so far expire now (the next call answers 401).</summary>
         public void ExpireAccessTokens()
@@ -131,13 +133,6 @@ namespace ArCoTet.GameServer
             return player;
         }
 
-        Player NewPlayer(User user)
-        {
-            var player = new Player { Id = NextId(), User = user, LastActivity = DateTime.UtcNow };
-            players[player.Id] = player;
-            return player;
-        }
-
         JObject Tokens(Session session)
         {
             session.RefreshToken = "rt_" + NewToken();
@@ -149,13 +144,7 @@ namespace ArCoTet.GameServer
         void SendMail(User user, string kind, string email)
         {
             string token = NewCode(8);
-            mailTokens[token] = new MailToken
-            {
-                User = user,
-                Kind = kind,
-                Email = email,
-                Expires = DateTime.UtcNow.AddHours(kind == "verify" ? 24 : 1)
-            };
+            if (kind == "verify") mailTokens[token] = new MailToken { User = user, Email = email };
             outbox.Add(new Mail { To = email, Kind = kind, Token = token });
             Console.WriteLine("[mail] to " + email + ": " + kind + " token " + token);
         }
@@ -188,25 +177,24 @@ namespace ArCoTet.GameServer
 
         object Register(Req r)
         {
-            string username = (Str(r.Body, "username") ?? "").Trim();
-            string password = Str(r.Body, "password") ?? "";
+            string username = ((string)r.Body["username"] ?? "").Trim();
+            string password = (string)r.Body["password"] ?? "";
             if (username.Length < 3) throw TooShort("username", 3);
             if (password.Length < 8) throw TooShort("password", 8);
-            string email = CheckedEmail(Str(r.Body, "email"));
+            string email = CheckedEmail((string)r.Body["email"]);
             if (users.Any(u => Same(u.Username, username))) throw Fail(400, "Username already taken");
             if (EmailInUse(email, null)) throw Fail(400, "Email already registered");
             var user = new User { Id = NextId(), Username = username, Email = email, Password = password };
-            user.Player = NewPlayer(user);
+            user.Player = new Player { Id = NextId(), User = user, LastActivity = DateTime.UtcNow };
             users.Add(user);
             SendMail(user, "verify", email);
-            return Created(new JObject { ["message"] = "Registered. The verification token was sent to " + email + ".", ["id"] = user.Id });
+            return Created(Message("Registered. The verification token was sent to " + email + "."));
         }
 
         object VerifyEmail(Req r)
         {
-            string token = (Str(r.Body, "token") ?? "").Trim();
-            if (!mailTokens.TryGetValue(token, out var mail) || mail.Kind != "verify" || mail.Expires < DateTime.UtcNow || !users.Contains(mail.User))
-                throw Fail(400, "Invalid or expired token");
+            string token = ((string)r.Body["token"] ?? "").Trim();
+            if (!mailTokens.TryGetValue(token, out var mail) || !users.Contains(mail.User)) throw Fail(400, "Invalid or expired token");
             var user = mail.User;
             if (!Same(mail.Email, user.Email))
             {
@@ -222,7 +210,7 @@ namespace ArCoTet.GameServer
 
         object ResendVerification(Req r)
         {
-            string email = CheckedEmail(Str(r.Body, "email"));
+            string email = CheckedEmail((string)r.Body["email"]);
             var user = users.FirstOrDefault(u => (Same(u.Email, email) && !u.EmailVerified) || Same(u.PendingEmail, email));
             if (user != null) SendMail(user, "verify", Same(user.PendingEmail, email) ? user.PendingEmail : user.Email);
             return Message("If the address waits for verification, a new token was sent.");
@@ -230,7 +218,7 @@ namespace ArCoTet.GameServer
 
         object ForgotPassword(Req r)
         {
-            string email = CheckedEmail(Str(r.Body, "email"));
+            string email = CheckedEmail((string)r.Body["email"]);
             var user = users.FirstOrDefault(u => Same(u.Email, email));
             if (user != null) SendMail(user, "reset", user.Email);
             return Message("If the address is registered, a reset token was sent.");
@@ -238,39 +226,34 @@ namespace ArCoTet.GameServer
 
         object Login(Req r)
         {
-            string login = (Str(r.Body, "login") ?? "").Trim();
-            string password = Str(r.Body, "password") ?? "";
+            string login = ((string)r.Body["login"] ?? "").Trim();
             var user = users.FirstOrDefault(u => Same(u.Username, login) || Same(u.Email, login));
-            if (user == null || user.Password != password) throw Fail(401, "Incorrect login or password");
+            if (user == null || user.Password != (string)r.Body["password"]) throw Fail(401, "Incorrect login or password");
             if (!user.EmailVerified) throw Fail(403, "EMAIL_NOT_VERIFIED");
-            foreach (var old in sessions.Where(s => s.User == user && !s.Closed)) old.TakenOver = true;
-            var session = new Session { User = user, DeviceId = Str(r.Body, "device_id") };
+            foreach (var old in sessions.Where(s => s.User == user)) old.TakenOver = true;
+            var session = new Session { User = user };
             sessions.Add(session);
             return Tokens(session);
         }
 
+        Session ByRefreshToken(Req r)
+        {
+            string token = (string)r.Body["refresh_token"];
+            return sessions.FirstOrDefault(s => s.RefreshToken == token && !s.Closed);
+        }
+
         object Refresh(Req r)
         {
-            string token = Str(r.Body, "refresh_token");
-            var session = string.IsNullOrEmpty(token) ? null : sessions.FirstOrDefault(s => s.RefreshToken == token);
-            if (session == null || session.Closed) throw Fail(401, "Invalid refresh token");
+            var session = ByRefreshToken(r) ?? throw Fail(401, "Invalid refresh token");
             if (session.TakenOver) throw Fail(401, "SESSION_TAKEN_OVER");
             return Tokens(session);
         }
 
         object Logout(Req r)
         {
-            string token = Str(r.Body, "refresh_token");
-            var session = string.IsNullOrEmpty(token) ? null : sessions.FirstOrDefault(s => s.RefreshToken == token);
-            if (session != null) CloseSession(session);
+            var session = ByRefreshToken(r);
+            if (session != null) session.Closed = true;
             return Message("Logged out");
-        }
-
-        void CloseSession(Session session)
-        {
-            session.Closed = true;
-            foreach (var key in accessTokens.Where(kv => kv.Value.Session == session).Select(kv => kv.Key).ToList())
-                accessTokens.Remove(key);
         }
 
         // ---- users/me ----
@@ -278,8 +261,8 @@ namespace ArCoTet.GameServer
         object UpdateMe(Req r)
         {
             var user = Me(r);
-            string username = Str(r.Body, "username")?.Trim();
-            string email = Str(r.Body, "email");
+            string username = ((string)r.Body["username"])?.Trim();
+            string email = (string)r.Body["email"];
             if (username != null)
             {
                 if (username.Length < 3) throw TooShort("username", 3);
@@ -306,22 +289,20 @@ namespace ArCoTet.GameServer
         {
             var user = Me(r);
             users.Remove(user);
-            foreach (var session in sessions.Where(s => s.User == user)) CloseSession(session);
-            foreach (var key in stores.Keys.Where(k => k.StartsWith(user.Id + "/")).ToList()) stores.Remove(key);
+            foreach (var session in sessions.Where(s => s.User == user)) session.Closed = true;
             foreach (var t in tournaments)
             {
-                t.Members.Remove(user.Player.Id);
+                t.Members.Remove(user.Player);
                 if (t.Owner == user.Player) t.Active = false;
             }
-            players.Remove(user.Player.Id);
             return Message("Account deleted");
         }
 
         object ChangePassword(Req r)
         {
             var user = Me(r);
-            if (Str(r.Body, "current_password") != user.Password) throw Fail(400, "Invalid current password");
-            string password = Str(r.Body, "new_password") ?? "";
+            if ((string)r.Body["current_password"] != user.Password) throw Fail(400, "Invalid current password");
+            string password = (string)r.Body["new_password"] ?? "";
             if (password.Length < 8) throw TooShort("new_password", 8);
             user.Password = password;
             return Message("Password changed");
@@ -330,107 +311,77 @@ namespace ArCoTet.GameServer
         object AcceptTerms(Req r)
         {
             var user = Me(r);
-            string version = (Str(r.Body, "terms_version") ?? "").Trim();
-            if (version.Length == 0) throw Invalid("terms_version", "missing", "Field required");
-            user.TermsVersion = version;
+            user.TermsVersion = (string)r.Body["terms_version"];
             user.TermsAcceptedAt = DateTime.UtcNow;
-            user.Newsletter = Bool(r.Body, "newsletter_opt_in") ?? false;
+            user.Newsletter = (bool?)r.Body["newsletter_opt_in"] ?? false;
             return Profile(user);
         }
 
         // ---- sync ----
 
-        SyncStore Store(User user, string app)
-        {
-            string key = user.Id + "/" + app;
-            if (!stores.TryGetValue(key, out var store)) stores[key] = store = new SyncStore();
-            return store;
-        }
-
-        static readonly string[] OpKinds = { "upsert_node", "delete_node", "set_setting", "add_score" };
-
+        /// <summary>Applies the ops (each once), then answers the changes after since_version (0 = every live node).
+        /// A taken-over session's ops still count; its answer says so and carries no nodes or settings.</summary>
         object Sync(Req r)
         {
             var session = Auth(r, allowTakenOver: true);
-            var store = Store(session.User, r.App);
-            long since = Long(r.Body, "since_version") ?? 0;
-            var ops = r.Body["ops"];
-            if (ops != null && ops.Type != JTokenType.Null && !(ops is JArray)) throw Invalid("ops", "list_type", "Input should be a valid list");
-            var list = (ops as JArray)?.ToList() ?? new List<JToken>();
-            if (list.Any(op => !(op is JObject o) || !OpKinds.Contains(Str(o, "kind"))))
-                throw Invalid("ops", "value_error", "each op needs a kind: " + string.Join(", ", OpKinds));
-            int applied = list.Count(op => ApplyOp(store, (JObject)op));
-            if (applied > 0) store.UpdatedAt = DateTime.UtcNow;
-            var answer = new JObject
-            {
-                ["version"] = store.Version,
-                ["nodes"] = new JArray(),
-                ["settings"] = new JArray(),
-                ["applied"] = applied,
-                ["total_score"] = store.Score,
-                ["session_taken_over"] = session.TakenOver
-            };
+            var store = session.User.Store;
+            var request = r.Body.ToObject<SyncRequestDto>();
+            var answer = new SyncResponseDto { Applied = request.Ops.Count(op => ApplyOp(store, op)) };
+            if (answer.Applied > 0) store.UpdatedAt = DateTime.UtcNow;
+            answer.Version = store.Version;
+            answer.TotalScore = store.Score;
+            answer.SessionTakenOver = session.TakenOver;
             if (!session.TakenOver)
             {
-                answer["nodes"] = new JArray(store.Nodes.Values.Where(n => since == 0 ? !(bool)n["deleted"] : (long)n["version"] > since));
-                answer["settings"] = new JArray(store.Settings.Values.Where(s => since == 0 || (long)s["version"] > since));
+                long since = request.SinceVersion;
+                answer.Nodes = store.Nodes.Values.Where(n => since == 0 ? !n.Deleted : n.Version > since).ToList();
+                answer.Settings = store.Settings.Values.Where(s => s.Version > since).ToList();
             }
-            return answer;
+            return JObject.FromObject(answer);
         }
 
         /// <summary>Applies one op once (by op_id); node and setting changes go by changed_at, the newest wins.</summary>
-        bool ApplyOp(SyncStore store, JObject op)
+        static bool ApplyOp(SyncStore store, SyncOp op)
         {
-            string opId = Str(op, "op_id");
-            if (!string.IsNullOrEmpty(opId) && !store.OpIds.Add(opId)) return false;
-            long at = Long(op, "changed_at") ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            string nodeId = Str(op, "node_id");
-            switch (Str(op, "kind"))
+            if (!store.OpIds.Add(op.OpId)) return false;
+            long at = op.ChangedAt ?? 0;
+            switch (op.Kind)
             {
                 case "upsert_node":
-                    if (string.IsNullOrEmpty(nodeId) || (store.Nodes.TryGetValue(nodeId, out var old) && (long)old["changed_at"] > at)) return false;
-                    bool folder = Bool(op, "is_folder") ?? false;
-                    store.Nodes[nodeId] = new JObject
+                    if (store.Nodes.TryGetValue(op.NodeId, out var old) && old.ChangedAt > at) return false;
+                    bool folder = op.IsFolder ?? false;
+                    store.Nodes[op.NodeId] = new SyncNodeRecord
                     {
-                        ["node_id"] = nodeId,
-                        ["parent_id"] = Str(op, "parent_id") ?? "",
-                        ["name"] = Str(op, "name") ?? "",
-                        ["is_folder"] = folder,
-                        ["content"] = folder ? null : Str(op, "content") ?? "",
-                        ["deleted"] = false,
-                        ["changed_at"] = at,
-                        ["version"] = ++store.Version
+                        NodeId = op.NodeId,
+                        ParentId = op.ParentId ?? "",
+                        Name = op.Name ?? "",
+                        IsFolder = folder,
+                        Content = folder ? null : op.Content ?? "",
+                        ChangedAt = at,
+                        Version = ++store.Version
                     };
                     return true;
                 case "delete_node":
-                    if (string.IsNullOrEmpty(nodeId) || !store.Nodes.TryGetValue(nodeId, out var node) || (bool)node["deleted"] || (long)node["changed_at"] > at) return false;
-                    Tombstone(store, nodeId, at);
+                    if (!store.Nodes.TryGetValue(op.NodeId, out var node) || node.Deleted || node.ChangedAt > at) return false;
+                    Tombstone(store, node, at);
                     return true;
                 case "set_setting":
-                    string key = Str(op, "key");
-                    if (string.IsNullOrEmpty(key) || (store.Settings.TryGetValue(key, out var setting) && (long)setting["changed_at"] > at)) return false;
-                    store.Settings[key] = new JObject
-                    {
-                        ["key"] = key,
-                        ["value"] = op["value"]?.DeepClone() ?? JValue.CreateNull(),
-                        ["changed_at"] = at,
-                        ["version"] = ++store.Version
-                    };
+                    if (store.Settings.TryGetValue(op.Key, out var setting) && setting.ChangedAt > at) return false;
+                    store.Settings[op.Key] = new SyncSettingRecord { Key = op.Key, Value = op.Value, ChangedAt = at, Version = ++store.Version };
                     return true;
                 default:
-                    store.Score = Math.Max(0, store.Score + (Long(op, "delta") ?? 0));
+                    store.Score = Math.Max(0, store.Score + (op.Delta ?? 0));
                     return true;
             }
         }
 
-        static void Tombstone(SyncStore store, string nodeId, long at)
+        static void Tombstone(SyncStore store, SyncNodeRecord node, long at)
         {
-            var node = store.Nodes[nodeId];
-            node["deleted"] = true;
-            node["changed_at"] = at;
-            node["version"] = ++store.Version;
-            foreach (var child in store.Nodes.Values.Where(n => Str(n, "parent_id") == nodeId && !(bool)n["deleted"]).ToList())
-                Tombstone(store, Str(child, "node_id"), at);
+            node.Deleted = true;
+            node.ChangedAt = at;
+            node.Version = ++store.Version;
+            foreach (var child in store.Nodes.Values.Where(n => n.ParentId == node.NodeId && !n.Deleted).ToList())
+                Tombstone(store, child, at);
         }
 
         // ---- anonymous players ----
@@ -452,19 +403,15 @@ namespace ArCoTet.GameServer
             return player;
         }
 
+        /// <summary>Registers the installation, or renames it; the short name follows the game's own rule.</summary>
         object AnonymousRegister(Req r)
         {
-            string id = (Str(r.Body, "installation_id") ?? "").Trim();
-            if (id.Length == 0) throw Invalid("installation_id", "missing", "Field required");
-            string name = Str(r.Body, "short_name") ?? "";
-            if (name.Length == 0 || name.Trim() != name) throw Invalid("short_name", "value_error", "short_name is empty");
-            if (name.Length > 20) throw Invalid("short_name", "string_too_long", "String should have at most 20 characters");
-            if (name.Any(c => !char.IsLetterOrDigit(c) && "_-@.".IndexOf(c) < 0))
-                throw Invalid("short_name", "value_error", "short_name may hold letters, digits and _ - @ . only");
+            string id = (string)r.Body["installation_id"];
+            string name = (string)r.Body["short_name"];
+            if (!AnonymousUserService.TryValidateShortName(name, out string error)) throw Invalid("short_name", "value_error", error);
             if (!anonymous.TryGetValue(id, out var player))
             {
-                player = NewPlayer(null);
-                player.InstallationId = id;
+                player = new Player { Id = NextId(), InstallationId = id };
                 anonymous[id] = player;
             }
             player.ShortName = name;
@@ -475,10 +422,8 @@ namespace ArCoTet.GameServer
 
         object AnonymousScore(Req r)
         {
-            var player = FindAnonymous(Str(r.Body, "installation_id"));
-            long score = Long(r.Body, "total_score") ?? 0;
-            if (score < 0) throw Invalid("total_score", "greater_than_equal", "Input should be greater than or equal to 0");
-            player.Score = score;
+            var player = FindAnonymous((string)r.Body["installation_id"]);
+            player.Score = (long)r.Body["total_score"];
             return Anon(player);
         }
 
@@ -486,15 +431,15 @@ namespace ArCoTet.GameServer
         object AnonymousMerge(Req r)
         {
             var user = Me(r);
-            var from = FindAnonymous(Str(r.Body, "installation_id"));
+            var from = FindAnonymous((string)r.Body["installation_id"]);
             var into = user.Player;
-            var store = Store(user, r.App);
+            var store = user.Store;
             store.Score += from.Score;
             store.UpdatedAt = DateTime.UtcNow;
             foreach (var grant in grants.Where(g => g.Player == from)) grant.Player = into;
             foreach (var t in tournaments)
             {
-                if (t.Members.Remove(from.Id, out var membership) && !t.Members.ContainsKey(into.Id)) t.Members[into.Id] = membership;
+                if (t.Members.Remove(from, out var membership)) t.Members.TryAdd(into, membership);
             }
             foreach (var p in progress.Where(p => p.Player == from).ToList())
             {
@@ -502,13 +447,10 @@ namespace ArCoTet.GameServer
                 else p.Player = into;
             }
             anonymous.Remove(from.InstallationId);
-            players.Remove(from.Id);
-            var settings = new JObject();
-            foreach (var s in store.Settings.Values) settings[Str(s, "key")] = s["value"];
             return new JObject
             {
-                ["game_settings"] = settings.ToString(Formatting.None),
-                ["user_games"] = new JArray(store.Nodes.Values.Where(n => !(bool)n["deleted"])).ToString(Formatting.None),
+                ["game_settings"] = new JObject(store.Settings.Values.Select(s => new JProperty(s.Key, s.Value))).ToString(Formatting.None),
+                ["user_games"] = JsonConvert.SerializeObject(store.Nodes.Values.Where(n => !n.Deleted)),
                 ["total_score"] = store.Score,
                 ["updated_at"] = Iso(store.UpdatedAt),
                 ["local_import_done"] = store.Version > 0

@@ -20,7 +20,7 @@ namespace ArCoTet.GameServer
             public Player Owner;
             public bool Active = true;
             public JObject Fields = new JObject();
-            public readonly Dictionary<int, Membership> Members = new Dictionary<int, Membership>();
+            public readonly Dictionary<Player, Membership> Members = new Dictionary<Player, Membership>();
         }
 
         sealed class Membership
@@ -48,7 +48,6 @@ namespace ArCoTet.GameServer
             public DateTime? CompletedAt;
             public int NextSeq = 1;
             public bool Cancelled;
-            public readonly List<JToken> Solutions = new List<JToken>();
         }
 
         sealed class Collectible
@@ -71,14 +70,6 @@ namespace ArCoTet.GameServer
             public DateTime At;
         }
 
-        static readonly string[] AutoPeriods = { "daily", "weekly", "monthly", "quarterly", "yearly" };
-        static readonly string[] DraftKeys =
-        {
-            "name", "description", "visibility", "generation_mode", "period_kind", "prize_collectible_id", "prize_name",
-            "gen_number_set", "gen_representation", "gen_logic", "gen_targeting_mode", "gen_min_source", "gen_max_source",
-            "gen_min_target", "gen_max_target", "gen_level", "gen_task_count"
-        };
-
         readonly List<Tournament> tournaments = new List<Tournament>();
         readonly List<Competition> competitions = new List<Competition>();
         readonly List<Progress> progress = new List<Progress>();
@@ -97,7 +88,7 @@ namespace ArCoTet.GameServer
             Map("POST", "tournaments/{id}/invite-code", r => EditTournament(r, t => t.InviteCode = NewCode(8)));
             Map("POST", "tournaments/{id}/subscribe", r => ChangeMembership(r, (t, m) => m.Subscribed = t.Active ? true : throw Fail(409, "Tournament is not active")));
             Map("POST", "tournaments/{id}/unsubscribe", r => ChangeMembership(r, (t, m) => m.Subscribed = false));
-            Map("POST", "tournaments/{id}/hide", r => ChangeMembership(r, (t, m) => m.HiddenUntil = DateTime.UtcNow.AddDays(HideDays(r))));
+            Map("POST", "tournaments/{id}/hide", r => ChangeMembership(r, (t, m) => m.HiddenUntil = DateTime.UtcNow.AddDays((int)r.Body["days"])));
             Map("POST", "tournaments/{id}/unhide", r => ChangeMembership(r, (t, m) => m.HiddenUntil = null));
             Map("DELETE", "tournaments/{id}/members/{pid}", RemoveMember);
             Map("POST", "tournaments/{id}/competitions", AddCompetition);
@@ -114,12 +105,10 @@ namespace ArCoTet.GameServer
 
         // ---- tournaments ----
 
-        static bool IsMember(Tournament t, Player p) => t.Members.ContainsKey(p.Id);
-
         static bool Visible(Tournament t, Player p) =>
-            t.Owner == p || IsMember(t, p) || (t.Active && Str(t.Fields, "visibility") == "open");
+            t.Owner == p || t.Members.ContainsKey(p) || (t.Active && (string)t.Fields["visibility"] == "open");
 
-        static bool Subscribed(Tournament t, Player p) => t.Members.TryGetValue(p.Id, out var m) && m.Subscribed;
+        static bool Subscribed(Tournament t, Player p) => t.Members.TryGetValue(p, out var m) && m.Subscribed;
 
         Tournament FindTournament(Req r, Player p)
         {
@@ -137,17 +126,17 @@ namespace ArCoTet.GameServer
             return t;
         }
 
-        Collectible Prize(Tournament t)
+        Collectible Prize(JObject fields)
         {
-            int? id = Int(t.Fields, "prize_collectible_id");
+            int? id = (int?)fields["prize_collectible_id"];
             return collectibles.FirstOrDefault(c => c.Id == id);
         }
 
         JObject TournamentJson(Tournament t, Player viewer)
         {
             var o = (JObject)t.Fields.DeepClone();
-            t.Members.TryGetValue(viewer.Id, out var m);
-            var prize = Prize(t);
+            t.Members.TryGetValue(viewer, out var m);
+            var prize = Prize(t.Fields);
             var current = Current(t);
             o["id"] = t.Id;
             o["code"] = t.Code;
@@ -168,16 +157,13 @@ namespace ArCoTet.GameServer
         object ListTournaments(Req r)
         {
             var p = PlayerOf(r);
-            string filter = r.Query["filter"] ?? "all";
-            Func<Tournament, bool> keep;
-            switch (filter)
+            Func<Tournament, bool> keep = r.Query["filter"] switch
             {
-                case "all": keep = t => Visible(t, p); break;
-                case "subscribed": keep = t => Subscribed(t, p); break;
-                case "unsubscribed": keep = t => Visible(t, p) && !Subscribed(t, p); break;
-                case "mine": keep = t => t.Owner == p; break;
-                default: throw Fail(422, "filter must be all, subscribed, unsubscribed or mine");
-            }
+                "subscribed" => t => Subscribed(t, p),
+                "unsubscribed" => t => Visible(t, p) && !Subscribed(t, p),
+                "mine" => t => t.Owner == p,
+                _ => t => Visible(t, p)
+            };
             return new JObject { ["items"] = new JArray(tournaments.Where(keep).OrderByDescending(t => t.Id).Select(t => TournamentJson(t, p))) };
         }
 
@@ -187,7 +173,7 @@ namespace ArCoTet.GameServer
             if (p.User == null) throw Fail(401, "Login required");
             var t = new Tournament { Id = NextId(), Code = NewCode(6), Owner = p };
             ApplyDraft(t, r.Body);
-            t.Members[p.Id] = new Membership { Subscribed = true };
+            t.Members[p] = new Membership { Subscribed = true };
             tournaments.Add(t);
             return Created(TournamentJson(t, p));
         }
@@ -196,47 +182,22 @@ namespace ArCoTet.GameServer
         void ApplyDraft(Tournament t, JObject draft)
         {
             var f = (JObject)t.Fields.DeepClone();
-            foreach (var key in DraftKeys)
-            {
-                if (draft.TryGetValue(key, out var value)) f[key] = value.DeepClone();
-            }
-            string name = (Str(f, "name") ?? "").Trim();
-            if (name.Length == 0) throw Invalid("name", "missing", "name is required");
-            f["name"] = name;
-            f["description"] = Str(f, "description") ?? "";
-            f["visibility"] = Str(f, "visibility") ?? "open";
-            if (Str(f, "visibility") != "open" && Str(f, "visibility") != "private") throw Invalid("visibility", "value_error", "visibility must be open or private");
-            f["generation_mode"] = Str(f, "generation_mode") ?? "auto";
-            if (Str(f, "generation_mode") == "manual") f["period_kind"] = "once";
-            else if (Str(f, "generation_mode") != "auto") throw Invalid("generation_mode", "value_error", "generation_mode must be auto or manual");
-            else if (!AutoPeriods.Contains(Str(f, "period_kind"))) throw Invalid("period_kind", "value_error", "period_kind must be one of " + string.Join(", ", AutoPeriods));
-            string prizeName = (Str(f, "prize_name") ?? "").Trim();
+            f.Merge(draft);
+            f["name"] = ((string)f["name"])?.Trim();
+            if ((string)f["generation_mode"] == "manual") f["period_kind"] = "once";
+            string prizeName = ((string)f["prize_name"] ?? "").Trim();
             if (prizeName.Length == 0) throw Fail(400, "prize name is required");
-            if (tournaments.Any(o => o != t && o.Owner == t.Owner && Same(Str(o.Fields, "prize_name"), prizeName))) throw Fail(409, "prize name already used");
+            if (tournaments.Any(o => o != t && o.Owner == t.Owner && Same((string)o.Fields["prize_name"], prizeName))) throw Fail(409, "prize name already used");
             f["prize_name"] = prizeName;
-            int? prizeId = Int(f, "prize_collectible_id");
-            if (!collectibles.Any(c => c.Id == prizeId)) throw Invalid("prize_collectible_id", "value_error", "prize image not found");
-            f["gen_number_set"] = Str(f, "gen_number_set") ?? "Z";
-            f["gen_representation"] = Str(f, "gen_representation") ?? "10";
-            f["gen_targeting_mode"] = InRange(f, "gen_targeting_mode", 0, 0, 2);
-            f["gen_level"] = InRange(f, "gen_level", 3, 1, 10);
-            f["gen_task_count"] = InRange(f, "gen_task_count", 3, 1, 10);
+            if (Prize(f) == null) throw Invalid("prize_collectible_id", "value_error", "prize image not found");
             foreach (var pair in new[] { "source", "target" })
             {
-                int? min = Int(f, "gen_min_" + pair), max = Int(f, "gen_max_" + pair);
-                if (min > max) throw Invalid("gen_min_" + pair, "value_error", "gen_min_" + pair + " is above gen_max_" + pair);
+                if ((int?)f["gen_min_" + pair] > (int?)f["gen_max_" + pair])
+                    throw Invalid("gen_min_" + pair, "value_error", "gen_min_" + pair + " is above gen_max_" + pair);
             }
-            bool? active = Bool(draft, "active");
             t.Fields = f;
-            if (active.HasValue) t.Active = active.Value;
-            if (Str(f, "visibility") == "private" && t.InviteCode == null) t.InviteCode = NewCode(8);
-        }
-
-        static int InRange(JObject o, string key, int fallback, int min, int max)
-        {
-            int value = Int(o, key) ?? fallback;
-            if (value < min || value > max) throw Invalid(key, "value_error", key + " must be " + min + ".." + max);
-            return value;
+            t.Active = (bool?)draft["active"] ?? t.Active;
+            if ((string)f["visibility"] == "private" && t.InviteCode == null) t.InviteCode = NewCode(8);
         }
 
         object EditTournament(Req r, Action<Tournament> change)
@@ -250,32 +211,23 @@ namespace ArCoTet.GameServer
         {
             var p = PlayerOf(r);
             var t = FindTournament(r, p);
-            if (!t.Members.TryGetValue(p.Id, out var m)) m = new Membership();
+            if (!t.Members.TryGetValue(p, out var m)) m = new Membership();
             change(t, m);
-            if (m.Subscribed || m.HiddenUntil.HasValue || IsMember(t, p)) t.Members[p.Id] = m;
+            if (m.Subscribed || m.HiddenUntil.HasValue || t.Members.ContainsKey(p)) t.Members[p] = m;
             return TournamentJson(t, p);
         }
 
-        static int HideDays(Req r)
+        Tournament ByCode(string code)
         {
-            int days = Int(r.Body, "days") ?? 0;
-            if (days < 1 || days > 365) throw Invalid("days", "value_error", "days must be 1..365");
-            return days;
-        }
-
-        Tournament ByCode(string raw)
-        {
-            string code = new string((raw ?? "").Where(char.IsLetterOrDigit).ToArray());
-            if (code.Length == 0) throw Invalid("code", "missing", "code is required");
-            var t = tournaments.FirstOrDefault(x => x.Active && (Str(x.Fields, "visibility") == "private" ? Same(x.InviteCode, code) : Same(x.Code, code)));
+            var t = tournaments.FirstOrDefault(x => x.Active && Same((string)x.Fields["visibility"] == "private" ? x.InviteCode : x.Code, code));
             return t ?? throw Fail(404, "Tournament not found");
         }
 
         object JoinTournament(Req r)
         {
             var p = PlayerOf(r);
-            var t = ByCode(Str(r.Body, "code"));
-            if (!t.Members.TryGetValue(p.Id, out var m)) t.Members[p.Id] = m = new Membership();
+            var t = ByCode((string)r.Body["code"]);
+            if (!t.Members.TryGetValue(p, out var m)) t.Members[p] = m = new Membership();
             m.Subscribed = true;
             return TournamentJson(t, p);
         }
@@ -302,13 +254,13 @@ namespace ArCoTet.GameServer
             var answer = new JObject { ["tournament"] = TournamentJson(t, p), ["history"] = new JArray(history) };
             if (t.Owner == p)
             {
-                answer["members"] = new JArray(t.Members.Where(kv => players.ContainsKey(kv.Key)).Select(kv =>
+                answer["members"] = new JArray(t.Members.Select(kv =>
                 {
-                    var mine = progress.Where(g => g.Player.Id == kv.Key && g.Competition.Tournament == t).ToList();
+                    var mine = progress.Where(g => g.Player == kv.Key && g.Competition.Tournament == t).ToList();
                     return new JObject
                     {
-                        ["app_player_id"] = kv.Key,
-                        ["name"] = players[kv.Key].Name,
+                        ["app_player_id"] = kv.Key.Id,
+                        ["name"] = kv.Key.Name,
                         ["subscribed"] = kv.Value.Subscribed,
                         ["completed_competition_ids"] = new JArray(mine.Where(g => g.CompletedAt.HasValue).Select(g => g.Competition.Id)),
                         ["started_competition_ids"] = new JArray(mine.Where(g => g.StartedAt.HasValue).Select(g => g.Competition.Id))
@@ -322,8 +274,9 @@ namespace ArCoTet.GameServer
         {
             var t = Owned(r, out var p);
             int pid = r.Id("pid");
-            if (pid == p.Id) throw Fail(400, "The owner cannot be removed");
-            if (!t.Members.Remove(pid)) throw Fail(404, "Member not found");
+            var member = t.Members.Keys.FirstOrDefault(m => m.Id == pid) ?? throw Fail(404, "Member not found");
+            if (member == p) throw Fail(400, "The owner cannot be removed");
+            t.Members.Remove(member);
             return Message("Member removed");
         }
 
@@ -344,13 +297,12 @@ namespace ArCoTet.GameServer
         /// <summary>The running round of a tournament; an active auto tournament gets its period's round made here.</summary>
         Competition Current(Tournament t)
         {
-            if (t.Active && Str(t.Fields, "generation_mode") == "auto")
+            if (t.Active && (string)t.Fields["generation_mode"] == "auto")
             {
-                var (key, starts, ends) = Period(Str(t.Fields, "period_kind"), DateTime.UtcNow);
+                var (key, starts, ends) = Period((string)t.Fields["period_kind"], DateTime.UtcNow);
                 if (!competitions.Any(c => c.Tournament == t && c.PeriodKey == key))
                 {
-                    var tasks = (RoundGenerator ?? DefaultRound)((JObject)t.Fields.DeepClone());
-                    competitions.Add(new Competition { Id = NextId(), Tournament = t, PeriodKey = key, Starts = starts, Ends = ends, Tasks = tasks.ToList() });
+                    competitions.Add(new Competition { Id = NextId(), Tournament = t, PeriodKey = key, Starts = starts, Ends = ends, Tasks = Round(t.Fields) });
                 }
             }
             return competitions.Where(c => c.Tournament == t && Running(c)).OrderByDescending(c => c.Starts).ThenByDescending(c => c.Id).FirstOrDefault();
@@ -378,20 +330,20 @@ namespace ArCoTet.GameServer
             }
         }
 
-        /// <summary>The default round: gen_task_count games from the game's own generator (GameLogic.Generate, as the game
-        /// generates its own play), so that the rule solves each; unset value ranges take the game's defaults. A task keeps
+        /// <summary>An auto round: gen_task_count games from the game's own generator (GameLogic.Generate, as the game
+        /// generates its own play), so that the rule solves each; unset settings take the game's defaults. A task keeps
         /// its sol here; players get it without.</summary>
-        IList<JObject> DefaultRound(JObject f)
+        List<JObject> Round(JObject f)
         {
             GameSettings defaults = new GameSettings();
             var tasks = new List<JObject>();
-            for (int i = 0; i < (Int(f, "gen_task_count") ?? 3); i++)
+            for (int i = 0; i < ((int?)f["gen_task_count"] ?? 3); i++)
             {
-                Game game = GameLogic.Generate(Int(f, "gen_level") ?? 3,
-                    Int(f, "gen_min_source") ?? defaults.MinSourceValue, Int(f, "gen_max_source") ?? defaults.MaxSourceValue,
-                    Int(f, "gen_min_target") ?? defaults.MinTargetValue, Int(f, "gen_max_target") ?? defaults.MaxTargetValue,
-                    Str(f, "gen_number_set") ?? "Z", Str(f, "gen_representation") ?? "10",
-                    (TargetingMode)(Int(f, "gen_targeting_mode") ?? 0), random);
+                Game game = GameLogic.Generate((int?)f["gen_level"] ?? 3,
+                    (int?)f["gen_min_source"] ?? defaults.MinSourceValue, (int?)f["gen_max_source"] ?? defaults.MaxSourceValue,
+                    (int?)f["gen_min_target"] ?? defaults.MinTargetValue, (int?)f["gen_max_target"] ?? defaults.MaxTargetValue,
+                    (string)f["gen_number_set"] ?? "Z", (string)f["gen_representation"] ?? "10",
+                    (TargetingMode)((int?)f["gen_targeting_mode"] ?? 0), random);
                 tasks.Add(JObject.Parse(game.ToJson()));
             }
             return tasks;
@@ -400,12 +352,8 @@ namespace ArCoTet.GameServer
         object AddCompetition(Req r)
         {
             var t = Owned(r, out _);
-            if (Str(t.Fields, "generation_mode") != "manual" || !t.Active) throw Fail(409, "Rounds are added to active manual tournaments only");
-            int hours = InRange(r.Body, "duration_hours", 0, 1, 720);
-            var tasks = (r.Body["tasks"] as JArray)?.ToList() ?? new List<JToken>();
-            if (tasks.Count < 1 || tasks.Count > 20) throw Invalid("tasks", "value_error", "tasks must hold 1..20 games");
-            if (tasks.Any(x => !(x is JObject g) || !(g["t"] is JArray) || !(g["s"] is JArray))) throw Invalid("tasks", "value_error", "each task needs t and s arrays");
-            string title = Str(r.Body, "title")?.Trim();
+            if ((string)t.Fields["generation_mode"] != "manual" || !t.Active) throw Fail(409, "Rounds are added to active manual tournaments only");
+            string title = ((string)r.Body["title"])?.Trim();
             var now = DateTime.UtcNow;
             var c = new Competition
             {
@@ -414,30 +362,21 @@ namespace ArCoTet.GameServer
                 Title = string.IsNullOrEmpty(title) ? null : title,
                 PeriodKey = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 Starts = now,
-                Ends = now.AddHours(hours),
-                Tasks = tasks.Cast<JObject>().ToList()
+                Ends = now.AddHours((int)r.Body["duration_hours"]),
+                Tasks = r.Body["tasks"].Cast<JObject>().ToList()
             };
             competitions.Add(c);
-            return Created(new JObject
-            {
-                ["id"] = c.Id,
-                ["tournament_id"] = t.Id,
-                ["title"] = c.Title,
-                ["period_key"] = c.PeriodKey,
-                ["starts_at"] = Iso(c.Starts),
-                ["ends_at"] = Iso(c.Ends),
-                ["games_total"] = c.Tasks.Count
-            });
+            return Created(new JObject { ["id"] = c.Id });
         }
 
         object ActiveCompetitions(Req r)
         {
             var p = PlayerOf(r);
             var items = new JArray();
-            foreach (var t in tournaments.Where(t => t.Active && Subscribed(t, p) && !(t.Members[p.Id].HiddenUntil > DateTime.UtcNow)))
+            foreach (var t in tournaments.Where(t => t.Active && Subscribed(t, p) && !(t.Members[p].HiddenUntil > DateTime.UtcNow)))
             {
                 Current(t);
-                var prize = Prize(t);
+                var prize = Prize(t.Fields);
                 foreach (var c in competitions.Where(c => c.Tournament == t && Running(c)))
                 {
                     var g = Find(c, p);
@@ -448,9 +387,9 @@ namespace ArCoTet.GameServer
                         ["tournament_id"] = t.Id,
                         ["next_seq"] = g?.NextSeq ?? 1,
                         ["games_total"] = c.Tasks.Count,
-                        ["tournament_name"] = Str(t.Fields, "name"),
+                        ["tournament_name"] = (string)t.Fields["name"],
                         ["title"] = c.Title,
-                        ["period_kind"] = Str(t.Fields, "period_kind"),
+                        ["period_kind"] = (string)t.Fields["period_kind"],
                         ["period_key"] = c.PeriodKey,
                         ["prize_collectible_code"] = prize?.Code,
                         ["prize_image_url"] = prize?.ImageUrl,
@@ -470,7 +409,7 @@ namespace ArCoTet.GameServer
             int id = r.Id("id");
             var c = competitions.FirstOrDefault(x => x.Id == id);
             if (c == null || !Visible(c.Tournament, p)) throw Fail(404, "Competition not found");
-            if (!IsMember(c.Tournament, p)) throw Fail(403, "Subscribe to the tournament first");
+            if (!c.Tournament.Members.ContainsKey(p)) throw Fail(403, "Subscribe to the tournament first");
             var g = Find(c, p);
             if (g == null) progress.Add(g = new Progress { Competition = c, Player = p });
             if (g.CompletedAt.HasValue) throw Fail(409, "Competition already completed");
@@ -497,7 +436,7 @@ namespace ArCoTet.GameServer
             {
                 ["competition_id"] = c.Id,
                 ["game"] = Slot(c, g.NextSeq),
-                ["tournament_name"] = Str(c.Tournament.Fields, "name"),
+                ["tournament_name"] = (string)c.Tournament.Fields["name"],
                 ["period_key"] = c.PeriodKey,
                 ["games_total"] = c.Tasks.Count
             };
@@ -505,22 +444,21 @@ namespace ArCoTet.GameServer
 
         object SolveCompetition(Req r)
         {
-            int seq = Int(r.Body, "seq") ?? throw Invalid("seq", "missing", "Field required");
+            int seq = (int)r.Body["seq"];
             var g = Play(r);
             var c = g.Competition;
             if (!g.StartedAt.HasValue) throw Fail(409, "Competition not started");
             if (seq != g.NextSeq) throw Fail(409, "Expected seq " + g.NextSeq);
-            g.Solutions.Add(r.Body["sol"]?.DeepClone());
             g.NextSeq++;
             bool completed = g.NextSeq > c.Tasks.Count;
             Collectible prize = null;
             if (completed)
             {
                 g.CompletedAt = DateTime.UtcNow;
-                prize = Prize(c.Tournament);
+                prize = Prize(c.Tournament.Fields);
                 if (prize != null)
                 {
-                    grants.Add(new Grant { Player = g.Player, Collectible = prize, Tournament = c.Tournament, PrizeName = Str(c.Tournament.Fields, "prize_name"), At = DateTime.UtcNow });
+                    grants.Add(new Grant { Player = g.Player, Collectible = prize, Tournament = c.Tournament, PrizeName = (string)c.Tournament.Fields["prize_name"], At = DateTime.UtcNow });
                 }
             }
             return new JObject
@@ -531,7 +469,7 @@ namespace ArCoTet.GameServer
                 ["next_seq"] = g.NextSeq,
                 ["solved_seq"] = seq,
                 ["games_total"] = c.Tasks.Count,
-                ["tournament_name"] = Str(c.Tournament.Fields, "name"),
+                ["tournament_name"] = (string)c.Tournament.Fields["name"],
                 ["period_key"] = c.PeriodKey,
                 ["awarded_collectible_code"] = prize?.Code,
                 ["awarded_quantity"] = prize == null ? 0 : 1
@@ -542,12 +480,12 @@ namespace ArCoTet.GameServer
         {
             var g = Play(r);
             g.Cancelled = true;
-            return new JObject { ["competition_id"] = g.Competition.Id, ["status"] = "cancelled" };
+            return Message("Competition cancelled");
         }
 
         // ---- prize images and collectibles ----
 
-        bool InUse(Collectible c) => tournaments.Any(t => Prize(t) == c) || grants.Any(g => g.Collectible == c);
+        bool InUse(Collectible c) => tournaments.Any(t => Prize(t.Fields) == c) || grants.Any(g => g.Collectible == c);
 
         JObject ImageJson(Collectible c, Player viewer) => new JObject
         {
@@ -561,7 +499,7 @@ namespace ArCoTet.GameServer
 
         static string ImageName(Req r)
         {
-            string name = (Str(r.Body, "name") ?? "").Trim();
+            string name = ((string)r.Body["name"] ?? "").Trim();
             return name.Length > 0 ? name : throw Invalid("name", "missing", "name is required");
         }
 
@@ -584,16 +522,7 @@ namespace ArCoTet.GameServer
             var p = PlayerOf(r);
             if (p.User == null) throw Fail(401, "Login required");
             string name = ImageName(r);
-            byte[] data;
-            try
-            {
-                data = Convert.FromBase64String(Str(r.Body, "data_base64") ?? "");
-            }
-            catch (FormatException)
-            {
-                throw Invalid("data_base64", "value_error", "data_base64 is not valid base64");
-            }
-            if (data.Length == 0) throw Invalid("data_base64", "missing", "data_base64 is required");
+            byte[] data = Convert.FromBase64String((string)r.Body["data_base64"]);
             if (data.Length > 512 * 1024) throw Fail(413, "Image is larger than 512 KB");
             int id = NextId();
             var c = new Collectible { Id = id, Code = "prize" + id, Name = name, Owner = p, Data = data };
@@ -616,16 +545,6 @@ namespace ArCoTet.GameServer
             return Message("Image deleted");
         }
 
-        byte[] ImageBytes(string file, out string type)
-        {
-            string code = file.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? file.Substring(0, file.Length - 4) : file;
-            byte[] data;
-            lock (gate) data = collectibles.FirstOrDefault(c => Same(c.Code, code))?.Data;
-            if (data == null) throw Fail(404, "Image not found");
-            type = data.Length > 3 && data[0] == 0x89 && data[1] == (byte)'P' ? "image/png" : data.Length > 2 && data[0] == 0xFF && data[1] == 0xD8 ? "image/jpeg" : "application/octet-stream";
-            return data;
-        }
-
         object MyCollectibles(Req r)
         {
             var p = PlayerOf(r);
@@ -641,7 +560,7 @@ namespace ArCoTet.GameServer
                 ["sources"] = new JArray(held.GroupBy(g => g.Tournament).Select(source => new JObject
                 {
                     ["tournament_id"] = source.Key.Id,
-                    ["tournament_name"] = Str(source.Key.Fields, "name"),
+                    ["tournament_name"] = (string)source.Key.Fields["name"],
                     ["prize_name"] = source.Last().PrizeName,
                     ["quantity"] = source.Count(),
                     ["last_granted_at"] = Iso(source.Max(g => g.At))
