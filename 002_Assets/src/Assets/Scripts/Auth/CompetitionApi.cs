@@ -163,12 +163,12 @@ namespace Assets.Scripts.Auth
 
         private static Dictionary<string, object> Parsed(ApiResult result)
         {
-            return result != null && result.Success && !string.IsNullOrEmpty(result.Body) ? MyJsonUtil.FromJson(result.Body) : null;
+            return result != null && result.Success ? MyJsonUtil.FromJson(result.Body) : null;
         }
 
         private static GameSlot ReadSlot(Dictionary<string, object> d, string key)
         {
-            if (d == null || !d.TryGetValue(key, out var raw) || !(raw is Dictionary<string, object> slot))
+            if (!d.TryGetValue(key, out var raw) || !(raw is Dictionary<string, object> slot))
                 return null;
             return new GameSlot
             {
@@ -182,7 +182,7 @@ namespace Assets.Scripts.Auth
         /// <summary>The objects of an {"items":[…]} answer.</summary>
         internal static IEnumerable<Dictionary<string, object>> ReadItems(string json)
         {
-            var d = string.IsNullOrEmpty(json) ? null : MyJsonUtil.FromJson(json);
+            var d = MyJsonUtil.FromJson(json);
             if (d == null || !d.TryGetValue("items", out var raw) || !(raw is List<object> items))
                 yield break;
             foreach (var item in items)

@@ -23,7 +23,7 @@ namespace Assets.Scripts.Auth
         /// <summary>Starts the periodic probe on the host; a second call for the same live host does nothing.</summary>
         public static void StartMonitoring(MonoBehaviour newHost)
         {
-            if (newHost == null || (host != null && host == newHost && monitor != null))
+            if (host != null && host == newHost && monitor != null)
                 return;
             StopMonitoring();
             host = newHost;

@@ -55,18 +55,13 @@ namespace Assets.Scripts.Conf
         /// </summary>
         public static string Format(string key, params object[] pairs)
         {
-            string text = Get(key);
-            if (pairs == null || pairs.Length < 2)
-                return text;
-
             var values = new Dictionary<string, string>();
             for (int i = 0; i + 1 < pairs.Length; i += 2)
             {
-                if (pairs[i] != null)
-                    values[pairs[i].ToString()] = Convert.ToString(pairs[i + 1], CultureInfo.InvariantCulture) ?? "";
+                values[pairs[i].ToString()] = Convert.ToString(pairs[i + 1], CultureInfo.InvariantCulture);
             }
 
-            return Placeholder.Replace(text, m =>
+            return Placeholder.Replace(Get(key), m =>
             {
                 string value;
                 return values.TryGetValue(m.Groups[1].Value, out value) ? value : m.Value;
@@ -87,8 +82,7 @@ namespace Assets.Scripts.Conf
             }
             else
             {
-                table = JsonConvert.DeserializeObject<Dictionary<string, string>>(asset.text)
-                    ?? new Dictionary<string, string>();
+                table = JsonConvert.DeserializeObject<Dictionary<string, string>>(asset.text);
             }
 
             Tables[languageCode] = table;

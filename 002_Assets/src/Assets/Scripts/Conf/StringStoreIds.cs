@@ -28,21 +28,14 @@ namespace Assets.Scripts.Conf
             return ForNewFolder(CollectIds(store), path);
         }
 
-        /// <summary>Gives every node below the root that has none an id. Returns whether any was added.</summary>
-        public static bool EnsureIds(StringStore store)
+        /// <summary>Gives every node below the root that has none an id.</summary>
+        public static void EnsureIds(StringStore store)
         {
-            if (store == null || store.Root == null)
-            {
-                return false;
-            }
-
-            HashSet<string> used = CollectIds(store);
-            return EnsureIds(store.Root, "", used);
+            EnsureIds(store.Root, "", CollectIds(store));
         }
 
-        private static bool EnsureIds(StringStoreNode folder, string path, HashSet<string> used)
+        private static void EnsureIds(StringStoreNode folder, string path, HashSet<string> used)
         {
-            bool changed = false;
             foreach (StringStoreNode child in folder.Children)
             {
                 string childPath = StringStoreOps.CombinePath(path, child.Name);
@@ -50,13 +43,10 @@ namespace Assets.Scripts.Conf
                 {
                     child.Id = child.IsFolder ? ForNewFolder(used, childPath) : NewId();
                     used.Add(child.Id);
-                    changed = true;
                 }
 
-                changed |= EnsureIds(child, childPath, used);
+                EnsureIds(child, childPath, used);
             }
-
-            return changed;
         }
 
         private static string ForNewFolder(HashSet<string> used, string path)
@@ -69,11 +59,7 @@ namespace Assets.Scripts.Conf
         {
             var ids = new HashSet<string>();
             var stack = new Stack<StringStoreNode>();
-            if (store != null && store.Root != null)
-            {
-                stack.Push(store.Root);
-            }
-
+            stack.Push(store.Root);
             while (stack.Count > 0)
             {
                 StringStoreNode node = stack.Pop();

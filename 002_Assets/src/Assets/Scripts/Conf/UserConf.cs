@@ -128,10 +128,10 @@ namespace Assets.Scripts.Conf
         /// </summary>
         public void ApplySyncedView(StringStore tree, JObject settings, long score)
         {
-            MyUserGames = tree ?? new StringStore();
+            MyUserGames = tree;
             MyGameSettings = MyGameSettings ?? new GameSettings();
             ApplySettings(MyGameSettings, settings);
-            MyGameSettings.TotalScore = Math.Max(0, score);
+            MyGameSettings.TotalScore = score;
             MyGameSettings.SetMeActive();
         }
 

@@ -11,11 +11,6 @@ namespace Assets.Scripts.Conf
         public static List<SyncNodeRecord> TopDown(Dictionary<string, SyncNodeRecord> flat)
         {
             var ordered = new List<SyncNodeRecord>();
-            if (flat == null)
-            {
-                return ordered;
-            }
-
             ILookup<string, SyncNodeRecord> byParent = flat.Values.ToLookup(r => r.ParentId ?? "");
             var queue = new Queue<SyncNodeRecord>(flat.Values.Where(r => !flat.ContainsKey(r.ParentId ?? "")));
             var seen = new HashSet<string>();
@@ -43,8 +38,6 @@ namespace Assets.Scripts.Conf
             Dictionary<string, SyncNodeRecord> after,
             long now)
         {
-            before = before ?? new Dictionary<string, SyncNodeRecord>();
-            after = after ?? new Dictionary<string, SyncNodeRecord>();
             var ops = new List<SyncOp>();
             foreach (SyncNodeRecord record in TopDown(after))
             {
@@ -71,14 +64,9 @@ namespace Assets.Scripts.Conf
         public static List<SyncOp> DiffSettings(JObject before, JObject after, long now)
         {
             var ops = new List<SyncOp>();
-            if (after == null)
-            {
-                return ops;
-            }
-
             foreach (JProperty prop in after.Properties())
             {
-                JToken old = before != null ? before[prop.Name] : null;
+                JToken old = before[prop.Name];
                 if (old == null || !JToken.DeepEquals(old, prop.Value))
                 {
                     ops.Add(SyncOp.SetSetting(prop.Name, prop.Value.DeepClone(), now));

@@ -13,12 +13,6 @@ namespace Assets.Scripts.Conf
         public static Dictionary<string, SyncNodeRecord> Flatten(StringStore store)
         {
             var flat = new Dictionary<string, SyncNodeRecord>();
-            if (store == null || store.Root == null)
-            {
-                return flat;
-            }
-
-            StringStoreIds.EnsureIds(store);
             Flatten(store.Root, "", flat);
             return flat;
         }
@@ -43,7 +37,7 @@ namespace Assets.Scripts.Conf
         public static Dictionary<string, SyncNodeRecord> Clone(Dictionary<string, SyncNodeRecord> flat)
         {
             var copy = new Dictionary<string, SyncNodeRecord>();
-            foreach (KeyValuePair<string, SyncNodeRecord> pair in flat ?? copy)
+            foreach (KeyValuePair<string, SyncNodeRecord> pair in flat)
             {
                 copy[pair.Key] = pair.Value.Clone();
             }
@@ -54,7 +48,7 @@ namespace Assets.Scripts.Conf
         /// <summary>A node from a sync answer: stored as sent, or removed when it is marked deleted.</summary>
         public static void ApplyServerNode(Dictionary<string, SyncNodeRecord> flat, SyncNodeRecord record)
         {
-            if (flat == null || record == null || string.IsNullOrEmpty(record.NodeId))
+            if (record == null || string.IsNullOrEmpty(record.NodeId))
             {
                 return;
             }
@@ -72,11 +66,6 @@ namespace Assets.Scripts.Conf
         /// <summary>A pending local op: an upsert replaces the node; a delete takes the node and everything below it.</summary>
         public static void ApplyOp(Dictionary<string, SyncNodeRecord> flat, SyncOp op)
         {
-            if (flat == null || op == null || string.IsNullOrEmpty(op.NodeId))
-            {
-                return;
-            }
-
             if (op.Kind == SyncOpKinds.UpsertNode)
             {
                 SyncNodeRecord existing;
@@ -123,11 +112,6 @@ namespace Assets.Scripts.Conf
         public static StringStore Build(Dictionary<string, SyncNodeRecord> flat)
         {
             var store = new StringStore();
-            if (flat == null)
-            {
-                return store;
-            }
-
             ILookup<string, SyncNodeRecord> byParent = flat.Values.ToLookup(r => r.ParentId ?? "");
             var pending = new Stack<KeyValuePair<string, StringStoreNode>>();
             pending.Push(new KeyValuePair<string, StringStoreNode>("", store.Root));

@@ -7,8 +7,6 @@ namespace Assets.Scripts.Util
         /// <summary>The object itself or its first descendant (depth first) of that name, active or not; or null.</summary>
         public static GameObject FindByNameInHierarchy(GameObject root, string name)
         {
-            if (root == null)
-                return null;
             if (root.name == name)
                 return root;
             foreach (Transform child in root.transform)

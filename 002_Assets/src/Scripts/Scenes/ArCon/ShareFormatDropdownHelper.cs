@@ -15,7 +15,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public static GameShareFormat FormatAt(int index)
         {
-            return index >= 0 && index < Formats.Length ? Formats[index] : GameShareFormat.Classic;
+            return Formats[index];
         }
     }
 }

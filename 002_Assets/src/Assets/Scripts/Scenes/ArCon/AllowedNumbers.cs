@@ -1,4 +1,3 @@
-using System.Linq;
 using Assets.Scripts.Conf;
 
 namespace Assets.Scripts.Scenes.ArCon
@@ -83,7 +82,7 @@ namespace Assets.Scripts.Scenes.ArCon
                     return HexLocalization.Format("game.number_set.name.permutation", "n", spec.PermDegree);
                 default:
                     return HexLocalization.Format("game.number_set.name." + (spec.Kind == NumberSetKind.Cyclic ? "cyclic" : "direct_sum"),
-                        "n", spec.Moduli.Aggregate(1, (a, m) => a * m));
+                        "n", spec.Order);
             }
         }
     }

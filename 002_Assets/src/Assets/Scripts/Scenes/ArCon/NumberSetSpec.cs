@@ -20,8 +20,9 @@ namespace Assets.Scripts.Scenes.ArCon
         public readonly int[] Moduli;
         /// <summary>n for Pn, 0 otherwise.</summary>
         public readonly int PermDegree;
+        /// <summary>The number of elements of a finite set.</summary>
+        public readonly int Order;
         private readonly int lowest;
-        private readonly int order;
 
         internal NumberSetSpec(NumberSetKind kind, string code, int[] moduli, int permDegree, int lowest)
         {
@@ -30,7 +31,7 @@ namespace Assets.Scripts.Scenes.ArCon
             Moduli = moduli;
             PermDegree = permDegree;
             this.lowest = lowest;
-            order = kind == NumberSetKind.Permutation ? Factorial(permDegree) : moduli.Aggregate(1, (a, m) => a * m);
+            Order = kind == NumberSetKind.Permutation ? Factorial(permDegree) : moduli.Aggregate(1, (a, m) => a * m);
         }
 
         public bool IsFinite
@@ -45,7 +46,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public bool IsElement(int value)
         {
-            return IsFinite ? value >= 0 && value < order : value >= lowest;
+            return IsFinite ? value >= 0 && value < Order : value >= lowest;
         }
 
         public string Format(int value)
@@ -59,7 +60,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 case NumberSetKind.DirectSum:
                     return "(" + string.Join(",", ToComponents(value)) + ")";
                 default:
-                    return Mod(value, order).ToString(CultureInfo.InvariantCulture);
+                    return Mod(value, Order).ToString(CultureInfo.InvariantCulture);
             }
         }
 
@@ -215,7 +216,7 @@ namespace Assets.Scripts.Scenes.ArCon
         private int[] ToComponents(int value)
         {
             var components = new int[Moduli.Length];
-            int rest = Mod(value, order);
+            int rest = Mod(value, Order);
             for (int i = Moduli.Length - 1; i >= 0; i--)
             {
                 components[i] = rest % Moduli[i];
@@ -238,7 +239,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             var rest = Enumerable.Range(0, PermDegree).ToList();
             var permutation = new int[PermDegree];
-            int index = Mod(value, order);
+            int index = Mod(value, Order);
             for (int i = 0; i < PermDegree; i++)
             {
                 int block = Factorial(PermDegree - 1 - i);

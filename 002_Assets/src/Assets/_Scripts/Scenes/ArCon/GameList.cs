@@ -18,7 +18,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
 		public int Count
 		{
-			get { return games == null ? 0 : games.Count; }
+			get { return games.Count; }
 		}
 
 		/// <summary>Every game of a non-empty list holds its solution.</summary>
@@ -34,7 +34,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
 		public void ApplyLoadSaveKind(GameSaveKind kind)
 		{
-			foreach (Game game in games) game?.ApplyLoadSaveKind(kind);
+			foreach (Game game in games) game.ApplyLoadSaveKind(kind);
 		}
 
 		public string ToJson()
@@ -96,7 +96,7 @@ namespace Assets.Scripts.Scenes.ArCon
 		/// <summary>A record can be played: a game with targets, or a non-empty list of such games.</summary>
 		public static bool IsPlayableRecord(Game game, GameList list)
 		{
-			if (list != null) return list.Count > 0 && list.games.TrueForAll(g => g != null && g.IsPlayableTask);
+			if (list != null) return list.Count > 0 && list.games.TrueForAll(g => g.IsPlayableTask);
 			return game != null && game.IsPlayableTask;
 		}
 

@@ -14,12 +14,10 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
 
         private GameObject ring;
 
-        public static ArConSelectableFocusRing Ensure(Selectable selectable)
+        public static void Ensure(Selectable selectable)
         {
-            if (selectable == null)
-                return null;
-            ArConSelectableFocusRing focusRing = selectable.GetComponent<ArConSelectableFocusRing>();
-            return focusRing != null ? focusRing : selectable.gameObject.AddComponent<ArConSelectableFocusRing>();
+            if (selectable.GetComponent<ArConSelectableFocusRing>() == null)
+                selectable.gameObject.AddComponent<ArConSelectableFocusRing>();
         }
 
         public void OnSelect(BaseEventData eventData)

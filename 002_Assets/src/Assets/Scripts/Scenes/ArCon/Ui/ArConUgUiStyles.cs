@@ -15,8 +15,7 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
 
         public static void ApplyTitleLabel(TMP_Text label)
         {
-            if (label != null)
-                label.color = ArConUiTheme.BodyText;
+            ApplyBodyLabel(label);
         }
 
         public static void ApplyWarningLabel(TMP_Text label)
