@@ -65,7 +65,7 @@ namespace Assets.Scripts.DataModels
 
         public int GetColumnCount()
         {
-            return points == null ? 0 : points.Length;
+            return points.Length;
         }
 
         public int GetRowCount(int column)

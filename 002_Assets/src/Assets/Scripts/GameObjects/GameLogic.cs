@@ -64,7 +64,7 @@ namespace Assets.Scripts.GameObjects
         public FieldSessionMode SessionMode { get; }
         /// <summary>The level the game was generated at.</summary>
         public int Level { get; }
-        internal Ruling CurrentRuling { get; private set; }
+        private Ruling CurrentRuling { get; set; }
         /// <summary>How many targets are reached (the first ones, in order).</summary>
         public int ReachedTargets => CurrentRuling.ReachedTargets;
 

@@ -20,14 +20,8 @@ namespace Assets.Scripts.Scenes.ArCon
         TextMeshProUGUI planLabel;
         Button closeButton;
 
-        public bool IsVisible => panel != null && panel.gameObject.activeSelf;
-
         public void EnsureBuilt(Transform parent)
         {
-            if (panel != null)
-            {
-                return;
-            }
             transform.SetParent(parent, false);
             // Above the menus and the feature-locked dialog (320) that opens it.
             ArConUgUiDialogScaffold.EnsureOverlayCanvas(this, 330);
@@ -48,10 +42,6 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public void Show()
         {
-            if (panel == null)
-            {
-                return;
-            }
             RefreshLocalizedLabels();
             panel.gameObject.SetActive(true);
             inputScope.Activate();
@@ -59,19 +49,12 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public void Hide()
         {
-            inputScope?.Deactivate();
-            if (panel != null)
-            {
-                panel.gameObject.SetActive(false);
-            }
+            inputScope.Deactivate();
+            panel.gameObject.SetActive(false);
         }
 
         public void RefreshLocalizedLabels()
         {
-            if (panel == null)
-            {
-                return;
-            }
             titleLabel.text = HexLocalization.Get("menu.about");
             versionLabel.text = HexLocalization.Format("about.version",
                 "version", BuildInfo.VersionLabel, "build", BuildInfo.BuildLabel);

@@ -14,14 +14,9 @@ namespace Assets.Scripts.Scenes.ArCon
     /// (POST /anonymous/register); the server answers with the long name that others see. It gives way when the
     /// server goes offline, so that the caller can show the online wall first.
     /// </summary>
-    public class AnonymousNameOverlayPresenter
+    public class AnonymousNameOverlayPresenter : StartupOverlayPresenter
     {
-        private readonly RectTransform parent;
-        private readonly DispatcherScript disp;
         private readonly StartupFlowController flow;
-        private RectTransform panel;
-        private ArConDialogInputScope inputScope;
-        private TextMeshProUGUI titleLabel;
         private TextMeshProUGUI bodyLabel;
         private TextMeshProUGUI hintLabel;
         private TextMeshProUGUI statusLabel;
@@ -32,24 +27,13 @@ namespace Assets.Scripts.Scenes.ArCon
         private bool busy;
 
         public AnonymousNameOverlayPresenter(RectTransform parent, DispatcherScript disp, StartupFlowController flow)
+            : base(parent, disp, "AnonymousName")
         {
-            this.parent = parent;
-            this.disp = disp;
             this.flow = flow;
         }
 
-        public void EnsureBuilt()
+        protected override Selectable BuildContent(RectTransform content, DialogLayoutMetrics metrics)
         {
-            if (panel != null)
-            {
-                return;
-            }
-            DialogLayoutMetrics metrics = DialogLayoutMetrics.Compute(GameSettings.Standard().MinimalYXRatioPercent);
-            panel = ArConUgUiDialogScaffold.CreatePanelRoot(parent, "AnonymousNamePanel");
-            inputScope = ArConUgUiDialogScaffold.EnsureInputScope(panel);
-            RectTransform content = ArConUgUiDialogScaffold.CreateScrollArea(
-                panel, metrics, "AnonymousNameScroll", setupInputModule: false, inputScope: inputScope).Content;
-            titleLabel = ArConUgUiDialogScaffold.CreateTitle(content, "Title", "", metrics);
             bodyLabel = ArConUgUiDialogScaffold.CreateLabel(content, "Body", metrics);
             ArConUgUiStyles.SetWordWrapping(bodyLabel, true);
             nameField = ArConUgUiDialogScaffold.CreateTextFieldRow(content, "ShortName", metrics, inputScope);
@@ -60,17 +44,11 @@ namespace Assets.Scripts.Scenes.ArCon
                 content, "Status", metrics, FontStyles.Italic, TextAlignmentOptions.Center);
             ArConUgUiStyles.SetWordWrapping(statusLabel, true);
             confirmButton = ArConUgUiDialogScaffold.CreateActionButton(content, "Confirm", Submit, metrics, inputScope);
-            inputScope.SetFirstFocus(nameField);
-            RefreshLocalizedLabels();
-            panel.gameObject.SetActive(false);
+            return nameField;
         }
 
-        public void RefreshLocalizedLabels()
+        public override void RefreshLocalizedLabels()
         {
-            if (panel == null)
-            {
-                return;
-            }
             titleLabel.text = HexLocalization.Get("anonymous_name.title");
             bodyLabel.text = HexLocalization.Get("auth.change_name_anon_hint");
             hintLabel.text = HexLocalization.Get("auth.field.short_name_hint");
@@ -82,17 +60,9 @@ namespace Assets.Scripts.Scenes.ArCon
         /// <summary>Shows the name form until the player is registered, or until the server goes offline.</summary>
         public IEnumerator RunUntilRegistered()
         {
-            EnsureBuilt();
             nameField.text = AnonymousUserService.ShortName;
-            ShowStatus(null);
-            panel.gameObject.SetActive(true);
-            inputScope.Activate();
-            while (AnonymousUserService.NeedsRegistration() && (busy || GServerConnectivityService.IsOnline))
-            {
-                yield return null;
-            }
-            inputScope.Deactivate();
-            panel.gameObject.SetActive(false);
+            statusKey = null;
+            return ShowWhile(() => AnonymousUserService.NeedsRegistration() && (busy || GServerConnectivityService.IsOnline));
         }
 
         private void Submit()

@@ -750,8 +750,7 @@ namespace Assets.Scripts.Scenes.ArCon
     /// </summary>
     public class AwardsBarController : MonoBehaviour
     {
-        public const int BarSortingOrder = 30;
-        public const string CoinSpritePath = "Collectibles/coins";
+        const string CoinSpritePath = "Collectibles/coins";
 
         static List<CollectibleEntry> cachedEntries = new List<CollectibleEntry>();
         static Sprite coinSprite;
@@ -775,16 +774,12 @@ namespace Assets.Scripts.Scenes.ArCon
             }
 
             AwardsBarController bar = disp.GetComponentInChildren<AwardsBarController>(true);
-            if (bar != null)
+            if (bar == null)
             {
-                return bar;
+                bar = GameMessageBarController.CreateBar<AwardsBarController>(disp, "AwardsBar",
+                    GameSettings.AwardsBarFromYPercent, GameSettings.AwardsBarToYPercent);
+                bar.Build(disp);
             }
-
-            var go = new GameObject("AwardsBar", typeof(RectTransform));
-            go.layer = 5;
-            go.transform.SetParent(disp.UpperMenuControllerGO != null ? disp.UpperMenuControllerGO.transform : disp.transform, false);
-            bar = go.AddComponent<AwardsBarController>();
-            bar.Build(disp);
             return bar;
         }
 
@@ -894,7 +889,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
             float barHeight = AwardsBarLayout.BarHeightFromVirtualScreen(Screen.height);
             float fontSize = AwardsBarLayout.CountFontSize(barHeight);
-            long totalScore = disp.MyUserConf != null ? disp.MyUserConf.GetTotalScoreValue() : 0L;
+            long totalScore = disp.MyUserConf.GetTotalScoreValue();
             foreach (CollectibleEntry entry in AwardsDisplayList.Build(cachedEntries, totalScore, CoinAwardRecency.Observe(totalScore)))
             {
                 RectTransform row = NewRect("Award_" + entry.code, awardsContent);
@@ -939,12 +934,8 @@ namespace Assets.Scripts.Scenes.ArCon
         void Build(DispatcherScript dispatcher)
         {
             disp = dispatcher;
-            ArConUgUiDialogScaffold.EnsureOverlayCanvas(this, BarSortingOrder);
-
-            barRt = NewRect("Bar", transform);
-            barRt.anchorMin = new Vector2(0f, GameSettings.AwardsBarFromYPercent / 100f);
-            barRt.anchorMax = new Vector2(1f, GameSettings.AwardsBarToYPercent / 100f);
-            barImage = barRt.gameObject.AddComponent<Image>();
+            barRt = (RectTransform)transform.GetChild(0);
+            barImage = barRt.GetComponent<Image>();
             Button open = barRt.gameObject.AddComponent<Button>();
             open.targetGraphic = barImage;
             open.onClick.AddListener(ShowGallery);
@@ -985,8 +976,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         void ApplyLayout()
         {
-            float ratio = disp.MyUserConf?.MyGameSettings?.MinimalYXRatioPercent ?? GameSettings.Standard().MinimalYXRatioPercent;
-            VirtualScreenUiLayout.ApplyHorizontalBounds(barRt, 0f, 1f, ratio);
+            VirtualScreenUiLayout.ApplyHorizontalBounds(barRt, 0f, 1f, disp.MyUserConf.MyGameSettings.MinimalYXRatioPercent);
             ArConUgUiStyles.ApplySolidFill(barImage, ArConUiTheme.PanelBackground);
         }
 

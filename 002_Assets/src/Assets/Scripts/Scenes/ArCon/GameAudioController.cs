@@ -30,14 +30,11 @@ namespace Assets.Scripts.Scenes.ArCon
         public void Init(DispatcherScript disp)
         {
             this.disp = disp;
-            if (music == null)
-            {
-                music = gameObject.AddComponent<AudioSource>();
-                music.loop = true;
-                music.clip = GameAudioClipLoader.LoadClip("BackgroundMusic");
-                sfx = gameObject.AddComponent<AudioSource>();
-                victory = GameAudioClipLoader.LoadClip("VictoryFanfare");
-            }
+            music = gameObject.AddComponent<AudioSource>();
+            music.loop = true;
+            music.clip = GameAudioClipLoader.LoadClip("BackgroundMusic");
+            sfx = gameObject.AddComponent<AudioSource>();
+            victory = GameAudioClipLoader.LoadClip("VictoryFanfare");
             ApplyVolumes(disp.MyUserConf.MyGameSettings.BackgroundMusicVolumePercent,
                 disp.MyUserConf.MyGameSettings.SoundEffectsVolumePercent);
         }
@@ -51,7 +48,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public void RefreshMusicState()
         {
-            bool play = IsHostAudioContextRunning() && music.volume > 0f && disp != null
+            bool play = IsHostAudioContextRunning() && music.volume > 0f
                 && disp.GameControllerGO != null && disp.GameControllerGO.activeSelf && !disp.IsBlockingOverlayForAudio();
             if (play && !music.isPlaying)
             {
@@ -76,7 +73,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public void StopSfx()
         {
-            sfx?.Stop();
+            sfx.Stop();
         }
 
         public void PlayMove(MoveSoundOutcome outcome)

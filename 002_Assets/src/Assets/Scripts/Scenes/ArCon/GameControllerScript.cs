@@ -22,6 +22,8 @@ namespace Assets.Scripts.Scenes.ArCon
         private readonly System.Random random = new System.Random();
         private readonly UserEvent userEvent = new UserEvent();
         private ChoiceFieldStruct choiceFieldSettings;
+        private FieldScript choiceField;
+        private PlayFieldGestureKind gesture;
 
         public GameSettings gamset;
 
@@ -29,8 +31,6 @@ namespace Assets.Scripts.Scenes.ArCon
         public GameLogic MyGameLogic { get; private set; }
         public FieldSessionMode CurrentFieldSessionMode { get; private set; }
         public FieldScript PlayField { get; private set; }
-        public FieldScript ChoiceField { get; private set; }
-        public PlayFieldGestureKind CurrentGesture { get; private set; }
 
         public void Init(DispatcherScript disp)
         {
@@ -38,7 +38,7 @@ namespace Assets.Scripts.Scenes.ArCon
             gamset = disp.MyUserConf.MyGameSettings;
             MyGameLogic?.StopEndOfGameSequence();
             PlayField = EnsureField("PlayField");
-            ChoiceField = EnsureField("ChoiceField");
+            choiceField = EnsureField("ChoiceField");
             if (HierarchyUtil.FindByNameInHierarchy(gameObject, "EndOfGamePositivEffect") == null)
             {
                 var effect = new GameObject("EndOfGamePositivEffect");
@@ -94,17 +94,13 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public void ProcessEvent()
         {
-            if (MyGameLogic == null)
-            {
-                return;
-            }
             InputState input = Disp.GetInputState();
             userEvent.Init();
-            if (input.derClick0 && CurrentGesture == PlayFieldGestureKind.None)
+            if (input.derClick0 && gesture == PlayFieldGestureKind.None)
             {
                 HexaScript cell = CellAt(PlayField, Input.mousePosition);
                 userEvent.EventType = cell != null ? UserEventType.PLAY_FIELD_CLICKED : UserEventType.CHOICE_FIELD_CLICKED;
-                userEvent.ClickedCell = cell ?? CellAt(ChoiceField, Input.mousePosition);
+                userEvent.ClickedCell = cell ?? CellAt(choiceField, Input.mousePosition);
             }
             if (userEvent.ClickedPfCell != null)
             {
@@ -123,15 +119,11 @@ namespace Assets.Scripts.Scenes.ArCon
         /// <summary>Two fingers zoom the play field (up to MaxZoom), one finger pans it while zoomed.</summary>
         public void TickPlayFieldGestures()
         {
-            if (PlayField == null || Camera.main == null)
-            {
-                return;
-            }
             Transform field = PlayField.transform;
-            CurrentGesture = Input.touchCount == 2 ? PlayFieldGestureKind.Pinch
+            gesture = Input.touchCount == 2 ? PlayFieldGestureKind.Pinch
                 : Input.touchCount == 1 && field.localScale.x > 1f ? PlayFieldGestureKind.Pan
                 : PlayFieldGestureKind.None;
-            if (CurrentGesture == PlayFieldGestureKind.Pinch)
+            if (gesture == PlayFieldGestureKind.Pinch)
             {
                 Touch a = Input.GetTouch(0);
                 Touch b = Input.GetTouch(1);
@@ -139,7 +131,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 float zoom = Mathf.Clamp(field.localScale.x * Vector2.Distance(a.position, b.position) / Mathf.Max(1f, before), 1f, MaxZoom);
                 field.localScale = new Vector3(zoom, zoom, 1f);
             }
-            else if (CurrentGesture == PlayFieldGestureKind.Pan)
+            else if (gesture == PlayFieldGestureKind.Pan)
             {
                 Touch touch = Input.GetTouch(0);
                 field.position += Camera.main.ScreenToWorldPoint(touch.position)
@@ -153,17 +145,13 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public void TickChangingAutoConfirm()
         {
-            MyGameLogic?.TickAutoConfirm();
+            MyGameLogic.TickAutoConfirm();
         }
 
         /// <summary>Labels the keypad's keys: "@choice.*" tokens are looked up (or shown as their icon).</summary>
         public void RefreshChoiceFieldLabels()
         {
-            ICellGrid<HexaScript> grid = ChoiceField != null ? ChoiceField.HpArr : null;
-            if (grid == null || choiceFieldSettings.KeysAndTexts == null)
-            {
-                return;
-            }
+            ICellGrid<HexaScript> grid = choiceField.HpArr;
             for (int column = 0; column < grid.GetColumnCount(); column++)
             {
                 for (int row = 0; row < grid.GetRowCount(column); row++)
@@ -199,7 +187,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             gamset = Disp.MyUserConf.MyGameSettings;
             BuildPlayField();
-            MyGameLogic?.Render();
+            MyGameLogic.Render();
         }
 
         /// <summary>The target-info and message bars follow the game.</summary>
@@ -259,11 +247,11 @@ namespace Assets.Scripts.Scenes.ArCon
             string representation = NumberRepresentation.ToStandardRadixCode(NumberRepresentation.Active?.Code);
             choiceFieldSettings = gamset.ChoiceFields[GameApp.ChoiceFieldKey(Disp.IsPlayLikeMode, representation == "16")];
             ChoiceFieldStruct cf = choiceFieldSettings;
-            ChoiceField.setRectangles(
+            choiceField.setRectangles(
                 ScreenRect(cf.BackgroundFromXPercent, cf.BackgroundToXPercent, cf.BackgroundFromYPercent, cf.BackgroundToYPercent),
                 ScreenRect(cf.FromXPercent, cf.ToXPercent, cf.FromYPercent, cf.ToYPercent));
-            ChoiceField.MyFieldType = FieldType.ChooseField;
-            ChoiceField.Init(this, cf.BackgroundColor, cf.ColumnCount, cf.HalfRowCount);
+            choiceField.MyFieldType = FieldType.ChooseField;
+            choiceField.Init(this, cf.BackgroundColor, cf.ColumnCount, cf.HalfRowCount);
             RefreshChoiceFieldLabels();
         }
 
@@ -284,11 +272,7 @@ namespace Assets.Scripts.Scenes.ArCon
         /// <summary>The active cell of the field under a screen position, or null.</summary>
         private HexaScript CellAt(FieldScript field, Vector2 screenPosition)
         {
-            ICellGrid<HexaScript> grid = field != null ? field.HpArr : null;
-            if (grid == null || Camera.main == null)
-            {
-                return null;
-            }
+            ICellGrid<HexaScript> grid = field.HpArr;
             Vector3 world = Camera.main.ScreenToWorldPoint(screenPosition);
             Vector3 scale = field.transform.lossyScale;
             float x = (world.x - field.transform.position.x) / scale.x;

@@ -12,13 +12,12 @@ namespace Assets.Scripts.Scenes.ArCon
     public class GameListSessionController : MonoBehaviour
     {
         private DispatcherScript disp;
-        private int currentIndex;
         private bool advancePending;
 
         public GameList List { get; private set; }
         public bool IsActive { get { return List != null; } }
         public int GamesTotal { get { return List != null ? List.Count : 0; } }
-        public int CurrentIndex { get { return currentIndex; } }
+        public int CurrentIndex { get; private set; }
 
         public void Init(DispatcherScript dispatcher)
         {
@@ -33,7 +32,7 @@ namespace Assets.Scripts.Scenes.ArCon
             foreach (Game game in list.games)
                 copy.games.Add(new Game(game));
             List = copy;
-            currentIndex = 0;
+            CurrentIndex = 0;
             advancePending = false;
             StartCurrentGame();
         }
@@ -41,7 +40,7 @@ namespace Assets.Scripts.Scenes.ArCon
         public void Clear()
         {
             List = null;
-            currentIndex = 0;
+            CurrentIndex = 0;
             advancePending = false;
             AwardsBarController.SyncListMessage(disp);
         }
@@ -54,15 +53,15 @@ namespace Assets.Scripts.Scenes.ArCon
         /// <summary>Keeps the solution of the game just solved and, after the victory fanfare, starts the next one.</summary>
         public IEnumerator HandleSolveRoutine(Game game)
         {
-            if (!IsActive || advancePending || disp == null)
+            if (!IsActive || advancePending)
                 yield break;
             if (GameSaveKindSupport.HasSolution(game))
             {
-                Game played = List.games[currentIndex];
+                Game played = List.games[CurrentIndex];
                 played.sol = new Game(game).sol;
                 played.StripState();
             }
-            if (currentIndex + 1 >= List.Count)
+            if (CurrentIndex + 1 >= List.Count)
             {
                 disp.GameControllerSCR?.ShowEndOfGameOverlay();
                 yield break;
@@ -70,19 +69,17 @@ namespace Assets.Scripts.Scenes.ArCon
 
             GameList playing = List;
             advancePending = true;
-            yield return new WaitForSeconds(disp.GameAudioSCR != null ? disp.GameAudioSCR.VictoryFanfareDurationSeconds : 7f);
+            yield return new WaitForSeconds(disp.GameAudioSCR.VictoryFanfareDurationSeconds);
             advancePending = false;
             if (List != playing)
                 yield break;
             disp.DismissEndOfGameUi();
-            currentIndex++;
+            CurrentIndex++;
             StartCurrentGame();
         }
 
         public Game CaptureCurrentGameForSave(GameLogic gl, GameSaveKind kind, string msg)
         {
-            if (gl == null || gl.CurrentGame == null)
-                return null;
             if (kind == GameSaveKind.WithSolution && !gl.CheckSolutionAndWriteToGame())
                 return null;
             var game = new Game(gl.CurrentGame);
@@ -101,23 +98,18 @@ namespace Assets.Scripts.Scenes.ArCon
         /// <summary>The list with the progress made: the solutions found, and the current game as it stands.</summary>
         public GameList CaptureListForSave(GameLogic gl, GameSaveKind kind, string msg)
         {
-            if (!IsActive)
-                return null;
             var list = new GameList { msg = string.IsNullOrEmpty(msg) ? List.msg : GameMessage.Clamp(msg) };
             foreach (Game game in List.games)
                 list.games.Add(new Game(game));
-            if (gl != null && gl.CurrentGame != null)
+            Game current = list.games[CurrentIndex];
+            if (gl.HasCompleteSolutionOnField() && gl.CheckSolutionAndWriteToGame())
             {
-                Game current = list.games[currentIndex];
-                if (gl.HasCompleteSolutionOnField() && gl.CheckSolutionAndWriteToGame())
-                {
-                    current.sol = new Game(gl.CurrentGame).sol;
-                    current.StripState();
-                }
-                else if (!GameSaveKindSupport.HasSolution(current))
-                {
-                    current.st = gl.CollectStateCellsFromPlayField();
-                }
+                current.sol = new Game(gl.CurrentGame).sol;
+                current.StripState();
+            }
+            else if (!GameSaveKindSupport.HasSolution(current))
+            {
+                current.st = gl.CollectStateCellsFromPlayField();
             }
             if (kind == GameSaveKind.WithSolution && !list.IsSolved)
                 return null;
@@ -135,7 +127,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         private void StartCurrentGame()
         {
-            var game = new Game(List.GetGameAt(currentIndex));
+            var game = new Game(List.GetGameAt(CurrentIndex));
             game.PrepareForListPlayRestore();
             disp.PendingPresetGame = game;
             disp.PendingEnterShowSolutionMode = false;

@@ -35,11 +35,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public static void SetBarVisible(DispatcherScript disp, bool visible)
         {
-            GameMessageBarController bar = EnsureOn(disp);
-            if (bar != null)
-            {
-                bar.gameObject.SetActive(visible);
-            }
+            EnsureOn(disp)?.gameObject.SetActive(visible);
         }
 
         public void RefreshFromGame()

@@ -12,49 +12,27 @@ namespace Assets.Scripts.Scenes.ArCon
     /// The wall shown while play needs the game server and it cannot be reached. The connectivity probe keeps
     /// running; the wall lifts by itself as soon as the server answers. Retry probes at once.
     /// </summary>
-    public class OnlineRequiredOverlayPresenter
+    public class OnlineRequiredOverlayPresenter : StartupOverlayPresenter
     {
-        private readonly RectTransform parent;
-        private readonly DispatcherScript disp;
-        private RectTransform panel;
-        private ArConDialogInputScope inputScope;
-        private TextMeshProUGUI titleLabel;
         private TextMeshProUGUI bodyLabel;
         private Button retryButton;
 
         public OnlineRequiredOverlayPresenter(RectTransform parent, DispatcherScript disp)
+            : base(parent, disp, "OnlineRequired")
         {
-            this.parent = parent;
-            this.disp = disp;
         }
 
-        public void EnsureBuilt()
+        protected override Selectable BuildContent(RectTransform content, DialogLayoutMetrics metrics)
         {
-            if (panel != null)
-            {
-                return;
-            }
-            DialogLayoutMetrics metrics = DialogLayoutMetrics.Compute(GameSettings.Standard().MinimalYXRatioPercent);
-            panel = ArConUgUiDialogScaffold.CreatePanelRoot(parent, "OnlineRequiredPanel");
-            inputScope = ArConUgUiDialogScaffold.EnsureInputScope(panel);
-            RectTransform content = ArConUgUiDialogScaffold.CreateScrollArea(
-                panel, metrics, "OnlineRequiredScroll", setupInputModule: false, inputScope: inputScope).Content;
-            titleLabel = ArConUgUiDialogScaffold.CreateTitle(content, "Title", "", metrics);
             bodyLabel = ArConUgUiDialogScaffold.CreateLabel(content, "Body", metrics, alignment: TextAlignmentOptions.Center);
             ArConUgUiStyles.SetWordWrapping(bodyLabel, true);
             retryButton = ArConUgUiDialogScaffold.CreateActionButton(
                 content, "Retry", GServerConnectivityService.ProbeNow, metrics, inputScope);
-            inputScope.SetFirstFocus(retryButton);
-            RefreshLocalizedLabels();
-            panel.gameObject.SetActive(false);
+            return retryButton;
         }
 
-        public void RefreshLocalizedLabels()
+        public override void RefreshLocalizedLabels()
         {
-            if (panel == null)
-            {
-                return;
-            }
             titleLabel.text = HexLocalization.Get("online_required.title");
             bodyLabel.text = HexLocalization.Get("online_required.body");
             ArConUgUiDialogScaffold.SetButtonLabel(retryButton, HexLocalization.Get("online_required.retry"));
@@ -62,21 +40,11 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public IEnumerator RunUntilOnline()
         {
-            if (GServerConnectivityService.IsOnline)
+            if (!GServerConnectivityService.IsOnline)
             {
-                yield break;
+                disp.StartConnectivityMonitoring();
+                yield return ShowWhile(() => !GServerConnectivityService.IsOnline);
             }
-            EnsureBuilt();
-            RefreshLocalizedLabels();
-            panel.gameObject.SetActive(true);
-            inputScope.Activate();
-            disp.StartConnectivityMonitoring();
-            while (!GServerConnectivityService.IsOnline)
-            {
-                yield return null;
-            }
-            inputScope.Deactivate();
-            panel.gameObject.SetActive(false);
         }
     }
 }

@@ -44,11 +44,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public static void SetBarVisible(DispatcherScript disp, bool visible)
         {
-            TargetInfoBarController bar = EnsureOn(disp);
-            if (bar != null)
-            {
-                bar.gameObject.SetActive(visible);
-            }
+            EnsureOn(disp)?.gameObject.SetActive(visible);
         }
 
         private void Build(DispatcherScript dispatcher)

@@ -18,10 +18,10 @@ namespace Assets.Scripts.Scenes.ArCon
     public class UpperMenuControllerScript : MonoBehaviour
     {
         /// <summary>Bar height as a fraction of the screen height.</summary>
-        public const float BarHeightFraction = 0.05f;
+        private const float BarHeightFraction = 0.05f;
 
         /// <summary>Under the full-screen menus (100), which cover the bar while they are open.</summary>
-        public const int SortingOrder = 50;
+        private const int SortingOrder = 50;
 
         private static readonly string[] ActionNames =
             { "MenuButton", "GameManagerButton", "SettingsButton", "LoginButton", "MailboxButton" };
@@ -55,7 +55,7 @@ namespace Assets.Scripts.Scenes.ArCon
         public void Init(DispatcherScript dispatcher)
         {
             disp = dispatcher;
-            BuildIfNeeded();
+            Build();
             ApplyLayout();
             RefreshLevelInfo();
             RefreshMailboxIcon();
@@ -63,7 +63,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         private void Update()
         {
-            if (bar != null && (Screen.width != lastScreenWidth || Screen.height != lastScreenHeight))
+            if (Screen.width != lastScreenWidth || Screen.height != lastScreenHeight)
             {
                 ApplyLayout();
             }
@@ -72,10 +72,6 @@ namespace Assets.Scripts.Scenes.ArCon
         /// <summary>The player's name, the level and the labels, in the current language.</summary>
         public void RefreshLevelInfo()
         {
-            if (bar == null)
-            {
-                return;
-            }
             AuthSession session = AuthSession.Instance;
             UpperMenuUserDisplay.Resolve(
                 session != null && session.IsLoggedIn,
@@ -98,10 +94,6 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public void RefreshOnlineStatusIcon()
         {
-            if (bar == null)
-            {
-                return;
-            }
             bool online = GServerConnectivityService.IsOnline;
             onlineImage.color = online ? OnlineColor : OfflineColor;
             onlineLabel.text = HexLocalization.Get(online ? "upper_menu.online" : "upper_menu.offline");
@@ -110,18 +102,11 @@ namespace Assets.Scripts.Scenes.ArCon
         /// <summary>The mailbox button's badge shows while competitions wait unread.</summary>
         public void RefreshMailboxIcon()
         {
-            if (bar != null)
-            {
-                mailboxBadge.SetActive(CompetitionMailboxService.HasUnreadMailboxItems);
-            }
+            mailboxBadge.SetActive(CompetitionMailboxService.HasUnreadMailboxItems);
         }
 
-        private void BuildIfNeeded()
+        private void Build()
         {
-            if (bar != null)
-            {
-                return;
-            }
             ArConUgUiDialogScaffold.EnsureOverlayCanvas(this, SortingOrder);
             DialogLayoutMetrics metrics = DialogLayoutMetrics.Compute(disp.MyUserConf.MyGameSettings.MinimalYXRatioPercent);
             bar = NewRect(transform, "Bar");

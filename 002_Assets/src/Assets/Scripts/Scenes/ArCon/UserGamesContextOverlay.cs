@@ -26,7 +26,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public bool IsVisible
         {
-            get { return root != null && root.activeSelf; }
+            get { return root.activeSelf; }
         }
 
         public UserGamesContextOverlay(RectTransform parent, ArConDialogInputScope inputScope, DialogLayoutMetrics metrics, Action onHidden)
@@ -59,7 +59,7 @@ namespace Assets.Scripts.Scenes.ArCon
             }
             scope.Deactivate();
             root.SetActive(false);
-            if (panelScope != null && panelScope.IsActive)
+            if (panelScope.IsActive)
             {
                 panelScope.FocusFirst();
             }
@@ -217,13 +217,10 @@ namespace Assets.Scripts.Scenes.ArCon
                 only.onValueChanged.AddListener(on =>
                 {
                     picker.CurrentGameOnly = on;
-                    if (msgField != null)
-                    {
-                        msgField.text = (on ? gameMsg : listMsg) ?? "";
-                    }
+                    msgField.text = (on ? gameMsg : listMsg) ?? "";
                     picker.Refresh();
                 });
-                if (msgField != null && only.isOn)
+                if (only.isOn)
                 {
                     msgField.text = gameMsg ?? "";
                 }

@@ -38,7 +38,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public GameSaveKind SelectedSaveKind
         {
-            get { return options != null ? options.defaultKind : GameSaveKind.TaskOnly; }
+            get { return options.defaultKind; }
         }
 
         public static string DefaultGameName()
@@ -100,7 +100,7 @@ namespace Assets.Scripts.Scenes.ArCon
         /// <summary>The message of the game on the field.</summary>
         public string PeekPlayfieldMessage()
         {
-            return disp?.GameControllerSCR?.MyGameLogic?.CurrentGame?.msg ?? initialMsg;
+            return disp.GameControllerSCR?.MyGameLogic?.CurrentGame?.msg ?? initialMsg;
         }
 
         /// <summary>The message of the field's whole record (the creator's list, else its game), as the panel was opened with.</summary>
@@ -123,19 +123,18 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public SaveKindUiState GetSaveKindUiStateForPlayfield()
         {
-            SaveGameOptions o = options ?? new SaveGameOptions();
             int listCount = ActiveListCount();
             return new SaveKindUiState
             {
                 Visible = true,
-                ShowTask = o.showTaskOnly,
-                ShowSolution = o.showWithSolution,
-                ShowState = o.showWithState,
-                CanSelectTask = CanSelect(o.canSelect, GameSaveKind.TaskOnly),
-                CanSelectSolution = CanSelect(o.canSelect, GameSaveKind.WithSolution),
-                CanSelectState = CanSelect(o.canSelect, GameSaveKind.WithState),
-                CanSelectSolutionCurrentGame = CanSelect(o.canSelectCurrentGame, GameSaveKind.WithSolution),
-                CanSelectStateCurrentGame = CanSelect(o.canSelectCurrentGame, GameSaveKind.WithState),
+                ShowTask = options.showTaskOnly,
+                ShowSolution = options.showWithSolution,
+                ShowState = options.showWithState,
+                CanSelectTask = options.canSelect(GameSaveKind.TaskOnly),
+                CanSelectSolution = options.canSelect(GameSaveKind.WithSolution),
+                CanSelectState = options.canSelect(GameSaveKind.WithState),
+                CanSelectSolutionCurrentGame = options.canSelectCurrentGame(GameSaveKind.WithSolution),
+                CanSelectStateCurrentGame = options.canSelectCurrentGame(GameSaveKind.WithState),
                 ShowCurrentGameOnly = GameSaveKindSupport.ShouldOfferCurrentGameOnly(listCount),
                 DefaultCurrentGameOnly = GameSaveKindSupport.ShouldDefaultCurrentGameOnly(listCount)
             };
@@ -166,11 +165,7 @@ namespace Assets.Scripts.Scenes.ArCon
             {
                 return;
             }
-            if (Edit(() =>
-                {
-                    GetStore().Save(path, text);
-                    return true;
-                }))
+            if (Store(path, text))
             {
                 SelectedFilePath = path;
                 ShowMessage?.Invoke(HexLocalization.Get("msg.saved"));
@@ -206,11 +201,7 @@ namespace Assets.Scripts.Scenes.ArCon
             {
                 return;
             }
-            Edit(() =>
-            {
-                GetStore().Save(path, text.Trim());
-                return true;
-            });
+            Store(path, text.Trim());
         }
 
         public void HandlePastedGameJson(string text)
@@ -346,27 +337,19 @@ namespace Assets.Scripts.Scenes.ArCon
             }
         }
 
-        private static bool CanSelect(Func<GameSaveKind, bool> canSelect, GameSaveKind kind)
-        {
-            return canSelect == null || canSelect(kind);
-        }
-
         private int ActiveListCount()
         {
-            GameListSessionController session = disp?.GameListSessionSCR;
+            GameListSessionController session = disp.GameListSessionSCR;
             if (session != null && session.IsActive)
             {
                 return session.GamesTotal;
             }
-            return disp != null && disp.GameMode == GameModeType.Hexcreator && disp.GameListWorking != null
-                ? disp.GameListWorking.Count
-                : 0;
+            return disp.GameMode == GameModeType.Hexcreator ? disp.GameListWorking.Count : 0;
         }
 
         private static GameShareFormat ShareFormat()
         {
-            GameSettings settings = UserConf.Instance.MyGameSettings;
-            return settings != null ? settings.LicensedShareFormat : GameShareFormat.Classic;
+            return UserConf.Instance.MyGameSettings.LicensedShareFormat;
         }
 
         private static bool ShareAllowed(GameSaveKind kind)
@@ -437,12 +420,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 ShowMessage?.Invoke(HexLocalization.Get("gamelist.empty"));
                 return;
             }
-            string text = GameRecordIo.SerializeList(list, ShareFormat());
-            Edit(() =>
-            {
-                GetStore().Save(path, text);
-                return true;
-            });
+            Store(path, GameRecordIo.SerializeList(list, ShareFormat()));
         }
 
         private void CopyToClipboard(string text)
@@ -456,7 +434,7 @@ namespace Assets.Scripts.Scenes.ArCon
         /// <summary>A link too long for a QR code is shortened by the server first (the long one if that fails).</summary>
         private void ShowQrFor(string url)
         {
-            if (url.Length <= GameRecordIo.MaxEmbeddedShareUrlChars || disp == null)
+            if (url.Length <= GameRecordIo.MaxEmbeddedShareUrlChars)
             {
                 ShowQr(url);
                 return;
@@ -488,6 +466,15 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             string clean = CleanName(name);
             return clean != null ? StringStoreOps.CombinePath(folderPath, clean) : null;
+        }
+
+        private bool Store(string path, string text)
+        {
+            return Edit(() =>
+            {
+                GetStore().Save(path, text);
+                return true;
+            });
         }
 
         /// <summary>Runs one change of the store; when it took, saves the store (recorded for sync) and redraws the tree.</summary>

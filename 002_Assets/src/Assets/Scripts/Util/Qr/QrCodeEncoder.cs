@@ -14,11 +14,6 @@ namespace Assets.Scripts.Util.Qr
         {
             modules = null;
             error = null;
-            if (string.IsNullOrEmpty(text))
-            {
-                error = "empty";
-                return false;
-            }
             QRCodeData data;
             try
             {
@@ -30,13 +25,13 @@ namespace Assets.Scripts.Util.Qr
                 return false;
             }
             int core = data.ModuleMatrix.Count - 2 * QrCoderQuietZone;
-            int quiet = Math.Max(0, quietZoneModules);
-            modules = new bool[core + 2 * quiet, core + 2 * quiet];
+            int size = core + 2 * quietZoneModules;
+            modules = new bool[size, size];
             for (int row = 0; row < core; row++)
             {
                 for (int col = 0; col < core; col++)
                 {
-                    modules[row + quiet, col + quiet] = data.ModuleMatrix[row + QrCoderQuietZone][col + QrCoderQuietZone];
+                    modules[row + quietZoneModules, col + quietZoneModules] = data.ModuleMatrix[row + QrCoderQuietZone][col + QrCoderQuietZone];
                 }
             }
             return true;

@@ -8,7 +8,7 @@ namespace Assets.Scripts.Util.Qr
         public static Texture2D Create(bool[,] modules, int pixelsPerModule)
         {
             int count = modules.GetLength(0);
-            int scale = Mathf.Max(1, pixelsPerModule);
+            int scale = pixelsPerModule;
             int size = count * scale;
             var texture = new Texture2D(size, size, TextureFormat.RGBA32, false);
             texture.filterMode = FilterMode.Point;

@@ -33,7 +33,6 @@ namespace Assets.Scripts.Scenes.ArCon
 		public void Load(GameList list, string path)
 		{
 			Clear();
-			if (list == null) return;
 			List = new GameList { msg = list.msg };
 			foreach (Game game in list.games) List.games.Add(new Game(game));
 			EnsureStarted();
@@ -46,7 +45,6 @@ namespace Assets.Scripts.Scenes.ArCon
 
 		public void ReplaceSelected(Game game)
 		{
-			if (game == null) return;
 			EnsureStarted();
 			List.games[SelectedIndex] = game;
 		}

@@ -39,7 +39,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 label.anchor = TextAnchor.MiddleCenter;
                 frame.sprite = background.sprite = Resources.Load<Sprite>("Prefabs/Square");
             }
-            bool choice = MyFieldScript != null && MyFieldScript.IsChooseField;
+            bool choice = MyFieldScript.IsChooseField;
             frame.sortingOrder = choice ? ChoiceFieldIcons.CellBg1SortingOrder : 0;
             background.sortingOrder = choice ? ChoiceFieldIcons.CellBg2SortingOrder : 1;
             label.GetComponent<MeshRenderer>().sortingOrder = choice ? ChoiceFieldIcons.CellTextSortingOrder : 2;
@@ -60,19 +60,16 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public void Show(HexaState state, string text)
         {
-            Dictionary<HexaState, SortedSet<HexaScript>> byState = MyFieldScript != null ? MyFieldScript.HexasByState : null;
-            if (byState != null)
+            Dictionary<HexaState, SortedSet<HexaScript>> byState = MyFieldScript.HexasByState;
+            if (byState.TryGetValue(State, out SortedSet<HexaScript> old))
             {
-                if (byState.TryGetValue(State, out SortedSet<HexaScript> old))
-                {
-                    old.Remove(this);
-                }
-                if (!byState.TryGetValue(state, out SortedSet<HexaScript> cells))
-                {
-                    byState[state] = cells = new SortedSet<HexaScript>();
-                }
-                cells.Add(this);
+                old.Remove(this);
             }
+            if (!byState.TryGetValue(state, out SortedSet<HexaScript> cells))
+            {
+                byState[state] = cells = new SortedSet<HexaScript>();
+            }
+            cells.Add(this);
             State = state;
             Text = text ?? "";
             label.text = icon != null && icon.gameObject.activeSelf ? "" : Text;
@@ -113,12 +110,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public int CompareTo(HexaScript other)
         {
-            if (other == null)
-            {
-                return 1;
-            }
-            int byField = (MyFieldScript != null ? MyFieldScript.GetInstanceID() : 0)
-                .CompareTo(other.MyFieldScript != null ? other.MyFieldScript.GetInstanceID() : 0);
+            int byField = MyFieldScript.GetInstanceID().CompareTo(other.MyFieldScript.GetInstanceID());
             if (byField != 0)
             {
                 return byField;

@@ -11,7 +11,6 @@ namespace Assets.Scripts.Scenes.ArCon.Levels
     public class InputState
     {
         private static readonly KeyCode[] Keys = (KeyCode[])Enum.GetValues(typeof(KeyCode));
-        private readonly DispatcherScript disp;
         private bool pressed;
         private bool dragging;
         private Vector2 pressPosition;
@@ -22,9 +21,9 @@ namespace Assets.Scripts.Scenes.ArCon.Levels
         public bool derDrop0;
         public KeyCode keyDown;
 
+        /// <summary>The dispatcher hands itself over; the state reads Unity's Input only.</summary>
         public InputState(DispatcherScript disp)
         {
-            this.disp = disp;
         }
 
         public void Update()

@@ -15,12 +15,8 @@ namespace Assets.Scripts.Scenes.ArCon.Tutorial
         private const int OverlaySortingOrder = 60;
         private DispatcherScript disp;
         private TutorialOverlayPresenter presenter;
-        private bool running;
 
-        public bool IsRunning
-        {
-            get { return running; }
-        }
+        public bool IsRunning { get; private set; }
 
         public static TutorialSessionController EnsureOn(DispatcherScript disp)
         {
@@ -42,25 +38,25 @@ namespace Assets.Scripts.Scenes.ArCon.Tutorial
         /// <summary>The tutorial by name; "START" is the one the game has.</summary>
         public IEnumerator StartTutorialRoutine(string tutorialName)
         {
-            running = true;
+            IsRunning = true;
             presenter.Show();
             yield break;
         }
 
         public void Stop()
         {
-            running = false;
+            IsRunning = false;
             presenter.Hide();
         }
 
         /// <summary>Ends the tutorial once its steps are closed.</summary>
         public void Tick(float deltaTime)
         {
-            if (!running || presenter.IsVisible)
+            if (!IsRunning || presenter.IsVisible)
             {
                 return;
             }
-            running = false;
+            IsRunning = false;
             TutorialService.MarkCompleted();
             if (disp.IsStartupComplete && disp.GameMode == GameModeType.Tutorial)
             {

@@ -14,16 +14,12 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
     /// </summary>
     public class BrandCurtainOverlay : MonoBehaviour
     {
-        public const int SortingOrder = 400;
+        const int SortingOrder = 400;
 
         RectTransform curtainRt;
         Button startButton;
-        bool startClicked;
 
-        public bool WasStartButtonClicked
-        {
-            get { return startClicked; }
-        }
+        public bool WasStartButtonClicked { get; private set; }
 
         public static bool IsWebGlRuntime()
         {
@@ -37,10 +33,6 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
 
         public void EnsureBuilt(Transform parent)
         {
-            if (curtainRt != null)
-            {
-                return;
-            }
             transform.SetParent(parent, false);
             ArConUgUiDialogScaffold.EnsureOverlayCanvas(this, SortingOrder);
             DialogLayoutMetrics metrics = DialogLayoutMetrics.Compute(GameSettings.Standard().MinimalYXRatioPercent);
@@ -51,7 +43,7 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
             Place(brand.rectTransform, 0.45f, 0.55f);
 
             startButton = ArConUgUiDialogScaffold.CreateActionButton(
-                curtainRt, "StartGame", "", () => startClicked = true, metrics, null);
+                curtainRt, "StartGame", "", () => WasStartButtonClicked = true, metrics, null);
             Place((RectTransform)startButton.transform, 0.3f, 0.36f);
             startButton.gameObject.SetActive(false);
         }
@@ -63,7 +55,7 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
 
         public void SetStartGameButtonVisible(bool visible)
         {
-            startClicked = false;
+            WasStartButtonClicked = false;
             ArConUgUiDialogScaffold.SetButtonLabel(startButton, HexLocalization.Get("startup.start"));
             startButton.gameObject.SetActive(visible);
         }
@@ -97,8 +89,7 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
 
         public IEnumerator HoldAfterFallRoutine(float seconds)
         {
-            ShowCovering();
-            yield return new WaitForSecondsRealtime(seconds);
+            return HoldRoutine(seconds);
         }
 
         IEnumerator SlideRoutine(float from, float to, float seconds)
