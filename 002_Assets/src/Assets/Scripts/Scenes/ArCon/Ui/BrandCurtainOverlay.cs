@@ -14,7 +14,7 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
     /// </summary>
     public class BrandCurtainOverlay : MonoBehaviour
     {
-        public const int SortingOrder = 400;
+        const int SortingOrder = 400;
 
         RectTransform curtainRt;
         Button startButton;
@@ -33,10 +33,6 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
 
         public void EnsureBuilt(Transform parent)
         {
-            if (curtainRt != null)
-            {
-                return;
-            }
             transform.SetParent(parent, false);
             ArConUgUiDialogScaffold.EnsureOverlayCanvas(this, SortingOrder);
             DialogLayoutMetrics metrics = DialogLayoutMetrics.Compute(GameSettings.Standard().MinimalYXRatioPercent);
