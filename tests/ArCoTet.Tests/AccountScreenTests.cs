@@ -4,10 +4,9 @@ using ArCoTet.Player;
 using Assets.Scripts.App;
 using Assets.Scripts.Auth;
 using Assets.Scripts.Conf;
-using Assets.Scripts.Scenes.ArCon;
 using UnityEngine;
 using Xunit;
-using static ArCoTet.Tests.DialogTests;
+using static ArCoTet.Tests.MainScene;
 
 namespace ArCoTet.Tests
 {
@@ -53,8 +52,7 @@ namespace ArCoTet.Tests
 
             // Forgot password: the form takes the address from the login field.
             Type("auth_field_login", "ann@example.org");
-            Do("click auth_forgot_password");
-            Do("click auth_forgot_password_send");
+            Do("click auth_forgot_password", "click auth_forgot_password_send");
             Status("If the address is known, a reset e-mail is on its way.");
             Assert.Equal("reset", server.Outbox.Last().Kind);
         });
@@ -62,48 +60,42 @@ namespace ArCoTet.Tests
         [Fact]
         public void LogInRefusesAWrongPasswordMergesTheAnonymousPlayerAndStayLoggedInLogsInAtTheNextStart()
         {
-            string dir = Sandbox.NewDataDir();
-            using (var server = Server.Start())
+            using var server = Server.Start();
+            Sandbox.Restarts(static () =>
             {
-                Sandbox.Run(static () =>
-                {
-                    Server.Register("ann");
-                    var cat = new ApiRegisterRequest { username = "cat", email = "cat@example.org", password = Server.Password("cat") };
-                    Assert.True(Server.Call(cb => GServerAPIClient.PostJson("/auth/register", JsonUtility.ToJson(cat), cb, false)).Success);
-                    Open();
-                    Type("auth_field_login", "cat@example.org");
-                    Type("auth_field_password", Server.Password("cat"));
-                    Do("click auth_login");
-                    Status("Your e-mail address is not verified yet. Enter the code we sent you.");
-                    Assert.EndsWith("input \"cat@example.org\"", Line("auth_field_email/Inner"));
-                    Do("click auth_back_to_login");
-                    Type("auth_field_login", "ann");
-                    Type("auth_field_password", "wrong-password");
-                    Do("click auth_login");
-                    Status("Login failed. Incorrect login or password");
-                    Type("auth_field_password", Server.Password("ann"));
-                    Do("click " + Below("StayLoggedInToggle", "Checkbox"));
-                    Do("click auth_login");
-                    Status("You are logged in.");
-                    Assert.EndsWith("text \"Username: ann\"", Line("ProfileUsername"));
-                    Assert.False(AnonymousUserService.IsRegistered);
-                    ApiResult anonymous = null;
-                    Server.Run(AnonymousUserApi.GetMe(AnonymousUserService.InstallationId, (r, p) => anonymous = r));
-                    Assert.Equal(404, anonymous.StatusCode);
-                    // A new username alone is kept for the next start's silent login too.
-                    Do("click auth_change_player_name");
-                    Type("auth_field_username", "anne");
-                    Do("click auth_change_name_save");
-                    Status("Your profile has been updated.");
-                }, dir);
-                Sandbox.Run(static () =>
-                {
-                    DispatcherScript disp = MainSceneTests.Start();
-                    Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete, 15f));
-                    Assert.Equal("anne", AuthSession.Instance.CurrentUser?.username);
-                    Assert.True(AuthSession.Instance.IsLoggedIn);
-                }, dir);
-            }
+                Server.Register("ann");
+                Server.Register("cat", verify: false);
+                Open();
+                Type("auth_field_login", "cat@example.org");
+                Type("auth_field_password", Server.Password("cat"));
+                Do("click auth_login");
+                Status("Your e-mail address is not verified yet. Enter the code we sent you.");
+                Assert.EndsWith("input \"cat@example.org\"", Line("auth_field_email/Inner"));
+                Do("click auth_back_to_login");
+                Type("auth_field_login", "ann");
+                Type("auth_field_password", "wrong-password");
+                Do("click auth_login");
+                Status("Login failed. Incorrect login or password");
+                Type("auth_field_password", Server.Password("ann"));
+                Do("click " + Below("StayLoggedInToggle", "Checkbox"));
+                Do("click auth_login");
+                Status("You are logged in.");
+                Assert.EndsWith("text \"Username: ann\"", Line("ProfileUsername"));
+                Assert.False(AnonymousUserService.IsRegistered);
+                ApiResult anonymous = null;
+                Server.Run(AnonymousUserApi.GetMe(AnonymousUserService.InstallationId, (r, p) => anonymous = r));
+                Assert.Equal(404, anonymous.StatusCode);
+                // A new username alone is kept for the next start's silent login too.
+                Do("click auth_change_player_name");
+                Type("auth_field_username", "anne");
+                Do("click auth_change_name_save");
+                Status("Your profile has been updated.");
+            }, static () =>
+            {
+                Restart();
+                Assert.Equal("anne", AuthSession.Instance.CurrentUser?.username);
+                Assert.True(AuthSession.Instance.IsLoggedIn);
+            });
         }
 
         [Fact]
@@ -138,8 +130,7 @@ namespace ArCoTet.Tests
             Status("Your e-mail address has been updated.");
             Assert.EndsWith("text \"Username: anna\"", Line("ProfileUsername"));
             Assert.EndsWith("text \"E-mail: anna@example.org\"", Line("ProfileEmail"));
-            var request = new ApiLoginRequest { login = "anna", password = "new-secret" };
-            Assert.True(Server.Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(request), cb, false)).Success);
+            Assert.True(Server.Login("anna", "new-secret").Success);
         });
 
         [Fact]
@@ -154,8 +145,7 @@ namespace ArCoTet.Tests
             Assert.EndsWith("text \"Delete your account and all its data for good? This cannot be undone.\"", Line("ConfirmText"));
             Do("click Yes");
             Status("Your account has been deleted.");
-            var request = new ApiLoginRequest { login = "ann", password = Server.Password("ann") };
-            Assert.Equal(401, Server.Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(request), cb, false)).StatusCode);
+            Assert.Equal(401, Server.Login("ann", Server.Password("ann")).StatusCode);
 
             LogIn("bob");
             UserConf.Instance.MyGameSettings.CurrentGameLevel = 5;
@@ -206,29 +196,28 @@ namespace ArCoTet.Tests
             Assert.True(PlayerLoop.RunUntil(() => !UserSyncService.IsSyncing, 10f));
         });
 
-        private static void LogIn(string name)
+        /// <summary>Logs in on the open account screen and waits for the login's last step, after its sync (leaving the
+        /// screen earlier would stop that sync).</summary>
+        internal static void LogIn(string name)
         {
             Type("auth_field_login", name);
             Type("auth_field_password", Server.Password(name));
             Do("click auth_login");
-            Status("You are logged in.");
+            Status("You are logged in.", 10f);
         }
 
         /// <summary>A first start until the game runs, then the account screen from the upper bar.</summary>
         private static void Open()
         {
-            MainSceneTests.FirstStart();
+            FirstStart();
             Do("click LoginButton");
         }
 
         private static void Type(string row, string text) => Do("type " + Below(row, "Inner") + " " + text);
 
         /// <summary>Waits for the server's answers, then reads the status line.</summary>
-        private static void Status(string text) =>
-            Assert.True(PlayerLoop.RunUntil(() => Line("Status").EndsWith("text \"" + text + "\""), 5f), Line("Status"));
-
-        /// <summary>The dump's line of the active object with that name (or end of path).</summary>
-        internal static string Line(string name) => Dump().Split('\n').First(l => l.Contains("/" + name + " ("));
+        private static void Status(string text, float seconds = 5f) =>
+            Assert.True(PlayerLoop.RunUntil(() => Line("Status").EndsWith("text \"" + text + "\""), seconds), Line("Status"));
 
         /// <summary>The path of a child of the active object with that name (the player's commands take whole paths).</summary>
         private static string Below(string name, string child)

@@ -1,4 +1,3 @@
-using System.IO;
 using Assets.Scripts.App;
 using Assets.Scripts.Auth;
 using UnityEngine;
@@ -27,18 +26,12 @@ namespace ArCoTet.Tests
         });
 
         [Fact]
-        public void TheAcceptedDeviceAgreementIsStoredAcrossARestart()
+        public void TheAcceptedDeviceAgreementIsStoredAcrossARestart() => Sandbox.Restarts(static () =>
         {
-            string dir = Directory.CreateTempSubdirectory("arcotet-").FullName;
-            Sandbox.Run(static () =>
-            {
-                Assert.True(DeviceAgreementService.NeedsAcceptance());
-                DeviceAgreementService.AcceptLocally("1.0");
-                Assert.True(DeviceAgreementService.NeedsAcceptance());
-                DeviceAgreementService.AcceptLocally(AppConstants.CurrentDeviceAgreementVersion);
-            }, dir);
-            Sandbox.Run(static () => Assert.False(DeviceAgreementService.NeedsAcceptance()), dir);
-            Directory.Delete(dir, true);
-        }
+            Assert.True(DeviceAgreementService.NeedsAcceptance());
+            DeviceAgreementService.AcceptLocally("1.0");
+            Assert.True(DeviceAgreementService.NeedsAcceptance());
+            DeviceAgreementService.AcceptLocally(AppConstants.CurrentDeviceAgreementVersion);
+        }, static () => Assert.False(DeviceAgreementService.NeedsAcceptance()));
     }
 }

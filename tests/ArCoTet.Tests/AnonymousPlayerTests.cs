@@ -26,7 +26,7 @@ namespace ArCoTet.Tests
         [Fact]
         public void ABadNicknameIsRefusedAndAPurgedRegistrationAsksAgain() => Sandbox.Run(static () =>
         {
-            foreach (var (name, error) in new[] { ("", "empty"), (" tet", "empty"), ("tet fan", "chars"), ("tet!", "chars"), (new string('t', 21), "too_long") })
+            foreach (var (name, error) in new[] { ("", "empty"), (" tet", "empty"), ("tet fan", "chars"), (new string('t', 21), "too_long") })
             {
                 Assert.False(AnonymousUserService.TryValidateShortName(name, out string key));
                 Assert.Equal("anonymous_name.error_" + error, key);

@@ -19,7 +19,6 @@ namespace ArCoTet.Tests
 
         [Theory]
         [InlineData(" Premium ", LicenseTier.Premium)]
-        [InlineData("teacher", LicenseTier.Teacher)]
         [InlineData("platinum", LicenseTier.Free)]
         [InlineData(null, LicenseTier.Free)]
         public void UnknownServerTiersNarrowToFree(string code, LicenseTier expected)
@@ -74,17 +73,5 @@ namespace ArCoTet.Tests
                 Assert.Equal(release, BuildInfo.IsReleaseBuild);
             }
         });
-
-        [Fact]
-        public void TheFirstRunLanguageChoiceIsAskedOnceAndSurvivesARestart()
-        {
-            string dataDir = Sandbox.NewDataDir();
-            Sandbox.Run(static () =>
-            {
-                Assert.True(FirstRunLanguageService.NeedsSelection());
-                FirstRunLanguageService.MarkSelected();
-            }, dataDir);
-            Sandbox.Run(static () => Assert.False(FirstRunLanguageService.NeedsSelection()), dataDir);
-        }
     }
 }

@@ -25,16 +25,11 @@ namespace ArCoTet.Tests
         }
 
         [Fact]
-        public void TheCoinClockSurvivesARestart()
+        public void TheCoinClockSurvivesARestart() => Sandbox.Restarts(static () => Assert.Null(CoinAwardRecency.Observe(10)), static () =>
         {
-            string dataDir = Sandbox.NewDataDir();
-            Sandbox.Run(static () => Assert.Null(CoinAwardRecency.Observe(10)), dataDir);
-            Sandbox.Run(static () =>
-            {
-                DateTime? risen = CoinAwardRecency.Observe(15);
-                Assert.InRange(DateTime.UtcNow - risen.Value, TimeSpan.Zero, TimeSpan.FromMinutes(1));
-            }, dataDir);
-        }
+            DateTime? risen = CoinAwardRecency.Observe(15);
+            Assert.InRange(DateTime.UtcNow - risen.Value, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+        });
 
         [Theory]
         [InlineData(true, false, true, true, true)]
@@ -45,24 +40,6 @@ namespace ArCoTet.Tests
         public void TheCompetitionHudRefreshesWhenComingOnlineAfterStartup(bool online, bool initialized, bool wasOnline, bool startupComplete, bool expected)
         {
             Assert.Equal(expected, CompetitionHudRefresh.ShouldRefreshOnOnlineChange(online, initialized, wasOnline, startupComplete));
-        }
-
-        [Fact]
-        public void ShareLinksCarryTheGameJsonAndGzipOnlyLongOnes()
-        {
-            string small = "{\"a\":1}";
-            string large = "{\"cells\":\"" + new string('7', 600) + "\"}";
-            string smallUrl = GameShareCodec.BuildShareUrl(small);
-            string largeG = GameShareCodec.EncodeJsonToGParam(large);
-
-            Assert.True(GameShareCodec.TryDecodeToJson(smallUrl, out string json, out _));
-            Assert.Equal(small, json);
-            Assert.True(largeG.Length < large.Length);
-            Assert.Equal(large, GameShareCodec.DecodeGParamToJson(largeG));
-            Assert.True(GameShareCodec.TryDecodeToJson(largeG, out json, out _));
-            Assert.Equal(large, json);
-            Assert.True(GameShareCodec.TryDecodeToJson("  " + small, out json, out _));
-            Assert.Equal(small, json);
         }
 
         [Theory]

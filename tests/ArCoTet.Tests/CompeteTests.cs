@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using ArCoTet.Player;
 using Assets.Scripts.App;
 using Assets.Scripts.Auth;
 using Assets.Scripts.Auth.CollectibleApi;
@@ -15,6 +14,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static ArCoTet.Tests.MainScene;
 using static Assets.Scripts.Auth.TournamentApi;
 
 namespace ArCoTet.Tests
@@ -26,9 +26,9 @@ namespace ArCoTet.Tests
         public void AnOwnerUploadsPrizeImagesAndCreatesAndEditsATournamentWithOne() => Sandbox.Run(static () =>
         {
             using var server = Server.Start();
-            MainSceneTests.FirstStart();
+            FirstStart();
             Server.LogIn("owner");
-            DialogTests.Do("click MailboxButton");
+            Do("click MailboxButton");
             Tap("Tournaments");
             Tap("Prize images");
             PickFile("big.png", new byte[PlatformImagePicker.MaxImageBytes + 1]);
@@ -67,7 +67,7 @@ namespace ArCoTet.Tests
             Tap("Save");
             Sees(() => Shown()[0], "Friday night");
 
-            Tournament saved = Assert.Single(Listed(FilterMine));
+            Tournament saved = Assert.Single(TournamentTests.Listed(FilterMine));
             Assert.Equal((VisibilityPrivate, 5, 2, 40, "Golden cup"), (saved.visibility, saved.gen_level, saved.gen_task_count, saved.gen_max_target, saved.prize_name));
         });
 
@@ -75,11 +75,11 @@ namespace ArCoTet.Tests
         public void AManualRoundIsMadeFromSavedCreatorGames() => Sandbox.Run(static () =>
         {
             using var server = Server.Start();
-            DispatcherScript disp = MainSceneTests.FirstStart();
+            DispatcherScript disp = FirstStart();
             Tournament created = TournamentTests.Create("Friday", out _, "[[0,0,10]]");
             disp.MyUserConf.MyUserGames.Save("TetCreator/week/one", "{\"t\":[[2,2,9]],\"s\":[[1,1,4]],\"gl\":\"tet\"}");
             disp.MyUserConf.MyUserGames.Save("TetCreator/pair", new GameList { games = { Game.FromJson("{\"t\":[[0,0,7]],\"s\":[[1,1,3]]}"), Game.FromJson("{\"t\":[[3,3,8]],\"s\":[[1,1,3]]}") } }.ToJson());
-            DialogTests.Do("click MailboxButton");
+            Do("click MailboxButton");
             Tap("Tournaments");
             Choose(null, "My tournaments");
             Tap("Friday");
@@ -108,8 +108,8 @@ namespace ArCoTet.Tests
             Tournament monday = TournamentTests.Create("Monday", out _, "[[0,0,10]]");
             Tournament friday = TournamentTests.Create("Friday", out _, "[[0,0,10]]");
             AuthSession.Instance.Clear();
-            MainSceneTests.FirstStart();
-            DialogTests.Do("click MailboxButton");
+            FirstStart();
+            Do("click MailboxButton");
             Tap("Tournaments");
             Shows("No tournaments found.");
             Tap("Join with code");
@@ -123,7 +123,7 @@ namespace ArCoTet.Tests
             Shows("Friday");
             Choose(null, "Subscribed");
             Shows("No tournaments found.");
-            DialogTests.Do("link https://games.example/arcotet/play/current?t=" + monday.invite_code);
+            Do("link https://games.example/arcotet/play/current?t=" + monday.invite_code);
             Shows("You are invited to this tournament:");
             Shows("Monday");
             Tap("Join");
@@ -138,19 +138,19 @@ namespace ArCoTet.Tests
             Tap("Remove");
             Shows("Members (1)");
             Tap("New code");
-            string code = Assert.Single(Listed(FilterMine)).invite_code;
+            string code = Assert.Single(TournamentTests.Listed(FilterMine)).invite_code;
             Shows("Invite code: " + code);
             Assert.NotEqual(friday.invite_code, code);
             Tap("Copy link");
             Sees(Status, "Invite link copied.");
             Assert.EndsWith("?t=" + code, GUIUtility.systemCopyBuffer);
             Tap("QR code");
-            Assert.Matches("UserGamesQrOverlay/.*QrImage .*texture [0-9]+x[0-9]+", DialogTests.Dump());
-            Assert.Contains("text \"" + code + "  ·  " + GUIUtility.systemCopyBuffer + "\"", DialogTests.Dump());
-            DialogTests.Do("click UserGamesQrOverlay");
+            Assert.Matches("UserGamesQrOverlay/.*QrImage .*texture [0-9]+x[0-9]+", Dump());
+            Assert.Contains("text \"" + code + "  ·  " + GUIUtility.systemCopyBuffer + "\"", Dump());
+            Do("click UserGamesQrOverlay");
             Tap("Deactivate");
             Tap("Activate");
-            Assert.True(Listed(FilterMine)[0].active);
+            Assert.True(TournamentTests.Listed(FilterMine)[0].active);
         });
 
         [Fact]
@@ -162,34 +162,34 @@ namespace ArCoTet.Tests
             Tournament friday = TournamentTests.Create("Friday", out PrizeImage prize);
             Server.Run(CreateManualCompetition(friday.id, "Round 1", 24, tasks, r => Assert.True(r.Success)));
             AuthSession.Instance.Clear();
-            DispatcherScript disp = MainSceneTests.FirstStart();
+            DispatcherScript disp = FirstStart();
             Server.Run(Join(friday.invite_code, (r, t) => Assert.True(r.Success)));
 
-            DialogTests.Do("click MailboxButton");
+            Do("click MailboxButton");
             Shows("Round 1");
             Shows("Friday · Not started · 23 h 59 min left");
             Tap("Round 1");
             OnField(disp, tasks[0]);
-            DialogTests.Do("click MailboxButton");
+            Do("click MailboxButton");
             Shows("Friday · Started · 23 h 59 min left");
-            DialogTests.Do("key Escape");
+            Do("key Escape");
             Assert.False(disp.IsCompetitionMailboxVisible);
             foreach (Game task in tasks)
             {
                 OnField(disp, task);
-                Assert.Matches("GameMessageBar/.* text \"Friday · [-0-9]+ · game " + (Array.IndexOf(tasks, task) + 1) + " of 2\"", DialogTests.Dump());
-                Assert.DoesNotContain("AwardsBar/", DialogTests.Dump());
+                Assert.Matches("GameMessageBar/.* text \"Friday · [-0-9]+ · game " + (Array.IndexOf(tasks, task) + 1) + " of 2\"", Dump());
+                Assert.DoesNotContain("AwardsBar/", Dump());
                 Solve(disp, task);
             }
             Assert.True(PlayerLoop.RunUntil(() => !disp.CompetitionSessionSCR.IsActive, 20f));
             string award = "AwardsBar/Bar/Awards/Content/Award_" + prize.code + "/Count .* text \"1\"";
-            Assert.True(PlayerLoop.RunUntil(() => System.Text.RegularExpressions.Regex.IsMatch(DialogTests.Dump(), award), 20f));
-            DialogTests.Do("click Dispatcher/UpperMenuController/AwardsBar/Bar");
+            Assert.True(PlayerLoop.RunUntil(() => System.Text.RegularExpressions.Regex.IsMatch(Dump(), award), 20f));
+            Do("click Dispatcher/UpperMenuController/AwardsBar/Bar");
             Shows("Golden cup  x1");
-            DialogTests.Do("click CloseAwardsGallery");
-            DialogTests.Do("click MailboxButton");
+            Do("click CloseAwardsGallery");
+            Do("click MailboxButton");
             Assert.True(PlayerLoop.RunUntil(() => disp.IsCompetitionMailboxVisible, 10f));
-            Assert.Matches("CompetitionMailboxPanel/Empty .* text \"No competitions right now.\"", DialogTests.Dump());
+            Assert.Matches("CompetitionMailboxPanel/Empty .* text \"No competitions right now.\"", Dump());
             Tap("Close");
             Assert.False(disp.IsCompetitionMailboxVisible);
         });
@@ -203,15 +203,15 @@ namespace ArCoTet.Tests
             var list = new GameList { msg = "Warm-up" };
             list.games.AddRange(games.Select(g => new Game(g) { sol = null }));
             string id = server.PublishGameList(list.ToJson());
-            DispatcherScript disp = MainSceneTests.FirstStart();
-            DialogTests.Do("link https://games.example/arcotet/play/current?gl=" + id);
+            DispatcherScript disp = FirstStart();
+            Do("link https://games.example/arcotet/play/current?gl=" + id);
             foreach (Game game in games)
             {
                 OnField(disp, game);
-                Assert.Matches("AwardsBar/Bar/ListMessage/Text .* text \"Warm-up\"", DialogTests.Dump());
+                Assert.Matches("AwardsBar/Bar/ListMessage/Text .* text \"Warm-up\"", Dump());
                 Solve(disp, game);
             }
-            Assert.True(PlayerLoop.RunUntil(() => disp.transform.Find("EndOfGameOverlay").GetComponent<EndOfGameOverlayController>().IsVisible, 20f));
+            Assert.True(PlayerLoop.RunUntil(() => GameplayTests.EndOfGameShown(disp), 20f));
             Assert.True(disp.GameListSessionSCR.List.IsSolved);
         });
 
@@ -222,13 +222,11 @@ namespace ArCoTet.Tests
             var random = new System.Random(5);
             Game[] games = { Generated(random), Generated(random) };
             LicenseService.SetTestTier(LicenseTier.Premium);
-            DispatcherScript disp = MainSceneTests.FirstStart();
+            DispatcherScript disp = FirstStart();
             var list = new GameList { msg = "Two" };
             list.games.AddRange(games.Select(g => new Game(g) { sol = null }));
             disp.MyUserConf.MyUserGames.Save("TetCreator/two", list.ToJson());
-            DialogTests.Do("click GameManagerButton");
-            DialogTests.Do("drag TetCreator/two FieldZone");
-            DialogTests.Do("click ContextOk");
+            Do("click GameManagerButton", "drag TetCreator/two FieldZone", "click ContextOk");
             GameListSessionController session = disp.GameListSessionSCR;
             Solve(disp, games[0]);
             OnField(disp, games[1]);
@@ -236,7 +234,7 @@ namespace ArCoTet.Tests
             Assert.Null(session.CaptureListForSave(gl, GameSaveKind.WithSolution, null));
             Assert.Null(session.CaptureCurrentGameForSave(gl, GameSaveKind.WithState, null));
             int[] first = games[1].sol[0];
-            GameplayTests.Play(first[0], first[1], first[2]);
+            GameplayTests.Play(first);
 
             GameList saved = session.CaptureListForSave(gl, GameSaveKind.WithState, "Mine");
             Assert.Equal(("Mine", null), (saved.msg, saved.games[0].sol));
@@ -244,7 +242,7 @@ namespace ArCoTet.Tests
             Assert.Equal(new[] { first }, saved.games[1].st);
             Assert.Equal(new[] { first }, session.CaptureCurrentGameForSave(gl, GameSaveKind.WithState, null).st);
             Assert.Null(session.CaptureCurrentGameForSave(gl, GameSaveKind.WithSolution, null));
-            GameplayTests.Play(games[1].sol[1][0], games[1].sol[1][1], games[1].sol[1][2]);
+            GameplayTests.Play(games[1].sol[1]);
             Assert.True(session.CaptureListForSave(gl, GameSaveKind.WithSolution, null).IsSolved);
         });
 
@@ -287,7 +285,7 @@ namespace ArCoTet.Tests
             OnField(disp, game);
             foreach (int[] cell in game.sol)
             {
-                GameplayTests.Play(cell[0], cell[1], cell[2]);
+                GameplayTests.Play(cell);
             }
         }
 
@@ -356,13 +354,6 @@ namespace ArCoTet.Tests
         {
             PlayerLoop.RunUntil(() => shown() == expected, 20f);
             Assert.Equal(expected, shown());
-        }
-
-        private static List<Tournament> Listed(string filter)
-        {
-            List<Tournament> list = null;
-            Server.Run(List(filter, (r, l) => list = l));
-            return list;
         }
 
         [DllImport("libc")]

@@ -71,7 +71,7 @@ namespace ArCoTet.Tests
         private static ActiveCompetition JoinRoundAndOpenMailbox(out TournamentApi.PrizeImage prize)
         {
             TournamentApi.Tournament created = TournamentTests.Create("Friday", out prize, "[[0,0,10]]", "[[1,1,12]]");
-            TournamentTests.PlayAnonymously("player");
+            Server.PlayAnonymously("player");
             Server.Run(TournamentApi.Join(created.invite_code, (r, t) => Assert.True(r.Success)));
             GServerConnectivityService.ProbeNow();
             Assert.True(PlayerLoop.RunUntil(() => GServerConnectivityService.IsOnline, 10f));

@@ -1,4 +1,4 @@
-using System.IO;
+using System.Linq;
 using ArCoTet.Player;
 using Assets.Scripts.App;
 using Assets.Scripts.Conf;
@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static ArCoTet.Tests.MainScene;
 
 namespace ArCoTet.Tests
 {
@@ -189,31 +190,7 @@ namespace ArCoTet.Tests
         private static string Selected() => EventSystem.current.currentSelectedGameObject?.name;
 
         /// <summary>What a text of the agreement panel shows (the panel may be hidden).</summary>
-        private static string Label(DeviceAgreementOverlayPresenter presenter, string name)
-        {
-            foreach (TMP_Text text in presenter.AgreeButton.transform.parent.parent.GetComponentsInChildren<TMP_Text>(true))
-            {
-                if (text.name == name)
-                {
-                    return text.Describe();
-                }
-            }
-            return null;
-        }
-
-        internal static string Dump()
-        {
-            var output = new StringWriter();
-            Commands.Execute("dump", output);
-            return output.ToString();
-        }
-
-        /// <summary>Runs a player command that must find its target.</summary>
-        internal static void Do(string command)
-        {
-            var output = new StringWriter();
-            Commands.Execute(command, output);
-            Assert.Equal("", output.ToString());
-        }
+        private static string Label(DeviceAgreementOverlayPresenter presenter, string name) =>
+            presenter.AgreeButton.transform.parent.parent.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == name).Describe();
     }
 }

@@ -36,7 +36,8 @@ namespace ArCoTet.Tests
             Game game = HexGame();
             game.StampCurrentLogic();
             string raw = GameRecordIo.Serialize(game, GameSaveKind.WithSolution, null, game.msg, format);
-            Assert.True(GameRecordIo.TryDeserialize(raw, out Game back, out string error), error);
+            // Pasted text may come with spaces around it.
+            Assert.True(GameRecordIo.TryDeserialize("  " + raw, out Game back, out string error), error);
             Assert.Equal(game.ToJson(), back.ToJson());
 
             var finite = new Game { t = new[] { new[] { 2, 2, 6 } }, s = new[] { new[] { 0, 0, 3 } }, n = "Z7" };
@@ -53,9 +54,12 @@ namespace ArCoTet.Tests
         {
             var big = new Game { t = new[] { new[] { 9, 9, 50 } }, s = new int[40][] };
             for (int i = 0; i < 40; i++) big.s[i] = new[] { i % 10, i / 10, i };
-            string Param(Game g) => GameShareCodec.ExtractGParam(GameRecordIo.Serialize(g, GameSaveKind.TaskOnly, null, null, GameShareFormat.Base64Url));
-            Assert.StartsWith("H4sI", Param(big)); // gzip magic 1f 8b 08
-            Assert.False(Param(new Game { t = new[] { new[] { 1 } }, s = new[] { new[] { 0, 0, 1 } } }).StartsWith("H4sI"));
+            string Link(Game g) => GameRecordIo.Serialize(g, GameSaveKind.TaskOnly, null, null, GameShareFormat.Base64Url);
+            string link = Link(big);
+            Assert.StartsWith("H4sI", GameShareCodec.ExtractGParam(link)); // gzip magic 1f 8b 08
+            Assert.True(GameRecordIo.TryDeserialize(link, out Game back, out _));
+            Assert.Equal(big.s, back.s);
+            Assert.False(GameShareCodec.ExtractGParam(Link(new Game { t = new[] { new[] { 1 } }, s = new[] { new[] { 0, 0, 1 } } })).StartsWith("H4sI"));
         }
 
         [Theory]

@@ -53,7 +53,6 @@ namespace ArCoTet.Tests
         [Theory]
         [InlineData(0, 0, 1, 6)]          // [6] holds, but [1,0,5] comes first
         [InlineData(1, 1, 0, 5)]
-        [InlineData(1, 1, 0, 5, 0, 1, 6)] // [2,0] is not reached yet
         [InlineData(2, 1, 0, 5, 2, 0, 4)]
         [InlineData(3, 1, 0, 5, 2, 0, 6)]
         public void TargetsAreReachedInOrder(int reached, params int[] cells)

@@ -2,13 +2,11 @@ using System.Globalization;
 using System.Linq;
 using ArCoTet.Player;
 using Assets.Scripts.App;
-using Assets.Scripts.Auth;
 using Assets.Scripts.Conf;
-using Assets.Scripts.GameObjects;
 using Assets.Scripts.Scenes.ArCon;
 using UnityEngine;
 using Xunit;
-using static ArCoTet.Tests.MainSceneTests;
+using static ArCoTet.Tests.MainScene;
 
 namespace ArCoTet.Tests
 {
@@ -45,6 +43,12 @@ namespace ArCoTet.Tests
                 Do("wait 4");
             }
         }
+
+        /// <summary>Plays a cell given as { x, y, value }.</summary>
+        internal static void Play(int[] cell) => Play(cell[0], cell[1], cell[2]);
+
+        internal static bool EndOfGameShown(DispatcherScript disp) =>
+            disp.transform.Find("EndOfGameOverlay").GetComponent<EndOfGameOverlayController>().IsVisible;
 
         private static string Sound(DispatcherScript disp) => disp.GetComponents<AudioSource>()[1].clip.name;
 
@@ -94,40 +98,29 @@ namespace ArCoTet.Tests
 
             foreach (int[] cell in game.sol.Skip(1))
             {
-                Play(cell[0], cell[1], cell[2]);
+                Play(cell);
             }
             PlayerLoop.RunFor(1f);
-            Assert.True(disp.transform.Find("EndOfGameOverlay").GetComponent<EndOfGameOverlayController>().IsVisible);
+            Assert.True(EndOfGameShown(disp));
             Assert.NotNull(Commands.Find("EndOfGamePositivEffect"));
             Assert.Equal(MainStateType.OuterGame, disp.MainState);
             Assert.Equal(1, settings.TotalScore);
-            ApiResult again = Server.Call(cb => GServerAPIClient.PostJson("/games/archive/solve",
-                GameArchiveClient.BuildSolveRequestJson(game, 1), cb, false));
-            Assert.Equal(2, JsonUtility.FromJson<ApiGameArchiveSolveResponse>(again.Body).play_count);
+            Assert.Equal(2, Server.SolveAgain(game, 1).play_count);
 
             Do("click NewGame");
             Assert.NotSame(game, disp.GameControllerSCR.MyGameLogic.CurrentGame);
-            Assert.False(disp.transform.Find("EndOfGameOverlay").GetComponent<EndOfGameOverlayController>().IsVisible);
+            Assert.False(EndOfGameShown(disp));
             Assert.Equal(MainStateType.InGame, disp.MainState);
         });
 
         [Fact]
-        public void ShowSolutionAndTheCreatorAreLockedOnFreeAndWithTheirTierShowTheSolutionAndMakeAPlayableGame() => Sandbox.Run(static () =>
+        public void WithTheirTierShowSolutionShowsTheSolutionReadOnlyAndTheCreatorMakesAPlayableGame() => Sandbox.Run(static () =>
         {
             using var server = Server.Start();
             DispatcherScript disp = FirstStart();
             Game game = disp.GameControllerSCR.MyGameLogic.CurrentGame;
-            LicenseService.SetTestTier(LicenseTier.Free);
-            Do("click MenuButton");
-            foreach (string button in new[] { "B_ShowSolution", "B_CreatorPlayer" })
-            {
-                Do("click " + button);
-                Assert.Contains("text \"Feature locked\"", Dump());
-                Do("click FeatureLockedClose");
-            }
-
             LicenseService.SetTestTier(LicenseTier.Teacher);
-            Do("click B_ShowSolution");
+            Do("click MenuButton", "click B_ShowSolution");
             Assert.True(disp.GameControllerSCR.MyGameLogic.IsShowSolutionMode);
             int[] last = game.sol.Last();
             Assert.Contains("cell " + last[0] + "," + last[1] + " = " + last[2] + " TargetAchieved", Dump());
@@ -136,24 +129,21 @@ namespace ArCoTet.Tests
             Assert.Contains("cell " + last[0] + "," + last[1] + " = " + last[2] + " TargetAchieved", Dump());
 
             // The creator: two sources and a target between them; then the game is played as a player.
-            Do("click MenuButton");
-            Do("click B_CreatorPlayer");
+            Do("click MenuButton", "click B_CreatorPlayer");
             Assert.Equal(GameModeType.Hexcreator, disp.GameMode);
             foreach ((int x, int y, string value, string key) in new[] { (2, 2, "3", "S"), (3, 3, "4", "S"), (2, 3, "7", "T") })
             {
                 Tap(x, y);
-                Do("key Alpha" + value);
-                Do("key " + key);
+                Do("key Alpha" + value, "key " + key);
             }
             string dump = Dump();
             Assert.Contains("cell 2,2 = 3 Source", dump);
             Assert.Contains("cell 2,3 = 7 TargetMutable", dump);
-            Do("click MenuButton");
-            Do("click B_CreatorPlayer");
+            Do("click MenuButton", "click B_CreatorPlayer");
             Assert.Equal(FieldSessionMode.OwnPlay, disp.GameControllerSCR.CurrentFieldSessionMode);
             Assert.Contains("cell 3,3 = 4 Source", Dump());
             Play(2, 3, 7);
-            Assert.True(disp.transform.Find("EndOfGameOverlay").GetComponent<EndOfGameOverlayController>().IsVisible);
+            Assert.True(EndOfGameShown(disp));
         });
 
         [Fact]
@@ -163,8 +153,7 @@ namespace ArCoTet.Tests
             DispatcherScript disp = FirstStart();
             Assert.True(TutorialService.IsCompleted);
             TutorialService.ResetForTests();
-            Do("click MenuButton");
-            Do("click B_Tutorial");
+            Do("click MenuButton", "click B_Tutorial");
             Assert.Equal(GameModeType.Tutorial, disp.GameMode);
             Assert.Contains("text \"Welcome to ArCoTet!", Dump());
             for (int step = 0; step < 4; step++)

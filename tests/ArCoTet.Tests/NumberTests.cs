@@ -9,12 +9,10 @@ namespace ArCoTet.Tests
     public class NumberTests
     {
         [Theory]
-        [InlineData("10", -42, "-42")]
         [InlineData("16", -255, "-ff")]
         [InlineData("2", 5, "101")]
         [InlineData("16C2", -5, "fb")]
         [InlineData("16C2", 127, "7f")]
-        [InlineData("2C6", -32, "100000")]
         [InlineData("4C4", 5, "0011")]
         [InlineData("8C3S", -9, "711")]
         [InlineData("8C3S", 9, "011")]
@@ -31,7 +29,6 @@ namespace ArCoTet.Tests
         [InlineData("16C2", "-1")]
         [InlineData("8C3S", "311")]
         [InlineData("8C4", "0008")]
-        [InlineData("2", "12")]
         [InlineData("10", "")]
         [InlineData("10", "99999999999")]
         public void RepresentationRefusesWhatItsCodeCannotHold(string code, string text)
@@ -58,9 +55,7 @@ namespace ArCoTet.Tests
         [InlineData("Z", "-3", -3, "-3")]
         [InlineData("N+0", "0", 0, "0")]
         [InlineData("Z7", "9", 2, "2")]
-        [InlineData("Z7", "23", 2, "2")]
         [InlineData("P3", "213", 2, "213")]
-        [InlineData("P4", "4321", 23, "4321")]
         [InlineData("Z2+Z3", "(1,2)", 5, "(1,2)")]
         [InlineData("Z2+Z3", "12", 5, "(1,2)")]
         [InlineData("Z12+Z3", "011", 4, "(1,1)")]

@@ -14,7 +14,7 @@ namespace ArCoTet.Tests
     /// <summary>
     /// Runs a test body with fresh statics: in a new collectible load context holding its own copies of the game,
     /// the Unity stand-in, the player and this test assembly. The body must capture nothing (write static lambdas).
-    /// Each run gets a fresh temporary ARCOTET_DATA_DIR unless one is given; two runs on one folder are a restart.
+    /// Each run gets a fresh temporary ARCOTET_DATA_DIR; Restarts runs several on one folder.
     /// </summary>
     public static class Sandbox
     {
@@ -26,13 +26,25 @@ namespace ArCoTet.Tests
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(DataRoot, true);
         }
 
-        /// <summary>A fresh data folder (removed when the test run ends), for runs that share one.</summary>
-        public static string NewDataDir() => Directory.CreateDirectory(Path.Combine(DataRoot, Guid.NewGuid().ToString("N"))).FullName;
+        public static void Run(Action body) => Run(body, NewDataDir());
 
-        public static void Run(Action body, string dataDir = null)
+        /// <summary>Runs the bodies in turn on one data folder: each after the first is a restart.</summary>
+        public static void Restarts(params Action[] bodies)
+        {
+            string dataDir = NewDataDir();
+            foreach (Action body in bodies)
+            {
+                Run(body, dataDir);
+            }
+        }
+
+        /// <summary>A fresh data folder, removed when the test run ends.</summary>
+        private static string NewDataDir() => Directory.CreateDirectory(Path.Combine(DataRoot, Guid.NewGuid().ToString("N"))).FullName;
+
+        private static void Run(Action body, string dataDir)
         {
             string previous = Environment.GetEnvironmentVariable("ARCOTET_DATA_DIR");
-            Environment.SetEnvironmentVariable("ARCOTET_DATA_DIR", dataDir ?? NewDataDir());
+            Environment.SetEnvironmentVariable("ARCOTET_DATA_DIR", dataDir);
             var context = new Context();
             try
             {

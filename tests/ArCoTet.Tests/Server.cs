@@ -2,7 +2,9 @@ using System;
 using System.Collections;
 using System.Linq;
 using ArCoTet.GameServer;
+using Assets.Scripts.App;
 using Assets.Scripts.Auth;
+using Assets.Scripts.Scenes.ArCon;
 using UnityEngine;
 using Xunit;
 
@@ -54,13 +56,24 @@ namespace ArCoTet.Tests
 
         public static string Password(string name) => name + "-secret";
 
-        /// <summary>Registers an account and confirms its e-mail with the token the stand-in mailed.</summary>
-        public static void Register(string name)
+        /// <summary>Registers an account and (unless told not to) confirms its e-mail with the token the stand-in mailed.</summary>
+        public static void Register(string name, bool verify = true)
         {
             var request = new ApiRegisterRequest { username = name, email = name + "@example.org", password = Password(name) };
             Assert.True(Call(cb => GServerAPIClient.PostJson("/auth/register", JsonUtility.ToJson(request), cb, false)).Success);
-            var verify = new ApiVerifyEmailRequest { token = Current.Outbox.Last(m => m.To == request.email).Token };
-            Assert.True(Call(cb => GServerAPIClient.PostJson("/auth/verify-email", JsonUtility.ToJson(verify), cb, false)).Success);
+            if (verify)
+            {
+                var token = new ApiVerifyEmailRequest { token = Current.Outbox.Last(m => m.To == request.email).Token };
+                Assert.True(Call(cb => GServerAPIClient.PostJson("/auth/verify-email", JsonUtility.ToJson(token), cb, false)).Success);
+            }
+        }
+
+        /// <summary>A login call for that account, from this device unless another is named; the session is not touched.</summary>
+        public static ApiResult Login(string login, string password, string device = null)
+        {
+            var request = new ApiLoginRequest { login = login, password = password };
+            request.device_id = device ?? request.device_id;
+            return Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(request), cb, false));
         }
 
         /// <summary>An account (registered first, unless it exists) logged in as the account screen does it (stay logged in).</summary>
@@ -70,10 +83,23 @@ namespace ArCoTet.Tests
             {
                 Register(name);
             }
-            var request = new ApiLoginRequest { login = name, password = Password(name) };
-            var tokens = JsonUtility.FromJson<ApiTokenResponse>(Call(cb => GServerAPIClient.PostJson("/auth/login", JsonUtility.ToJson(request), cb, false)).Body);
+            var tokens = JsonUtility.FromJson<ApiTokenResponse>(Login(name, Password(name)).Body);
             AuthSession.Instance.SetTokens(tokens.access_token, tokens.refresh_token, true);
             AuthSession.Instance.SetCurrentUser(JsonUtility.FromJson<ApiUserProfileResponse>(Call(cb => GServerAPIClient.Get("/users/me", cb)).Body));
         }
+
+        /// <summary>Leaves the account and plays as a registered anonymous player of this device.</summary>
+        public static void PlayAnonymously(string nickname)
+        {
+            AuthSession.Instance.Clear();
+            ApiAnonymousUserResponse me = null;
+            Run(AnonymousUserApi.Register(AnonymousUserService.EnsureInstallationId(), nickname, (r, p) => me = p));
+            AnonymousUserService.ApplyRegistration(me.short_name, me.long_name);
+        }
+
+        /// <summary>Posts the game's solve to the archive once more, as another player would; the answer says what it holds.</summary>
+        public static ApiGameArchiveSolveResponse SolveAgain(Game game, int value) =>
+            JsonUtility.FromJson<ApiGameArchiveSolveResponse>(Call(cb => GServerAPIClient.PostJson("/games/archive/solve",
+                GameArchiveClient.BuildSolveRequestJson(game, value), cb, false)).Body);
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using Assets.Scripts.Auth;
 using Assets.Scripts.Conf;
 using Xunit;
@@ -10,25 +9,24 @@ namespace ArCoTet.Tests
         [Fact]
         public void TheSavedLoginAndThenTheRefreshTokenRestoreTheSessionAndWithoutTheServerItGoesOffline()
         {
-            string dir = Directory.CreateTempSubdirectory("arcotet-").FullName;
-            using (var server = Server.Start())
+            using var server = Server.Start();
+            // Each launch restores the session silently: first with the saved login, then with the refresh token.
+            Sandbox.Restarts(static () =>
             {
-                Sandbox.Run(static () =>
-                {
-                    Server.Register("ann");
-                    StayLoggedInStorage.Save("ann", Server.Password("ann"));
-                }, dir);
-                // Each launch restores the session silently: first with the saved login, then with the refresh token.
-                Sandbox.Run(static () =>
-                {
-                    AssertRestored(offline: false);
-                    StayLoggedInStorage.Clear();
-                }, dir);
-                Sandbox.Run(static () => AssertRestored(offline: false), dir);
-                server.Stop();
-                Sandbox.Run(static () => AssertRestored(offline: true), dir);
-            }
-            Directory.Delete(dir, true);
+                Server.Register("ann");
+                StayLoggedInStorage.Save("ann", Server.Password("ann"));
+            }, static () =>
+            {
+                AssertRestored(offline: false);
+                StayLoggedInStorage.Clear();
+            }, static () =>
+            {
+                AssertRestored(offline: false);
+            }, static () =>
+            {
+                Server.Current.Stop();
+                AssertRestored(offline: true);
+            });
         }
 
         private static void AssertRestored(bool offline)

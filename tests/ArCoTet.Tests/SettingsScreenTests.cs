@@ -1,11 +1,8 @@
-using System.Linq;
 using Assets.Scripts.App;
 using Assets.Scripts.Conf;
 using Assets.Scripts.Scenes.ArCon;
-using UnityEngine;
 using Xunit;
-using static ArCoTet.Tests.AccountScreenTests;
-using static ArCoTet.Tests.DialogTests;
+using static ArCoTet.Tests.MainScene;
 
 namespace ArCoTet.Tests
 {
@@ -16,11 +13,10 @@ namespace ArCoTet.Tests
         public void EachControlChangesItsSettingTheNumberSetDialogBuildsACodeAndSaveKeepsThemAcrossARestart()
         {
             using var server = Server.Start();
-            string dir = Sandbox.NewDataDir();
-            Sandbox.Run(static () =>
+            Sandbox.Restarts(static () =>
             {
                 LicenseService.SetTestTier(LicenseTier.Premium);
-                DispatcherScript disp = MainSceneTests.FirstStart();
+                DispatcherScript disp = FirstStart();
                 Do("click SettingsButton");
                 Do("type GameLevelDropdown 3");
                 Do("type NumberRepresentationDropdown Hexadecimal");
@@ -43,9 +39,7 @@ namespace ArCoTet.Tests
                 Assert.Contains("volume 0.30", Dump());
 
                 Do("click NumberSetButton");
-                Do("click KindDropdown#Direct sum Zm+Zn");
-                Do("click Param1Dropdown#Z3");
-                Do("click Param2Dropdown#Z4");
+                Do("click KindDropdown#Direct sum Zm+Zn", "click Param1Dropdown#Z3", "click Param2Dropdown#Z4");
                 Assert.EndsWith("text \"Z3+Z4 — Direct sum, 12 elements\"", Line("Preview"));
                 Do("click Apply");
                 Assert.EndsWith("text \"Z3+Z4\"", Line("NumberSetButton/Label"));
@@ -59,18 +53,16 @@ namespace ArCoTet.Tests
                 Assert.False(disp.SettingsControllerGO.activeSelf);
                 Assert.NotSame(before, disp.GameControllerSCR.MyGameLogic.CurrentGame);
                 Assert.EndsWith("text \"L3\"", Line("TargetInfoBar/Bar/Level"));
-            }, dir);
-            Sandbox.Run(static () =>
+            }, static () =>
             {
-                DispatcherScript disp = MainSceneTests.Start();
-                Assert.True(PlayerLoop.RunUntil(() => disp.IsStartupComplete, 15f));
+                Restart();
                 Do("click SettingsButton");
                 foreach ((string control, string shown) in new[] { ("LanguageDropdown", "\"Deutsch\""), ("GameLevelDropdown", "\"3\""),
                     ("NumberSetButton/Label", "\"Z3+Z4\""), ("MaxSourceValue", "\"9\""), ("BackgroundMusicVolume", "slider 40"), ("ShareFormatDropdown", "\"Kompakter Link (Base64)\"") })
                 {
                     Assert.Contains(shown, Line(control));
                 }
-            }, dir);
+            });
         }
 
         [Fact]
@@ -78,7 +70,7 @@ namespace ArCoTet.Tests
         {
             using var server = Server.Start();
             LicenseService.SetTestTier(LicenseTier.Free);
-            DispatcherScript disp = MainSceneTests.FirstStart();
+            DispatcherScript disp = FirstStart();
             GameSettings s = disp.MyUserConf.MyGameSettings;
             Do("click SettingsButton");
             Do("type GameLevelDropdown 4");
@@ -110,16 +102,17 @@ namespace ArCoTet.Tests
         {
             using var server = Server.Start();
             LicenseService.SetTestTier(LicenseTier.Free);
-            DispatcherScript disp = MainSceneTests.FirstStart();
+            DispatcherScript disp = FirstStart();
             Do("click SettingsButton");
             Do("click NumberSetButton");
-            foreach (string paid in new[] { "click KindDropdown#Cyclic group Zn", "click Close", "type NumberRepresentationDropdown Binary",
-                "type RequireTargetNumberDropdown Value only", "type ShareFormatDropdown Compact link (Base64)", "click MaxSourceValue" })
+            Do("click KindDropdown#Cyclic group Zn");
+            AssertLocked();
+            Do("click Close");
+            foreach (string paid in new[] { "type NumberRepresentationDropdown Binary", "type RequireTargetNumberDropdown Value only",
+                "type ShareFormatDropdown Compact link (Base64)", "click MaxSourceValue" })
             {
                 Do(paid);
-                if (paid == "click Close") continue;
-                Assert.EndsWith("text \"Feature locked\"", Line("FeatureLockedPanel/Title"));
-                Do("click FeatureLockedClose");
+                AssertLocked();
             }
             GameSettings s = disp.MyUserConf.MyGameSettings;
             Assert.Equal(("Z", NumberRepresentationPreference.Decimal, TargetingMode.ValueAndPosition, GameShareFormat.Classic),

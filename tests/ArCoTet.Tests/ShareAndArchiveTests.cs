@@ -1,6 +1,5 @@
 using Assets.Scripts.Auth;
 using Assets.Scripts.Scenes.ArCon;
-using UnityEngine;
 using Xunit;
 
 namespace ArCoTet.Tests
@@ -31,8 +30,7 @@ namespace ArCoTet.Tests
             Server.Run(GameArchiveClient.PostSolveRoutine(game, 7));
 
             // A second play of the same task counts on the first one.
-            ApiResult again = Server.Call(cb => GServerAPIClient.PostJson("/games/archive/solve", GameArchiveClient.BuildSolveRequestJson(game, 5), cb, false));
-            var archived = JsonUtility.FromJson<ApiGameArchiveSolveResponse>(again.Body);
+            ApiGameArchiveSolveResponse archived = Server.SolveAgain(game, 5);
             Assert.Equal(2, archived.play_count);
             Assert.Equal(7, archived.game_value);
         });

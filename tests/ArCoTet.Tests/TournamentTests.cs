@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Assets.Scripts.App;
 using Assets.Scripts.Auth;
 using Assets.Scripts.Scenes.ArCon;
 using Xunit;
@@ -23,7 +22,7 @@ namespace ArCoTet.Tests
             Assert.NotEqual(created.invite_code, renewed.invite_code);
             Assert.Equal(new[] { created.id }, Ids(FilterMine));
 
-            PlayAnonymously("player");
+            Server.PlayAnonymously("player");
             Assert.Empty(Ids(FilterAll));
             ApiResult oldCode = null;
             Server.Run(Join(created.invite_code, (r, t) => oldCode = r));
@@ -58,20 +57,13 @@ namespace ArCoTet.Tests
             return created;
         }
 
-        /// <summary>Leaves the account and plays as a registered anonymous player of this device.</summary>
-        internal static void PlayAnonymously(string nickname)
-        {
-            AuthSession.Instance.Clear();
-            ApiAnonymousUserResponse me = null;
-            Server.Run(AnonymousUserApi.Register(AnonymousUserService.EnsureInstallationId(), nickname, (r, p) => me = p));
-            AnonymousUserService.ApplyRegistration(me.short_name, me.long_name);
-        }
-
-        private static int[] Ids(string filter)
+        internal static List<Tournament> Listed(string filter)
         {
             List<Tournament> list = null;
             Server.Run(List(filter, (r, l) => list = l));
-            return list.Select(t => t.id).ToArray();
+            return list;
         }
+
+        private static int[] Ids(string filter) => Listed(filter).Select(t => t.id).ToArray();
     }
 }

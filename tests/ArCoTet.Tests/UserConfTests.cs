@@ -1,27 +1,11 @@
-using System.IO;
 using System.Linq;
 using Assets.Scripts.Conf;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ArCoTet.Tests
 {
     public class UserConfTests
     {
-        private static void RunTwice(System.Action first, System.Action second)
-        {
-            string dir = Directory.CreateTempSubdirectory("arcotet-").FullName;
-            try
-            {
-                Sandbox.Run(first, dir);
-                Sandbox.Run(second, dir);
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
-        }
-
         private static UserConf LoadGuest()
         {
             UserConf conf = UserConf.Instance;
@@ -34,7 +18,7 @@ namespace ArCoTet.Tests
             session.Pending.Select(o => o.Kind + " " + (o.Key ?? o.Name) + " " + (o.Value?.ToString() ?? o.Content ?? o.Delta?.ToString())).ToArray();
 
         [Fact]
-        public void GuestSettingsGamesAndScoreSurviveARestart() => RunTwice(static () =>
+        public void GuestSettingsGamesAndScoreSurviveARestart() => Sandbox.Restarts(static () =>
         {
             UserConf conf = LoadGuest();
             conf.MyGameSettings.LanguageCode = "de";
@@ -60,7 +44,7 @@ namespace ArCoTet.Tests
         });
 
         [Fact]
-        public void SessionRecordsMergedOpsAppliesAnAnswerAndKeepsUnsentOpsAcrossARestart() => RunTwice(static () =>
+        public void SessionRecordsMergedOpsAppliesAnAnswerAndKeepsUnsentOpsAcrossARestart() => Sandbox.Restarts(static () =>
         {
             UserConf conf = LoadGuest();
             conf.MyGameSettings.SoundEffectsVolumePercent = 30;

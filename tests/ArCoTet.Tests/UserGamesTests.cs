@@ -1,4 +1,3 @@
-using System.IO;
 using ArCoTet.Player;
 using Assets.Scripts.App;
 using Assets.Scripts.Auth;
@@ -9,6 +8,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static ArCoTet.Tests.MainScene;
 
 namespace ArCoTet.Tests
 {
@@ -24,48 +24,22 @@ namespace ArCoTet.Tests
         private static DispatcherScript OpenPanel(LicenseTier tier)
         {
             LicenseService.SetTestTier(tier);
-            DispatcherScript disp = MainSceneTests.FirstStart();
+            DispatcherScript disp = FirstStart();
             Store.Save("TetCreator/week/g1", G1);
             Store.Save("TetCreator/solo", Solo);
             Do("click GameManagerButton");
             return disp;
         }
 
-        /// <summary>Logs in through the account screen, as MainSceneTests does, and back to the game.</summary>
+        /// <summary>Logs in through the account screen from the upper bar, and back to the game.</summary>
         private static void LogIn(string name)
         {
-            Do("click LoginButton", "type " + MainSceneTests.LoginForm + "auth_field_login/Inner " + name,
-                "type " + MainSceneTests.LoginForm + "auth_field_password/Inner " + Server.Password(name),
-                "click " + MainSceneTests.LoginForm + "auth_login");
-            Assert.True(PlayerLoop.RunUntil(() => UserSyncSession.Current != null && !UserSyncService.IsSyncing, 10f));
+            Do("click LoginButton");
+            AccountScreenTests.LogIn(name);
             Do("key Escape");
         }
 
         private static StringStore Store => UserConf.Instance.MyUserGames;
-
-        /// <summary>Runs player commands that must all find what they act on.</summary>
-        private static void Do(params string[] lines)
-        {
-            var output = new StringWriter();
-            foreach (string line in lines)
-            {
-                Commands.Execute(line, output);
-            }
-            Assert.Equal("", output.ToString());
-        }
-
-        private static string Dump()
-        {
-            var output = new StringWriter();
-            Commands.Execute("dump", output);
-            return output.ToString();
-        }
-
-        private static void AssertLocked()
-        {
-            Assert.Contains("text \"Feature locked\"", Dump());
-            Do("click FeatureLockedClose");
-        }
 
         [Fact]
         public void ThePanelShowsTheCreatorsFoldersGamesAndListsAndCloses() => Sandbox.Run(static () =>
@@ -172,14 +146,14 @@ namespace ArCoTet.Tests
             Assert.Equal((game.s.Length, false, false), (task.s.Length, GameSaveKindSupport.HasSolution(task), GameSaveKindSupport.HasState(task)));
             int[] first = game.sol[0];
             Do("click Cancel");
-            GameplayTests.Play(first[0], first[1], first[2]);
+            GameplayTests.Play(first);
             Do("click GameManagerButton", "drag FieldZone TetCreator", "click KindWithState", "type NameField progress", "click ContextOk");
             Assert.True(GameRecordIo.TryDeserialize(Store.Load("TetCreator/progress"), out Game progress, out _));
             Assert.Equal(first, progress.st[0]);
             Do("click Cancel");
             foreach (int[] cell in game.sol)
             {
-                GameplayTests.Play(cell[0], cell[1], cell[2]);
+                GameplayTests.Play(cell);
             }
             Do("click GameManagerButton", "drag FieldZone TetCreator", "type NameField solved", "click ContextOk");
             Assert.True(GameRecordIo.TryDeserialize(Store.Load("TetCreator/solved"), out Game solved, out _));
