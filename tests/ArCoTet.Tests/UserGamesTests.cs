@@ -161,6 +161,7 @@ namespace ArCoTet.Tests
 
             Do("drag TetCreator/progress FieldZone", "click ContextOk");
             Assert.Contains("cell " + first[0] + "," + first[1] + " = " + first[2] + " SetAndGrounded", Dump());
+            Assert.False(GameplayTests.EndOfGameShown(disp));
 
             Do("click MenuButton", "click B_CreatorPlayer", "click GameManagerButton", "drag TetCreator/task FieldZone", "click ContextOk");
             Assert.Equal(GameModeType.Hexcreator, disp.GameMode);

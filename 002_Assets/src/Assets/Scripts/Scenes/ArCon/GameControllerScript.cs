@@ -36,7 +36,9 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             Disp = disp;
             gamset = disp.MyUserConf.MyGameSettings;
+            // A game that starts ends the last one's effect and overlay, however it was started (menu, panel, link).
             MyGameLogic?.StopEndOfGameSequence();
+            EndOfGameOverlayController.HideHostedUnder(disp.transform);
             PlayField = EnsureField("PlayField");
             choiceField = EnsureField("ChoiceField");
             if (HierarchyUtil.FindByNameInHierarchy(gameObject, "EndOfGamePositivEffect") == null)
