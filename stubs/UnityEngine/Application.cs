@@ -1,5 +1,5 @@
-// Stand-in for Unity: Application, Screen, Debug, the clipboard and PlayerPrefs. What a device would supply
-// (screen size, the page URL, deep links) is set by the host; the browser is standard output.
+// Stand-in for Unity: Application, Screen (1080 x 1920), Debug, the clipboard and PlayerPrefs. What a device would
+// supply (the page URL, deep links) is set by the host; the browser is standard output.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,23 +9,15 @@ namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        WindowsEditor = 7,
         IPhonePlayer = 8,
         Android = 11,
         LinuxPlayer = 13,
-        LinuxEditor = 16,
         WebGLPlayer = 17
     }
 
     public static class Application
     {
-        /// <summary>The URLs opened so far (the browser's stand-in prints them too).</summary>
-        public static readonly List<string> OpenedUrls = new List<string>();
-
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool isPlaying => true;
         public static bool isEditor => false;
 
@@ -49,6 +41,9 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The URLs opened so far (the browser's stand-in prints them too).</summary>
+        public static readonly List<string> OpenedUrls = new List<string>();
+
         public static void OpenURL(string url)
         {
             OpenedUrls.Add(url);
@@ -70,8 +65,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1080;
-        public static int height { get; set; } = 1920;
+        public static int width => 1080;
+        public static int height => 1920;
     }
 
     public static class GUIUtility
@@ -82,11 +77,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.Error.WriteLine(message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     }
 
@@ -108,12 +100,7 @@ namespace UnityEngine
                     {
                         foreach (var pair in JObject.Parse(File.ReadAllText(FilePath)))
                         {
-                            values[pair.Key] = pair.Value.Type switch
-                            {
-                                JTokenType.Integer => (object)pair.Value.Value<int>(),
-                                JTokenType.Float => pair.Value.Value<float>(),
-                                _ => pair.Value.Value<string>()
-                            };
+                            values[pair.Key] = pair.Value.Type == JTokenType.Integer ? pair.Value.Value<int>() : pair.Value.Value<string>();
                         }
                     }
                 }
@@ -123,14 +110,11 @@ namespace UnityEngine
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
 
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
 
         public static void SetInt(string key, int value) => Values[key] = value;
-        public static void SetFloat(string key, float value) => Values[key] = value;
         public static void SetString(string key, string value) => Values[key] = value ?? "";
 
         /// <summary>Unity writes the preferences when the application quits.</summary>

@@ -6,30 +6,25 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum FilterMode
     {
         Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum TextureWrapMode
     {
-        Repeat = 0,
         Clamp = 1
     }
 
     public class Texture : Object
     {
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public int width { get; protected set; }
+        public int height { get; protected set; }
+        public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
     }
 
@@ -37,15 +32,9 @@ namespace UnityEngine
     {
         private Color[] pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height) { Resize(width, height); }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            Resize(width, height);
-            format = textureFormat;
-        }
-
-        public TextureFormat format { get; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { }
 
         /// <summary>The encoded image this texture was loaded from (PNG/JPEG), if any.</summary>
         public byte[] EncodedBytes { get; private set; }
@@ -66,8 +55,6 @@ namespace UnityEngine
                 pixels[y * width + x] = color;
             }
         }
-
-        public Color[] GetPixels() => (Color[])pixels.Clone();
 
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
 
@@ -124,11 +111,10 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
+        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit };
     }
 
     public sealed class AudioClip : Object
@@ -169,28 +155,23 @@ namespace UnityEngine
     public sealed class TextMesh : Component, IDescribable
     {
         public string text { get; set; } = "";
-        public Color color { get; set; } = Color.white;
+        public Color color { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor anchor { get; set; }
-        public float characterSize { get; set; } = 1f;
 
         public string Describe() => string.IsNullOrEmpty(text) ? null : "text \"" + text + "\"";
     }
 
     public sealed class TextAsset : Object
     {
-        public TextAsset(string text) { this.text = text; bytes = System.Text.Encoding.UTF8.GetBytes(text); }
-
-        internal TextAsset(byte[] bytes) { this.bytes = bytes; text = System.Text.Encoding.UTF8.GetString(bytes); }
+        internal TextAsset(string text) { this.text = text; }
 
         public string text { get; }
-        public byte[] bytes { get; }
-        public override string ToString() => text;
     }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; set; }
         public int sortingOrder { get; set; }
     }
 
@@ -205,8 +186,8 @@ namespace UnityEngine
     /// <summary>A camera that only maps points: orthographic, looking along +z, sized from Screen.</summary>
     public sealed class Camera : Behaviour
     {
-        public bool orthographic { get; set; } = true;
-        public float orthographicSize { get; set; } = 5f;
+        public bool orthographic { get; set; }
+        public float orthographicSize => 5f;
         public float aspect => (float)Screen.width / Screen.height;
 
         /// <summary>The enabled camera tagged "MainCamera" on an active object.</summary>

@@ -9,17 +9,13 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
         WorldSpace = 2
     }
 
     [Flags]
     public enum AdditionalCanvasShaderChannels
     {
-        None = 0,
         TexCoord1 = 1,
-        TexCoord2 = 2,
-        TexCoord3 = 4,
         Normal = 8,
         Tangent = 16
     }
@@ -59,7 +55,6 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public Camera worldCamera { get; set; }
 
         /// <summary>Always 1: the stand-in does not scale canvases.</summary>
         public float scaleFactor => 1f;
@@ -99,43 +94,12 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>The game only sets its alpha: it blocks no clicks.</summary>
     public sealed class CanvasGroup : Behaviour, IDescribable
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
 
-        /// <summary>True when every enabled group on the object and above it allows the flag, up to the first group
-        /// that ignores its parents.</summary>
-        internal static bool Allows(Transform t, Func<CanvasGroup, bool> flag)
-        {
-            for (; t != null; t = t.parent)
-            {
-                foreach (CanvasGroup group in t.GetComponents<CanvasGroup>())
-                {
-                    if (!group.enabled)
-                    {
-                        continue;
-                    }
-                    if (!flag(group))
-                    {
-                        return false;
-                    }
-                    if (group.ignoreParentGroups)
-                    {
-                        return true;
-                    }
-                }
-            }
-            return true;
-        }
-
-        public string Describe()
-        {
-            string text = alpha < 1f ? "alpha " + alpha.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
-            return interactable ? text : (text + " not interactable").Trim();
-        }
+        public string Describe() => alpha < 1f ? "alpha " + alpha.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
     }
 
     public sealed class CanvasRenderer : Component
@@ -187,21 +151,11 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize = 0,
-            ScaleWithScreenSize = 1,
-            ConstantPhysicalSize = 2
-        }
-
-        public enum ScreenMatchMode
-        {
-            MatchWidthOrHeight = 0,
-            Expand = 1,
-            Shrink = 2
+            ScaleWithScreenSize = 1
         }
 
         public ScaleMode uiScaleMode { get; set; }
-        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
-        public ScreenMatchMode screenMatchMode { get; set; }
+        public Vector2 referenceResolution { get; set; }
         public float matchWidthOrHeight { get; set; }
     }
 

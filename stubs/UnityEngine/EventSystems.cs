@@ -63,11 +63,6 @@ namespace UnityEngine.EventSystems
         void OnDrop(PointerEventData eventData);
     }
 
-    public interface IScrollHandler : IEventSystemHandler
-    {
-        void OnScroll(PointerEventData eventData);
-    }
-
     public interface ISelectHandler : IEventSystemHandler
     {
         void OnSelect(BaseEventData eventData);
@@ -104,23 +99,16 @@ namespace UnityEngine.EventSystems
     {
         public enum InputButton
         {
-            Left = 0,
-            Right = 1,
-            Middle = 2
+            Left = 0
         }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
         public bool eligibleForClick { get; set; }
         public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
 
         /// <summary>Screen-space overlay canvases only: there is no camera.</summary>
         public Camera pressEventCamera => null;
@@ -131,52 +119,27 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject;
         public int depth;
         public int sortingOrder;
-        public Vector2 screenPosition;
-
-        public bool isValid => gameObject != null;
     }
 
     public enum EventTriggerType
     {
         PointerEnter = 0,
         PointerExit = 1,
-        PointerDown = 2,
-        PointerUp = 3,
-        PointerClick = 4,
-        Drag = 5,
-        Drop = 6,
-        Scroll = 7,
-        UpdateSelected = 8,
-        Select = 9,
-        Deselect = 10,
-        Move = 11,
-        InitializePotentialDrag = 12,
-        BeginDrag = 13,
-        EndDrag = 14,
-        Submit = 15,
-        Cancel = 16
+        PointerDown = 2
     }
 
     public static class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, e) => h.OnPointerEnter((PointerEventData)e);
-        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, e) => h.OnPointerExit((PointerEventData)e);
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown((PointerEventData)e);
         public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, e) => h.OnPointerUp((PointerEventData)e);
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
         public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } =
             (h, e) => h.OnInitializePotentialDrag((PointerEventData)e);
-        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, e) => h.OnBeginDrag((PointerEventData)e);
-        public static EventFunction<IDragHandler> dragHandler { get; } = (h, e) => h.OnDrag((PointerEventData)e);
-        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, e) => h.OnEndDrag((PointerEventData)e);
-        public static EventFunction<IDropHandler> dropHandler { get; } = (h, e) => h.OnDrop((PointerEventData)e);
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, e) => h.OnScroll((PointerEventData)e);
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, e) => h.OnDeselect(e);
         public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, e) => h.OnSubmit(e);
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, e) => h.OnCancel(e);
 
         /// <summary>Calls the functor on each component of the target that implements T and is active and enabled
         /// (an exception in one is logged); true if there was one.</summary>
@@ -288,8 +251,7 @@ namespace UnityEngine.EventSystems
         /// <summary>
         /// The raycast-target graphics under the position (screen pixels), topmost first: higher canvas sortingOrder
         /// first, then later in the hierarchy (drawn later) first. A graphic is hit when it is active and enabled, its
-        /// rect contains the point, no Mask/RectMask2D above it clips the point away, no CanvasGroup above it blocks
-        /// raycasts and no Canvas above it is disabled.
+        /// rect contains the point, no Mask/RectMask2D above it clips the point away and no Canvas above it is disabled.
         /// </summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
@@ -306,8 +268,7 @@ namespace UnityEngine.EventSystems
                         {
                             gameObject = graphic.gameObject,
                             depth = depth,
-                            sortingOrder = graphic.SortingOrder,
-                            screenPosition = eventData.position
+                            sortingOrder = graphic.SortingOrder
                         });
                     }
                 }
@@ -372,13 +333,9 @@ namespace UnityEngine.EventSystems
             var e = new PointerEventData(eventSystem)
             {
                 position = position,
-                pressPosition = position,
                 button = PointerEventData.InputButton.Left,
-                eligibleForClick = true,
-                rawPointerPress = target,
-                pointerPressRaycast = new RaycastResult { gameObject = target, screenPosition = position }
+                eligibleForClick = true
             };
-            e.pointerCurrentRaycast = e.pointerPressRaycast;
             if (eventSystem != null && ExecuteEvents.GetEventHandler<ISelectHandler>(target) != eventSystem.currentSelectedGameObject)
             {
                 eventSystem.SetSelectedGameObject(null, e);
@@ -407,11 +364,9 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    /// <summary>Forwards every event it receives to the callbacks of the matching trigger entries.</summary>
-    public class EventTrigger : MonoBehaviour,
-        IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler,
-        IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler, IScrollHandler,
-        ISelectHandler, IDeselectHandler, ISubmitHandler, ICancelHandler
+    /// <summary>Forwards pointer down to the callbacks of the matching trigger entries (the event system sends no
+    /// pointer enter or exit: there is no hovering pointer).</summary>
+    public class EventTrigger : MonoBehaviour, IPointerDownHandler
     {
         public class TriggerEvent : UnityEvent<BaseEventData>
         {
@@ -419,11 +374,11 @@ namespace UnityEngine.EventSystems
 
         public class Entry
         {
-            public EventTriggerType eventID = EventTriggerType.PointerClick;
+            public EventTriggerType eventID;
             public TriggerEvent callback = new TriggerEvent();
         }
 
-        public List<Entry> triggers { get; set; } = new List<Entry>();
+        public List<Entry> triggers { get; } = new List<Entry>();
 
         private void Raise(EventTriggerType id, BaseEventData eventData)
         {
@@ -431,25 +386,11 @@ namespace UnityEngine.EventSystems
             {
                 if (entry.eventID == id)
                 {
-                    entry.callback?.Invoke(eventData);
+                    entry.callback.Invoke(eventData);
                 }
             }
         }
 
-        public virtual void OnPointerEnter(PointerEventData eventData) => Raise(EventTriggerType.PointerEnter, eventData);
-        public virtual void OnPointerExit(PointerEventData eventData) => Raise(EventTriggerType.PointerExit, eventData);
         public virtual void OnPointerDown(PointerEventData eventData) => Raise(EventTriggerType.PointerDown, eventData);
-        public virtual void OnPointerUp(PointerEventData eventData) => Raise(EventTriggerType.PointerUp, eventData);
-        public virtual void OnPointerClick(PointerEventData eventData) => Raise(EventTriggerType.PointerClick, eventData);
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => Raise(EventTriggerType.InitializePotentialDrag, eventData);
-        public virtual void OnBeginDrag(PointerEventData eventData) => Raise(EventTriggerType.BeginDrag, eventData);
-        public virtual void OnDrag(PointerEventData eventData) => Raise(EventTriggerType.Drag, eventData);
-        public virtual void OnEndDrag(PointerEventData eventData) => Raise(EventTriggerType.EndDrag, eventData);
-        public virtual void OnDrop(PointerEventData eventData) => Raise(EventTriggerType.Drop, eventData);
-        public virtual void OnScroll(PointerEventData eventData) => Raise(EventTriggerType.Scroll, eventData);
-        public virtual void OnSelect(BaseEventData eventData) => Raise(EventTriggerType.Select, eventData);
-        public virtual void OnDeselect(BaseEventData eventData) => Raise(EventTriggerType.Deselect, eventData);
-        public virtual void OnSubmit(BaseEventData eventData) => Raise(EventTriggerType.Submit, eventData);
-        public virtual void OnCancel(BaseEventData eventData) => Raise(EventTriggerType.Cancel, eventData);
     }
 }

@@ -21,14 +21,11 @@ namespace UnityEngine.Events
                 Listeners.Add(call);
             }
         }
-
-        private protected void Remove(Delegate call) => Listeners.RemoveAll(l => l.Equals(call));
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
 
         public void Invoke()
         {
@@ -42,7 +39,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
 
         public void Invoke(T0 arg0)
         {

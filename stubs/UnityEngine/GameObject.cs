@@ -11,7 +11,6 @@ namespace UnityEngine
         internal readonly List<Component> ComponentList = new List<Component>();
         private bool activeSelfValue = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components) : this(name, false)
@@ -40,7 +39,6 @@ namespace UnityEngine
         public IReadOnlyList<Component> Components => ComponentList;
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfValue;
@@ -125,12 +123,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var found = new List<T>();
@@ -149,13 +141,6 @@ namespace UnityEngine
         {
             var found = new List<T>();
             Collect(this, typeof(T), found, true, includeInactive);
-            return found.ToArray();
-        }
-
-        internal Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            var found = new List<Component>();
-            Collect(this, type, found, true, includeInactive);
             return found.ToArray();
         }
 
@@ -226,7 +211,7 @@ namespace UnityEngine
 
         /// <summary>Copies a tree for Instantiate: fields are copied member by member, references to objects
         /// inside the copied tree are pointed at their copies, and messages start once the copy is whole.</summary>
-        internal static GameObject CloneTree(GameObject source, Transform parent, bool worldPositionStays)
+        internal static GameObject CloneTree(GameObject source, Transform parent)
         {
             var map = new Dictionary<Object, Object>();
             GameObject clone = CloneNode(source, map);
@@ -247,12 +232,7 @@ namespace UnityEngine
                     }
                 }
             }
-            Vector3 worldPosition = source.transform.position;
             clone.transform.SetParent(parent, false);
-            if (worldPositionStays)
-            {
-                clone.transform.position = worldPosition;
-            }
             MonoBehaviour.RefreshTree(clone);
             return clone;
         }
@@ -287,7 +267,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         public override string name
         {
@@ -296,8 +275,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);

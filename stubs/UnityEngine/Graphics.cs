@@ -10,15 +10,14 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
         public virtual bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>(true);
 
         internal int SortingOrder => Canvas.SortingOrderOf(transform);
 
-        /// <summary>The point is inside this rect, inside every Mask/RectMask2D above, no CanvasGroup above blocks
-        /// raycasts and no canvas above is disabled.</summary>
+        /// <summary>The point is inside this rect and inside every Mask/RectMask2D above, and no canvas above is
+        /// disabled.</summary>
         internal bool IsRaycastHit(Vector2 point)
         {
-            if (rectTransform == null || !rectTransform.worldRect.Contains(point) || !Canvas.IsShown(transform))
+            if (!rectTransform.worldRect.Contains(point) || !Canvas.IsShown(transform))
             {
                 return false;
             }
@@ -30,7 +29,7 @@ namespace UnityEngine.UI
                     return false;
                 }
             }
-            return CanvasGroup.Allows(transform, g => g.blocksRaycasts);
+            return true;
         }
     }
 
@@ -42,23 +41,12 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple = 0,
-            Sliced = 1,
-            Tiled = 2,
-            Filled = 3
+            Simple = 0
         }
-
-        private float fillAmountValue = 1f;
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-
-        public float fillAmount
-        {
-            get => fillAmountValue;
-            set => fillAmountValue = Mathf.Clamp01(value);
-        }
 
         int ILayoutSource.LayoutPriority => 0;
         float ILayoutSource.MinSize(int axis) => 0f;
@@ -69,7 +57,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic, IDescribable
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
         public string Describe() => texture != null ? "texture " + texture.width + "x" + texture.height : null;
     }

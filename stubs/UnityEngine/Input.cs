@@ -1,6 +1,6 @@
 // Stand-in for Unity: Input holds what the host pressed. A key or a tap queued by the host goes down at the start
 // of the next frame and up at the start of the frame after; a press queued by the host stays held until its release.
-// There are no touches: the pointer is the mouse.
+// There are no touches and no scroll wheel: the pointer is the mouse.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -8,16 +8,13 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
         Tab = 9,
         Return = 13,
         Escape = 27,
-        Space = 32,
         Minus = 45,
         Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52,
         Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
-        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109,
-        N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
+        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, S = 115, T = 116,
         Delete = 127,
         KeypadEnter = 271,
         UpArrow = 273,
@@ -28,26 +25,20 @@ namespace UnityEngine
         End = 279,
         RightShift = 303,
         LeftShift = 304,
-        Mouse0 = 323,
-        Mouse1 = 324,
-        Mouse2 = 325
+        Mouse0 = 323
     }
 
     public enum TouchPhase
     {
-        Began = 0,
-        Moved = 1,
-        Stationary = 2,
         Ended = 3,
         Canceled = 4
     }
 
     public struct Touch
     {
-        public int fingerId { get; set; }
-        public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
-        public TouchPhase phase { get; set; }
+        public Vector2 position { get; }
+        public Vector2 deltaPosition { get; }
+        public TouchPhase phase { get; }
     }
 
     public static class Input
@@ -59,7 +50,7 @@ namespace UnityEngine
         private static bool pointerHeld;
 
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
+        public static Vector2 mouseScrollDelta => Vector2.zero;
         public static int touchCount => 0;
         public static Touch GetTouch(int index) => default;
 
@@ -67,7 +58,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool anyKeyDown => down.Count > 0;
-        public static bool anyKey => Held.Count > 0;
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
@@ -111,9 +101,5 @@ namespace UnityEngine
             Held.UnionWith(down);
         }
 
-        internal static void EndFrame()
-        {
-            mouseScrollDelta = Vector2.zero;
-        }
     }
 }

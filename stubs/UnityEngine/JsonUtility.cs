@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -18,47 +17,10 @@ namespace UnityEngine
     {
         private const int MaxDepth = 10;
 
-        public static string ToJson(object obj) => ToJson(obj, false);
+        public static string ToJson(object obj) => obj == null ? "" : WriteObject(obj, 0).ToString(Formatting.None);
 
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            if (obj == null)
-            {
-                return "";
-            }
-            JToken json = WriteObject(obj, 0);
-            var text = new StringWriter(CultureInfo.InvariantCulture);
-            using (var writer = new JsonTextWriter(text) { Formatting = prettyPrint ? Formatting.Indented : Formatting.None, Indentation = 4 })
-            {
-                json.WriteTo(writer);
-            }
-            return text.ToString();
-        }
-
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-
-        public static object FromJson(string json, Type type)
-        {
-            if (string.IsNullOrEmpty(json))
-            {
-                return null;
-            }
-            if (typeof(Object).IsAssignableFrom(type))
-            {
-                throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + "'.");
-            }
-            object target = Activator.CreateInstance(type, true);
-            return ReadObject(Parse(json), target, 0);
-        }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json))
-            {
-                return;
-            }
-            ReadObject(Parse(json), objectToOverwrite, 0);
-        }
+        public static T FromJson<T>(string json) =>
+            string.IsNullOrEmpty(json) ? default : (T)ReadObject(Parse(json), Activator.CreateInstance(typeof(T), true), 0);
 
         private static JObject Parse(string json)
         {
@@ -164,13 +126,9 @@ namespace UnityEngine
             {
                 return new JValue(value);
             }
-            if (type == typeof(char))
-            {
-                return new JValue((int)(char)value);
-            }
             if (type.IsPrimitive)
             {
-                return value is ulong big ? new JValue(big) : new JValue(Convert.ToInt64(value, CultureInfo.InvariantCulture));
+                return new JValue(Convert.ToInt64(value, CultureInfo.InvariantCulture));
             }
             if (type.IsArray || type.IsGenericType)
             {

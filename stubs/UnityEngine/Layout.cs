@@ -27,9 +27,8 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
         public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
 
-        int ILayoutSource.LayoutPriority => layoutPriority;
+        int ILayoutSource.LayoutPriority => 1;
         float ILayoutSource.MinSize(int axis) => axis == 0 ? minWidth : minHeight;
         float ILayoutSource.PreferredSize(int axis) => axis == 0 ? preferredWidth : preferredHeight;
         float ILayoutSource.FlexibleSize(int axis) => axis == 0 ? flexibleWidth : flexibleHeight;

@@ -86,8 +86,6 @@ namespace UnityEngine
             }
         }
 
-        internal bool HasMessage(string method) => FindMessage(GetType(), method) != null;
-
         private static MethodInfo FindMessage(Type type, string method)
         {
             if (MessageCache.TryGetValue((type, method), out MethodInfo cached))
@@ -145,17 +143,6 @@ namespace UnityEngine
             }
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in Coroutines.ToArray())
-            {
-                if (c.Routine == routine)
-                {
-                    c.Stop();
-                }
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in Coroutines.ToArray())
@@ -203,12 +190,10 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Owner = owner;
-            Routine = routine;
             stack.Push(routine);
         }
 
         internal MonoBehaviour Owner { get; }
-        internal IEnumerator Routine { get; }
         internal bool Finished { get; private set; }
 
         internal void Stop()
@@ -297,77 +282,16 @@ namespace UnityEngine
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
-        private float waitUntil = -1f;
+        private readonly float waitUntil;
 
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public WaitForSecondsRealtime(float time) { waitUntil = Time.realtimeSinceStartup + time; }
 
-        public float waitTime { get; set; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (waitUntil < 0f)
-                {
-                    waitUntil = Time.realtimeSinceStartup + waitTime;
-                }
-                if (Time.realtimeSinceStartup < waitUntil)
-                {
-                    return true;
-                }
-                waitUntil = -1f;
-                return false;
-            }
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-
-        public override bool keepWaiting => predicate();
+        public override bool keepWaiting => Time.realtimeSinceStartup < waitUntil;
     }
 
     public class AsyncOperation : YieldInstruction
     {
-        private Action<AsyncOperation> completedHandlers;
-
-        public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone)
-                {
-                    value(this);
-                }
-                else
-                {
-                    completedHandlers += value;
-                }
-            }
-            remove => completedHandlers -= value;
-        }
-
-        /// <summary>Marks the operation done (from the player loop) and tells the listeners.</summary>
-        internal void Complete()
-        {
-            isDone = true;
-            completedHandlers?.Invoke(this);
-            completedHandlers = null;
-        }
+        /// <summary>Set by the player loop when the operation completes.</summary>
+        public bool isDone { get; internal set; }
     }
 }

@@ -29,21 +29,14 @@ namespace UnityEngine.Networking
         private static readonly List<UnityWebRequest> Active = new List<UnityWebRequest>();
 
         private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private Dictionary<string, string> responseHeaders;
-        private Task<(long code, byte[] body, Dictionary<string, string> headers, string failure)> task;
+        private Task<(long code, byte[] body)> task;
         private CancellationTokenSource cancel;
         private UnityWebRequestAsyncOperation operation;
 
-        public UnityWebRequest() : this(null, kHttpVerbGET) { }
-        public UnityWebRequest(string url) : this(url, kHttpVerbGET) { }
-        public UnityWebRequest(string url, string method) : this(url, method, null, null) { }
-
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
+        public UnityWebRequest(string url, string method)
         {
             this.url = url;
             this.method = method;
-            this.downloadHandler = downloadHandler;
-            this.uploadHandler = uploadHandler;
         }
 
         internal static int InFlight => Active.Count;
@@ -55,40 +48,13 @@ namespace UnityEngine.Networking
         /// <summary>Seconds; 0 waits without limit.</summary>
         public int timeout { get; set; }
         public long responseCode { get; private set; }
-        public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
-        public bool isDone { get; private set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-
-        public static UnityWebRequest Post(string uri, string postData, string contentType) =>
-            new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
-
-        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData ?? ""));
-
-        public static UnityWebRequest Put(string uri, byte[] bodyData) =>
-            new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
 
         public void SetRequestHeader(string name, string value) => requestHeaders[name] = value;
 
-        public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out string v) ? v : null;
-
-        public string GetResponseHeader(string name) =>
-            responseHeaders != null && responseHeaders.TryGetValue(name, out string v) ? v : null;
-
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
-
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (operation != null)
-            {
-                throw new InvalidOperationException("UnityWebRequest has already been sent; its instance cannot be reused.");
-            }
-            operation = new UnityWebRequestAsyncOperation(this);
+            operation = new UnityWebRequestAsyncOperation();
             cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
             HttpRequestMessage message = BuildMessage();
             CancellationToken token = cancel.Token;
@@ -103,8 +69,8 @@ namespace UnityEngine.Networking
             var message = new HttpRequestMessage(new HttpMethod(method), url);
             if (uploadHandler != null)
             {
-                message.Content = new ByteArrayContent(uploadHandler.data ?? Array.Empty<byte>());
-                string type = GetRequestHeader("Content-Type") ?? uploadHandler.contentType ?? "application/octet-stream";
+                message.Content = new ByteArrayContent(uploadHandler.data);
+                string type = requestHeaders.TryGetValue("Content-Type", out string set) ? set : "application/octet-stream";
                 message.Content.Headers.TryAddWithoutValidation("Content-Type", type);
             }
             foreach (var header in requestHeaders)
@@ -121,35 +87,20 @@ namespace UnityEngine.Networking
             return message;
         }
 
-        private static (long, byte[], Dictionary<string, string>, string) Send(HttpRequestMessage message, CancellationToken token)
+        /// <summary>The status code and body; code 0 when no answer came (refused, unreachable, timed out).</summary>
+        private static (long, byte[]) Send(HttpRequestMessage message, CancellationToken token)
         {
             try
             {
                 using HttpResponseMessage response = Client.Send(message, token);
                 var buffer = new System.IO.MemoryStream();
                 response.Content.ReadAsStream(token).CopyTo(buffer);
-                byte[] body = buffer.ToArray();
-                var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var h in response.Headers)
-                {
-                    headers[h.Key] = string.Join(", ", h.Value);
-                }
-                foreach (var h in response.Content.Headers)
-                {
-                    headers[h.Key] = string.Join(", ", h.Value);
-                }
-                string failure = (int)response.StatusCode >= 400
-                    ? "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase
-                    : null;
-                return ((long)response.StatusCode, body, headers, failure);
+                return ((long)response.StatusCode, buffer.ToArray());
             }
-            catch (OperationCanceledException)
+            catch (Exception e) when (e is OperationCanceledException || e is HttpRequestException || e is InvalidOperationException
+                || e is System.IO.IOException)
             {
-                return (0, null, null, "Request timeout");
-            }
-            catch (Exception e) when (e is HttpRequestException || e is InvalidOperationException || e is System.IO.IOException)
-            {
-                return (0, null, null, "Cannot connect to destination host");
+                return (0, null);
             }
         }
 
@@ -166,16 +117,14 @@ namespace UnityEngine.Networking
             }
         }
 
-        private void Finish((long code, byte[] body, Dictionary<string, string> headers, string failure) answer)
+        private void Finish((long code, byte[] body) answer)
         {
             responseCode = answer.code;
-            responseHeaders = answer.headers;
-            error = answer.failure;
             if (answer.code == 0)
             {
                 result = Result.ConnectionError;
             }
-            else if (answer.failure != null)
+            else if (answer.code >= 400)
             {
                 result = Result.ProtocolError;
                 downloadHandler?.Receive(answer.body, false);
@@ -183,19 +132,12 @@ namespace UnityEngine.Networking
             else if (downloadHandler != null && !downloadHandler.Receive(answer.body, true))
             {
                 result = Result.DataProcessingError;
-                error = downloadHandler.error;
             }
             else
             {
                 result = Result.Success;
             }
-            isDone = true;
-            operation.Complete();
-        }
-
-        public void Abort()
-        {
-            cancel?.Cancel();
+            operation.isDone = true;
         }
 
         public void Dispose()
@@ -207,15 +149,11 @@ namespace UnityEngine.Networking
 
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-
-        public UnityWebRequest webRequest { get; }
     }
 
     public abstract class UploadHandler : IDisposable
     {
         public byte[] data { get; protected set; }
-        public string contentType { get; set; }
         public void Dispose() { }
     }
 
@@ -228,15 +166,12 @@ namespace UnityEngine.Networking
     {
         public byte[] data { get; private set; }
         public string text => data == null ? null : Encoding.UTF8.GetString(data);
-        public bool isDone { get; private set; }
-        public string error { get; protected set; }
 
         /// <summary>Takes the body; false when it could not be processed (e.g. an image that does not decode).</summary>
         internal bool Receive(byte[] body, bool success)
         {
-            data = body ?? Array.Empty<byte>();
-            isDone = true;
-            return !success || Process(data);
+            data = body;
+            return !success || Process(body);
         }
 
         protected virtual bool Process(byte[] body) => true;
@@ -259,7 +194,6 @@ namespace UnityEngine.Networking
             var loaded = new Texture2D(2, 2);
             if (!loaded.LoadImage(body))
             {
-                error = "Failed to decode the downloaded image";
                 return false;
             }
             texture = loaded;
@@ -270,6 +204,6 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestTexture
     {
         public static UnityWebRequest GetTexture(string uri) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null);
+            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET) { downloadHandler = new DownloadHandlerTexture() };
     }
 }

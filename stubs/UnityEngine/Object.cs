@@ -5,17 +5,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -53,16 +44,16 @@ namespace UnityEngine
         public override int GetHashCode() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
-        /// <summary>Destroys the object at the end of the current frame (or after t seconds of game time).</summary>
-        public static void Destroy(Object obj, float t = 0f)
+        /// <summary>Destroys the object at the end of the current frame.</summary>
+        public static void Destroy(Object obj)
         {
             if (!IsNull(obj))
             {
-                PlayerLoop.ScheduleDestroy(obj, t);
+                PlayerLoop.ScheduleDestroy(obj);
             }
         }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
+        public static void DestroyImmediate(Object obj)
         {
             if (IsNull(obj))
             {
@@ -87,35 +78,7 @@ namespace UnityEngine
             // One scene only: nothing is unloaded.
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)CloneObject(original, parent, worldPositionStays);
-        public static Object Instantiate(Object original) => CloneObject(original, null, false);
-        public static Object Instantiate(Object original, Transform parent) => CloneObject(original, parent, false);
-
-        private static Object CloneObject(Object original, Transform parent, bool worldPositionStays)
-        {
-            if (IsNull(original))
-            {
-                throw new ArgumentException("The Object you want to instantiate is null.");
-            }
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                // Assets (sprites, textures, clips): a shallow copy is a faithful clone.
-                var copy = (Object)original.MemberwiseClone();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
-            GameObject clone = GameObject.CloneTree(source, parent, worldPositionStays);
-            if (original is Component comp)
-            {
-                int index = source.ComponentList.IndexOf(comp);
-                return clone.ComponentList[index];
-            }
-            return clone;
-        }
+        public static GameObject Instantiate(GameObject original, Transform parent) => GameObject.CloneTree(original, parent);
     }
 
     /// <summary>The objects with no parent, in creation order (the scene's root list).</summary>

@@ -12,7 +12,7 @@ namespace UnityEngine
         public const float FrameStep = 1f / 30f;
 
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
-        private static readonly List<(Object target, float time)> PendingDestroys = new List<(Object, float)>();
+        private static readonly List<Object> PendingDestroys = new List<Object>();
 
         /// <summary>Set by Application.Quit: the host stops running frames.</summary>
         public static bool QuitRequested { get; private set; }
@@ -69,7 +69,6 @@ namespace UnityEngine
                 }
             }
             RunDestroys();
-            Input.EndFrame();
         }
 
         public static void RunFrames(int count)
@@ -137,20 +136,14 @@ namespace UnityEngine
             PlayerPrefs.SaveOnQuit();
         }
 
-        internal static void ScheduleDestroy(Object target, float delay)
-        {
-            PendingDestroys.Add((target, Time.time + delay));
-        }
+        internal static void ScheduleDestroy(Object target) => PendingDestroys.Add(target);
 
         private static void RunDestroys()
         {
-            foreach (var pending in PendingDestroys.ToArray())
+            foreach (Object target in PendingDestroys.ToArray())
             {
-                if (pending.time <= Time.time)
-                {
-                    PendingDestroys.Remove(pending);
-                    Object.DestroyImmediate(pending.target);
-                }
+                PendingDestroys.Remove(target);
+                Object.DestroyImmediate(target);
             }
         }
 

@@ -1,8 +1,6 @@
 // Stand-in for Unity: Resources.Load reads the game's Resources folder, copied beside the program as Resources/.
-// Text assets come from .txt/.json/.bytes (and Unity's other text extensions); sprites and textures from .png/.jpg
-// when present; a sprite, texture or audio clip with no file is a blank placeholder. A prefab is a JSON file
-// "<path>.prefab.json": {"name": "...", "active": true, "components": ["TypeName" or {"type": "TypeName", field: value...}],
-// "children": [ ...same shape... ]}; type names are full or short names, "RectTransform" makes a UI object.
+// Text assets come from .json files; a sprite or audio clip is a blank placeholder. A prefab is a JSON file
+// "<path>.prefab.json": {"name": "...", "components": ["TypeName", ...], "children": [ ...same shape... ]}.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,68 +12,47 @@ namespace UnityEngine
 {
     public static class Resources
     {
-        private static readonly string[] TextExtensions = { ".txt", ".json", ".bytes", ".csv", ".xml", ".html", ".htm", ".yaml", ".fnt" };
-        private static readonly string[] ImageExtensions = { ".png", ".jpg", ".jpeg" };
         private static readonly Dictionary<(string, Type), Object> Loaded = new Dictionary<(string, Type), Object>();
 
-        internal static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
+        private static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-
-        public static Object Load(string path, Type type)
+        public static T Load<T>(string path) where T : Object
         {
-            if (Loaded.TryGetValue((path, type), out Object cached) && cached)
+            if (Loaded.TryGetValue((path, typeof(T)), out Object cached) && cached)
             {
-                return cached;
+                return (T)cached;
             }
-            Object asset = LoadAsset(path, type);
+            Object asset = LoadAsset(path, typeof(T));
             if (asset != null)
             {
                 asset.name = Path.GetFileName(path);
-                Loaded[(path, type)] = asset;
+                Loaded[(path, typeof(T))] = asset;
             }
-            return asset;
+            return (T)asset;
         }
 
         public static T[] LoadAll<T>(string path) where T : Object
         {
-            string dir = Path.Combine(Root, path);
-            if (!Directory.Exists(dir))
-            {
-                T single = Load<T>(path);
-                return single != null ? new[] { single } : Array.Empty<T>();
-            }
-            return Directory.GetFiles(dir)
-                .Select(f => Path.GetFileName(f).Split('.')[0]).Distinct()
-                .Select(n => Load<T>(path.TrimEnd('/') + "/" + n)).Where(a => a != null).ToArray();
+            T single = Load<T>(path);
+            return single != null ? new[] { single } : Array.Empty<T>();
         }
-
-        private static string FindFile(string path, IEnumerable<string> extensions) =>
-            extensions.Select(e => Path.Combine(Root, path + e)).FirstOrDefault(File.Exists);
 
         private static Object LoadAsset(string path, Type type)
         {
             if (type == typeof(GameObject))
             {
-                string prefab = FindFile(path, new[] { ".prefab.json" });
-                return prefab == null ? null : BuildPrefab(JObject.Parse(File.ReadAllText(prefab)), null);
+                string prefab = Path.Combine(Root, path + ".prefab.json");
+                return File.Exists(prefab) ? BuildPrefab(JObject.Parse(File.ReadAllText(prefab)), null) : null;
             }
             if (type == typeof(TextAsset))
             {
-                string file = FindFile(path, TextExtensions);
-                return file == null ? null : new TextAsset(File.ReadAllBytes(file));
+                string file = Path.Combine(Root, path + ".json");
+                return File.Exists(file) ? new TextAsset(File.ReadAllText(file)) : null;
             }
-            if (type == typeof(Texture2D) || type == typeof(Sprite))
+            if (type == typeof(Sprite))
             {
-                string file = FindFile(path, ImageExtensions);
                 var texture = new Texture2D(4, 4);
-                if (file != null)
-                {
-                    texture.LoadImage(File.ReadAllBytes(file));
-                }
-                return type == typeof(Texture2D)
-                    ? texture
-                    : Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
+                return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
             }
             if (type == typeof(AudioClip))
             {
@@ -86,30 +63,21 @@ namespace UnityEngine
 
         private static GameObject BuildPrefab(JObject node, Transform parent)
         {
-            var go = new GameObject((string)node["name"] ?? "Prefab", true);
+            var go = new GameObject((string)node["name"], true);
             go.transform.SetParentQuiet(parent);
-            foreach (JToken entry in node["components"] ?? new JArray())
+            foreach (JToken component in node["components"] ?? new JArray())
             {
-                string typeName = entry.Type == JTokenType.String ? (string)entry : (string)entry["type"];
-                Component c = go.AddComponent(FindType(typeName));
-                if (entry is JObject fields && c != null)
-                {
-                    JsonUtility.FromJsonOverwrite(fields.ToString(), c);
-                }
+                go.AddComponent(FindType((string)component));
             }
             foreach (JToken child in node["children"] ?? new JArray())
             {
                 BuildPrefab((JObject)child, go.transform);
             }
-            if (node["active"] != null && !(bool)node["active"])
-            {
-                go.SetActive(false);
-            }
             return go;
         }
 
-        /// <summary>A component type by full or short name, from this stand-in and the assemblies built on it
-        /// (in this stand-in's load context).</summary>
+        /// <summary>A component type by its name, from this stand-in and the assemblies built on it (in this
+        /// stand-in's load context).</summary>
         private static Type FindType(string name)
         {
             var context = AssemblyLoadContext.GetLoadContext(typeof(Resources).Assembly) ?? AssemblyLoadContext.Default;
@@ -119,8 +87,7 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                Type found = assembly.GetType(name)
-                    ?? assembly.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
+                Type found = assembly.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
                 if (found != null)
                 {
                     return found;

@@ -3,8 +3,6 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name => "Main";
-
         public GameObject[] GetRootGameObjects() => SceneRoots.Snapshot();
     }
 

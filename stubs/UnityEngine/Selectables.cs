@@ -1,6 +1,6 @@
 // Stand-in for Unity: the UI controls (Selectable, Button, Toggle, ToggleGroup, Slider, ScrollRect). They keep their
-// state and raise their events as Unity's do: a control that is not interactable (itself or through a CanvasGroup
-// above it) or not active takes no click, and the *WithoutNotify setters raise nothing. Transitions are not shown.
+// state and raise their events as Unity's do: a control that is not interactable or not active takes no click, and
+// the *WithoutNotify setters raise nothing. Transitions are not shown.
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine.Events;
@@ -16,18 +16,6 @@ namespace UnityEngine.UI
         public Color selectedColor;
         public Color disabledColor;
         public float colorMultiplier;
-        public float fadeDuration;
-
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white,
-            highlightedColor = new Color(0.96f, 0.96f, 0.96f),
-            pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
-        };
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -35,10 +23,7 @@ namespace UnityEngine.UI
     {
         public enum Transition
         {
-            None = 0,
-            ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3
+            None = 0
         }
 
         private bool interactableValue = true;
@@ -59,11 +44,10 @@ namespace UnityEngine.UI
         }
 
         public Graphic targetGraphic { get; set; }
-        public Transition transition { get; set; } = Transition.ColorTint;
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public Transition transition { get; set; }
+        public ColorBlock colors { get; set; }
 
-        /// <summary>Interactable, and every CanvasGroup above allows interaction.</summary>
-        public virtual bool IsInteractable() => interactableValue && CanvasGroup.Allows(transform, g => g.interactable);
+        public virtual bool IsInteractable() => interactableValue;
 
         public virtual void Select()
         {
@@ -101,7 +85,7 @@ namespace UnityEngine.UI
         {
         }
 
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
@@ -134,7 +118,7 @@ namespace UnityEngine.UI
         private ToggleGroup groupValue;
 
         public Graphic graphic { get; set; }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public ToggleEvent onValueChanged { get; } = new ToggleEvent();
 
         public ToggleGroup group
         {
@@ -242,7 +226,7 @@ namespace UnityEngine.UI
         private float maxValueField = 1f;
         private float valueField;
 
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public SliderEvent onValueChanged { get; } = new SliderEvent();
         public bool wholeNumbers { get; set; }
 
         public float minValue
@@ -291,16 +275,13 @@ namespace UnityEngine.UI
 
     /// <summary>
     /// Scrolls its content inside its viewport (or its own rect): a normalized position of 0 shows the content's
-    /// bottom (left) edge and 1 its top (right) edge. Dragging moves the content by the pointer delta (kept inside
-    /// the bounds unless Unrestricted). Changes of position raise onValueChanged.
+    /// bottom (left) edge and 1 its top (right) edge. Changes of position raise onValueChanged.
     /// </summary>
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDescribable
+    public class ScrollRect : UIBehaviour, IDescribable
     {
         public enum MovementType
         {
-            Unrestricted = 0,
-            Elastic = 1,
             Clamped = 2
         }
 
@@ -308,32 +289,17 @@ namespace UnityEngine.UI
         {
         }
 
-        private bool dragging;
-
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public MovementType movementType { get; set; }
         public float scrollSensitivity { get; set; } = 1f;
-        public Vector2 velocity { get; set; }
-        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
+        public ScrollRectEvent onValueChanged { get; } = new ScrollRectEvent();
 
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-            set
-            {
-                SetNormalized(0, value.x);
-                SetNormalized(1, value.y);
-            }
-        }
+        public Vector2 normalizedPosition => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
 
-        public float horizontalNormalizedPosition
-        {
-            get => GetNormalized(0);
-            set => SetNormalized(0, value);
-        }
+        public float horizontalNormalizedPosition => GetNormalized(0);
 
         public float verticalNormalizedPosition
         {
@@ -371,38 +337,17 @@ namespace UnityEngine.UI
                 Vector2 anchored = content.anchoredPosition;
                 anchored[axis] += offset;
                 content.anchoredPosition = anchored;
-                velocity = Vector2.zero;
                 onValueChanged.Invoke(normalizedPosition);
             }
         }
 
-        public void StopMovement() => velocity = Vector2.zero;
-
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => velocity = Vector2.zero;
-
-        public virtual void OnBeginDrag(PointerEventData eventData)
-        {
-            dragging = eventData.button == PointerEventData.InputButton.Left && IsActive() && content != null;
-        }
-
-        public virtual void OnDrag(PointerEventData eventData)
-        {
-            if (!dragging || !IsActive())
-            {
-                return;
-            }
-            for (int axis = 0; axis < 2; axis++)
-            {
-                if ((axis == 0 ? horizontal : vertical) && content.worldRect.size[axis] > 0f)
-                {
-                    float hidden = content.worldRect.size[axis] - ViewRect.worldRect.size[axis];
-                    float position = GetNormalized(axis) - (hidden > 0f ? eventData.delta[axis] / hidden : 0f);
-                    SetNormalized(axis, movementType == MovementType.Unrestricted ? position : Mathf.Clamp01(position));
-                }
-            }
-        }
-
-        public virtual void OnEndDrag(PointerEventData eventData) => dragging = false;
+        // Nothing moves by itself (no inertia), and the event system sends no drag events: what the game hands over
+        // to these changes nothing.
+        public void StopMovement() { }
+        public void OnInitializePotentialDrag(PointerEventData eventData) { }
+        public void OnBeginDrag(PointerEventData eventData) { }
+        public void OnDrag(PointerEventData eventData) { }
+        public void OnEndDrag(PointerEventData eventData) { }
 
         public string Describe() =>
             content == null ? null : string.Format(CultureInfo.InvariantCulture, "scroll {0:0.00}", vertical ? verticalNormalizedPosition : horizontalNormalizedPosition);

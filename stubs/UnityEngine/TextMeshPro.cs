@@ -1,6 +1,6 @@
 // Stand-in for Unity's TextMesh Pro: texts (TMP_Text, TextMeshProUGUI), their settings, their <link> tags and
 // the link hit test. Nothing is laid out as glyphs; sizes and link positions follow these plain rules:
-// - Visible text: the text with its rich-text tags (<...>) taken out (when richText is on).
+// - Visible text: the text with its rich-text tags (<...>) taken out (richText is always on).
 // - Size: a character is 0.5 x fontSize wide, a line 1.2 x fontSize high (fontSizeMax when auto-sizing); with
 //   wrapping on, a line longer than the width (less margins) takes as many lines as it needs.
 // - Links: the text's rect is split into equal horizontal bands, one per line of the visible text ('\n'), top
@@ -21,47 +21,29 @@ namespace TMPro
     {
         Normal = 0,
         Bold = 1,
-        Italic = 2,
-        Underline = 4,
-        LowerCase = 8,
-        UpperCase = 16,
-        SmallCaps = 32,
-        Strikethrough = 64
+        Italic = 2
     }
 
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
         TopRight = 260,
         Left = 513,
         Center = 514,
-        Right = 516,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028,
         MidlineLeft = 4097,
-        Midline = 4098,
         MidlineRight = 4100
     }
 
     public enum TextOverflowModes
     {
         Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
-        ScrollRect = 4,
-        Page = 5,
-        Linked = 6
+        Ellipsis = 1
     }
 
     public enum TextWrappingModes
     {
         NoWrap = 0,
-        Normal = 1,
-        PreserveWhitespace = 2,
-        PreserveWhitespaceNoWrap = 3
+        Normal = 1
     }
 
     /// <summary>A font: only its name (there are no glyphs).</summary>
@@ -76,27 +58,19 @@ namespace TMPro
 
     public struct TMP_LinkInfo
     {
-        public TMP_Text textComponent;
         public int linkTextfirstCharacterIndex;
         public int linkTextLength;
         internal string Id;
 
-        public string GetLinkID() => Id ?? "";
-
-        public string GetLinkText() =>
-            textComponent == null ? "" : textComponent.textInfo.VisibleText.Substring(linkTextfirstCharacterIndex, linkTextLength);
+        public string GetLinkID() => Id;
     }
 
     /// <summary>What the text holds once its tags are read: visible characters, lines and links.</summary>
     public class TMP_TextInfo
     {
-        public TMP_Text textComponent;
-        public int characterCount;
-        public int lineCount;
-        public int linkCount;
-        public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
-        internal string VisibleText = "";
-        internal string[] Lines = { "" };
+        public TMP_LinkInfo[] linkInfo;
+        internal string VisibleText;
+        internal string[] Lines;
     }
 
     public abstract class TMP_Text : MaskableGraphic, IDescribable, ILayoutSource
@@ -117,10 +91,10 @@ namespace TMPro
 
         public float fontSize { get; set; } = 36f;
         public bool enableAutoSizing { get; set; }
-        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMin { get; set; }
         public float fontSizeMax { get; set; } = 72f;
         public FontStyles fontStyle { get; set; }
-        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public TextAlignmentOptions alignment { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
         public TMP_FontAsset font { get; set; } = TMP_Settings.defaultFontAsset;
@@ -128,31 +102,19 @@ namespace TMPro
         /// <summary>Left, top, right, bottom.</summary>
         public Vector4 margin { get; set; }
 
-        public bool richText
-        {
-            get => richTextValue;
-            set
-            {
-                richTextValue = value;
-                info = null;
-            }
-        }
-
-        private bool richTextValue = true;
+        public bool richText { get; set; } = true;
 
         public TMP_TextInfo textInfo => info ??= Parse();
 
         public float preferredWidth => GetPreferredValues().x;
         public float preferredHeight => GetPreferredValues().y;
 
-        public Vector2 GetPreferredValues() => GetPreferredValues(textValue, CurrentWidth, float.PositiveInfinity);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(textValue, width, height);
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
+        public Vector2 GetPreferredValues() => GetPreferredValues(textValue, rectTransform.rect.width, float.PositiveInfinity);
 
         /// <summary>The size the text needs when wrapped at the given width (see the rules at the top).</summary>
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
-            string visible = text == textValue ? textInfo.VisibleText : richTextValue ? Tag.Replace(text ?? "", "") : text ?? "";
+            string visible = text == textValue ? textInfo.VisibleText : Tag.Replace(text, "");
             if (visible.Length == 0)
             {
                 return Vector2.zero;
@@ -160,7 +122,7 @@ namespace TMPro
             float size = enableAutoSizing ? fontSizeMax : fontSize;
             float charWidth = size * 0.5f;
             float inner = width - margin.x - margin.z;
-            bool wrap = textWrappingMode == TextWrappingModes.Normal || textWrappingMode == TextWrappingModes.PreserveWhitespace;
+            bool wrap = textWrappingMode == TextWrappingModes.Normal;
             int lines = 0;
             float widest = 0f;
             foreach (string line in visible.Split('\n'))
@@ -172,16 +134,13 @@ namespace TMPro
             return new Vector2(widest + margin.x + margin.z, lines * size * 1.2f + margin.y + margin.w);
         }
 
-        private float CurrentWidth => rectTransform != null ? rectTransform.rect.width : float.PositiveInfinity;
-
         private TMP_TextInfo Parse()
         {
-            var result = new TMP_TextInfo { textComponent = this };
             var visible = new StringBuilder();
             var links = new List<TMP_LinkInfo>();
             int at = 0;
             TMP_LinkInfo? open = null;
-            foreach (Match m in richTextValue ? Tag.Matches(textValue) : (IEnumerable<Match>)Array.Empty<Match>())
+            foreach (Match m in Tag.Matches(textValue))
             {
                 visible.Append(textValue, at, m.Index - at);
                 at = m.Index + m.Length;
@@ -190,7 +149,7 @@ namespace TMPro
                 {
                     int eq = tag.IndexOf('=');
                     string id = eq < 0 ? "" : tag.Substring(eq + 1).Trim().Trim('"', '\'');
-                    open = new TMP_LinkInfo { textComponent = this, Id = id, linkTextfirstCharacterIndex = visible.Length };
+                    open = new TMP_LinkInfo { Id = id, linkTextfirstCharacterIndex = visible.Length };
                 }
                 else if (m.Groups[1].Value.Length > 0 && tag.Equals("link", StringComparison.OrdinalIgnoreCase) && open.HasValue)
                 {
@@ -201,19 +160,14 @@ namespace TMPro
                 }
             }
             visible.Append(textValue, at, textValue.Length - at);
-            result.VisibleText = visible.ToString();
-            result.Lines = result.VisibleText.Split('\n');
-            result.characterCount = result.VisibleText.Length;
-            result.lineCount = result.Lines.Length;
-            result.linkInfo = links.ToArray();
-            result.linkCount = links.Count;
-            return result;
+            string shown = visible.ToString();
+            return new TMP_TextInfo { VisibleText = shown, Lines = shown.Split('\n'), linkInfo = links.ToArray() };
         }
 
         /// <summary>The visible character under a screen point, or -1 (the band rule at the top).</summary>
         internal int CharacterAt(Vector2 point)
         {
-            if (rectTransform == null || !rectTransform.worldRect.Contains(point))
+            if (!rectTransform.worldRect.Contains(point))
             {
                 return -1;
             }
@@ -234,12 +188,12 @@ namespace TMPro
         {
             TMP_TextInfo ti = textInfo;
             int index = Array.FindIndex(ti.linkInfo, l => l.GetLinkID() == idOrIndex);
-            if (index < 0 && (!int.TryParse(idOrIndex, NumberStyles.Integer, CultureInfo.InvariantCulture, out index) || index >= ti.linkCount))
+            if (index < 0 && (!int.TryParse(idOrIndex, NumberStyles.Integer, CultureInfo.InvariantCulture, out index) || index >= ti.linkInfo.Length))
             {
                 return null;
             }
             TMP_LinkInfo link = ti.linkInfo[index];
-            if (link.linkTextLength == 0 || rectTransform == null)
+            if (link.linkTextLength == 0)
             {
                 return null;
             }
@@ -275,12 +229,12 @@ namespace TMPro
         public virtual string Describe()
         {
             TMP_TextInfo ti = textInfo;
-            if (ti.characterCount == 0)
+            if (ti.VisibleText.Length == 0)
             {
                 return null;
             }
             string description = "text \"" + ti.VisibleText.Replace("\r", "").Replace("\n", "\\n") + "\"";
-            if (ti.linkCount > 0)
+            if (ti.linkInfo.Length > 0)
             {
                 description += " links:";
                 foreach (TMP_LinkInfo link in ti.linkInfo)

@@ -16,33 +16,14 @@ namespace TMPro
         public enum ContentType
         {
             Standard = 0,
-            Autocorrected = 1,
             IntegerNumber = 2,
-            DecimalNumber = 3,
-            Alphanumeric = 4,
-            Name = 5,
             EmailAddress = 6,
-            Password = 7,
-            Pin = 8,
-            Custom = 9
+            Password = 7
         }
 
         public enum LineType
         {
-            SingleLine = 0,
-            MultiLineSubmit = 1,
-            MultiLineNewline = 2
-        }
-
-        private enum CharacterValidation
-        {
-            None = 0,
-            Digit = 1,
-            Integer = 2,
-            Decimal = 3,
-            Alphanumeric = 4,
-            Name = 5,
-            EmailAddress = 6
+            SingleLine = 0
         }
 
         public class OnChangeEvent : UnityEvent<string>
@@ -59,15 +40,14 @@ namespace TMPro
 
         private string textValue = "";
         private ContentType contentTypeValue;
-        private CharacterValidation validation;
         private TMP_Text textComponentValue;
         private Graphic placeholderValue;
         private int activationFrame = -1;
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; } = new SubmitEvent();
+        public SubmitEvent onSubmit { get; } = new SubmitEvent();
+        public SelectionEvent onSelect { get; } = new SelectionEvent();
 
         public LineType lineType { get; set; }
         public int characterLimit { get; set; }
@@ -82,28 +62,13 @@ namespace TMPro
 
         public void SetTextWithoutNotify(string input) => SetText(input, false);
 
-        /// <summary>Sets the validation and line type that go with the content type, as TMP does.</summary>
+        /// <summary>Numbers and e-mail addresses keep only the characters TMP lets through; passwords are masked.</summary>
         public ContentType contentType
         {
             get => contentTypeValue;
             set
             {
                 contentTypeValue = value;
-                switch (value)
-                {
-                    case ContentType.IntegerNumber: validation = CharacterValidation.Integer; break;
-                    case ContentType.DecimalNumber: validation = CharacterValidation.Decimal; break;
-                    case ContentType.Alphanumeric: validation = CharacterValidation.Alphanumeric; break;
-                    case ContentType.Name: validation = CharacterValidation.Name; break;
-                    case ContentType.EmailAddress: validation = CharacterValidation.EmailAddress; break;
-                    case ContentType.Pin: validation = CharacterValidation.Digit; break;
-                    case ContentType.Custom: break;
-                    default: validation = CharacterValidation.None; break;
-                }
-                if (value != ContentType.Standard && value != ContentType.Autocorrected && value != ContentType.Custom)
-                {
-                    lineType = LineType.SingleLine;
-                }
                 UpdateLabel();
             }
         }
@@ -128,24 +93,19 @@ namespace TMPro
             }
         }
 
-        private bool IsMasked => contentTypeValue == ContentType.Password || contentTypeValue == ContentType.Pin;
+        private bool IsMasked => contentTypeValue == ContentType.Password;
 
-        /// <summary>Keeps the characters the validation allows, up to the character limit; raises onValueChanged
+        /// <summary>Keeps the characters the content type allows, up to the character limit; raises onValueChanged
         /// on a change when asked.</summary>
         private void SetText(string input, bool sendCallback)
         {
-            string value = input ?? "";
-            if (validation != CharacterValidation.None)
+            string value = "";
+            foreach (char c in input ?? "")
             {
-                string valid = "";
-                foreach (char c in value)
+                if (IsValid(value, c))
                 {
-                    if (IsValid(valid, c))
-                    {
-                        valid += c;
-                    }
+                    value += c;
                 }
-                value = valid;
             }
             if (characterLimit > 0 && value.Length > characterLimit)
             {
@@ -165,19 +125,11 @@ namespace TMPro
 
         private bool IsValid(string before, char c)
         {
-            switch (validation)
+            switch (contentTypeValue)
             {
-                case CharacterValidation.Digit:
-                    return char.IsDigit(c);
-                case CharacterValidation.Integer:
+                case ContentType.IntegerNumber:
                     return char.IsDigit(c) || (c == '-' && before.Length == 0);
-                case CharacterValidation.Decimal:
-                    return char.IsDigit(c) || (c == '-' && before.Length == 0) || (c == '.' && !before.Contains("."));
-                case CharacterValidation.Alphanumeric:
-                    return char.IsLetterOrDigit(c);
-                case CharacterValidation.Name:
-                    return char.IsLetter(c) || c == ' ' || c == '-' || c == '\'';
-                case CharacterValidation.EmailAddress:
+                case ContentType.EmailAddress:
                     return (char.IsLetterOrDigit(c) || "!#$%&'*+-/=?^_`{|}~".IndexOf(c) >= 0)
                         || (c == '@' && !before.Contains("@"))
                         || (c == '.' && before.Length > 0 && !before.EndsWith("."));
@@ -217,7 +169,7 @@ namespace TMPro
         }
 
         /// <summary>Ends editing: onEndEdit. The field stays selected.</summary>
-        public void DeactivateInputField(bool clearSelection = false)
+        public void DeactivateInputField()
         {
             if (!isFocused)
             {
@@ -248,11 +200,11 @@ namespace TMPro
             }
         }
 
-        /// <summary>Enter in a focused single-line field submits it: onSubmit, then onEndEdit (not on the frame the
-        /// field was activated, whose keys TMP does not read).</summary>
+        /// <summary>Enter in a focused field (all are single-line) submits it: onSubmit, then onEndEdit (not on the
+        /// frame the field was activated, whose keys TMP does not read).</summary>
         private void LateUpdate()
         {
-            if (isFocused && activationFrame != Time.frameCount && lineType != LineType.MultiLineNewline
+            if (isFocused && activationFrame != Time.frameCount
                 && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)))
             {
                 onSubmit.Invoke(textValue);
@@ -263,7 +215,7 @@ namespace TMPro
         private void OnDisable() => DeactivateInputField();
 
         /// <summary>What a user does with the player's "type": selects the field, replaces its text (onValueChanged),
-        /// then presses Enter (onSubmit for a single-line field, then onEndEdit). False if the field takes no input.</summary>
+        /// then presses Enter (onSubmit, then onEndEdit). False if the field takes no input.</summary>
         internal bool TypeByUser(string typed)
         {
             if (!IsActive() || !IsInteractable() || readOnly)
@@ -273,10 +225,7 @@ namespace TMPro
             Select();
             ActivateInputField();
             text = typed;
-            if (lineType != LineType.MultiLineNewline)
-            {
-                onSubmit.Invoke(textValue);
-            }
+            onSubmit.Invoke(textValue);
             DeactivateInputField();
             return true;
         }
@@ -288,17 +237,13 @@ namespace TMPro
         }
     }
 
-    public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler, IDescribable
+    public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, IDescribable
     {
         public class OptionData
         {
-            public OptionData() { }
             public OptionData(string text) { this.text = text; }
-            public OptionData(Sprite image) { this.image = image; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
 
             public string text { get; set; }
-            public Sprite image { get; set; }
         }
 
         public class DropdownEvent : UnityEvent<int>
@@ -309,9 +254,8 @@ namespace TMPro
 
         public RectTransform template { get; set; }
         public TMP_Text captionText { get; set; }
-        public TMP_Text itemText { get; set; }
-        public List<OptionData> options { get; set; } = new List<OptionData>();
-        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        public List<OptionData> options { get; } = new List<OptionData>();
+        public DropdownEvent onValueChanged { get; } = new DropdownEvent();
         public bool IsExpanded { get; private set; }
 
         public int value
@@ -354,8 +298,6 @@ namespace TMPro
 
         public void AddOptions(List<string> newOptions) => AddOptions(newOptions.ConvertAll(t => new OptionData(t)));
 
-        public void AddOptions(List<Sprite> newOptions) => AddOptions(newOptions.ConvertAll(s => new OptionData(s)));
-
         public void ClearOptions()
         {
             options.Clear();
@@ -375,7 +317,6 @@ namespace TMPro
 
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
         public virtual void OnSubmit(BaseEventData eventData) => Show();
-        public virtual void OnCancel(BaseEventData eventData) => Hide();
 
         /// <summary>Picks an option of the open list, by index or by its text, as a tap on its item would: the value
         /// changes (onValueChanged) and the list closes. False if the list is closed or there is no such option.</summary>

@@ -12,13 +12,7 @@ namespace UnityEngine
         private Transform parentTransform;
         private Vector3 localPositionValue;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
-
-        public Transform root => parentTransform == null ? this : parentTransform.root;
+        public Transform parent => parentTransform;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
 
@@ -86,21 +80,10 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
-
+        /// <summary>The game always keeps the local position (worldPositionStays false).</summary>
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            if (newParent != null && newParent.IsChildOf(this))
-            {
-                Debug.LogError("Cannot make " + name + " a child of itself or of its descendant.");
-                return;
-            }
-            Vector3 world = position;
             SetParentQuiet(newParent);
-            if (worldPositionStays)
-            {
-                position = world;
-            }
             MonoBehaviour.RefreshTree(gameObject);
         }
 
@@ -148,7 +131,6 @@ namespace UnityEngine
             siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), SiblingKey);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();

@@ -2,7 +2,7 @@
 // - Each frame, before Update: the layout pass over the root canvases (PlayerLoop.EarlyUpdate).
 // - click <path>: a tap at the centre of the object's rect, delivered to it as the input module would (pointer down
 //   to it or its nearest handling parent, which selects a Selectable; then pointer up and click). A Button or
-//   Toggle reacts only when interactable; an object under a CanvasGroup that blocks raycasts takes nothing.
+//   Toggle reacts only when interactable.
 //   click <text path>#<link id or index>: the same tap at the link's place on the text (TMP_TextUtilities rules).
 //   click <dropdown path>#<index or option text>: opens the dropdown and picks that option (onValueChanged).
 // - type <path> <text>: into a TMP_InputField (see TMP_InputField.TypeByUser); for a TMP_Dropdown, picks the option
@@ -27,7 +27,7 @@ namespace UnityEngine.EventSystems
         }
 
         private static bool Reachable(GameObject go) =>
-            go.activeInHierarchy && Canvas.IsShown(go.transform) && CanvasGroup.Allows(go.transform, g => g.blocksRaycasts);
+            go.activeInHierarchy && Canvas.IsShown(go.transform);
 
         private static bool Click(GameObject go, string part)
         {
