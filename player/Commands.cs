@@ -68,7 +68,7 @@ namespace ArCoTet.Player
                 case "type":
                     string[] typed = arg.Split(' ', 2);
                     GameObject field = Find(typed[0], output);
-                    if (field != null && !(PlayerLoop.TypeHandler?.Invoke(field, typed.Length > 1 ? typed[1] : "") ?? false))
+                    if (field != null && !PlayerLoop.TypeHandler(field, typed.Length > 1 ? typed[1] : ""))
                     {
                         output.WriteLine("type: " + typed[0] + " takes no text");
                     }
@@ -120,7 +120,7 @@ namespace ArCoTet.Player
             int hash = arg.LastIndexOf('#');
             string part = hash > 0 ? arg.Substring(hash + 1) : null;
             GameObject target = Find(hash > 0 ? arg.Substring(0, hash) : arg, output);
-            if (target != null && !(PlayerLoop.ClickHandler?.Invoke(target, part) ?? false))
+            if (target != null && !PlayerLoop.ClickHandler(target, part))
             {
                 output.WriteLine("click: nothing on " + arg + " takes a click");
             }

@@ -213,21 +213,6 @@ namespace UnityEngine.EventSystems
         public GameObject currentSelectedGameObject => selected;
         public bool alreadySelecting => selecting;
 
-        public BaseInputModule currentInputModule
-        {
-            get
-            {
-                foreach (BaseInputModule module in GetComponents<BaseInputModule>())
-                {
-                    if (module.IsActive())
-                    {
-                        return module;
-                    }
-                }
-                return null;
-            }
-        }
-
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
 
         /// <summary>Deselects the old object and selects the new one (OnDeselect / OnSelect).</summary>
@@ -289,24 +274,20 @@ namespace UnityEngine.EventSystems
 
         protected virtual void Update()
         {
-            if (current == this)
+            StandaloneInputModule module = GetComponent<StandaloneInputModule>();
+            if (current == this && module != null && module.IsActive())
             {
-                currentInputModule?.Process();
+                module.Process();
             }
         }
     }
 
-    public abstract class BaseInputModule : UIBehaviour
-    {
-        public abstract void Process();
-    }
-
-    public class StandaloneInputModule : BaseInputModule
+    public class StandaloneInputModule : UIBehaviour
     {
         private PointerEventData pressed;
 
         /// <summary>Button 0 down presses the topmost object under the pointer, button 0 up releases it where the pointer is.</summary>
-        public override void Process()
+        internal void Process()
         {
             EventSystem eventSystem = GetComponent<EventSystem>();
             Vector2 position = Input.mousePosition;

@@ -209,55 +209,29 @@ namespace UnityEngine
             IsDestroyed = true;
         }
 
-        /// <summary>Copies a tree for Instantiate: fields are copied member by member, references to objects
-        /// inside the copied tree are pointed at their copies, and messages start once the copy is whole.</summary>
+        /// <summary>Copies a prefab's tree for Instantiate, each component member by member (prefabs are plain
+        /// objects whose components refer to no objects); messages start once the copy is whole.</summary>
         internal static GameObject CloneTree(GameObject source, Transform parent)
         {
-            var map = new Dictionary<Object, Object>();
-            GameObject clone = CloneNode(source, map);
+            GameObject clone = CloneNode(source);
             clone.name = source.name + "(Clone)";
-            foreach (Object copy in map.Values)
-            {
-                if (copy is Component c && !(copy is Transform))
-                {
-                    for (Type t = c.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
-                    {
-                        foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        {
-                            if (f.GetValue(c) is Object o && map.TryGetValue(o, out Object mapped))
-                            {
-                                f.SetValue(c, mapped);
-                            }
-                        }
-                    }
-                }
-            }
             clone.transform.SetParent(parent, false);
             MonoBehaviour.RefreshTree(clone);
             return clone;
         }
 
-        private static GameObject CloneNode(GameObject source, Dictionary<Object, Object> map)
+        private static GameObject CloneNode(GameObject source)
         {
             var copy = new GameObject(source.name, false) { layer = source.layer, tag = source.tag };
             copy.activeSelfValue = source.activeSelfValue;
-            if (source.transform is RectTransform)
-            {
-                copy.SetTransform(new RectTransform());
-            }
             copy.transform.CopyLocalFrom(source.transform);
-            map[source] = copy;
-            map[source.transform] = copy.transform;
             for (int i = 1; i < source.ComponentList.Count; i++)
             {
-                Component c = source.ComponentList[i].CloneFor(copy);
-                copy.ComponentList.Add(c);
-                map[source.ComponentList[i]] = c;
+                copy.ComponentList.Add(source.ComponentList[i].CloneFor(copy));
             }
             foreach (Transform child in source.transform.Children)
             {
-                GameObject childCopy = CloneNode(child.gameObject, map);
-                childCopy.transform.SetParentQuiet(copy.transform);
+                CloneNode(child.gameObject).transform.SetParentQuiet(copy.transform);
             }
             return copy;
         }

@@ -1,8 +1,9 @@
 // Stand-in for Unity: the UI auto-layout (LayoutElement, Horizontal/VerticalLayoutGroup, ContentSizeFitter,
-// LayoutRebuilder). A plain version of Unity's layout pass runs at the start of each frame over every root canvas, and
-// on Canvas.ForceUpdateCanvases / LayoutRebuilder.ForceRebuildLayoutImmediate: first widths, then heights, parents
-// before children. Sizes come from LayoutElement values, texts (estimated from length and font size), image sprites
-// and nested groups, with Unity's rules for priority, min/preferred/flexible sizes, padding, spacing and alignment.
+// LayoutRebuilder). A plain version of Unity's layout pass runs at the start of each frame (before Update) over every
+// root canvas, and on Canvas.ForceUpdateCanvases / LayoutRebuilder.ForceRebuildLayoutImmediate: first widths, then
+// heights, parents before children. Sizes come from LayoutElement values, texts (estimated from length and font
+// size), image sprites and nested groups, with Unity's rules for priority, min/preferred/flexible sizes, padding,
+// spacing and alignment.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;

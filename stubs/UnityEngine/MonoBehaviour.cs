@@ -68,21 +68,16 @@ namespace UnityEngine
         }
 
         /// <summary>Calls a message method by name if this behaviour's type declares one (any access level).</summary>
-        internal object SendMessage(string method, params object[] args)
+        internal void SendMessage(string method, params object[] args)
         {
             MethodInfo m = FindMessage(GetType(), method);
-            if (m == null)
-            {
-                return null;
-            }
             try
             {
-                return m.Invoke(this, m.GetParameters().Length == 0 ? null : args);
+                m?.Invoke(this, m.GetParameters().Length == 0 ? null : args);
             }
             catch (TargetInvocationException e)
             {
-                Debug.LogException(e.InnerException ?? e);
-                return null;
+                Debug.LogException(e.InnerException);
             }
         }
 
@@ -111,18 +106,11 @@ namespace UnityEngine
         internal void RunStart()
         {
             Started = true;
-            if (SendMessage("Start") is IEnumerator routine)
-            {
-                StartCoroutine(routine);
-            }
+            SendMessage("Start");
         }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            if (routine == null)
-            {
-                throw new NullReferenceException("routine is null");
-            }
             if (!gameObject.activeInHierarchy)
             {
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");

@@ -17,15 +17,12 @@ namespace UnityEngine
         /// <summary>Set by Application.Quit: the host stops running frames.</summary>
         public static bool QuitRequested { get; private set; }
 
-        /// <summary>Per-frame work of the engine's own parts (e.g. UI input), run after Input is set, before Update.</summary>
-        public static event Action EarlyUpdate;
+        /// <summary>Sends a pointer click to an object (see UiPlayerHooks); true if a handler took it. The second
+        /// argument is the part after '#' in the player's "click path#part" (a link or an option), or null.</summary>
+        public static readonly Func<GameObject, string, bool> ClickHandler = EventSystems.UiPlayerHooks.Click;
 
-        /// <summary>Sends a pointer click to an object (set by the UI stand-in's event system); true if a handler took it.
-        /// The second argument is the part after '#' in the player's "click path#part" (a link or an option), or null.</summary>
-        public static Func<GameObject, string, bool> ClickHandler;
-
-        /// <summary>Types text into an object's input field (set by the UI stand-in); true if the object took it.</summary>
-        public static Func<GameObject, string, bool> TypeHandler;
+        /// <summary>Types text into an object's input field, dropdown or slider (see UiPlayerHooks); true if it took it.</summary>
+        public static readonly Func<GameObject, string, bool> TypeHandler = EventSystems.UiPlayerHooks.Type;
 
         public static void RunFrame()
         {
@@ -36,7 +33,7 @@ namespace UnityEngine
             Time.Advance(FrameStep);
             Input.BeginFrame();
             Networking.UnityWebRequest.PollAll();
-            EarlyUpdate?.Invoke();
+            UI.UiLayout.UpdateAll();
 
             List<MonoBehaviour> live = LiveBehaviours();
             foreach (MonoBehaviour b in live)
@@ -129,10 +126,6 @@ namespace UnityEngine
                 return;
             }
             QuitRequested = true;
-            foreach (MonoBehaviour b in LiveBehaviours())
-            {
-                b.SendMessage("OnApplicationQuit");
-            }
             PlayerPrefs.SaveOnQuit();
         }
 

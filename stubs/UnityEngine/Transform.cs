@@ -135,7 +135,7 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
-        internal virtual void CopyLocalFrom(Transform source)
+        internal void CopyLocalFrom(Transform source)
         {
             localPositionValue = source.localPositionValue;
             localScale = source.localScale;
@@ -275,18 +275,6 @@ namespace UnityEngine
             corners[3] = new Vector3(w.xMax, w.yMin, 0);
         }
 
-        internal override void CopyLocalFrom(Transform source)
-        {
-            base.CopyLocalFrom(source);
-            if (source is RectTransform r)
-            {
-                anchorMin = r.anchorMin;
-                anchorMax = r.anchorMax;
-                anchoredPosition = r.anchoredPosition;
-                sizeDelta = r.sizeDelta;
-                pivot = r.pivot;
-            }
-        }
     }
 }
 

@@ -1,5 +1,5 @@
-// Stand-in for Unity: how the host (player/ and the tests) reaches the UI, installed when this assembly loads.
-// - Each frame, before Update: the layout pass over the root canvases (PlayerLoop.EarlyUpdate).
+// Stand-in for Unity: how the host (player/ and the tests) reaches the UI, through PlayerLoop.ClickHandler and
+// PlayerLoop.TypeHandler.
 // - click <path>: a tap at the centre of the object's rect, delivered to it as the input module would (pointer down
 //   to it or its nearest handling parent, which selects a Selectable; then pointer up and click). A Button or
 //   Toggle reacts only when interactable.
@@ -8,7 +8,6 @@
 // - type <path> <text>: into a TMP_InputField (see TMP_InputField.TypeByUser); for a TMP_Dropdown, picks the option
 //   with that text or index; for a Slider, sets that value (a number, invariant culture).
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine.UI;
 
@@ -16,20 +15,10 @@ namespace UnityEngine.EventSystems
 {
     internal static class UiPlayerHooks
     {
-#pragma warning disable CA2255 // The stand-in wires itself into the player loop when it loads.
-        [ModuleInitializer]
-#pragma warning restore CA2255
-        internal static void Install()
-        {
-            PlayerLoop.EarlyUpdate += UiLayout.UpdateAll;
-            PlayerLoop.ClickHandler = Click;
-            PlayerLoop.TypeHandler = Type;
-        }
-
         private static bool Reachable(GameObject go) =>
             go.activeInHierarchy && Canvas.IsShown(go.transform);
 
-        private static bool Click(GameObject go, string part)
+        internal static bool Click(GameObject go, string part)
         {
             if (!Reachable(go))
             {
@@ -60,7 +49,7 @@ namespace UnityEngine.EventSystems
             return PointerInput.Release(e, go);
         }
 
-        private static bool Type(GameObject go, string text)
+        internal static bool Type(GameObject go, string text)
         {
             if (!Reachable(go))
             {
