@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -13,10 +14,10 @@ namespace ArCoTet.Player
     public static class Commands
     {
         /// <summary>Frames run after each command, so that its effects settle.</summary>
-        public const int FramesPerCommand = 3;
+        private const int FramesPerCommand = 3;
 
         /// <summary>How long a drag holds still before it moves: past a long press (the saved-games panel's 0.45 s).</summary>
-        public const float DragHoldSeconds = 1f;
+        private const float DragHoldSeconds = 1f;
 
         /// <summary>Runs the loop on the given input: a command when one comes; meanwhile frames paced in real time
         /// (after the input ends, unpaced) until the application quits.</summary>
@@ -110,11 +111,9 @@ namespace ArCoTet.Player
 
         private static void Click(string arg, TextWriter output)
         {
-            string[] xy = arg.Split(' ');
-            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
-                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            if (TryPoint(arg.Split(' '), out Vector2 at))
             {
-                Input.QueueTap(new Vector2(x, y));
+                Input.QueueTap(at);
                 return;
             }
             int hash = arg.LastIndexOf('#');
@@ -132,7 +131,7 @@ namespace ArCoTet.Player
         private static void Drag(string arg, TextWriter output)
         {
             string[] words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            int split = words.Length == 4 || words.Length == 3 && IsNumber(words[0]) ? 2 : 1;
+            int split = TryPoint(words.Take(2).ToArray(), out _) ? 2 : 1;
             Vector2? from = Place(words.Take(split).ToArray(), output);
             Vector2? to = Place(words.Skip(split).ToArray(), output);
             if (from == null || to == null)
@@ -148,19 +147,31 @@ namespace ArCoTet.Player
 
         private static Vector2? Place(string[] words, TextWriter output)
         {
-            if (words.Length == 2 && IsNumber(words[0]) && IsNumber(words[1]))
+            if (TryPoint(words, out Vector2 at))
             {
-                return new Vector2(float.Parse(words[0], CultureInfo.InvariantCulture), float.Parse(words[1], CultureInfo.InvariantCulture));
+                return at;
             }
-            GameObject target = words.Length == 1 ? Find(words[0], output) : null;
             if (words.Length != 1)
             {
                 output.WriteLine("drag: <from path or x y> <to path or x y>");
+                return null;
             }
+            GameObject target = Find(words[0], output);
             return target == null ? null : target.transform is RectTransform rect ? rect.worldRect.center : (Vector2)target.transform.position;
         }
 
-        private static bool IsNumber(string word) => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+        /// <summary>A screen position given as two numbers, "x y".</summary>
+        private static bool TryPoint(string[] words, out Vector2 point)
+        {
+            point = default;
+            if (words.Length != 2 || !float.TryParse(words[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            {
+                return false;
+            }
+            point = new Vector2(x, y);
+            return true;
+        }
 
         /// <summary>An active object by path from a root ("Root/Child") or, failing that, by name anywhere.</summary>
         public static GameObject Find(string nameOrPath, TextWriter output = null)
@@ -194,7 +205,7 @@ namespace ArCoTet.Player
             output.WriteLine("clipboard: " + GUIUtility.systemCopyBuffer);
         }
 
-        private static System.Collections.Generic.IEnumerable<Transform> Walk()
+        private static IEnumerable<Transform> Walk()
         {
             foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects())
             {
@@ -205,7 +216,7 @@ namespace ArCoTet.Player
             }
         }
 
-        private static System.Collections.Generic.IEnumerable<Transform> Walk(Transform t)
+        private static IEnumerable<Transform> Walk(Transform t)
         {
             if (!t.gameObject.activeInHierarchy || t.GetComponent<Canvas>() is Canvas canvas && !canvas.enabled)
             {

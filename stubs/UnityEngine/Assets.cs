@@ -37,7 +37,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { }
 
         /// <summary>The encoded image this texture was loaded from (PNG/JPEG), if any.</summary>
-        public byte[] EncodedBytes { get; private set; }
+        internal byte[] EncodedBytes { get; private set; }
 
         private void Resize(int w, int h)
         {
@@ -61,7 +61,7 @@ namespace UnityEngine
         public void Apply() { }
 
         /// <summary>Takes a PNG or JPEG: the size comes from its header, the bytes are kept.</summary>
-        public bool LoadImage(byte[] data)
+        internal bool LoadImage(byte[] data)
         {
             (int w, int h)? size = ImageHeader.ReadSize(data);
             if (size == null)
@@ -188,7 +188,7 @@ namespace UnityEngine
     {
         public bool orthographic { get; set; }
         public float orthographicSize => 5f;
-        public float aspect => (float)Screen.width / Screen.height;
+        private float aspect => (float)Screen.width / Screen.height;
 
         /// <summary>The enabled camera tagged "MainCamera" on an active object.</summary>
         public static Camera main
@@ -199,7 +199,7 @@ namespace UnityEngine
                 {
                     foreach (Camera camera in root.GetComponentsInChildren<Camera>())
                     {
-                        if (camera.enabled && camera.CompareTag("MainCamera"))
+                        if (camera.enabled && camera.gameObject.tag == "MainCamera")
                         {
                             return camera;
                         }

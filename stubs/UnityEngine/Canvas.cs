@@ -59,7 +59,7 @@ namespace UnityEngine
         /// <summary>Always 1: the stand-in does not scale canvases.</summary>
         public float scaleFactor => 1f;
 
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
+        internal bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
 
         /// <summary>Lays out every canvas now (as Unity does before rendering).</summary>
         public static void ForceUpdateCanvases() => UI.UiLayout.UpdateAll();
@@ -108,10 +108,8 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => rect.worldRect.Contains(screenPoint);
-
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
-            RectangleContainsScreenPoint(rect, screenPoint);
+            rect.worldRect.Contains(screenPoint);
 
         /// <summary>The screen point relative to the rect's pivot.</summary>
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)

@@ -132,13 +132,13 @@ namespace UnityEngine.EventSystems
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown((PointerEventData)e);
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, e) => h.OnPointerUp((PointerEventData)e);
-        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
-        public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } =
+        internal static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown((PointerEventData)e);
+        internal static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, e) => h.OnPointerUp((PointerEventData)e);
+        internal static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
+        internal static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } =
             (h, e) => h.OnInitializePotentialDrag((PointerEventData)e);
-        public static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
-        public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, e) => h.OnDeselect(e);
+        internal static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
+        internal static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, e) => h.OnDeselect(e);
         public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, e) => h.OnSubmit(e);
 
         /// <summary>Calls the functor on each component of the target that implements T and is active and enabled
@@ -161,21 +161,19 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>Executes on the root or the nearest parent that handles the event; returns that object.</summary>
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction)
+        internal static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction)
             where T : IEventSystemHandler
         {
             GameObject handler = GetEventHandler<T>(root);
             return handler != null && Execute(handler, eventData, callbackFunction) ? handler : null;
         }
 
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => HandlersOn<T>(go).Count > 0;
-
         /// <summary>The root or its nearest parent that has a live handler for T.</summary>
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        internal static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
         {
             for (Transform t = root != null ? root.transform : null; t != null; t = t.parent)
             {
-                if (CanHandleEvent<T>(t.gameObject))
+                if (HandlersOn<T>(t.gameObject).Count > 0)
                 {
                     return t.gameObject;
                 }
@@ -211,12 +209,12 @@ namespace UnityEngine.EventSystems
         public static EventSystem current => Systems.Count > 0 ? Systems[0] : null;
 
         public GameObject currentSelectedGameObject => selected;
-        public bool alreadySelecting => selecting;
+        internal bool alreadySelecting => selecting;
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
 
         /// <summary>Deselects the old object and selects the new one (OnDeselect / OnSelect).</summary>
-        public void SetSelectedGameObject(GameObject target, BaseEventData pointer)
+        internal void SetSelectedGameObject(GameObject target, BaseEventData pointer)
         {
             if (selecting)
             {

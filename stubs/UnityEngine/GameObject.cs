@@ -46,8 +46,6 @@ namespace UnityEngine
         public bool activeInHierarchy =>
             !IsDestroyed && !IsAsset && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public bool CompareTag(string value) => tag == value;
-
         public void SetActive(bool value)
         {
             if (value == activeSelfValue || IsDestroyed)
@@ -60,7 +58,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type))
             {
@@ -111,7 +109,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => GetComponent(typeof(T)) is T t ? t : default;
 
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (Component c in ComponentList)
             {
@@ -253,7 +251,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string value) => gameObject.CompareTag(value);
 
         internal virtual Component CloneFor(GameObject owner)
         {

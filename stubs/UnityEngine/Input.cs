@@ -56,11 +56,10 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool anyKeyDown => down.Count > 0;
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
 
         /// <summary>The host presses a key: down next frame, up the frame after.</summary>
         public static void QueueKey(KeyCode key) => queued.Add(key);

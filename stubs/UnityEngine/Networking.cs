@@ -33,6 +33,9 @@ namespace UnityEngine.Networking
         private CancellationTokenSource cancel;
         private UnityWebRequestAsyncOperation operation;
 
+        private readonly string url;
+        private readonly string method;
+
         public UnityWebRequest(string url, string method)
         {
             this.url = url;
@@ -41,8 +44,6 @@ namespace UnityEngine.Networking
 
         internal static int InFlight => Active.Count;
 
-        public string url { get; set; }
-        public string method { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         /// <summary>Seconds; 0 waits without limit.</summary>
@@ -185,7 +186,7 @@ namespace UnityEngine.Networking
 
     public sealed class DownloadHandlerTexture : DownloadHandler
     {
-        public Texture2D texture { get; private set; }
+        private Texture2D texture;
 
         public static Texture2D GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerTexture)?.texture;
 

@@ -194,7 +194,7 @@ namespace UnityEngine.UI
 
         public bool allowSwitchOff { get; set; }
 
-        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        internal void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
         {
             foreach (Toggle other in Toggles.ToArray())
             {
@@ -213,7 +213,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public bool AnyTogglesOn() => Toggles.Exists(t => t.isOn && t.IsActive());
+        internal bool AnyTogglesOn() => Toggles.Exists(t => t.isOn && t.IsActive());
     }
 
     public class Slider : Selectable, IDescribable
@@ -275,7 +275,7 @@ namespace UnityEngine.UI
 
     /// <summary>
     /// Scrolls its content inside its viewport (or its own rect): a normalized position of 0 shows the content's
-    /// bottom (left) edge and 1 its top (right) edge. Changes of position raise onValueChanged.
+    /// bottom (left) edge and 1 its top (right) edge.
     /// </summary>
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour, IDescribable
@@ -285,22 +285,12 @@ namespace UnityEngine.UI
             Clamped = 2
         }
 
-        public class ScrollRectEvent : UnityEvent<Vector2>
-        {
-        }
-
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
+        public bool horizontal { get; set; }
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; }
         public float scrollSensitivity { get; set; } = 1f;
-        public ScrollRectEvent onValueChanged { get; } = new ScrollRectEvent();
-
-        public Vector2 normalizedPosition => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-
-        public float horizontalNormalizedPosition => GetNormalized(0);
-
         public float verticalNormalizedPosition
         {
             get => GetNormalized(1);
@@ -337,7 +327,6 @@ namespace UnityEngine.UI
                 Vector2 anchored = content.anchoredPosition;
                 anchored[axis] += offset;
                 content.anchoredPosition = anchored;
-                onValueChanged.Invoke(normalizedPosition);
             }
         }
 
@@ -350,6 +339,6 @@ namespace UnityEngine.UI
         public void OnEndDrag(PointerEventData eventData) { }
 
         public string Describe() =>
-            content == null ? null : string.Format(CultureInfo.InvariantCulture, "scroll {0:0.00}", vertical ? verticalNormalizedPosition : horizontalNormalizedPosition);
+            content == null ? null : string.Format(CultureInfo.InvariantCulture, "scroll {0:0.00}", GetNormalized(vertical ? 1 : 0));
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's TextMesh Pro controls: TMP_InputField and TMP_Dropdown. They keep their text, value and
 // options and raise their events as TMP does; the input field shows its text (masked for passwords) in its
 // textComponent and enables its placeholder while empty; the dropdown shows the chosen option in its captionText.
-// The dropdown's list is not built: Show/Hide only open and close it (see UiPlayerHooks for choosing an option).
+// The dropdown's list is not built: Show only marks it open (see UiPlayerHooks for choosing an option).
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
@@ -251,12 +251,12 @@ namespace TMPro
         }
 
         private int valueField;
+        private bool expanded;
 
         public RectTransform template { get; set; }
         public TMP_Text captionText { get; set; }
         public List<OptionData> options { get; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; } = new DropdownEvent();
-        public bool IsExpanded { get; private set; }
 
         public int value
         {
@@ -290,13 +290,11 @@ namespace TMPro
             }
         }
 
-        public void AddOptions(List<OptionData> newOptions)
+        public void AddOptions(List<string> newOptions)
         {
-            options.AddRange(newOptions);
+            options.AddRange(newOptions.ConvertAll(t => new OptionData(t)));
             RefreshShownValue();
         }
-
-        public void AddOptions(List<string> newOptions) => AddOptions(newOptions.ConvertAll(t => new OptionData(t)));
 
         public void ClearOptions()
         {
@@ -309,11 +307,9 @@ namespace TMPro
         {
             if (IsActive() && IsInteractable())
             {
-                IsExpanded = true;
+                expanded = true;
             }
         }
-
-        public void Hide() => IsExpanded = false;
 
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
         public virtual void OnSubmit(BaseEventData eventData) => Show();
@@ -327,17 +323,17 @@ namespace TMPro
             {
                 return false;
             }
-            if (!IsExpanded || index < 0 || index >= options.Count)
+            if (!expanded || index < 0 || index >= options.Count)
             {
                 return false;
             }
             value = index;
-            Hide();
+            expanded = false;
             return true;
         }
 
         public string Describe() =>
             "dropdown " + valueField + " \"" + (valueField < options.Count ? options[valueField].text : "") + "\" ["
-            + string.Join("|", options.ConvertAll(o => o.text)) + "]" + (IsExpanded ? " (open)" : "") + DisabledNote;
+            + string.Join("|", options.ConvertAll(o => o.text)) + "]" + (expanded ? " (open)" : "") + DisabledNote;
     }
 }

@@ -120,18 +120,12 @@ namespace UnityEngine
 
         public int GetSiblingIndex() => Siblings()?.IndexOf(SiblingKey) ?? 0;
 
-        public void SetSiblingIndex(int index)
+        public void SetAsLastSibling()
         {
             IList siblings = Siblings();
-            if (siblings == null)
-            {
-                return;
-            }
             siblings.Remove(SiblingKey);
-            siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), SiblingKey);
+            siblings.Add(SiblingKey);
         }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
