@@ -92,7 +92,6 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-
     }
 
     public class PointerEventData : BaseEventData

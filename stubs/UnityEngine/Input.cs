@@ -99,6 +99,5 @@ namespace UnityEngine
             queued = new HashSet<KeyCode>();
             Held.UnionWith(down);
         }
-
     }
 }

@@ -268,7 +268,6 @@ namespace UnityEngine
             corners[2] = new Vector3(w.xMax, w.yMax, 0);
             corners[3] = new Vector3(w.xMax, w.yMin, 0);
         }
-
     }
 }
 
