@@ -230,7 +230,6 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained = 0,
-            MinSize = 1,
             PreferredSize = 2
         }
 
@@ -300,11 +299,9 @@ namespace UnityEngine.UI
                 ContentSizeFitter.FitMode fit = fitter == null || !fitter.enabled
                     ? ContentSizeFitter.FitMode.Unconstrained
                     : axis == 0 ? fitter.horizontalFit : fitter.verticalFit;
-                if (fit != ContentSizeFitter.FitMode.Unconstrained)
+                if (fit == ContentSizeFitter.FitMode.PreferredSize)
                 {
-                    (float min, float preferred, _) = Sizes(rect, axis);
-                    float size = fit == ContentSizeFitter.FitMode.MinSize ? min : preferred;
-                    rect.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, size);
+                    rect.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, Sizes(rect, axis).preferred);
                 }
                 LayoutGroup group = t.GetComponent<LayoutGroup>();
                 if (group != null && group.enabled)
