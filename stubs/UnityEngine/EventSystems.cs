@@ -63,11 +63,6 @@ namespace UnityEngine.EventSystems
         void OnDrop(PointerEventData eventData);
     }
 
-    public interface IScrollHandler : IEventSystemHandler
-    {
-        void OnScroll(PointerEventData eventData);
-    }
-
     public interface ISelectHandler : IEventSystemHandler
     {
         void OnSelect(BaseEventData eventData);
@@ -97,30 +92,22 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-
     }
 
     public class PointerEventData : BaseEventData
     {
         public enum InputButton
         {
-            Left = 0,
-            Right = 1,
-            Middle = 2
+            Left = 0
         }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
         public bool eligibleForClick { get; set; }
         public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
 
         /// <summary>Screen-space overlay canvases only: there is no camera.</summary>
         public Camera pressEventCamera => null;
@@ -131,52 +118,27 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject;
         public int depth;
         public int sortingOrder;
-        public Vector2 screenPosition;
-
-        public bool isValid => gameObject != null;
     }
 
     public enum EventTriggerType
     {
         PointerEnter = 0,
         PointerExit = 1,
-        PointerDown = 2,
-        PointerUp = 3,
-        PointerClick = 4,
-        Drag = 5,
-        Drop = 6,
-        Scroll = 7,
-        UpdateSelected = 8,
-        Select = 9,
-        Deselect = 10,
-        Move = 11,
-        InitializePotentialDrag = 12,
-        BeginDrag = 13,
-        EndDrag = 14,
-        Submit = 15,
-        Cancel = 16
+        PointerDown = 2
     }
 
     public static class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, e) => h.OnPointerEnter((PointerEventData)e);
-        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, e) => h.OnPointerExit((PointerEventData)e);
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown((PointerEventData)e);
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, e) => h.OnPointerUp((PointerEventData)e);
-        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
-        public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } =
+        internal static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown((PointerEventData)e);
+        internal static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, e) => h.OnPointerUp((PointerEventData)e);
+        internal static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
+        internal static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } =
             (h, e) => h.OnInitializePotentialDrag((PointerEventData)e);
-        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, e) => h.OnBeginDrag((PointerEventData)e);
-        public static EventFunction<IDragHandler> dragHandler { get; } = (h, e) => h.OnDrag((PointerEventData)e);
-        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, e) => h.OnEndDrag((PointerEventData)e);
-        public static EventFunction<IDropHandler> dropHandler { get; } = (h, e) => h.OnDrop((PointerEventData)e);
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, e) => h.OnScroll((PointerEventData)e);
-        public static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
-        public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, e) => h.OnDeselect(e);
+        internal static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
+        internal static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, e) => h.OnDeselect(e);
         public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, e) => h.OnSubmit(e);
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, e) => h.OnCancel(e);
 
         /// <summary>Calls the functor on each component of the target that implements T and is active and enabled
         /// (an exception in one is logged); true if there was one.</summary>
@@ -198,21 +160,19 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>Executes on the root or the nearest parent that handles the event; returns that object.</summary>
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction)
+        internal static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction)
             where T : IEventSystemHandler
         {
             GameObject handler = GetEventHandler<T>(root);
             return handler != null && Execute(handler, eventData, callbackFunction) ? handler : null;
         }
 
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => HandlersOn<T>(go).Count > 0;
-
         /// <summary>The root or its nearest parent that has a live handler for T.</summary>
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        internal static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
         {
             for (Transform t = root != null ? root.transform : null; t != null; t = t.parent)
             {
-                if (CanHandleEvent<T>(t.gameObject))
+                if (HandlersOn<T>(t.gameObject).Count > 0)
                 {
                     return t.gameObject;
                 }
@@ -248,27 +208,12 @@ namespace UnityEngine.EventSystems
         public static EventSystem current => Systems.Count > 0 ? Systems[0] : null;
 
         public GameObject currentSelectedGameObject => selected;
-        public bool alreadySelecting => selecting;
-
-        public BaseInputModule currentInputModule
-        {
-            get
-            {
-                foreach (BaseInputModule module in GetComponents<BaseInputModule>())
-                {
-                    if (module.IsActive())
-                    {
-                        return module;
-                    }
-                }
-                return null;
-            }
-        }
+        internal bool alreadySelecting => selecting;
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
 
         /// <summary>Deselects the old object and selects the new one (OnDeselect / OnSelect).</summary>
-        public void SetSelectedGameObject(GameObject target, BaseEventData pointer)
+        internal void SetSelectedGameObject(GameObject target, BaseEventData pointer)
         {
             if (selecting)
             {
@@ -288,8 +233,7 @@ namespace UnityEngine.EventSystems
         /// <summary>
         /// The raycast-target graphics under the position (screen pixels), topmost first: higher canvas sortingOrder
         /// first, then later in the hierarchy (drawn later) first. A graphic is hit when it is active and enabled, its
-        /// rect contains the point, no Mask/RectMask2D above it clips the point away, no CanvasGroup above it blocks
-        /// raycasts and no Canvas above it is disabled.
+        /// rect contains the point, no Mask/RectMask2D above it clips the point away and no Canvas above it is disabled.
         /// </summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
@@ -306,8 +250,7 @@ namespace UnityEngine.EventSystems
                         {
                             gameObject = graphic.gameObject,
                             depth = depth,
-                            sortingOrder = graphic.SortingOrder,
-                            screenPosition = eventData.position
+                            sortingOrder = graphic.SortingOrder
                         });
                     }
                 }
@@ -328,24 +271,20 @@ namespace UnityEngine.EventSystems
 
         protected virtual void Update()
         {
-            if (current == this)
+            StandaloneInputModule module = GetComponent<StandaloneInputModule>();
+            if (current == this && module != null && module.IsActive())
             {
-                currentInputModule?.Process();
+                module.Process();
             }
         }
     }
 
-    public abstract class BaseInputModule : UIBehaviour
-    {
-        public abstract void Process();
-    }
-
-    public class StandaloneInputModule : BaseInputModule
+    public class StandaloneInputModule : UIBehaviour
     {
         private PointerEventData pressed;
 
         /// <summary>Button 0 down presses the topmost object under the pointer, button 0 up releases it where the pointer is.</summary>
-        public override void Process()
+        internal void Process()
         {
             EventSystem eventSystem = GetComponent<EventSystem>();
             Vector2 position = Input.mousePosition;
@@ -372,13 +311,9 @@ namespace UnityEngine.EventSystems
             var e = new PointerEventData(eventSystem)
             {
                 position = position,
-                pressPosition = position,
                 button = PointerEventData.InputButton.Left,
-                eligibleForClick = true,
-                rawPointerPress = target,
-                pointerPressRaycast = new RaycastResult { gameObject = target, screenPosition = position }
+                eligibleForClick = true
             };
-            e.pointerCurrentRaycast = e.pointerPressRaycast;
             if (eventSystem != null && ExecuteEvents.GetEventHandler<ISelectHandler>(target) != eventSystem.currentSelectedGameObject)
             {
                 eventSystem.SetSelectedGameObject(null, e);
@@ -407,11 +342,9 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    /// <summary>Forwards every event it receives to the callbacks of the matching trigger entries.</summary>
-    public class EventTrigger : MonoBehaviour,
-        IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler,
-        IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler, IScrollHandler,
-        ISelectHandler, IDeselectHandler, ISubmitHandler, ICancelHandler
+    /// <summary>Forwards pointer down to the callbacks of the matching trigger entries (the event system sends no
+    /// pointer enter or exit: there is no hovering pointer).</summary>
+    public class EventTrigger : MonoBehaviour, IPointerDownHandler
     {
         public class TriggerEvent : UnityEvent<BaseEventData>
         {
@@ -419,11 +352,11 @@ namespace UnityEngine.EventSystems
 
         public class Entry
         {
-            public EventTriggerType eventID = EventTriggerType.PointerClick;
+            public EventTriggerType eventID;
             public TriggerEvent callback = new TriggerEvent();
         }
 
-        public List<Entry> triggers { get; set; } = new List<Entry>();
+        public List<Entry> triggers { get; } = new List<Entry>();
 
         private void Raise(EventTriggerType id, BaseEventData eventData)
         {
@@ -431,25 +364,11 @@ namespace UnityEngine.EventSystems
             {
                 if (entry.eventID == id)
                 {
-                    entry.callback?.Invoke(eventData);
+                    entry.callback.Invoke(eventData);
                 }
             }
         }
 
-        public virtual void OnPointerEnter(PointerEventData eventData) => Raise(EventTriggerType.PointerEnter, eventData);
-        public virtual void OnPointerExit(PointerEventData eventData) => Raise(EventTriggerType.PointerExit, eventData);
         public virtual void OnPointerDown(PointerEventData eventData) => Raise(EventTriggerType.PointerDown, eventData);
-        public virtual void OnPointerUp(PointerEventData eventData) => Raise(EventTriggerType.PointerUp, eventData);
-        public virtual void OnPointerClick(PointerEventData eventData) => Raise(EventTriggerType.PointerClick, eventData);
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => Raise(EventTriggerType.InitializePotentialDrag, eventData);
-        public virtual void OnBeginDrag(PointerEventData eventData) => Raise(EventTriggerType.BeginDrag, eventData);
-        public virtual void OnDrag(PointerEventData eventData) => Raise(EventTriggerType.Drag, eventData);
-        public virtual void OnEndDrag(PointerEventData eventData) => Raise(EventTriggerType.EndDrag, eventData);
-        public virtual void OnDrop(PointerEventData eventData) => Raise(EventTriggerType.Drop, eventData);
-        public virtual void OnScroll(PointerEventData eventData) => Raise(EventTriggerType.Scroll, eventData);
-        public virtual void OnSelect(BaseEventData eventData) => Raise(EventTriggerType.Select, eventData);
-        public virtual void OnDeselect(BaseEventData eventData) => Raise(EventTriggerType.Deselect, eventData);
-        public virtual void OnSubmit(BaseEventData eventData) => Raise(EventTriggerType.Submit, eventData);
-        public virtual void OnCancel(BaseEventData eventData) => Raise(EventTriggerType.Cancel, eventData);
     }
 }

@@ -11,7 +11,6 @@ namespace UnityEngine
         internal readonly List<Component> ComponentList = new List<Component>();
         private bool activeSelfValue = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components) : this(name, false)
@@ -40,15 +39,12 @@ namespace UnityEngine
         public IReadOnlyList<Component> Components => ComponentList;
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfValue;
 
         public bool activeInHierarchy =>
             !IsDestroyed && !IsAsset && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public bool CompareTag(string value) => tag == value;
 
         public void SetActive(bool value)
         {
@@ -62,7 +58,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type))
             {
@@ -113,7 +109,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => GetComponent(typeof(T)) is T t ? t : default;
 
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (Component c in ComponentList)
             {
@@ -123,12 +119,6 @@ namespace UnityEngine
                 }
             }
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
 
         public T[] GetComponents<T>()
@@ -149,13 +139,6 @@ namespace UnityEngine
         {
             var found = new List<T>();
             Collect(this, typeof(T), found, true, includeInactive);
-            return found.ToArray();
-        }
-
-        internal Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            var found = new List<Component>();
-            Collect(this, type, found, true, includeInactive);
             return found.ToArray();
         }
 
@@ -224,60 +207,29 @@ namespace UnityEngine
             IsDestroyed = true;
         }
 
-        /// <summary>Copies a tree for Instantiate: fields are copied member by member, references to objects
-        /// inside the copied tree are pointed at their copies, and messages start once the copy is whole.</summary>
-        internal static GameObject CloneTree(GameObject source, Transform parent, bool worldPositionStays)
+        /// <summary>Copies a prefab's tree for Instantiate, each component member by member (prefabs are plain
+        /// objects whose components refer to no objects); messages start once the copy is whole.</summary>
+        internal static GameObject CloneTree(GameObject source, Transform parent)
         {
-            var map = new Dictionary<Object, Object>();
-            GameObject clone = CloneNode(source, map);
+            GameObject clone = CloneNode(source);
             clone.name = source.name + "(Clone)";
-            foreach (Object copy in map.Values)
-            {
-                if (copy is Component c && !(copy is Transform))
-                {
-                    for (Type t = c.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
-                    {
-                        foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        {
-                            if (f.GetValue(c) is Object o && map.TryGetValue(o, out Object mapped))
-                            {
-                                f.SetValue(c, mapped);
-                            }
-                        }
-                    }
-                }
-            }
-            Vector3 worldPosition = source.transform.position;
             clone.transform.SetParent(parent, false);
-            if (worldPositionStays)
-            {
-                clone.transform.position = worldPosition;
-            }
             MonoBehaviour.RefreshTree(clone);
             return clone;
         }
 
-        private static GameObject CloneNode(GameObject source, Dictionary<Object, Object> map)
+        private static GameObject CloneNode(GameObject source)
         {
             var copy = new GameObject(source.name, false) { layer = source.layer, tag = source.tag };
             copy.activeSelfValue = source.activeSelfValue;
-            if (source.transform is RectTransform)
-            {
-                copy.SetTransform(new RectTransform());
-            }
             copy.transform.CopyLocalFrom(source.transform);
-            map[source] = copy;
-            map[source.transform] = copy.transform;
             for (int i = 1; i < source.ComponentList.Count; i++)
             {
-                Component c = source.ComponentList[i].CloneFor(copy);
-                copy.ComponentList.Add(c);
-                map[source.ComponentList[i]] = c;
+                copy.ComponentList.Add(source.ComponentList[i].CloneFor(copy));
             }
             foreach (Transform child in source.transform.Children)
             {
-                GameObject childCopy = CloneNode(child.gameObject, map);
-                childCopy.transform.SetParentQuiet(copy.transform);
+                CloneNode(child.gameObject).transform.SetParentQuiet(copy.transform);
             }
             return copy;
         }
@@ -287,7 +239,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         public override string name
         {
@@ -296,13 +247,10 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string value) => gameObject.CompareTag(value);
 
         internal virtual Component CloneFor(GameObject owner)
         {

@@ -1,8 +1,9 @@
 // Stand-in for Unity: the UI auto-layout (LayoutElement, Horizontal/VerticalLayoutGroup, ContentSizeFitter,
-// LayoutRebuilder). A plain version of Unity's layout pass runs at the start of each frame over every root canvas, and
-// on Canvas.ForceUpdateCanvases / LayoutRebuilder.ForceRebuildLayoutImmediate: first widths, then heights, parents
-// before children. Sizes come from LayoutElement values, texts (estimated from length and font size), image sprites
-// and nested groups, with Unity's rules for priority, min/preferred/flexible sizes, padding, spacing and alignment.
+// LayoutRebuilder). A plain version of Unity's layout pass runs at the start of each frame (before Update) over every
+// root canvas, and on Canvas.ForceUpdateCanvases / LayoutRebuilder.ForceRebuildLayoutImmediate: first widths, then
+// heights, parents before children. Sizes come from LayoutElement values, texts (estimated from length and font
+// size), image sprites and nested groups, with Unity's rules for priority, min/preferred/flexible sizes, padding,
+// spacing and alignment.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -27,9 +28,8 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
         public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
 
-        int ILayoutSource.LayoutPriority => layoutPriority;
+        int ILayoutSource.LayoutPriority => 1;
         float ILayoutSource.MinSize(int axis) => axis == 0 ? minWidth : minHeight;
         float ILayoutSource.PreferredSize(int axis) => axis == 0 ? preferredWidth : preferredHeight;
         float ILayoutSource.FlexibleSize(int axis) => axis == 0 ? flexibleWidth : flexibleHeight;
@@ -230,7 +230,6 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained = 0,
-            MinSize = 1,
             PreferredSize = 2
         }
 
@@ -300,11 +299,9 @@ namespace UnityEngine.UI
                 ContentSizeFitter.FitMode fit = fitter == null || !fitter.enabled
                     ? ContentSizeFitter.FitMode.Unconstrained
                     : axis == 0 ? fitter.horizontalFit : fitter.verticalFit;
-                if (fit != ContentSizeFitter.FitMode.Unconstrained)
+                if (fit == ContentSizeFitter.FitMode.PreferredSize)
                 {
-                    (float min, float preferred, _) = Sizes(rect, axis);
-                    float size = fit == ContentSizeFitter.FitMode.MinSize ? min : preferred;
-                    rect.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, size);
+                    rect.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, Sizes(rect, axis).preferred);
                 }
                 LayoutGroup group = t.GetComponent<LayoutGroup>();
                 if (group != null && group.enabled)

@@ -68,25 +68,18 @@ namespace UnityEngine
         }
 
         /// <summary>Calls a message method by name if this behaviour's type declares one (any access level).</summary>
-        internal object SendMessage(string method, params object[] args)
+        internal void SendMessage(string method, params object[] args)
         {
             MethodInfo m = FindMessage(GetType(), method);
-            if (m == null)
-            {
-                return null;
-            }
             try
             {
-                return m.Invoke(this, m.GetParameters().Length == 0 ? null : args);
+                m?.Invoke(this, m.GetParameters().Length == 0 ? null : args);
             }
             catch (TargetInvocationException e)
             {
-                Debug.LogException(e.InnerException ?? e);
-                return null;
+                Debug.LogException(e.InnerException);
             }
         }
-
-        internal bool HasMessage(string method) => FindMessage(GetType(), method) != null;
 
         private static MethodInfo FindMessage(Type type, string method)
         {
@@ -113,18 +106,11 @@ namespace UnityEngine
         internal void RunStart()
         {
             Started = true;
-            if (SendMessage("Start") is IEnumerator routine)
-            {
-                StartCoroutine(routine);
-            }
+            SendMessage("Start");
         }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            if (routine == null)
-            {
-                throw new NullReferenceException("routine is null");
-            }
             if (!gameObject.activeInHierarchy)
             {
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
@@ -142,17 +128,6 @@ namespace UnityEngine
             if (routine != null && routine.Owner == this)
             {
                 routine.Stop();
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in Coroutines.ToArray())
-            {
-                if (c.Routine == routine)
-                {
-                    c.Stop();
-                }
             }
         }
 
@@ -203,12 +178,10 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Owner = owner;
-            Routine = routine;
             stack.Push(routine);
         }
 
         internal MonoBehaviour Owner { get; }
-        internal IEnumerator Routine { get; }
         internal bool Finished { get; private set; }
 
         internal void Stop()
@@ -297,77 +270,16 @@ namespace UnityEngine
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
-        private float waitUntil = -1f;
+        private readonly float waitUntil;
 
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public WaitForSecondsRealtime(float time) { waitUntil = Time.realtimeSinceStartup + time; }
 
-        public float waitTime { get; set; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (waitUntil < 0f)
-                {
-                    waitUntil = Time.realtimeSinceStartup + waitTime;
-                }
-                if (Time.realtimeSinceStartup < waitUntil)
-                {
-                    return true;
-                }
-                waitUntil = -1f;
-                return false;
-            }
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-
-        public override bool keepWaiting => predicate();
+        public override bool keepWaiting => Time.realtimeSinceStartup < waitUntil;
     }
 
     public class AsyncOperation : YieldInstruction
     {
-        private Action<AsyncOperation> completedHandlers;
-
-        public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone)
-                {
-                    value(this);
-                }
-                else
-                {
-                    completedHandlers += value;
-                }
-            }
-            remove => completedHandlers -= value;
-        }
-
-        /// <summary>Marks the operation done (from the player loop) and tells the listeners.</summary>
-        internal void Complete()
-        {
-            isDone = true;
-            completedHandlers?.Invoke(this);
-            completedHandlers = null;
-        }
+        /// <summary>Set by the player loop when the operation completes.</summary>
+        public bool isDone { get; internal set; }
     }
 }

@@ -12,13 +12,7 @@ namespace UnityEngine
         private Transform parentTransform;
         private Vector3 localPositionValue;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
-
-        public Transform root => parentTransform == null ? this : parentTransform.root;
+        public Transform parent => parentTransform;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
 
@@ -86,21 +80,10 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
-
+        /// <summary>The game always keeps the local position (worldPositionStays false).</summary>
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            if (newParent != null && newParent.IsChildOf(this))
-            {
-                Debug.LogError("Cannot make " + name + " a child of itself or of its descendant.");
-                return;
-            }
-            Vector3 world = position;
             SetParentQuiet(newParent);
-            if (worldPositionStays)
-            {
-                position = world;
-            }
             MonoBehaviour.RefreshTree(gameObject);
         }
 
@@ -137,23 +120,16 @@ namespace UnityEngine
 
         public int GetSiblingIndex() => Siblings()?.IndexOf(SiblingKey) ?? 0;
 
-        public void SetSiblingIndex(int index)
+        public void SetAsLastSibling()
         {
             IList siblings = Siblings();
-            if (siblings == null)
-            {
-                return;
-            }
             siblings.Remove(SiblingKey);
-            siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), SiblingKey);
+            siblings.Add(SiblingKey);
         }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
-        internal virtual void CopyLocalFrom(Transform source)
+        internal void CopyLocalFrom(Transform source)
         {
             localPositionValue = source.localPositionValue;
             localScale = source.localScale;
@@ -291,19 +267,6 @@ namespace UnityEngine
             corners[1] = new Vector3(w.xMin, w.yMax, 0);
             corners[2] = new Vector3(w.xMax, w.yMax, 0);
             corners[3] = new Vector3(w.xMax, w.yMin, 0);
-        }
-
-        internal override void CopyLocalFrom(Transform source)
-        {
-            base.CopyLocalFrom(source);
-            if (source is RectTransform r)
-            {
-                anchorMin = r.anchorMin;
-                anchorMax = r.anchorMax;
-                anchoredPosition = r.anchoredPosition;
-                sizeDelta = r.sizeDelta;
-                pivot = r.pivot;
-            }
         }
     }
 }
