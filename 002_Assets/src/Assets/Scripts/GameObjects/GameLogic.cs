@@ -218,9 +218,7 @@ namespace Assets.Scripts.GameObjects
             Random random)
         {
             Func<int, bool> allowed = v => numberSet.IsElement(v) && representation.IsInRange(v);
-            int order = numberSet.Kind == NumberSetKind.Permutation
-                ? Enumerable.Range(1, numberSet.PermDegree).Aggregate(1, (a, b) => a * b)
-                : numberSet.Moduli.Aggregate(1, (a, b) => a * b);
+            int order = numberSet.Order;
             var values = new Dictionary<(int x, int y), int>();
             var sources = new List<(int x, int y)>();
             var chain = new List<(int x, int y)>();
