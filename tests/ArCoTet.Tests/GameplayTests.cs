@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Linq;
 using ArCoTet.Player;
 using Assets.Scripts.App;
+using Assets.Scripts.Auth;
 using Assets.Scripts.Conf;
 using Assets.Scripts.Scenes.ArCon;
 using UnityEngine;
@@ -105,6 +106,11 @@ namespace ArCoTet.Tests
             Assert.NotNull(Commands.Find("EndOfGamePositivEffect"));
             Assert.Equal(MainStateType.OuterGame, disp.MainState);
             Assert.Equal(1, settings.TotalScore);
+            // The awards bar counts the coin at once, and the server keeps the guest's score for the next start and a login.
+            Assert.Matches("Award_coins/Count .* text \"1\"", Dump());
+            ApiAnonymousUserResponse me = null;
+            Server.Run(AnonymousUserApi.GetMe(AnonymousUserService.InstallationId, (r, p) => me = p));
+            Assert.Equal(1, me.total_score);
             Assert.Equal(2, Server.SolveAgain(game, 1).play_count);
 
             Do("click NewGame");

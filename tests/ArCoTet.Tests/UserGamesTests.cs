@@ -192,7 +192,7 @@ namespace ArCoTet.Tests
         });
 
         [Fact]
-        public void AGameSavedOnOneDeviceReachesTheAccountsOtherDevice()
+        public void AGameAndAVolumeSavedOnOneDeviceReachTheAccountsOtherDevice()
         {
             using (Server.Start())
             {
@@ -203,6 +203,8 @@ namespace ArCoTet.Tests
                     Server.Register("sam");
                     LogIn("sam");
                     Do("click GameManagerButton", "paste " + Solo, "drag SharingZone TetCreator", "type NameField shared", "click ContextOk");
+                    UserConf.Instance.MyGameSettings.BackgroundMusicVolumePercent = 35;
+                    UserConf.Instance.SaveGameSettings();
                     Assert.True(PlayerLoop.RunUntil(() => UserSyncService.PendingCount == 0, 30f));
                 });
                 Sandbox.Run(static () =>
@@ -213,6 +215,8 @@ namespace ArCoTet.Tests
                     Do("click GameManagerButton");
                     Assert.Equal(Solo, Store.Load("TetCreator/shared"));
                     Assert.Contains("| text \"shared\"", Dump());
+                    // The synced volume reaches the audio too.
+                    Assert.Contains("audio BackgroundMusic volume 0.35", Dump());
                 });
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Assets.Scripts.App;
 using Assets.Scripts.Auth;
 using Assets.Scripts.Scenes.ArCon;
 using Newtonsoft.Json;
@@ -94,6 +95,11 @@ namespace Assets.Scripts.Conf
             if (!RecordForSync(session => session.RecordScore(total)))
             {
                 WriteGuestKey(TotalScoreKey, total.ToString(CultureInfo.InvariantCulture));
+                if (AnonymousUserService.IsAnonymousActive() && AuthRuntime.CoroutineHost != null)
+                {
+                    // The server holds a registered guest's score: the next start and a login's merge take it from there.
+                    AuthRuntime.CoroutineHost.StartCoroutine(AnonymousUserApi.PutScore(AnonymousUserService.InstallationId, total, null));
+                }
             }
         }
 

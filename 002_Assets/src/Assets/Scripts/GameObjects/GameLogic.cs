@@ -698,6 +698,7 @@ namespace Assets.Scripts.GameObjects
             {
                 disp.MyUserConf.AddScore(points);
                 disp.UpperMenuControllerSCR?.RefreshLevelInfo();
+                AwardsBarController.EnsureOn(disp)?.RefreshDisplay();
             }
             disp.StartCoroutine(GameArchiveClient.PostSolveRoutine(CurrentGame, points));
             if (disp.CompetitionSessionSCR != null && disp.CompetitionSessionSCR.IsActive)

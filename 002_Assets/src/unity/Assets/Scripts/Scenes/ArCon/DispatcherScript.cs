@@ -212,6 +212,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             UpperMenuControllerSCR?.RefreshLevelInfo();
             MenuControllerSCR?.userGamesPanel?.RefreshTreeIfOpen();
+            StartupFlowController.ApplyLoadedAudioSettings(GameAudioSCR, MyUserConf?.MyGameSettings);
         }
 
         void OnSessionTakenOver()
