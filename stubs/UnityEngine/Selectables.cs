@@ -227,6 +227,7 @@ namespace UnityEngine.UI
         private float valueField;
 
         public SliderEvent onValueChanged { get; } = new SliderEvent();
+        public RectTransform fillRect { get; set; }
         public bool wholeNumbers { get; set; }
 
         public float minValue

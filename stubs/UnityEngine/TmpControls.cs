@@ -255,6 +255,7 @@ namespace TMPro
 
         public RectTransform template { get; set; }
         public TMP_Text captionText { get; set; }
+        public TMP_Text itemText { get; set; }
         public List<OptionData> options { get; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; } = new DropdownEvent();
 

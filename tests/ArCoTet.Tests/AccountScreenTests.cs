@@ -183,7 +183,7 @@ namespace ArCoTet.Tests
         });
 
         [Fact]
-        public void ClosingTheScreenWhileTheLoginSyncsLeavesLaterSyncsWorking() => Sandbox.Run(static () =>
+        public void ClosingTheScreenWhileTheLoginSyncsLeavesLaterSyncsAndTheScreensButtonsWorking() => Sandbox.Run(static () =>
         {
             using var server = Server.Start();
             Server.Register("ann");
@@ -194,6 +194,8 @@ namespace ArCoTet.Tests
             Assert.True(PlayerLoop.RunUntil(() => UserSyncService.IsSyncing, 5f));
             Do("key Escape");
             Assert.True(PlayerLoop.RunUntil(() => !UserSyncService.IsSyncing, 10f));
+            Do("click LoginButton", "click auth_logout");
+            Status("You are logged out.");
         });
 
         /// <summary>Logs in on the open account screen and waits for the login's last step, after its sync (leaving the

@@ -126,8 +126,15 @@ namespace ArCoTet.Tests
             DispatcherScript disp = FirstStart();
             Game game = disp.GameControllerSCR.MyGameLogic.CurrentGame;
             LicenseService.SetTestTier(LicenseTier.Teacher);
+            // A value that is no number is marked on its cell until the solution shows there.
+            int[] first = game.sol[0];
+            Tap(first[0], first[1]);
+            Do("key Minus");
+            Ok();
+            Assert.Contains("cell " + first[0] + "," + first[1] + " = - Error", Dump());
             Do("click MenuButton", "click B_ShowSolution");
             Assert.True(disp.GameControllerSCR.MyGameLogic.IsShowSolutionMode);
+            Assert.Contains("cell " + first[0] + "," + first[1] + " = " + first[2] + " ", Dump());
             int[] last = game.sol.Last();
             Assert.Contains("cell " + last[0] + "," + last[1] + " = " + last[2] + " TargetAchieved", Dump());
             Tap(last[0], last[1]);

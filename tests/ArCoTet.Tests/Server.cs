@@ -18,9 +18,9 @@ namespace ArCoTet.Tests
     {
         private const string Slot = "ArCoTet.Tests.Server";
 
-        public static ServerHost Start()
+        public static ServerHost Start(int port = 0)
         {
-            ServerHost host = ServerHost.Start(0);
+            ServerHost host = ServerHost.Start(port);
             Environment.SetEnvironmentVariable("ARCOTET_API_URL", host.BaseUrl);
             AppDomain.CurrentDomain.SetData(Slot, host);
             return host;

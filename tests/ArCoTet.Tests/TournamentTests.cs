@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts.Auth;
 using Assets.Scripts.Scenes.ArCon;
+using UnityEngine;
 using Xunit;
 using static Assets.Scripts.Auth.TournamentApi;
 
@@ -35,6 +36,38 @@ namespace ArCoTet.Tests
             Assert.Equal(new[] { created.id }, Ids(FilterUnsubscribed));
             Assert.Empty(Ids(FilterSubscribed));
         });
+
+        [Fact]
+        public void APrizeImageWhoseDownloadFailedIsDownloadedAgainAtTheNextRequest() => Sandbox.Run(static () =>
+        {
+            using var server = Server.Start();
+            PrizeImage image = Upload();
+            server.Stop();
+            Sprite placeholder = ReadySprite(image);
+            // The server is back, with the same image at the same address.
+            using var again = Server.Start(server.Port);
+            Assert.Equal(image.image_url, Upload().image_url);
+            Sprite downloaded = ReadySprite(image);
+            Assert.NotSame(placeholder, downloaded);
+            Assert.Equal(3, downloaded.texture.width);
+        });
+
+        private static PrizeImage Upload()
+        {
+            Server.LogIn("ann");
+            PrizeImage uploaded = null;
+            Server.Run(UploadPrizeImage("Cup", Png, (r, p) => uploaded = p));
+            return uploaded;
+        }
+
+        /// <summary>The sprite that the image cache hands on when its download ends.</summary>
+        private static Sprite ReadySprite(PrizeImage image)
+        {
+            Sprite ready = null;
+            CollectibleImageCache.GetSprite(image.image_url, image.code, s => ready = s);
+            Assert.True(PlayerLoop.RunUntil(() => ready != null, 10f));
+            return ready;
+        }
 
         /// <summary>The header of a 3 x 2 PNG: all that the stand-ins read of an image.</summary>
         internal static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 3, 0, 0, 0, 2 };

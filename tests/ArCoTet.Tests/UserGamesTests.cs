@@ -184,6 +184,11 @@ namespace ArCoTet.Tests
             Assert.Equal(game.s, linked.s);
             Do("click UserGamesQrOverlay");
 
+            // In a browser the clipboard's text comes after the drop, from the page: it goes into the folder all the same.
+            Do("paste", "drag SharingZone TetCreator");
+            Commands.Find("UserGamesTreePanel").GetComponent<UserGamesTreePanelController>().OnWebClipboardPasteResult(Linked);
+            Do("type NameField later", "click ContextOk");
+            Assert.Equal(Linked, Store.Load("TetCreator/later"));
             Do("paste " + Linked, "drag SharingZone TetCreator", "type NameField pasted", "click ContextOk");
             Assert.Equal(Linked, Store.Load("TetCreator/pasted"));
             Do("drag SharingZone FieldZone");

@@ -90,11 +90,13 @@ namespace Assets.Scripts.Auth
                 return value;
             }
 
-            return value.Replace("\\\"", "\"")
-                .Replace("\\\\", "\\")
+            // An escaped backslash is held aside, so that the letter after it stays a letter.
+            return value.Replace("\\\\", "\0")
+                .Replace("\\\"", "\"")
                 .Replace("\\n", "\n")
                 .Replace("\\r", "\r")
-                .Replace("\\t", "\t");
+                .Replace("\\t", "\t")
+                .Replace("\0", "\\");
         }
     }
 }

@@ -1011,11 +1011,9 @@ namespace Assets.Scripts.Conf {
                 ChoiceFieldStruct current;
                 if (!ChoiceFields.TryGetValue(pair.Key, out current)) {
                     ChoiceFields[pair.Key] = pair.Value;
-                } else {
-                    current.KeysAndTexts = CloneChoiceFieldKeysAndTexts(pair.Value.KeysAndTexts);
-                    ChoiceFields[pair.Key] = current;
                 }
             }
+            MergeChoiceFieldTokensFromDefaults();
         }
 
         private static Dictionary<KeyCode, (int Row, int Column, string DisplayText)> CloneChoiceFieldKeysAndTexts(Dictionary<KeyCode, (int Row, int Column, string DisplayText)> source) {

@@ -310,6 +310,7 @@ namespace Assets.Scripts.GameObjects
         {
             selected = null;
             typing = null;
+            marked = null;
             cells.Clear();
             moves.Clear();
             movesDone = 0;

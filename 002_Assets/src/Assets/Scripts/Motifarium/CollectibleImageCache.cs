@@ -63,6 +63,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 // Nothing to download: forget the key, so that a later request with a URL fetches it.
                 cache.Remove(key);
                 pending.Remove(key);
+                onReady?.Invoke(placeholder);
             }
             else if (onReady != null && !shouldStartDownload && !pending.ContainsKey(key))
             {
@@ -128,13 +129,15 @@ namespace Assets.Scripts.Scenes.ArCon
 
             if (request.result != UnityWebRequest.Result.Success)
             {
-                Notify(key, cache.TryGetValue(key, out var fallback) ? fallback : GetFallbackSprite());
+                // The placeholder leaves the cache, so that a later request downloads again.
+                Notify(key, cache.Remove(key, out var fallback) ? fallback : GetFallbackSprite());
                 yield break;
             }
 
             var texture = DownloadHandlerTexture.GetContent(request);
             if (texture == null)
             {
+                cache.Remove(key);
                 Notify(key, GetFallbackSprite());
                 yield break;
             }

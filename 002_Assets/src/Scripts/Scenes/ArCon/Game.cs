@@ -318,8 +318,8 @@ namespace Assets.Scripts.Scenes.ArCon
         public (int cx, int cy) GetRoundedCenterIdx()
         {
             var (minX, minY, maxX, maxY) = GetIdxBounds();
-            var cx = (int)(Math.Round((minX + maxX) / 2f) + 0.1);
-            var cy = (int)(Math.Round((minY + maxY) / 2f) + 0.1);
+            var cx = (int)Math.Round((minX + maxX) / 2f);
+            var cy = (int)Math.Round((minY + maxY) / 2f);
             return (cx, cy);
         }
 

@@ -426,6 +426,8 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             if (tooltipRoot != null)
                 tooltipRoot.SetActive(false);
+            if (tooltipHideRoutine != null)
+                coroutineHost.StopCoroutine(tooltipHideRoutine);
             tooltipHideRoutine = null;
         }
 

@@ -131,9 +131,8 @@ namespace Assets.Scripts.Scenes.ArCon
             for (int i = 0; i < entries.Count; i++)
             {
                 Entry entry = entries[i];
-                if (entry.Field == null) continue;
                 CredentialAutofillRect rect;
-                if (!CredentialAutofillPlatform.TryFromRectTransform(
+                if (entry.Field == null || !CredentialAutofillPlatform.TryFromRectTransform(
                         entry.Field.GetComponent<RectTransform>(), screenHeight, out rect))
                 {
                     try { HideEntry(entry); }

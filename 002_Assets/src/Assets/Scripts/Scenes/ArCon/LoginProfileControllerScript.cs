@@ -154,6 +154,8 @@ namespace Assets.Scripts.Scenes.ArCon
 
         private void OnDisable()
         {
+            // Deactivation stops this screen's request coroutines before they clear busy.
+            busy = false;
             HideConfirmDialog();
             inputScope?.Deactivate();
             if (canvas != null) { canvas.sortingOrder = 100; }
@@ -745,6 +747,7 @@ namespace Assets.Scripts.Scenes.ArCon
             ShowStatus("auth.status_working");
 
             string previousUsername = AuthSession.Instance.CurrentUser?.username ?? "";
+            string previousEmail = AuthSession.Instance.CurrentUser?.email ?? "";
             if (passwordChange)
             {
                 ApiChangePasswordRequest passwordRequest = new ApiChangePasswordRequest
@@ -807,7 +810,7 @@ namespace Assets.Scripts.Scenes.ArCon
             {
                 bool passwordOnly = passwordChange
                     && username == previousUsername
-                    && email == (profile.email ?? "");
+                    && (profile.email ?? "") == previousEmail;
                 ShowStatus(passwordOnly ? "auth.status_password_updated" : "auth.status_profile_updated");
                 if (changeNamePanel != null) changeNamePanel.SetActive(false);
                 RefreshView();

@@ -39,21 +39,23 @@ namespace Assets.Scripts.Scenes.ArCon
                 return;
             }
 
+            byte[] bytes = null;
+            string error = null;
             try
             {
                 if (new FileInfo(path).Length > MaxImageBytes)
-                {
-                    onPicked(null, ErrorTooLarge);
-                    return;
-                }
-
-                onPicked(File.ReadAllBytes(path), null);
+                    error = ErrorTooLarge;
+                else
+                    bytes = File.ReadAllBytes(path);
             }
             catch (Exception e)
             {
                 Debug.LogWarning("Image pick failed: " + e.Message);
-                onPicked(null, ErrorRead);
+                error = ErrorRead;
             }
+
+            // The callback runs once, outside the try: what it throws is its own.
+            onPicked(bytes, error);
         }
 
         /// <summary>Largest accepted file - checked so a too-large file is reported before it is read.</summary>

@@ -185,9 +185,12 @@ namespace Assets.Scripts.Scenes.ArCon
         public const float CaptionMinFontSize = 14f;
         public const float CaptionWidthFactor = 1.5f;
 
+        /// <summary>The QR's square in canvas units: the overlay's scaler (1080 x 1920, match 0.5) scales the canvas by
+        /// the geometric mean of the screen's width and height ratios.</summary>
         public static float QrDisplaySize(float screenWidth, float screenHeight)
         {
-            var minDimension = Mathf.Min(screenWidth, screenHeight) * (1f - MarginFraction * 2f);
+            var canvasScale = Mathf.Sqrt(screenWidth / 1080f * (screenHeight / 1920f));
+            var minDimension = Mathf.Min(screenWidth, screenHeight) / canvasScale * (1f - MarginFraction * 2f);
             return Mathf.Max(1f, minDimension);
         }
 

@@ -987,6 +987,7 @@ namespace Assets.Scripts.Scenes.ArCon {
 
         private void BeginClipboardToField() {
             if (!PlatformGameIO.TryReadClipboard(out string text, out string err)) {
+                pendingClipboardDrop = PendingClipboardDrop.ToField;
                 presenter.ShowMessage(string.IsNullOrEmpty(err)
                     ? HexLocalization.Get("msg.clipboard_denied")
                     : err);
@@ -997,6 +998,8 @@ namespace Assets.Scripts.Scenes.ArCon {
 
         private void BeginClipboardToFolder(string folderPath) {
             if (!PlatformGameIO.TryReadClipboard(out string text, out string err)) {
+                pendingClipboardDrop = PendingClipboardDrop.ToFolder;
+                pendingClipboardFolder = folderPath;
                 presenter.ShowMessage(string.IsNullOrEmpty(err)
                     ? HexLocalization.Get("msg.clipboard_denied")
                     : err);

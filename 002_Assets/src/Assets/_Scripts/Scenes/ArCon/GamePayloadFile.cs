@@ -108,7 +108,7 @@ namespace Assets.Scripts.Scenes.ArCon
 		{
 			if (String.IsNullOrWhiteSpace(baseName)) baseName = DateTime.Now.ToString("yyyyMMdd_HHmmss");
 			string dir = GetShareFolderPath();
-			string path = Path.Combine(dir, baseName + DefaultExtension);
+			string path = Path.Combine(dir, SanitizeName(baseName) + DefaultExtension);
 			ExportToFile(game, path, includeSolution);
 			return path;
 		}

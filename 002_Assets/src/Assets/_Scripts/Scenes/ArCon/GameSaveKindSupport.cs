@@ -123,8 +123,8 @@ namespace Assets.Scripts.Scenes.ArCon
 
 		public static GameSaveKind InferPreferredKind(Game game)
 		{
-			if (HasState(game)) return GameSaveKind.WithState;
 			if (HasSolution(game)) return GameSaveKind.WithSolution;
+			if (HasState(game)) return GameSaveKind.WithState;
 			return GameSaveKind.TaskOnly;
 		}
 

@@ -204,6 +204,8 @@ namespace Assets.Scripts.Scenes.ArCon
             {
                 kind = Kind.Integers;
                 integerIndex = 0;
+                kindDropdown.SetValueWithoutNotify(DropdownIndexFromKind(kind));
+                SyncParamDropdownsFromState();
                 return;
             }
 

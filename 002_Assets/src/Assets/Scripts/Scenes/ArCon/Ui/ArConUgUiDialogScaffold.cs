@@ -38,13 +38,19 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
         public static void EnsureOverlayCanvas(MonoBehaviour owner, int sortingOrder)
         {
             GameObject go = owner.gameObject;
-            RectTransform rt = go.GetComponent<RectTransform>() ?? go.AddComponent<RectTransform>();
+            RectTransform rt = go.GetComponent<RectTransform>();
+            if (rt == null)
+                rt = go.AddComponent<RectTransform>();
             Stretch(rt);
-            Canvas canvas = go.GetComponent<Canvas>() ?? go.AddComponent<Canvas>();
+            Canvas canvas = go.GetComponent<Canvas>();
+            if (canvas == null)
+                canvas = go.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             canvas.overrideSorting = true;
             canvas.sortingOrder = sortingOrder;
-            CanvasScaler scaler = go.GetComponent<CanvasScaler>() ?? go.AddComponent<CanvasScaler>();
+            CanvasScaler scaler = go.GetComponent<CanvasScaler>();
+            if (scaler == null)
+                scaler = go.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             scaler.referenceResolution = new Vector2(DialogLayoutMetrics.ReferenceWidth, DialogLayoutMetrics.ReferenceHeight);
             scaler.matchWidthOrHeight = 0.5f;
@@ -243,6 +249,11 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
             ArConUgUiStyles.ApplySolidFill(track, ArConUiTheme.FieldBorder);
             Slider slider = sliderRt.gameObject.AddComponent<Slider>();
             slider.targetGraphic = track;
+            // The filled part of the track: the slider sizes it to the value and measures pointer drags on its parent.
+            RectTransform fill = NewChild(sliderRt, "Fill");
+            Stretch(fill);
+            ArConUgUiStyles.ApplySolidFill(fill.gameObject.AddComponent<Image>(), ArConUiTheme.ButtonBackground);
+            slider.fillRect = fill;
             slider.wholeNumbers = true;
             slider.minValue = 0f;
             slider.maxValue = 100f;
@@ -273,6 +284,18 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
             template.pivot = new Vector2(0.5f, 1f);
             template.sizeDelta = new Vector2(0f, metrics.InputFieldHeight);
             ArConUgUiStyles.ApplySolidFill(template.gameObject.AddComponent<Image>(), ArConUiTheme.FieldBackground);
+            // The option item (a toggle with its label) that the dropdown copies for each option.
+            RectTransform item = NewChild(template, "Item");
+            item.anchorMin = new Vector2(0f, 0.5f);
+            item.anchorMax = new Vector2(1f, 0.5f);
+            item.sizeDelta = new Vector2(0f, metrics.InputFieldHeight);
+            Image itemBackground = item.gameObject.AddComponent<Image>();
+            ArConUgUiStyles.ApplySolidFill(itemBackground, ArConUiTheme.FieldBackground);
+            item.gameObject.AddComponent<Toggle>().targetGraphic = itemBackground;
+            TextMeshProUGUI itemLabel = NewLabel(item, "ItemLabel", metrics.BodyFontSize, TextAlignmentOptions.MidlineLeft);
+            Inset(itemLabel.rectTransform, metrics.Spacing);
+            itemLabel.color = ArConUiTheme.FieldText;
+            dropdown.itemText = itemLabel;
             template.gameObject.SetActive(false);
             dropdown.template = template;
             ArConUgUiStyles.ApplyDropdown(dropdown);
@@ -431,7 +454,9 @@ namespace Assets.Scripts.Scenes.ArCon.Ui
 
         private static LayoutElement SetHeight(RectTransform rt, float height)
         {
-            LayoutElement element = rt.GetComponent<LayoutElement>() ?? rt.gameObject.AddComponent<LayoutElement>();
+            LayoutElement element = rt.GetComponent<LayoutElement>();
+            if (element == null)
+                element = rt.gameObject.AddComponent<LayoutElement>();
             element.minHeight = height;
             element.preferredHeight = height;
             return element;
