@@ -128,6 +128,7 @@ namespace Assets.Scripts.Scenes.ArCon
             ArConUgUiStyles.ApplyBodyLabel(requireTargetNumberLabel);
             ArConUgUiStyles.ApplyBodyLabel(baselessCellsLabel);
             ArConUgUiStyles.ApplyBodyLabel(contradictingCellsLabel);
+            ArConUgUiStyles.ApplyBodyLabel(shareFormatLabel);
             ArConUgUiStyles.ApplyBodyLabel(minTargetValueLabel);
             ArConUgUiStyles.ApplyBodyLabel(maxTargetValueLabel);
 
@@ -346,6 +347,8 @@ namespace Assets.Scripts.Scenes.ArCon
 
             baselinePrefs.ApplyTo(disp.MyUserConf.MyGameSettings);
             disp.ApplyLanguage(disp.MyUserConf.MyGameSettings.LanguageCode, persistSettings: false);
+            ArConUiStyleProvider.ApplyFromGameSettings(disp.MyUserConf.MyGameSettings);
+            ArConUiStyleProvider.ApplyAndRefresh();
             disp.GameAudioSCR?.ApplyVolumes(
                 disp.MyUserConf.MyGameSettings.BackgroundMusicVolumePercent,
                 disp.MyUserConf.MyGameSettings.SoundEffectsVolumePercent);

@@ -860,6 +860,7 @@ namespace Assets.Scripts.Scenes.ArCon
             Ui.ArConUgUiStyles.ApplyTitleLabel(menuTitleLabel);
             MobileUiFontScale.ApplyMenuActionButton(NewGameButton);
             MobileUiFontScale.ApplyMenuActionButton(BackToGameButton);
+            MobileUiFontScale.ApplyMenuActionButton(ShowSolutionButton);
             MobileUiFontScale.ApplyMenuActionButton(CreatorPlayerButton);
             MobileUiFontScale.ApplyMenuActionButton(tutorialButton);
             MobileUiFontScale.ApplyMenuActionButton(aboutButton);

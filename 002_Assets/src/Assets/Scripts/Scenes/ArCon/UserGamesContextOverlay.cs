@@ -201,7 +201,9 @@ namespace Assets.Scripts.Scenes.ArCon
             TMP_InputField msgField, string listMsg, string gameMsg)
         {
             var picker = new KindPicker();
-            ToggleGroup group = panel.gameObject.GetComponent<ToggleGroup>() ?? panel.gameObject.AddComponent<ToggleGroup>();
+            ToggleGroup group = panel.gameObject.GetComponent<ToggleGroup>();
+            if (group == null)
+                group = panel.gameObject.AddComponent<ToggleGroup>();
             picker.Task = AddRadio(GameSaveKind.TaskOnly, "panel.kind_task", state.ShowTask, group, picker);
             picker.Solution = AddRadio(GameSaveKind.WithSolution, "panel.kind_solution", state.ShowSolution, group, picker);
             picker.State = AddRadio(GameSaveKind.WithState, "panel.kind_state", state.ShowState, group, picker);
