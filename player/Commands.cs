@@ -85,7 +85,14 @@ namespace ArCoTet.Player
                     }
                     break;
                 case "wait":
-                    PlayerLoop.RunFor(float.Parse(arg, CultureInfo.InvariantCulture));
+                    if (float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
+                    {
+                        PlayerLoop.RunFor(seconds);
+                    }
+                    else
+                    {
+                        output.WriteLine("wait: not a number of seconds " + arg);
+                    }
                     break;
                 case "link":
                     Application.ActivateDeepLink(arg);
