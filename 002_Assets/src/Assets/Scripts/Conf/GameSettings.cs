@@ -1008,8 +1008,7 @@ namespace Assets.Scripts.Conf {
             // Keep built-in tokens/labels in sync while preserving intentionally edited
             // physical key / keypad button mappings.
             foreach (KeyValuePair<string, ChoiceFieldStruct> pair in defaults.ChoiceFields) {
-                ChoiceFieldStruct current;
-                if (!ChoiceFields.TryGetValue(pair.Key, out current)) {
+                if (!ChoiceFields.ContainsKey(pair.Key)) {
                     ChoiceFields[pair.Key] = pair.Value;
                 }
             }
