@@ -9,11 +9,11 @@ namespace Assets.Scripts.Conf
     /// <summary>JSON round-trip for <see cref="StringStore"/>.</summary>
     public static class StringStoreJson
     {
-        private const int MaxBracketNesting = 76;
+        private const int MaxBracketNesting = StringStoreLimits.MaxJsonNestingDepth;
 
         private const int MaxSerializerDepth = 80;
 
-        private const int MaxJsonTokenReads = 500000;
+        private const int MaxJsonTokenReads = StringStoreLimits.MaxJsonTokenReads;
 
         private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
         {

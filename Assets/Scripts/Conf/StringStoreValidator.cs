@@ -7,7 +7,7 @@ namespace Assets.Scripts.Conf
     {
         public static void EnsureLoadableOrThrow(StringStore store)
         {
-            Report report = Validate(store, 20, true);
+            Report report = Validate(store, StringStoreLimits.MaxPathDepth, true);
             if (report.HasCycle)
             {
                 throw new StringStoreLoadException("USER_GAMES tree cycle detected at '" + report.CyclePath + "'.");
@@ -16,17 +16,17 @@ namespace Assets.Scripts.Conf
             if (report.ExceedsDepthLimit)
             {
                 throw new StringStoreLoadException(
-                    "USER_GAMES tree nesting depth " + report.MaxDepth + " exceeds limit " + 20 + ".");
+                    "USER_GAMES tree nesting depth " + report.MaxDepth + " exceeds limit " + StringStoreLimits.MaxPathDepth + ".");
             }
 
             if (report.ExceedsVisitLimit)
             {
                 throw new StringStoreLoadException(
-                    "USER_GAMES tree walk exceeded visit limit " + 10000 + ".");
+                    "USER_GAMES tree walk exceeded visit limit " + StringStoreLimits.MaxTreeVisitCount + ".");
             }
         }
 
-        public static Report Validate(StringStore store, int maxAllowedDepth = 20)
+        public static Report Validate(StringStore store, int maxAllowedDepth = StringStoreLimits.MaxPathDepth)
         {
             return Validate(store, maxAllowedDepth, false);
         }
@@ -54,7 +54,7 @@ namespace Assets.Scripts.Conf
             return path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Length;
         }
 
-        public static bool IsWithinDepthLimit(string path, int maxDepth = 20)
+        public static bool IsWithinDepthLimit(string path, int maxDepth = StringStoreLimits.MaxPathDepth)
         {
             return GetPathDepth(path) <= maxDepth;
         }
@@ -93,14 +93,14 @@ namespace Assets.Scripts.Conf
 
         public static void EnsureWithinDepthLimit(string path)
         {
-            if (!IsWithinDepthLimit(path, 20))
+            if (!IsWithinDepthLimit(path, StringStoreLimits.MaxPathDepth))
             {
                 throw new InvalidOperationException(
-                    "Path exceeds maximum nesting depth of " + 20 + ": " + path);
+                    "Path exceeds maximum nesting depth of " + StringStoreLimits.MaxPathDepth + ": " + path);
             }
         }
 
-        public static bool WouldExceedDepthAfterMove(string destFolderPath, StringStoreNode source, int maxDepth = 20)
+        public static bool WouldExceedDepthAfterMove(string destFolderPath, StringStoreNode source, int maxDepth = StringStoreLimits.MaxPathDepth)
         {
             if (source == null)
             {
@@ -126,10 +126,10 @@ namespace Assets.Scripts.Conf
             }
 
             report.NodeCount++;
-            if (report.NodeCount > 10000)
+            if (report.NodeCount > StringStoreLimits.MaxTreeVisitCount)
             {
                 report.ExceedsVisitLimit = true;
-                string message = "USER_GAMES tree walk exceeded visit limit " + 10000 + " at path '" + path + "'.";
+                string message = "USER_GAMES tree walk exceeded visit limit " + StringStoreLimits.MaxTreeVisitCount + " at path '" + path + "'.";
                 if (throwOnLimit)
                 {
                     throw new StringStoreLoadException(message);

@@ -248,7 +248,7 @@ namespace Assets.Scripts.Conf
             var stack = new Stack<StringStoreNode>();
             if (store != null && store.Root != null) stack.Push(store.Root);
             int guard = 0;
-            while (stack.Count > 0 && guard++ < 10000)
+            while (stack.Count > 0 && guard++ < StringStoreLimits.MaxTreeVisitCount)
             {
                 var node = stack.Pop();
                 if (node == null) continue;

@@ -199,11 +199,11 @@ namespace Assets.Scripts.GameObjects
             NumberRepresentation.Spec representation = numberSet.IsFinite
                 ? NumberRepresentation.Decimal
                 : NumberRepresentation.Get(representationCode);
-            GameSettings field = GameSettings.Standard();
+            GameSettings settings = GameSettings.Standard();
             int length = Mathf.Clamp(level, GameSettings.MinGameLevel, GameSettings.MaxGameLevel) + 1;
             for (int attempt = 0; attempt < 10000; attempt++)
             {
-                Game game = TryGenerate(length, field.PlayFieldColumnCount, field.PlayFieldHalfRowCount, minSource,
+                Game game = TryGenerate(length, settings.PlayFieldColumnCount, settings.PlayFieldHalfRowCount, minSource,
                     maxSource, minTarget, maxTarget, numberSet, representation, targetingMode, random);
                 if (game != null)
                 {
