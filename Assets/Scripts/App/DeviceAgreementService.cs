@@ -14,7 +14,7 @@ namespace Assets.Scripts.App
         {
             if (AuthSession.Instance != null && AuthSession.Instance.IsLoggedIn)
                 return false;
-            return PlayerPrefs.GetString(AcceptedVersionKey, "") != "2.0";
+            return PlayerPrefs.GetString(AcceptedVersionKey, "") != AppConstants.CurrentDeviceAgreementVersion;
         }
 
         public static void AcceptLocally(string version)

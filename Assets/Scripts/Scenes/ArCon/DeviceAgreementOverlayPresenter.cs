@@ -187,7 +187,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         private void OnAgree()
         {
-            DeviceAgreementService.AcceptLocally("2.0");
+            DeviceAgreementService.AcceptLocally(AppConstants.CurrentDeviceAgreementVersion);
             accepted = true;
             loginRequested = false;
             resolved = true;

@@ -925,7 +925,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 tokens.access_token, tokens.refresh_token,
                 stayLoggedInToggle != null && stayLoggedInToggle.isOn);
             AuthSession.Instance.ExitOfflineSession();
-            DeviceAgreementService.AcceptLocally("2.0");
+            DeviceAgreementService.AcceptLocally(AppConstants.CurrentDeviceAgreementVersion);
             ApiResult profileResult = null;
             yield return GServerAPIClient.Get("/users/me", r => profileResult = r);
             if (profileResult != null && profileResult.Success)

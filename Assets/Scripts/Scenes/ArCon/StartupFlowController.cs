@@ -82,7 +82,7 @@ namespace Assets.Scripts.Scenes.ArCon {
 
             while (DeviceAgreementService.NeedsAcceptance()) {
                 if (AuthSession.Instance != null && AuthSession.Instance.IsLoggedIn) {
-                    DeviceAgreementService.AcceptLocally("2.0");
+                    DeviceAgreementService.AcceptLocally(AppConstants.CurrentDeviceAgreementVersion);
                     break;
                 }
 
@@ -90,7 +90,7 @@ namespace Assets.Scripts.Scenes.ArCon {
                 if (deviceAgreementPresenter.WasLoginRequested) {
                     yield return RunStartupLoginRoutine();
                     if (AuthSession.Instance != null && AuthSession.Instance.IsLoggedIn) {
-                        DeviceAgreementService.AcceptLocally("2.0");
+                        DeviceAgreementService.AcceptLocally(AppConstants.CurrentDeviceAgreementVersion);
                         break;
                     }
                     continue;
