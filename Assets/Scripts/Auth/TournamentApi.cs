@@ -410,7 +410,7 @@ namespace Assets.Scripts.Auth
                 active                    = CompetitionApi.ReadBool(item, "active"),
                 is_owner                  = CompetitionApi.ReadBool(item, "is_owner"),
                 owner_name                = CompetitionApi.ReadString(item, "owner_name"),
-                subscribed                = CompetitionApi.ReadBool(item, FilterSubscribed),
+                subscribed                = CompetitionApi.ReadBool(item, "subscribed"),
                 hidden_until              = CompetitionApi.ReadDateTime(item, "hidden_until"),
                 invite_code               = CompetitionApi.ReadString(item, "invite_code"),
                 prize_collectible_id      = CompetitionApi.ReadInt(item, "prize_collectible_id", 0),
@@ -470,7 +470,7 @@ namespace Assets.Scripts.Auth
                     {
                         app_player_id             = CompetitionApi.ReadInt(mm, "app_player_id", 0),
                         name                      = CompetitionApi.ReadString(mm, "name"),
-                        subscribed                = CompetitionApi.ReadBool(mm, FilterSubscribed),
+                        subscribed                = CompetitionApi.ReadBool(mm, "subscribed"),
                         completed_competition_ids = ReadIntList(
                             mm, "completed_competition_ids"),
                         started_competition_ids   = ReadIntList(

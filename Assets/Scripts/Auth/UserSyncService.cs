@@ -10,7 +10,7 @@ using UnityEngine;
 namespace Assets.Scripts.Auth
 {
     /// <summary>
-    /// The brain of the user-side sync (Wersja 2.0). It owns the one open
+    /// The brain of the user-side sync. It owns the one open
     /// <see cref="UserSyncSession"/>, decides when to open and close it, and drives
     /// the talk with the server. The session itself does the store/outbox work.
     ///
