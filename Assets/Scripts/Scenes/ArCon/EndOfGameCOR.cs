@@ -91,8 +91,8 @@ namespace Assets.Scripts.Scenes.ArCon
             endOfGamePositiveEffect = HierarchyUtil.FindByNameInHierarchy(baseOfCoroutine.gameObject, "EndOfGamePositivEffect");
             if (endOfGamePositiveEffect != null && this.target != null)
             {
-                Transform at = endOfGamePositiveEffect.transform;
-                at.position = new Vector3(this.target.transform.position.x, this.target.transform.position.y, at.position.z);
+                Transform effectTransform = endOfGamePositiveEffect.transform;
+                effectTransform.position = new Vector3(this.target.transform.position.x, this.target.transform.position.y, effectTransform.position.z);
             }
         }
 

@@ -84,9 +84,8 @@ namespace Assets.Scripts.Scenes.ArCon
       bgTransform.localPosition = new Vector3(rectOuter.MiddleX(), rectOuter.MiddleY(), bgTransform.localPosition.z);
       bgTransform.localScale = new Vector3(rectOuter.Width(), rectOuter.Height(), 1);
 
-      var bgGO = bgTransform.gameObject;
-      var spriteRenderer = bgGO.GetComponent<SpriteRenderer>();
-      spriteRenderer.sortingOrder = IsChooseField ? 3000 : -10;
+      var spriteRenderer = bgTransform.gameObject.GetComponent<SpriteRenderer>();
+      spriteRenderer.sortingOrder = IsChooseField ? ChoiceFieldIcons.BackgroundSortingOrder : -10;
       spriteRenderer.color = backgroundColor;
 
       leftBorderX = hpArr.leftBorderX;
@@ -99,8 +98,8 @@ namespace Assets.Scripts.Scenes.ArCon
     public void InitHpArrContent()
     {
       var cellScaleMult = ctrScript.gamset.GetCellScaleMults(GameApp.IsSquare);
-      var squareScaleMult = cellScaleMult.xMult;
-      var hexaScaleMult = cellScaleMult.yMult;
+      var xScaleMult = cellScaleMult.xMult;
+      var yScaleMult = cellScaleMult.yMult;
 
       var prefabName = GameApp.IsSquare ? "Prefabs/Square" : "Prefabs/Hexa";
       var cellPrefab = Resources.Load<GameObject>(prefabName);
@@ -122,7 +121,7 @@ namespace Assets.Scripts.Scenes.ArCon
             hpArr.SetObjByIdx(cellObj, column, row);
 
             cell.transform.localPosition = new Vector3(currentHexaPoint.WorldX, currentHexaPoint.WorldY, 0);
-            cell.transform.localScale = new Vector3(squareScaleMult * hpArr.CommonMult, hexaScaleMult * hpArr.CommonMult, 0);
+            cell.transform.localScale = new Vector3(xScaleMult * hpArr.CommonMult, yScaleMult * hpArr.CommonMult, 0);
 
             cellObj.MyPoint = currentHexaPoint;
             cellObj.MyFieldScript = this;

@@ -182,10 +182,10 @@ namespace Assets.Scripts.Scenes.ArCon
             }
             for (var i = 0; i < sol.Length; i++)
             {
-                var s = sol[i];
-                if (s != null && s.Length >= 3 && s[0] == target[0] && s[1] == target[1])
+                var entry = sol[i];
+                if (entry != null && entry.Length >= 3 && entry[0] == target[0] && entry[1] == target[1])
                 {
-                    value = s[2];
+                    value = entry[2];
                     return true;
                 }
             }
@@ -511,9 +511,9 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public static Game FromJson(string str)
         {
-            var game = MyJsonUtil.FromJson(str);
-            if (game == null) throw new InvalidOperationException("String " + str + " cannot be parsed to the game");
-            return FromDict(game);
+            var gDict = MyJsonUtil.FromJson(str);
+            if (gDict == null) throw new InvalidOperationException("String " + str + " cannot be parsed to the game");
+            return FromDict(gDict);
         }
 
         public static Game FromDict(Dictionary<string, object> gDict)

@@ -489,9 +489,9 @@ namespace Assets.Scripts.Scenes.ArCon
                 le = dropdown.gameObject.AddComponent<LayoutElement>();
             }
 
-            float hh = NumberSetConfiguratorLayout.DropdownHeight(dialogMetrics);
-            le.minHeight = hh;
-            le.preferredHeight = hh;
+            float height = NumberSetConfiguratorLayout.DropdownHeight(dialogMetrics);
+            le.minHeight = height;
+            le.preferredHeight = height;
         }
 
         private void RefreshPreview()

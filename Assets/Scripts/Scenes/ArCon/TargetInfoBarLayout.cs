@@ -331,13 +331,13 @@ namespace Assets.Scripts.Scenes.ArCon
             }
             else if (currentIndex == 1)
             {
-                var n1 = FormatTargetValueAt(game, currentIndex - 1, format, revealPositionOnlyValues);
-                left = string.IsNullOrEmpty(n1) ? "" : n1 + " ";
+                var neighbor = FormatTargetValueAt(game, currentIndex - 1, format, revealPositionOnlyValues);
+                left = string.IsNullOrEmpty(neighbor) ? "" : neighbor + " ";
             }
             else
             {
-                var n2 = FormatTargetValueAt(game, currentIndex - 1, format, revealPositionOnlyValues);
-                left = string.IsNullOrEmpty(n2) ? "" : "..." + n2;
+                var neighbor = FormatTargetValueAt(game, currentIndex - 1, format, revealPositionOnlyValues);
+                left = string.IsNullOrEmpty(neighbor) ? "" : "..." + neighbor;
             }
 
             string right;
@@ -348,13 +348,13 @@ namespace Assets.Scripts.Scenes.ArCon
             }
             else if (tail == 1)
             {
-                var n1 = FormatTargetValueAt(game, currentIndex + 1, format, revealPositionOnlyValues);
-                right = string.IsNullOrEmpty(n1) ? "" : " " + n1;
+                var neighbor = FormatTargetValueAt(game, currentIndex + 1, format, revealPositionOnlyValues);
+                right = string.IsNullOrEmpty(neighbor) ? "" : " " + neighbor;
             }
             else
             {
-                var n2 = FormatTargetValueAt(game, currentIndex + 1, format, revealPositionOnlyValues);
-                right = string.IsNullOrEmpty(n2) ? "" : n2 + "...";
+                var neighbor = FormatTargetValueAt(game, currentIndex + 1, format, revealPositionOnlyValues);
+                right = string.IsNullOrEmpty(neighbor) ? "" : neighbor + "...";
             }
 
             return new TargetChipSides(left, current, right);
