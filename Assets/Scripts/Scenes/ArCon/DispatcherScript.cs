@@ -685,8 +685,8 @@ namespace Assets.Scripts.Scenes.ArCon
             Assets.Scripts.Scenes.ArCon.Ui.BrandCurtainOverlay curtain = startupFlowControllerSCR?.BrandCurtain;
             if (curtain != null)
             {
-                yield return curtain.FallRoutine(1.5f);
-                yield return curtain.HoldAfterFallRoutine(2f);
+                yield return curtain.FallRoutine(AppConstants.QuitSplashFallSeconds);
+                yield return curtain.HoldAfterFallRoutine(AppConstants.QuitCurtainHoldSeconds);
             }
             AppLifecycle.Quit();
         }

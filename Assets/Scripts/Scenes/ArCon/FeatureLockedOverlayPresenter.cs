@@ -72,7 +72,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 scaler = gameObject.AddComponent<CanvasScaler>();
             }
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1080f, 1920f);
+            scaler.referenceResolution = new Vector2(DialogLayoutMetrics.ReferenceWidth, DialogLayoutMetrics.ReferenceHeight);
             scaler.matchWidthOrHeight = 0.5f;
 
             if (gameObject.GetComponent<GraphicRaycaster>() == null)

@@ -177,7 +177,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 menuOverlayCanvas.sortingOrder = 250;
                 CanvasScaler scaler = overlayGO.AddComponent<CanvasScaler>();
                 scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-                scaler.referenceResolution = new Vector2(1080f, 1920f);
+                scaler.referenceResolution = new Vector2(Ui.DialogLayoutMetrics.ReferenceWidth, Ui.DialogLayoutMetrics.ReferenceHeight);
                 scaler.matchWidthOrHeight = 0.5f;
                 overlayGO.AddComponent<GraphicRaycaster>();
 
@@ -369,8 +369,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public static Game CreateBlankEditorGame()
         {
-            Game game = new Game();
-            return game;
+            return new Game();
         }
 
         public void RestartEditorKeepingList()
@@ -714,12 +713,12 @@ namespace Assets.Scripts.Scenes.ArCon
                 return GameRecordIo.SerializeList(list, fmt);
             }
 
-            Game g2 = gl.CurrentGame;
-            if (g2 == null) return null;
+            Game game = gl.CurrentGame;
+            if (game == null) return null;
             if (kind == GameSaveKind.WithSolution)
             {
                 if (!gl.CheckSolutionAndWriteToGame()) return null;
-                g2 = gl.CurrentGame;
+                game = gl.CurrentGame;
             }
             int[][] st = null;
             if (kind == GameSaveKind.WithState)
@@ -727,9 +726,9 @@ namespace Assets.Scripts.Scenes.ArCon
                 if (gl.HasCompleteSolutionOnField()) return null;
                 st = gl.CollectStateCellsFromPlayField();
                 if (st == null || st.Length == 0) return null;
-                g2 = gl.CurrentGame;
+                game = gl.CurrentGame;
             }
-            return GameRecordIo.Serialize(g2, kind, st, msg, fmt);
+            return GameRecordIo.Serialize(game, kind, st, msg, fmt);
         }
 
         private void EnsureUserGamesPanel()

@@ -283,14 +283,14 @@ namespace Assets.Scripts.Scenes.ArCon
             if (disp?.MyUserConf?.MyGameSettings == null) return;
             if (!HasUnsavedChanges()) return;
 
-            GameSettingsPlayerPrefs beforePlay = baselinePrefs;
+            GameSettingsPlayerPrefs beforePrefs = baselinePrefs;
             ApplyDraftFromUiToSettings();
             GameSettingsPlayerPrefs afterPrefs = GameSettingsPlayerPrefs.FromGameSettings(disp.MyUserConf.MyGameSettings);
 
             disp.MyUserConf.SaveGameSettings();
             ApplySavedSettingsSideEffects();
 
-            if (ShouldStartNewGameOnSave(beforePlay, afterPrefs, disp.GameMode)
+            if (ShouldStartNewGameOnSave(beforePrefs, afterPrefs, disp.GameMode)
                 && disp.MenuControllerSCR != null)
             {
                 commitOnClose = true;
@@ -656,7 +656,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
             suppressDropdownCallback = true;
             gameLevelDropdown.options.Clear();
-            for (int level = 1; level <= 10; level++)
+            for (int level = GameSettings.MinGameLevel; level <= GameSettings.MaxGameLevel; level++)
             {
                 gameLevelDropdown.options.Add(
                     new TMP_Dropdown.OptionData(level.ToString()));
@@ -931,7 +931,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             if (suppressDropdownCallback || disp?.MyUserConf?.MyGameSettings == null) return;
             int level = 1 + index;
-            level = Mathf.Clamp(level, 1, 10);
+            level = Mathf.Clamp(level, GameSettings.MinGameLevel, GameSettings.MaxGameLevel);
             disp.MyUserConf.MyGameSettings.CurrentGameLevel = level;
             MarkSettingsEdited();
         }

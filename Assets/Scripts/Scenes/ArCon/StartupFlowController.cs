@@ -65,9 +65,9 @@ namespace Assets.Scripts.Scenes.ArCon {
                 disp.GameAudioSCR?.NotifyAudioUnlocked();
                 brandCurtain.SetStartGameButtonVisible(false);
             } else {
-                yield return brandCurtain.HoldRoutine(2.5f);
+                yield return brandCurtain.HoldRoutine(AppConstants.SplashHoldSeconds);
             }
-            yield return brandCurtain.RiseRoutine(2f);
+            yield return brandCurtain.RiseRoutine(AppConstants.SplashRiseSeconds);
 
             while (!loadDone) {
                 yield return null;
@@ -613,7 +613,7 @@ namespace Assets.Scripts.Scenes.ArCon {
                 scaler = gameObject.AddComponent<CanvasScaler>();
             }
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1080f, 1920f);
+            scaler.referenceResolution = new Vector2(DialogLayoutMetrics.ReferenceWidth, DialogLayoutMetrics.ReferenceHeight);
             scaler.matchWidthOrHeight = 0.5f;
 
             if (gameObject.GetComponent<GraphicRaycaster>() == null) {

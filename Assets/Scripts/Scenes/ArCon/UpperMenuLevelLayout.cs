@@ -66,8 +66,8 @@ namespace Assets.Scripts.Scenes.ArCon
 
         public static float PortraitUserFontSizeMax(float barHeight)
         {
-            float abH = Mathf.Max(0f, barHeight) * 0.8f;
-            return Mathf.Max(InfoLabelFontSizeMin, abH);
+            float scaledHeight = Mathf.Max(0f, barHeight) * 0.8f;
+            return Mathf.Max(InfoLabelFontSizeMin, scaledHeight);
         }
     }
 }
