@@ -82,8 +82,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			{
 				try
 				{
-					string path = ImportIntoStore(store, parentPath, file);
-					paths.Add(path);
+					paths.Add(ImportIntoStore(store, parentPath, file));
 				}
 				catch
 				{
@@ -100,8 +99,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			if (String.IsNullOrWhiteSpace(filePath)) throw new ArgumentException("Empty filePath", "filePath");
 			string dir = Path.GetDirectoryName(filePath);
 			if (!String.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-			string json = GamePayload.FromGame(game, includeSolution).ToJson();
-			File.WriteAllText(filePath, json);
+			File.WriteAllText(filePath, GamePayload.FromGame(game, includeSolution).ToJson());
 		}
 
 		public static string ExportToShareFolder(Game game, string baseName, bool includeSolution)
@@ -120,8 +118,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			if (String.IsNullOrWhiteSpace(baseName)) baseName = DateTime.Now.ToString("yyyyMMdd_HHmmss");
 			string dir = GetShareFolderPath();
 			Directory.CreateDirectory(dir);
-			string fileName = SanitizeName(baseName) + GetExportExtension(payloadJson);
-			string path = Path.Combine(dir, fileName);
+			string path = Path.Combine(dir, SanitizeName(baseName) + GetExportExtension(payloadJson));
 			ExportPayloadJsonToFile(payloadJson, path);
 			return path;
 		}
@@ -160,8 +157,8 @@ namespace Assets.Scripts.Scenes.ArCon
 				name = SanitizeName(Path.GetFileNameWithoutExtension(filePath));
 				if (filePath.EndsWith(DefaultExtension, StringComparison.OrdinalIgnoreCase))
 				{
-					string trimmed = Path.GetFileName(filePath);
-					name = SanitizeName(trimmed.Substring(0, trimmed.Length - DefaultExtension.Length));
+					string fileName = Path.GetFileName(filePath);
+					name = SanitizeName(fileName.Substring(0, fileName.Length - DefaultExtension.Length));
 				}
 			}
 			if (String.IsNullOrWhiteSpace(name)) name = DateTime.Now.ToString("yyyyMMdd_HHmmss");
@@ -172,8 +169,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			int suffix = 1;
 			while (String.IsNullOrEmpty(target) || StringStoreOps.Exists(store, target))
 			{
-				string candidate = name + "_" + suffix;
-				target = StringStoreOps.CombinePath(basePath, candidate);
+				target = StringStoreOps.CombinePath(basePath, name + "_" + suffix);
 				if (!StringStoreOps.IsFolder(store, target) && !StringStoreOps.Exists(store, target)) break;
 				suffix++;
 			}

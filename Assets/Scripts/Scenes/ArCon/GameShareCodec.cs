@@ -33,8 +33,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
 		public static string BuildShareUrl(string json)
 		{
-			string g = EncodeJsonToGParam(json);
-			return "https://games.example/arcotet/play/current?g=" + g;
+			return "https://games.example/arcotet/play/current?g=" + EncodeJsonToGParam(json);
 		}
 
 		public static string BuildGameListHostedShareUrl(string listId)
@@ -137,8 +136,7 @@ namespace Assets.Scripts.Scenes.ArCon
 			int q = trimmed.IndexOf('?');
 			if (q >= 0)
 			{
-				string query = trimmed.Substring(q + 1);
-				return ParseQueryParam(query, GQueryParam);
+				return ParseQueryParam(trimmed.Substring(q + 1), GQueryParam);
 			}
 			if (trimmed.StartsWith(GQueryParam + "=", StringComparison.Ordinal))
 			{
@@ -170,8 +168,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
 		private static string Base64UrlEncode(byte[] data)
 		{
-			string b64 = Convert.ToBase64String(data);
-			return b64.Replace('+', '-').Replace('/', '_').TrimEnd('=');
+			return Convert.ToBase64String(data).Replace('+', '-').Replace('/', '_').TrimEnd('=');
 		}
 
 		private static byte[] Base64UrlDecode(string data)

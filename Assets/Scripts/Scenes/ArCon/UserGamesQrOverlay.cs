@@ -1,5 +1,6 @@
 using System;
 using Assets.Scripts.Scenes.ArCon;
+using Assets.Scripts.Scenes.ArCon.Ui;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -114,7 +115,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
             var scaler = rootGo.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1080f, 1920f);
+            scaler.referenceResolution = new Vector2(DialogLayoutMetrics.ReferenceWidth, DialogLayoutMetrics.ReferenceHeight);
             scaler.matchWidthOrHeight = 0.5f;
 
             rootGo.AddComponent<GraphicRaycaster>();
@@ -189,7 +190,7 @@ namespace Assets.Scripts.Scenes.ArCon
         /// the geometric mean of the screen's width and height ratios.</summary>
         public static float QrDisplaySize(float screenWidth, float screenHeight)
         {
-            var canvasScale = Mathf.Sqrt(screenWidth / 1080f * (screenHeight / 1920f));
+            var canvasScale = Mathf.Sqrt(screenWidth / DialogLayoutMetrics.ReferenceWidth * (screenHeight / DialogLayoutMetrics.ReferenceHeight));
             var minDimension = Mathf.Min(screenWidth, screenHeight) / canvasScale * (1f - MarginFraction * 2f);
             return Mathf.Max(1f, minDimension);
         }

@@ -1188,9 +1188,7 @@ namespace Assets.Scripts.Scenes.ArCon {
             if (pendingDrop) {
                 pendingDrop = false;
                 pendingPhysicalRelease = false;
-                UserGamesTransferTargetKind target = pendingDropTarget;
-                string folder = pendingDropFolder;
-                ApplyDropNow(target, folder);
+                ApplyDropNow(pendingDropTarget, pendingDropFolder);
                 RestartHoldIfStillDown(seed);
                 return;
             }
