@@ -324,7 +324,7 @@ namespace Assets.Scripts.Scenes.ArCon
     }
 
     /// <summary>
-    /// Pure geometry for the full-screen gallery (K1) on the live dialog metrics.
+    /// Pure geometry for the full-screen gallery on the live dialog metrics.
     /// </summary>
     public static class AwardsGalleryOverlayLayout
     {
@@ -368,7 +368,7 @@ namespace Assets.Scripts.Scenes.ArCon
     }
 
     /// <summary>
-    /// Full-screen modal gallery (K1) opened from the awards bar tap. Same viewport-scroll rows
+    /// Full-screen modal gallery opened from the awards bar tap. Same viewport-scroll rows
     /// and header/footer scaffolding as the other arcon dialogs. Tournament rows deep-link to
     /// the tournament result panel via <see cref="DispatcherScript.OpenTournamentDetail"/>.
     /// </summary>
@@ -642,7 +642,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
             var scaler = modal.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1080f, 1920f);
+            scaler.referenceResolution = new Vector2(DialogLayoutMetrics.ReferenceWidth, DialogLayoutMetrics.ReferenceHeight);
             scaler.matchWidthOrHeight = 0.5f;
             if (modal.GetComponent<GraphicRaycaster>() == null)
             {
@@ -710,7 +710,7 @@ namespace Assets.Scripts.Scenes.ArCon
     }
 
     /// <summary>
-    /// Pure auto-confirm policy for the changing-input dialog (K3): a debounce that restarts on
+    /// Pure auto-confirm policy for the changing-input dialog: a debounce that restarts on
     /// every edit and fires once the player has been idle for the configured service delay. A
     /// non-positive timeout disables the behavior entirely. Kept free of Unity types.
     /// </summary>

@@ -285,8 +285,8 @@ namespace Assets.Scripts.Scenes.ArCon
                 typeof(TextMeshProUGUI));
             go.transform.SetParent(parentTf, false);
             var layout = go.AddComponent<LayoutElement>();
-            layout.minHeight = fontSize * 1.4f;
-            layout.preferredHeight = fontSize * 1.4f;
+            layout.minHeight = fontSize * CompetitionMailboxOverlayLayout.TextLineHeightEm;
+            layout.preferredHeight = fontSize * CompetitionMailboxOverlayLayout.TextLineHeightEm;
             layout.flexibleWidth = 1f;
             var label = go.GetComponent<TextMeshProUGUI>();
             if (label.font == null && TMP_Settings.defaultFontAsset != null)
@@ -407,9 +407,8 @@ namespace Assets.Scripts.Scenes.ArCon
             tooltipLabel.text = text;
             tooltipRoot.SetActive(true);
             tooltipRoot.transform.SetAsLastSibling();
-            var nearRt = near;
             tooltipRoot.GetComponent<RectTransform>().position =
-                nearRt.position + new Vector3(0f, 40f, 0f);
+                near.position + new Vector3(0f, 40f, 0f);
             if (tooltipHideRoutine != null)
                 coroutineHost.StopCoroutine(tooltipHideRoutine);
             var delay = sticky ? 3.5f : 2.5f;
@@ -658,7 +657,7 @@ namespace Assets.Scripts.Scenes.ArCon
             canvas.sortingOrder = 110;
             var scaler = rootGo.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1080f, 1920f);
+            scaler.referenceResolution = new Vector2(DialogLayoutMetrics.ReferenceWidth, DialogLayoutMetrics.ReferenceHeight);
             scaler.matchWidthOrHeight = 0.5f;
             if (rootGo.GetComponent<GraphicRaycaster>() == null)
                 rootGo.AddComponent<GraphicRaycaster>();

@@ -98,7 +98,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 bar.SetCompetitionStatus(null);
         }
 
-        public IEnumerator HandleSolveRoutine(Game game, int cUser)
+        public IEnumerator HandleSolveRoutine(Game game, int cellCount)
         {
             if (!IsActive || solvePending || disp == null)
                 yield break;

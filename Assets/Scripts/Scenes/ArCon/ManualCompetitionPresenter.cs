@@ -46,7 +46,7 @@ namespace Assets.Scripts.Scenes.ArCon
         List<SavedItem> savedGames = new List<SavedItem>();
 
         public ManualCompetitionPresenter(DispatcherScript dispatcher, TournamentUi owner)
-            : base(dispatcher, owner, "ManualCompetitionRoot", 160)
+            : base(dispatcher, owner, "ManualCompetitionRoot", TournamentUi.ManualSortingOrder)
         {
         }
 

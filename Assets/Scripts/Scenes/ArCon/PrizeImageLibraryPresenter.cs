@@ -21,7 +21,7 @@ namespace Assets.Scripts.Scenes.ArCon
         private Action<PrizeImage> onPicked, onRenamed;
 
         public PrizeImageLibraryPresenter(DispatcherScript dispatcher, TournamentUi owner)
-            : base(dispatcher, owner, "PrizeImageLibraryRoot", 170)
+            : base(dispatcher, owner, "PrizeImageLibraryRoot", TournamentUi.LibrarySortingOrder)
         {
         }
 

@@ -17,7 +17,7 @@ namespace Assets.Scripts.Scenes.ArCon
         private bool loading;
 
         public TournamentDetailPresenter(DispatcherScript dispatcher, TournamentUi owner)
-            : base(dispatcher, owner, "TournamentDetailRoot", 140)
+            : base(dispatcher, owner, "TournamentDetailRoot", TournamentUi.DetailSortingOrder)
         {
         }
 
@@ -135,11 +135,11 @@ namespace Assets.Scripts.Scenes.ArCon
         private void BuildOwnerSection(Tournament t)
         {
             AddSectionTitle(HexLocalization.Get("tournament.detail.manage"));
-            var row1 = AddRow("OwnerRow1");
-            AddButton(row1, HexLocalization.Get("tournament.edit"),
+            var editRow = AddRow("OwnerRow1");
+            AddButton(editRow, HexLocalization.Get("tournament.edit"),
                 () => ui.Editor.Open(t), true);
             if (t.IsManual && t.active)
-                AddButton(row1, HexLocalization.Get("tournament.add_competition"),
+                AddButton(editRow, HexLocalization.Get("tournament.add_competition"),
                     () => ui.Manual.Open(t), true);
 
             if (t.IsPrivate && !string.IsNullOrEmpty(t.invite_code))
@@ -163,8 +163,8 @@ namespace Assets.Scripts.Scenes.ArCon
                     () => Run(RegenerateRoutine()), true);
             }
 
-            var row3 = AddRow("OwnerRow3");
-            AddButton(row3,
+            var activationRow = AddRow("OwnerRow3");
+            AddButton(activationRow,
                 HexLocalization.Get(t.active ? "tournament.deactivate" : "tournament.activate"),
                 () => Run(SetActiveRoutine(!t.active)), true);
         }

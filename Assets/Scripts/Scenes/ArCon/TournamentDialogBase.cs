@@ -418,7 +418,7 @@ namespace Assets.Scripts.Scenes.ArCon
         {
             titleFont = Mathf.Max(metrics.ButtonFontSize, CompetitionMailboxOverlayLayout.RowTitleFontSize(metrics));
             detailFont = Mathf.Max(metrics.ButtonFontSize * 0.85f, CompetitionMailboxOverlayLayout.RowDetailFontSize(metrics));
-            float lineHeight = (titleFont + detailFont) * 1.4f;
+            float lineHeight = (titleFont + detailFont) * CompetitionMailboxOverlayLayout.TextLineHeightEm;
             if (lineHeight > innerHeight && lineHeight > 0f)
             {
                 float shrink = innerHeight / lineHeight;
@@ -432,8 +432,8 @@ namespace Assets.Scripts.Scenes.ArCon
             GameObject go = new GameObject(bold ? "Title" : "Detail", typeof(RectTransform));
             go.transform.SetParent(parent, false);
             LayoutElement le = go.AddComponent<LayoutElement>();
-            le.minHeight = fontSize * 1.4f;
-            le.preferredHeight = fontSize * 1.4f;
+            le.minHeight = fontSize * CompetitionMailboxOverlayLayout.TextLineHeightEm;
+            le.preferredHeight = fontSize * CompetitionMailboxOverlayLayout.TextLineHeightEm;
             le.flexibleWidth = 1f;
             TextMeshProUGUI label = go.AddComponent<TextMeshProUGUI>();
             if (label.font == null && TMP_Settings.defaultFontAsset != null) { label.font = TMP_Settings.defaultFontAsset; }
@@ -482,7 +482,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
             CanvasScaler scaler = root.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1080f, 1920f);
+            scaler.referenceResolution = new Vector2(DialogLayoutMetrics.ReferenceWidth, DialogLayoutMetrics.ReferenceHeight);
             scaler.matchWidthOrHeight = 0.5f;
             root.AddComponent<GraphicRaycaster>();
 

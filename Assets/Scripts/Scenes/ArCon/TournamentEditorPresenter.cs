@@ -34,7 +34,7 @@ namespace Assets.Scripts.Scenes.ArCon
         private NumberSetConfiguratorPresenter numberSetConfigurator;
 
         public TournamentEditorPresenter(DispatcherScript dispatcher, TournamentUi owner)
-            : base(dispatcher, owner, "TournamentEditorRoot", 150)
+            : base(dispatcher, owner, "TournamentEditorRoot", TournamentUi.EditorSortingOrder)
         {
         }
 

@@ -21,7 +21,7 @@ namespace Assets.Scripts.Scenes.ArCon
 		private Auth.TournamentApi.Tournament invite;
 
 		public TournamentJoinPresenter(DispatcherScript dispatcher, TournamentUi owner)
-			: base(dispatcher, owner, "TournamentJoinRoot", 180)
+			: base(dispatcher, owner, "TournamentJoinRoot", TournamentUi.JoinSortingOrder)
 		{
 		}
 

@@ -19,7 +19,7 @@ namespace Assets.Scripts.Scenes.ArCon
 		private Button newButton;
 
 		public TournamentListPresenter(DispatcherScript dispatcher, TournamentUi owner)
-			: base(dispatcher, owner, "TournamentListRoot", 130)
+			: base(dispatcher, owner, "TournamentListRoot", TournamentUi.ListSortingOrder)
 		{
 		}
 
@@ -122,23 +122,23 @@ namespace Assets.Scripts.Scenes.ArCon
 			foreach (var t in items)
 			{
 				var captured = t;
-				string action = null;
-				System.Action extra = null;
+				string actionLabel = null;
+				System.Action onAction = null;
 				if (t.active)
 				{
-					action = HexLocalization.Get(t.subscribed ? "tournament.unsubscribe" : "tournament.subscribe");
-					extra = () => Run(ToggleSubscriptionRoutine(captured));
+					actionLabel = HexLocalization.Get(t.subscribed ? "tournament.unsubscribe" : "tournament.subscribe");
+					onAction = () => Run(ToggleSubscriptionRoutine(captured));
 				}
-				var trailingColor = t.subscribed ? ArConUiTheme.ButtonBackground : new Color(0.8f, 0.82f, 0.78f, 1f);
+				var background = t.subscribed ? ArConUiTheme.ButtonBackground : new Color(0.8f, 0.82f, 0.78f, 1f);
 				AddListRow(
 					t.name,
 					TournamentFormat.SummaryLine(t),
 					() => ui.Detail.Open(captured.id),
 					t.prize_image_url ?? "",
 					t.prize_collectible_code,
-					action,
-					extra,
-					trailingColor);
+					actionLabel,
+					onAction,
+					background);
 			}
 		}
 
