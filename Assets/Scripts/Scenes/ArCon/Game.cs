@@ -281,7 +281,7 @@ namespace Assets.Scripts.Scenes.ArCon
             bool first = true;
             for (int i = 0; i < arr.Length; i++)
             {
-                if (first) { first = false; } else { str += "," + ""; }
+                if (first) { first = false; } else { str += ","; }
                 str += XyValueToString(arr[i]);
             }
             str += "]";

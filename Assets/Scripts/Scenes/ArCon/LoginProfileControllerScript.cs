@@ -1799,7 +1799,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 parent.transform,
                 labelKey.Replace('.', '_'),
                 HexLocalization.Get(labelKey),
-                (Action)null,
+                null,
                 dialogMetrics,
                 inputScope);
             localizedButtons.Add(new LocalizedButton { Button = button, LabelKey = labelKey });

@@ -152,7 +152,7 @@ namespace Assets.Scripts.Scenes.ArCon
         protected TextMeshProUGUI AddText(string text, bool bold = false, int lines = 1, float fontScale = 1f, Transform parent = null, TextAlignmentOptions alignment = TextAlignmentOptions.Left)
         {
             GameObject go = new GameObject("Text", typeof(RectTransform));
-            go.transform.SetParent(parent ?? (Transform)body, false);
+            go.transform.SetParent(parent ?? body, false);
             TextMeshProUGUI label = go.AddComponent<TextMeshProUGUI>();
             if (label.font == null && TMP_Settings.defaultFontAsset != null) { label.font = TMP_Settings.defaultFontAsset; }
             ArConUgUiStyles.ApplyBodyLabel(label);
@@ -218,7 +218,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         protected Button AddButton(Transform parent, string label, Action onClick, bool interactable = true)
         {
-            Button button = ArConUgUiDialogScaffold.CreateActionButton(parent ?? (Transform)body, "Button", label, onClick, metrics, scope);
+            Button button = ArConUgUiDialogScaffold.CreateActionButton(parent ?? body, "Button", label, onClick, metrics, scope);
             LayoutElement le = button.GetComponent<LayoutElement>();
             le.flexibleWidth = 1f;
             le.minWidth = 0f;
@@ -234,7 +234,7 @@ namespace Assets.Scripts.Scenes.ArCon
             {
                 AddText(label, false, 1, 1f, parent);
             }
-            TMP_InputField field = ArConUgUiDialogScaffold.CreateTextFieldRow(parent ?? (Transform)body, "Field", metrics, scope);
+            TMP_InputField field = ArConUgUiDialogScaffold.CreateTextFieldRow(parent ?? body, "Field", metrics, scope);
             field.characterLimit = characterLimit;
             field.text = value ?? "";
             SetHeight(field.GetComponent<RectTransform>(), metrics.InputFieldHeight);
@@ -243,7 +243,7 @@ namespace Assets.Scripts.Scenes.ArCon
 
         protected TMP_InputField AddIntegerField(string label, int? value, Transform parent = null)
         {
-            (TextMeshProUGUI captionLabel, TMP_InputField field) = ArConUgUiDialogScaffold.CreateIntegerField(parent ?? (Transform)body, "Int", metrics, null, scope);
+            (TextMeshProUGUI captionLabel, TMP_InputField field) = ArConUgUiDialogScaffold.CreateIntegerField(parent ?? body, "Int", metrics, null, scope);
             captionLabel.text = label ?? "";
             SetHeight(captionLabel.GetComponent<RectTransform>(), metrics.LabelRowHeight);
             SetHeight(field.GetComponent<RectTransform>(), metrics.InputFieldHeight);
@@ -259,7 +259,7 @@ namespace Assets.Scripts.Scenes.ArCon
                 AddText(label, false, 1, 1f, parent);
             }
             TMP_Dropdown dropdown = ArConUgUiDialogScaffold.CreateDropdown(
-                parent ?? (Transform)body,
+                parent ?? body,
                 "Dropdown",
                 metrics,
                 delegate (int i) { onChanged?.Invoke(i); },
